@@ -1,0 +1,10 @@
+namespace eeszt
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class eesztEelog
+    {
+        
+    }
+}

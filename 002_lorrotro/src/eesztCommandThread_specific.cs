@@ -1,0 +1,159 @@
+using System;
+using System.Windows.Forms;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+namespace lorrotro
+{
+    public static partial class eesztCommandThread
+    {
+        /// <summary>
+        /// Reads one practitioner's slots, turns them into a JSON array, posts a clearing entry and
+        /// then the full schedule to the remote calendar, and reports back to the window named by
+        /// wTitle.
+        /// </summary>
+        public static void medioUploadScedule(string msg)
+        {
+            string methodName = "medioUploadScedule";
+            string wTitle = getStringParam(msg, "wTitle");
+            string mId = getStringParam(msg, "mymedioid");
+            string uaz = getStringParam(msg, "usersaz");
+
+            try
+            {
+                myConn myc = new myConn("mc1", true, "");
+                if (!myc.active) { AppCore.errorLog.writeError(methodName, myc.errorString); throw new Exception(myc.errorString); }
+
+                MySql.Data.MySqlClient.MySqlCommand cmd = new MySql.Data.MySqlClient.MySqlCommand();
+                cmd.Connection = myc.mc;
+
+                cmd.CommandText = "SELECT * FROM idopontok WHERE users_az=@uaz";
+                cmd.Parameters.AddWithValue("@uaz", uaz);
+                System.Data.DataTable slots = new System.Data.DataTable();
+                using (MySql.Data.MySqlClient.MySqlDataAdapter adapter = new MySql.Data.MySqlClient.MySqlDataAdapter(cmd))
+                {
+                    adapter.Fill(slots);
+                }
+                string scedJ = "[";
+                foreach (System.Data.DataRow dr in slots.Rows)
+                {
+                    if (dr["tip"].ToString() == "1")
+                    {
+                        dynamic j = new JObject();
+                        j.type = "3";
+                        j.year = Convert.ToDateTime(dr["enabled_from"]).Year.ToString();
+                        // Weeks start on Monday and week 1 is the first with four days in the new
+                        // year, so early January dates can land in week 52 or 53 while year still
+                        // reads the new year.
+                        j.week = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(
+                                        Convert.ToDateTime(dr["enabled_from"]),
+                                        System.Globalization.CalendarWeekRule.FirstFourDayWeek,
+                                        DayOfWeek.Monday);
+                        // DayOfWeek counts Sunday as 0, while the target counts Monday as 0, so
+                        // Sunday maps to 6 and the rest shift down by one, e.g. Wednesday (3)
+                        // becomes 2.
+                        if (Convert.ToDateTime(dr["enabled_from"]).DayOfWeek == DayOfWeek.Sunday)
+                        {
+                            j.day = 6;
+                        }
+                        else
+                        {
+                            j.day = (int)Convert.ToDateTime(dr["enabled_from"]).DayOfWeek - 1;
+                        }
+                        // Only the first five characters, hh:mm, are sent; a time stored in a
+                        // shorter form throws here.
+                        j.timeStart = dr["tol"].ToString().Substring(0, 5);
+                        j.timeEnd = dr["ig"].ToString().Substring(0, 5);
+                        // A separator goes in only after the first element, so no rows give "[]"
+                        // and a valid empty array.
+                        if (scedJ != "[") scedJ += ",\r\n";
+                        scedJ += ((string)j.ToString());
+                    }
+                    if (dr["tip"].ToString() == "2")
+                    {
+                        dynamic j = new JObject();
+                        j.type = "0";
+                        j.year = "";
+                        j.week = "";
+                        // Here the weekday comes from the nap column, taken as 1-based, so nap 1
+                        // becomes day 0.
+                        j.day = (int)dr["nap"] - 1;
+                        j.timeStart = dr["tol"].ToString().Substring(0, 5);
+                        j.timeEnd = dr["ig"].ToString().Substring(0, 5);
+                        if (scedJ != "[") scedJ += ",\r\n";
+                        scedJ += ((string)j.ToString());
+                    }
+                    if (dr["tip"].ToString() == "3")
+                    {
+                        dynamic j = new JObject();
+                        // Week parity of enabled_from picks the alternating-week type: an even
+                        // ISO-style week such as 14 gives "1", an odd week such as 15 gives "2".
+                        if (System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(
+                                         Convert.ToDateTime(dr["enabled_from"]),
+                                         System.Globalization.CalendarWeekRule.FirstFourDayWeek,
+                                         DayOfWeek.Monday) % 2 == 0)
+                        {
+                            j.type = "1";
+                        }
+                        else
+                            j.type = "2";
+                        j.year = "";
+                        j.week = "";
+                        if (Convert.ToDateTime(dr["enabled_from"]).DayOfWeek == DayOfWeek.Sunday)
+                        {
+                            j.day = 6;
+                        }
+                        else
+                        {
+                            j.day = (int)Convert.ToDateTime(dr["enabled_from"]).DayOfWeek - 1;
+                        }
+                        j.timeStart = dr["tol"].ToString().Substring(0, 5);
+                        j.timeEnd = dr["ig"].ToString().Substring(0, 5);
+                        if (scedJ != "[") scedJ += ",\r\n";
+                        scedJ += ((string)j.ToString());
+                    }
+                }
+                scedJ += "]";
+
+                string myToken = medioGetToken();
+                // An empty token stops the upload before anything is cleared remotely.
+                if (myToken == "") throw new Exception("Sikertelen tokenkérés");
+
+                getMyData gmd = new getMyData("SELECT mymedioid FROM intezet", myc.mc);
+
+                // Takes the first row only; an empty intezet table throws here and is reported as
+                // an error.
+                string intId = gmd.dt.Rows[0]["mymedioid"].ToString();
+
+                AppCore.HTTPReq req;
+
+                req = new AppCore.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
+                req.method = "POST";
+                req.contentType = "application/json; charset=UTF-8";
+                req.Bearer = myToken;
+                // This single all-empty entry is posted first to clear the remote calendar; the
+                // real schedule must follow it, never precede it.
+                req.data = "{\"type\": 0, \"year\": null,\"week\": null,\"day\": 0,\"timeStart\": null,\"timeEnd\": null}";
+                string ans = req.webRequest();
+
+
+                req = new AppCore.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
+                req.method = "POST";
+                req.contentType = "application/json; charset=UTF-8";
+                req.Bearer = myToken;
+                req.data = scedJ;
+                ans = req.webRequest();
+            }
+            catch (Exception ex)
+            {
+                cdHandler.sendCdMessage(wTitle, 8002, "ER-" + ex.Message);
+            }
+
+            // This runs after the catch as well, so a failed upload sends "ER-" followed by "DONE"
+            // to the same window.
+            cdHandler.sendCdMessage(wTitle, 8002, "DONE");
+
+        }
+
+    }
+}
