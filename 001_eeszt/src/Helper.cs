@@ -247,7 +247,7 @@ namespace eeszt
         }
 
         // It will add column(s) to a dattable if isn't exist
-        public static void addColumn(ref DataTable table, String[] columns)
+        public static void addColumn(ref DataTable table, params String[] columns)
         {
             foreach (String c in columns)
             { 

@@ -104,7 +104,7 @@ namespace eeszt
         /// <summary>
         /// number is 1-based; 0 writes inner into every matching element in the document.
         /// </summary>
-        public static void setInnerNs(XmlDocument xe, string tagname, string inner, string _namespace, int number)
+        public static void setInnerNs(XmlDocument xe, string tagname, string inner, string _namespace, int number = 1)
         {
             XmlNodeList nodeList = xe.GetElementsByTagName(tagname, _namespace);
 

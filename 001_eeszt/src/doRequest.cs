@@ -1,4 +1,3 @@
-using eeszt.utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,7 +69,7 @@ namespace eeszt
                                       : "HttpEx_raw_resp.txt";
                             // The dump is best effort and overwrites the previous file of that
                             // name. Its failure must not hide the fault body.
-                            eeszt.utils.errorLog.writeDebugFile(fn, "URI=" + stsUri + "\r\nSTATUS=" + ((int)((HttpWebResponse)ex.Response).StatusCode).ToString() + "\r\n" + messag);
+                            errorLog.writeDebugFile(fn, "URI=" + stsUri + "\r\nSTATUS=" + ((int)((HttpWebResponse)ex.Response).StatusCode).ToString() + "\r\n" + messag);
                         }
                         catch
                         {

@@ -1,4 +1,3 @@
-using eeszt.utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,6 +15,7 @@ namespace eeszt
 {
     public class eesztRequest
     {
+        public enum reqFieldProp { fieldRequired = 1 }
         string func;
         string uri;
         public XmlDocument resp;
@@ -346,7 +346,7 @@ namespace eeszt
         /// Captures node, tag_prefix, nodename and nodenumber as they are at call time. Changing
         /// them later affects only parameters added afterwards.
         /// </summary>
-        public void req_param_add(string Key, string Value, int Number)
+        public void req_param_add(string Key, string Value, int Number = 1)
         {
             req_resp_params param = default(req_resp_params);
             param.Key = Key;
@@ -366,7 +366,7 @@ namespace eeszt
             req_param_add("userId", "", 1);              
         }
 
-        public void res_param_add(string Key, int Number, string _url = "")
+        public void res_param_add(string Key, int Number = 1, string _url = "")
         {
             req_resp_params param = default(req_resp_params);
             param.Key = Key;

@@ -8,7 +8,7 @@ namespace eeszt
     /// Opens one of four MySQL databases whose host, port and login come from nordebex.ini under the
     /// local application data folder.
     /// </summary>
-    class myConn
+    public class myConn
     {
 
         public MySqlConnection mc;
@@ -18,7 +18,7 @@ namespace eeszt
         /// Zero dates are converted so rows with zero datetime values do not throw on read.
         /// </summary>
         public string optString = "CHARSET = utf8; convert zero datetime=True";
-        public myConn(string conn, Boolean pool)
+        public myConn(string conn, Boolean pool = true, string unused = "")
         {
             // The pooling choice is appended before any connection string is built, so it applies
             // to every case below.

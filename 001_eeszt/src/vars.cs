@@ -95,7 +95,7 @@ namespace eeszt
             inifiledir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // The path is fixed under the local application data folder; only the ini file name
             // and its Nordebex subfolder decide which settings are read.
-            string inifilepath = inifiledir + @"\Dokiplus\nordebex.ini";
+            string inifilepath = inifiledir + @"\Nordebex\nordebex.ini";
 
             IniFile eniFile = new IniFile(inifilepath);
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Data;
 
 using System.Threading;
+using eeszt;
 
 namespace lorrotro
 {

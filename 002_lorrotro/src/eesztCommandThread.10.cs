@@ -20,6 +20,7 @@ using Org.BouncyCastle.Utilities.Zlib;
 using Org.BouncyCastle.Tsp;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using eeszt;
 
 namespace lorrotro
 {
@@ -60,8 +61,8 @@ namespace lorrotro
                 // must be open when this runs.
                 iTextSharp.text.Image barcodeImg = barcode.CreateImageWithBarcode(
                     writer.DirectContent,
-                    iTextSharp.text.BaseColor.BLACK,
-                    iTextSharp.text.BaseColor.BLACK);
+                    new iTextSharp.text.BaseColor(0, 0, 0),
+                    new iTextSharp.text.BaseColor(0, 0, 0));
                 barcodeImg.Alignment = iTextSharp.text.Image.ALIGN_CENTER;
                 barcodeImg.SpacingAfter = 0f;
                 doc.Add(barcodeImg);
@@ -603,8 +604,8 @@ namespace lorrotro
                 barcode.AltText = "";
                 iTextSharp.text.Image barcodeImg = barcode.CreateImageWithBarcode(
                     writer.DirectContent,
-                    iTextSharp.text.BaseColor.BLACK,
-                    iTextSharp.text.BaseColor.BLACK);
+                    new iTextSharp.text.BaseColor(0, 0, 0),
+                    new iTextSharp.text.BaseColor(0, 0, 0));
                 // Scaled to 140% after creation, so the printed bars are wider than X = 1 alone
                 // would give.
                 barcodeImg.ScalePercent(140f);

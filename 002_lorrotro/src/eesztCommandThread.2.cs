@@ -1,4 +1,4 @@
-using AppCore;
+using eeszt;
 using System;
 using System.Data;
 using System.Windows.Forms;
@@ -89,12 +89,12 @@ namespace lorrotro
                     // The event name carries the count, e.g. "REC_multiAddPrescription3".
                     // receptekSzama is written into the content node before the header nodes are
                     // filled.
-                    req = new eesztRequest("REC_multiAddPrescription" + hany.ToString(), Helper.geturi("REC_multiAddPrescription"), AppSettings.findSaml(Int32.Parse(samlId)).saml, 15000, AppSettings.findSaml(Int32.Parse(samlId)).privateCert);
+                    req = new eesztRequest("REC_multiAddPrescription" + hany.ToString(), Helper.geturi("REC_multiAddPrescription"), vars.findSaml(Int32.Parse(samlId)).saml, 15000, vars.findSaml(Int32.Parse(samlId)).privateCert);
                     req.node = "v1:businessMessageContent";
                     req.tag_prefix = "v1";
                     req.req_param_add("receptekSzama", hany.ToString(), 1);
                 }
-                else req = new eesztRequest(event_type, Helper.geturi(event_type), AppSettings.findSaml(Int32.Parse(samlId)).saml, 15000, AppSettings.findSaml(Int32.Parse(samlId)).privateCert);
+                else req = new eesztRequest(event_type, Helper.geturi(event_type), vars.findSaml(Int32.Parse(samlId)).saml, 15000, vars.findSaml(Int32.Parse(samlId)).privateCert);
                 // kapcs and tablename tie the logged request to this elozo row.
                 req.kapcs = elozoaz;
                 req.tablename = "elozo"; //azért nem a dót alapértelmezett mert ort vagy más is készülhet
@@ -109,8 +109,8 @@ namespace lorrotro
                 req.req_param_add("userId", user, 1);
                 req.req_param_add("userName", user, 1);
                 req.req_param_add("clientUserId", user, 1);
-                req.req_param_add("applicationId", AppSettings.applicationId, 1);
-                req.req_param_add("applicationName", AppSettings.applicationName, 1);
+                req.req_param_add("applicationId", vars.applicationId, 1);
+                req.req_param_add("applicationName", vars.applicationName, 1);
                 req.req_param_add("applicationFunction", event_type, 1);
                 req.req_param_add("organizationId", org, 1); //EÜ chip azon, euszolgáltatóazonosító
                 req.req_param_add("organizationName", org, 1); //szolgáltató neve

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using System.Xml;
-using AppCore;
+using eeszt;
 
 namespace lorrotro
 {
@@ -66,9 +66,9 @@ namespace lorrotro
 
                 eesztRequest er = new eesztRequest(
                     reqFunctionName,
-                    reqUrl, AppSettings.findSaml(int.Parse(samlId)).saml,
+                    reqUrl, vars.findSaml(int.Parse(samlId)).saml,
                     10000,
-                    AppSettings.findSaml(int.Parse(samlId)).privateCert);
+                    vars.findSaml(int.Parse(samlId)).privateCert);
 
                 er.kapcs = eeID; er.tablename = "elozo.eeid";
                 if (bSpMode)
@@ -84,8 +84,8 @@ namespace lorrotro
                     // In backup mode clientUserId carries lekerdezoId, not eeUser as in normal
                     // mode.
                     er.req_param_add("clientUserId", toroltId);
-                    er.req_param_add("applicationId", AppSettings.applicationId);
-                    er.req_param_add("applicationName", AppSettings.applicationName);
+                    er.req_param_add("applicationId", vars.applicationId);
+                    er.req_param_add("applicationName", vars.applicationName);
                     er.req_param_add("applicationFunction", "REC_DELETE_SP");
                     er.req_param_add("organizationId", sp_organizationId);
                     er.req_param_add("organizationUnitId", r_azon);
@@ -123,8 +123,8 @@ namespace lorrotro
                     er.req_param_add("userId", eeUser);
                     er.req_param_add("userName", eeUser);
                     er.req_param_add("clientUserId", eeUser);
-                    er.req_param_add("applicationId", AppSettings.applicationId);
-                    er.req_param_add("applicationName", AppSettings.applicationName);
+                    er.req_param_add("applicationId", vars.applicationId);
+                    er.req_param_add("applicationName", vars.applicationName);
                     er.req_param_add("applicationFunction", comm);
                     // organizationId = organizationName is semmit nem bontottunk ezért a szolgálat azonosítóját küldöm organizationName-nek is.
                     er.req_param_add("organizationId", euszolgaz);
@@ -409,7 +409,7 @@ namespace lorrotro
 
                 eesztRequest er = new eesztRequest("REC_searchPrescriptionByPatient",
                                                         Helper.geturi("REC_searchPrescriptionByPatient"),
-                          AppSettings.findSaml(int.Parse(samlId)).saml, 60000, AppSettings.findSaml(int.Parse(samlId)).privateCert
+                          vars.findSaml(int.Parse(samlId)).saml, 60000, vars.findSaml(int.Parse(samlId)).privateCert
                           );
                 er.kapcs = kapcs;
                 er.tablename = "karton";
@@ -420,8 +420,8 @@ namespace lorrotro
                 er.req_param_add("userId", userId);
                 er.req_param_add("userName", userName);
                 er.req_param_add("clientUserId", clientUserId);
-                er.req_param_add("applicationId", AppSettings.applicationId);
-                er.req_param_add("applicationName", AppSettings.applicationName);
+                er.req_param_add("applicationId", vars.applicationId);
+                er.req_param_add("applicationName", vars.applicationName);
                 er.req_param_add("applicationFunction", comm);
                 er.req_param_add("organizationId", organizationId);
                 er.req_param_add("organizationName", organizationName);
@@ -582,7 +582,7 @@ namespace lorrotro
 
                 eesztRequest er = new eesztRequest("REC_getPrescriptionDetail",
                                                         Helper.geturi("REC_getPrescriptionDetail"),
-                          AppSettings.findSaml(int.Parse(samlId)).saml, 10000, AppSettings.findSaml(int.Parse(samlId)).privateCert
+                          vars.findSaml(int.Parse(samlId)).saml, 10000, vars.findSaml(int.Parse(samlId)).privateCert
                           );
                 er.kapcs = EESZTID;
                 er.tablename = "EESZTID";
@@ -593,8 +593,8 @@ namespace lorrotro
                 er.req_param_add("userId", userId);
                 er.req_param_add("userName", userName);
                 er.req_param_add("clientUserId", clientUserId);
-                er.req_param_add("applicationId", AppSettings.applicationId);
-                er.req_param_add("applicationName", AppSettings.applicationName);
+                er.req_param_add("applicationId", vars.applicationId);
+                er.req_param_add("applicationName", vars.applicationName);
                 er.req_param_add("applicationFunction", comm);
                 er.req_param_add("organizationId", organizationId);
                 er.req_param_add("organizationName", organizationName);

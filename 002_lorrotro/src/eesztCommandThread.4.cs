@@ -5,7 +5,7 @@ using System.Xml;
 using MySql.Data.MySqlClient;
 using MySql.Data.Types;
 using System.Data;
-using AppCore;
+using eeszt;
 
 namespace lorrotro
 {
@@ -80,8 +80,8 @@ namespace lorrotro
                 // back through the catch block.
                 eesztRequest request = new eesztRequest("REC_getPrescriptionDetailExt",
                                                         Helper.geturi("REC_getPrescriptionDetailExt"),
-                                                        AppSettings.findSaml(Int32.Parse(samlId)).saml, 10000,
-                                                        AppSettings.findSaml(Int32.Parse(samlId)).privateCert, -1);
+                                                        vars.findSaml(Int32.Parse(samlId)).saml, 10000,
+                                                        vars.findSaml(Int32.Parse(samlId)).privateCert, -1);
                 request.kapcs = eeszt_id;
                 request.tablename = "EESZTID";
                 request.logging_add("");
@@ -94,8 +94,8 @@ namespace lorrotro
                 request.req_param_add("userId", UserId, 1);
                 request.req_param_add("userName", UserName, 1);
                 request.req_param_add("clientUserId", ClientUserId, 1);
-                request.req_param_add("applicationId", AppSettings.applicationId, 1);
-                request.req_param_add("applicationName", AppSettings.applicationName, 1);
+                request.req_param_add("applicationId", vars.applicationId, 1);
+                request.req_param_add("applicationName", vars.applicationName, 1);
                 request.req_param_add("applicationFunction", myPath, 1);
                 request.req_param_add("organizationId", organizationId, 1);
                 request.req_param_add("organizationName", organizationName, 1);
@@ -265,8 +265,8 @@ namespace lorrotro
                 // catch block.
                 eesztRequest request = new eesztRequest("REC_getPrescriptionDetailExtRev",
                                                         Helper.geturi("REC_getPrescriptionDetailExtRev"),
-                                                        AppSettings.findSaml(Int32.Parse(samlId)).saml, 10000,
-                                                        AppSettings.findSaml(Int32.Parse(samlId)).privateCert, -1);
+                                                        vars.findSaml(Int32.Parse(samlId)).saml, 10000,
+                                                        vars.findSaml(Int32.Parse(samlId)).privateCert, -1);
                 request.kapcs = eeszt_id;
                 request.tablename = "EESZTID";
                 request.logging_add("");
@@ -276,8 +276,8 @@ namespace lorrotro
                 request.req_param_add("userId", UserId, 1);
                 request.req_param_add("userName", UserName, 1);
                 request.req_param_add("clientUserId", ClientUserId, 1);
-                request.req_param_add("applicationId", AppSettings.applicationId, 1);
-                request.req_param_add("applicationName", AppSettings.applicationName, 1);
+                request.req_param_add("applicationId", vars.applicationId, 1);
+                request.req_param_add("applicationName", vars.applicationName, 1);
                 request.req_param_add("applicationFunction", myPath, 1);
                 request.req_param_add("organizationId", organizationId, 1);
                 request.req_param_add("organizationName", organizationName, 1);

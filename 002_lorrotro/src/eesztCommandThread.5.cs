@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Xml;
 using MySql.Data.MySqlClient;
+using eeszt;
 
 namespace lorrotro
 {
@@ -34,7 +35,7 @@ namespace lorrotro
                 myConn Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
-                    AppCore.errorLog.writeError(functionName, Sqlcn.errorString);
+                    eeszt.errorLog.writeError(functionName, Sqlcn.errorString);
                     return;
                 }
 
@@ -57,7 +58,7 @@ namespace lorrotro
                 if (organizationName == "") organizationName = intezet["Int_nev"].ToString();
 
                 // messages
-                AppCore.eesztRequest eRequest = new AppCore.eesztRequest(functionName, AppCore.Helper.geturi(functionName), AppCore.AppSettings.findSaml(int.Parse(samlId)).saml, 20000, AppCore.AppSettings.findSaml(int.Parse(samlId)).privateCert, -1);
+                eeszt.eesztRequest eRequest = new eeszt.eesztRequest(functionName, eeszt.Helper.geturi(functionName), vars.findSaml(int.Parse(samlId)).saml, 20000, vars.findSaml(int.Parse(samlId)).privateCert, -1);
                 eRequest.kapcs = kapcs;
                 eRequest.tablename = "karton";
                 eRequest.logging_add("v31");
@@ -71,32 +72,32 @@ namespace lorrotro
                 string commonUri = "http://eeszt.gov.hu/ns/egyse/ws/Common/v1";
                 
                 // header
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "userId", user["eeUser"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "userName", user["Orvos_neve"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "clientUserId", user["eeUser"].ToString(), messageHeaderUri, 0);                
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationId", AppCore.AppSettings.applicationId, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationName", AppCore.AppSettings.applicationName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationFunction", functionName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationId", rendelo["euszolgaz"].ToString(), messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationName", organizationName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationUnitId", rendelo["R_azon"].ToString(), messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationUnitName", rendelo["R_neve"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "userId", user["eeUser"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "userName", user["Orvos_neve"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "clientUserId", user["eeUser"].ToString(), messageHeaderUri, 0);                
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationId", vars.applicationId, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationName", vars.applicationName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationFunction", functionName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationId", rendelo["euszolgaz"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationName", organizationName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationUnitId", rendelo["R_azon"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationUnitName", rendelo["R_neve"].ToString(), messageHeaderUri, 1);
 
                 // body request
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "active", active, coreUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "startDate", startDate, coreUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "endDate", endDate, coreUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "active", active, coreUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "startDate", startDate, coreUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "endDate", endDate, coreUri, 1);
                 // The time is sent in UTC with seven fractional digits and a literal Z, e.g.
                 // "...T10:15:30.1234567Z".
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "submitTimestamp", DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "submitTimestamp", DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
                     commonUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "patientId", TAJ, commonUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "patientIdType", AZ_TIP, commonUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "patientId", TAJ, commonUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "patientIdType", AZ_TIP, commonUri, 1);
                 // A failed request is rethrown so the shared catch logs it and sends "ER-" to the
                 // window.
                 if (!eRequest.request())
                 {
-                    AppCore.errorLog.writeError(functionName, eRequest.errorMessage);
+                    eeszt.errorLog.writeError(functionName, eRequest.errorMessage);
                     throw new ArgumentException(eRequest.errorMessage);
                 }
 
@@ -151,16 +152,16 @@ namespace lorrotro
                     // "</ns2:status>" becomes "</status>".
                     string tmp = System.Text.RegularExpressions.Regex.Replace(tmpxml.OuterXml, @"(?<=\</|\<)\w*:", "");
 
-                    System.Data.DataTable dreceptTable = AppCore.xmlToTable.ToTable(ref tmp, "parentNode", "prescription", false);
+                    System.Data.DataTable dreceptTable = eeszt.xmlToTable.ToTable(ref tmp, "parentNode", "prescription", false);
                     string[] addColumns = new string[] { "productName", "ttt", "iso", "prescriptionId", "status", "validFrom", "validTo", "prescriptionTimestamp"
                     , "userId" , "userName" ,"organizationId" ,"organizationName" ,"organizationUnitId" ,"organizationUnitName" };
                     // The listed columns are added so later lookups by name do not throw when the
                     // response leaves an element out.
-                    AppCore.Helper.addColumn(ref dreceptTable, addColumns);
+                    eeszt.Helper.addColumn(ref dreceptTable, addColumns);
 
-                    System.Data.DataTable dProductTable = AppCore.xmlToTable.ToTable(ref tmp, "prescription", "products", false);
+                    System.Data.DataTable dProductTable = eeszt.xmlToTable.ToTable(ref tmp, "prescription", "products", false);
                     string[] addProductColumns = new string[] { "productName", "ttt", "iso" };
-                    AppCore.Helper.addColumn(ref dProductTable, addProductColumns);                                       
+                    eeszt.Helper.addColumn(ref dProductTable, addProductColumns);                                       
 
                     // Insert receipts
                     System.Data.DataRow receptRow = dreceptTable.Rows[0];
@@ -202,7 +203,7 @@ namespace lorrotro
             }
             catch (Exception err)
             {
-                AppCore.errorLog.writeError(functionName, err.Message, err);
+                eeszt.errorLog.writeError(functionName, err.Message, err);
                 cdHandler.sendCdMessage(targetWnd, 222, "ER-" + err.Message);
             }
             return;
@@ -227,7 +228,7 @@ namespace lorrotro
                 myConn Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
-                    AppCore.errorLog.writeError(functionName, Sqlcn.errorString);
+                    eeszt.errorLog.writeError(functionName, Sqlcn.errorString);
                     return;
                 }
                
@@ -248,7 +249,7 @@ namespace lorrotro
                 if (organizationName == "") organizationName = intezet["Int_nev"].ToString();
 
                 // messages
-                AppCore.eesztRequest eRequest = new AppCore.eesztRequest(functionName, AppCore.Helper.geturi(functionName), AppCore.AppSettings.findSaml(int.Parse(samlId)).saml, 20000, AppCore.AppSettings.findSaml(int.Parse(samlId)).privateCert, -1);
+                eeszt.eesztRequest eRequest = new eeszt.eesztRequest(functionName, eeszt.Helper.geturi(functionName), vars.findSaml(int.Parse(samlId)).saml, 20000, vars.findSaml(int.Parse(samlId)).privateCert, -1);
                 eRequest.kapcs = eegyse_az;
                 eRequest.tablename = "eegyse";
                 eRequest.logging_add("v31");
@@ -262,23 +263,23 @@ namespace lorrotro
                 string commonUri = "http://eeszt.gov.hu/ns/egyse/ws/Common/v1";
 
                 // header
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "userId", user["eeUser"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "userName", user["Orvos_neve"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "clientUserId", user["eeUser"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationId", AppCore.AppSettings.applicationId, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationName", AppCore.AppSettings.applicationName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationFunction", functionName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationId", rendelo["euszolgaz"].ToString(), messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationName", organizationName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationUnitId", rendelo["R_azon"].ToString(), messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationUnitName", rendelo["R_neve"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "userId", user["eeUser"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "userName", user["Orvos_neve"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "clientUserId", user["eeUser"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationId", vars.applicationId, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationName", vars.applicationName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationFunction", functionName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationId", rendelo["euszolgaz"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationName", organizationName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationUnitId", rendelo["R_azon"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationUnitName", rendelo["R_neve"].ToString(), messageHeaderUri, 1);
 
                 // body request
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "submitTimestamp", DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"), commonUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "prescriptionId", id, commonUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "submitTimestamp", DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"), commonUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "prescriptionId", id, commonUri, 1);
                 if (!eRequest.request())
                 {
-                    AppCore.errorLog.writeError(functionName, eRequest.errorMessage);
+                    eeszt.errorLog.writeError(functionName, eRequest.errorMessage);
                     throw new ArgumentException(eRequest.errorMessage);
                 }
 
@@ -305,49 +306,49 @@ namespace lorrotro
                
                 XmlElement el = (XmlElement)tmpxml.GetElementsByTagName("prescription").Item(0);
 
-                System.Data.DataTable dProductTable = AppCore.xmlToTable.ToTable(ref decodedString, "products", "product", false);
+                System.Data.DataTable dProductTable = eeszt.xmlToTable.ToTable(ref decodedString, "products", "product", false);
                 string[] addProductColumns = new string[] { "productName", "ttt", "iso", "amount", "unit", "lifespan", "justification" };
-                AppCore.Helper.addColumn(ref dProductTable, addProductColumns);
+                eeszt.Helper.addColumn(ref dProductTable, addProductColumns);
 
                 // The boolean columns are written as unquoted SQL true/false. Anything other than
                 // "true", in any case, counts as false.
                 string countersignMandatory = "false";
-                if (AppCore.XMLHelper.getElementValue(el, "countersignMandatory", 1, "").ToLower() == "true")
+                if (eeszt.XMLHelper.getElementValue(el, "countersignMandatory", 1, "").ToLower() == "true")
                     countersignMandatory = "true";
                 
-                string preliminaryCountersign_validFrom = AppCore.XMLHelper.getElementValue(el, "preliminaryCountersign, validFrom", 1, "");
+                string preliminaryCountersign_validFrom = eeszt.XMLHelper.getElementValue(el, "preliminaryCountersign, validFrom", 1, "");
                 // An empty value becomes an unquoted SQL NULL. Otherwise the first 10 characters
                 // (yyyy-MM-dd) are quoted. If the value is shorter than 10 characters, Substring
                 // throws, the catch swallows it, and the value stays as read.
                 if (preliminaryCountersign_validFrom == "") preliminaryCountersign_validFrom = "NULL"; else try { preliminaryCountersign_validFrom = "'" + MySqlHelper.EscapeString(preliminaryCountersign_validFrom.Substring(0, 10)) + "'"; } catch (Exception x) { };
 
-                string preliminaryCountersign_validTo = AppCore.XMLHelper.getElementValue(el, "preliminaryCountersign, validTo", 1, "");
+                string preliminaryCountersign_validTo = eeszt.XMLHelper.getElementValue(el, "preliminaryCountersign, validTo", 1, "");
                 if (preliminaryCountersign_validTo == "") preliminaryCountersign_validTo = "NULL"; else try { preliminaryCountersign_validTo = "'" + MySqlHelper.EscapeString(preliminaryCountersign_validTo.Substring(0, 10)) + "'"; } catch (Exception x) { };
 
                 string custommade = "false";
-                if (AppCore.XMLHelper.getElementValue(el, "custommade", 1, "").ToLower() == "true")
+                if (eeszt.XMLHelper.getElementValue(el, "custommade", 1, "").ToLower() == "true")
                     custommade = "true";
 
                 string substitutable = "false";
-                if (AppCore.XMLHelper.getElementValue(el, "substitutable", 1, "").ToLower() == "true")
+                if (eeszt.XMLHelper.getElementValue(el, "substitutable", 1, "").ToLower() == "true")
                     substitutable = "true";
 
-                string recommendationDate = AppCore.XMLHelper.getElementValue(el, "recommendationDate", 1, "");
+                string recommendationDate = eeszt.XMLHelper.getElementValue(el, "recommendationDate", 1, "");
                 if (recommendationDate == "") recommendationDate = "NULL"; else try { recommendationDate = "'" + MySqlHelper.EscapeString(recommendationDate.Substring(0, 10)) + "'"; } catch (Exception x) { };
 
                 // Usage code "2" builds "unit: frequencyXamount", e.g. "tablet: 3X1". Code "3"
                 // takes the free-text usageDescription. Any other code leaves the column empty.
-                string usageType = AppCore.XMLHelper.getElementValue(el, "usage, type, code", 1, "");
+                string usageType = eeszt.XMLHelper.getElementValue(el, "usage, type, code", 1, "");
                 string usageDescription = "";
                 if (usageType == "2")
                 {
                     // The text is escaped here because the UPDATE inserts usageDescription without
                     // escaping it again.
-                    usageDescription = MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "usage, unit", 1, "") + ": " + AppCore.XMLHelper.getElementValue(el, "usage, frequency", 1, "") + "X" + AppCore.XMLHelper.getElementValue(el, "usage, amount", 1, ""));
+                    usageDescription = MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "usage, unit", 1, "") + ": " + eeszt.XMLHelper.getElementValue(el, "usage, frequency", 1, "") + "X" + eeszt.XMLHelper.getElementValue(el, "usage, amount", 1, ""));
                 }
                 if (usageType == "3")
                 {
-                    usageDescription = MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "usageDescription", 1, ""));
+                    usageDescription = MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "usageDescription", 1, ""));
                 }
 
 
@@ -356,14 +357,14 @@ namespace lorrotro
 
                 // Writes every detail field onto the single row eegyse_az and marks it
                 // queried='1'. A missing element is written as an empty string.
-                Sqlcomm.CommandText = "UPDATE eeGYSE SET prescriptionType='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "prescriptionType, name", 1, "")) + 
-                    "', prescriptionTitle_name='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "prescriptionTitle, name", 1, "")) +
+                Sqlcomm.CommandText = "UPDATE eeGYSE SET prescriptionType='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "prescriptionType, name", 1, "")) + 
+                    "', prescriptionTitle_name='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "prescriptionTitle, name", 1, "")) +
                         "', countersignMandatory= " + countersignMandatory + 
-                        ", preliminaryCountersign_neakApprovalNumber='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "preliminaryCountersign, neakApprovalNumber", 1, ""))
+                        ", preliminaryCountersign_neakApprovalNumber='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "preliminaryCountersign, neakApprovalNumber", 1, ""))
                         + "', preliminaryCountersign_validFrom=" + preliminaryCountersign_validFrom +
-                        ", preliminaryCountersign_validTo=" + preliminaryCountersign_validTo + ", sizeChangeDescription='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "sizeChangeDescription", 1, "")) + "', stateChangeDescription='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "stateChangeDescription", 1, "")) + "', submitter_id='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "submitter,id", 1, "")) + "', submitter_name='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "submitter,name", 1, "")) + "', bno_code='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "bno,code", 1, "")) + "', bno_name='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "bno,name", 1, "")) + "', productType_name='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "productType,name", 1, "")) + "', usageDescription='" + usageDescription + "', substitutable=" + substitutable + ", reasonOfNonSubstitutability='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "reasonOfNonSubstitutability", 1, "")) + "', side='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "side", 1, "")) + "', bodyArea='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "bodyArea", 1, "")) + "', doctororder_dispenser='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "doctorOrder,dispenser", 1, "")) + "', doctororder_patient='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "doctorOrder,patient", 1, "")) + "', custommade=" + custommade + ", serialNumber='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "serialNumber", 1, "")) + "', faultDescription='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "faultDescription", 1, "")) + "', rentalDuration='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "rentalDuration", 1, "")) + "', recommendationDate=" + recommendationDate +
-                        ", logNumber='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "logNumber", 1, "")) + "', stamp='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "specialistRecommendation, stamp, id", 1, "")) + "', specialistName='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "specialistName", 1, "")) + "', kgyid='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "publicHealthIdentifier, id", 1, "")) +
-                        "', kgyvalid='" + MySqlHelper.EscapeString(AppCore.XMLHelper.getElementValue(el, "publicHealthIdentifier, validTo", 1, "")) + "', queried='1'" + " WHERE az='" + MySqlHelper.EscapeString(eegyse_az) + "'";
+                        ", preliminaryCountersign_validTo=" + preliminaryCountersign_validTo + ", sizeChangeDescription='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "sizeChangeDescription", 1, "")) + "', stateChangeDescription='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "stateChangeDescription", 1, "")) + "', submitter_id='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "submitter,id", 1, "")) + "', submitter_name='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "submitter,name", 1, "")) + "', bno_code='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "bno,code", 1, "")) + "', bno_name='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "bno,name", 1, "")) + "', productType_name='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "productType,name", 1, "")) + "', usageDescription='" + usageDescription + "', substitutable=" + substitutable + ", reasonOfNonSubstitutability='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "reasonOfNonSubstitutability", 1, "")) + "', side='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "side", 1, "")) + "', bodyArea='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "bodyArea", 1, "")) + "', doctororder_dispenser='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "doctorOrder,dispenser", 1, "")) + "', doctororder_patient='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "doctorOrder,patient", 1, "")) + "', custommade=" + custommade + ", serialNumber='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "serialNumber", 1, "")) + "', faultDescription='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "faultDescription", 1, "")) + "', rentalDuration='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "rentalDuration", 1, "")) + "', recommendationDate=" + recommendationDate +
+                        ", logNumber='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "logNumber", 1, "")) + "', stamp='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "specialistRecommendation, stamp, id", 1, "")) + "', specialistName='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "specialistName", 1, "")) + "', kgyid='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "publicHealthIdentifier, id", 1, "")) +
+                        "', kgyvalid='" + MySqlHelper.EscapeString(eeszt.XMLHelper.getElementValue(el, "publicHealthIdentifier, validTo", 1, "")) + "', queried='1'" + " WHERE az='" + MySqlHelper.EscapeString(eegyse_az) + "'";
                 Sqlcomm.ExecuteNonQuery();
 
 
@@ -382,7 +383,7 @@ namespace lorrotro
             }
             catch (Exception err)
             {
-                AppCore.errorLog.writeError(functionName, err.Message, err);
+                eeszt.errorLog.writeError(functionName, err.Message, err);
                 cdHandler.sendCdMessage(targetWnd, 223, "ER-" + err.Message);
             }
             return;
@@ -412,7 +413,7 @@ namespace lorrotro
                 myConn Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
-                    AppCore.errorLog.writeError(functionName, Sqlcn.errorString);
+                    eeszt.errorLog.writeError(functionName, Sqlcn.errorString);
                     return;
                 }
 
@@ -433,9 +434,9 @@ namespace lorrotro
                 // messages
                 bool useSP = (deleteEndpoint == "1");
                 string eesztTypeNameForLog = useSP ? "GYSE_prescriptionDeleteSP" : "GYSE_prescriptionDelete";
-                string eesztUri = useSP ? AppCore.Helper.geturi("SP_GYSE") : AppCore.Helper.geturi("GYSE_prescriptionDelete");
+                string eesztUri = useSP ? eeszt.Helper.geturi("SP_GYSE") : eeszt.Helper.geturi("GYSE_prescriptionDelete");
                 string applicationFunctionValue = useSP ? "GYSE_DELETE_SP" : functionName;
-                AppCore.eesztRequest eRequest = new AppCore.eesztRequest(eesztTypeNameForLog, eesztUri, AppCore.AppSettings.findSaml(int.Parse(samlId)).saml, 20000, AppCore.AppSettings.findSaml(int.Parse(samlId)).privateCert, -1);
+                eeszt.eesztRequest eRequest = new eeszt.eesztRequest(eesztTypeNameForLog, eesztUri, vars.findSaml(int.Parse(samlId)).saml, 20000, vars.findSaml(int.Parse(samlId)).privateCert, -1);
                 // The request log links this call to elozo.eeid, i.e. the prescription id, not a
                 // local az.
                 eRequest.kapcs = id;
@@ -451,27 +452,27 @@ namespace lorrotro
                 string commonUri = "http://eeszt.gov.hu/ns/egyse/ws/Common/v1";
 
                 // header
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "userId", user["eeUser"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "userName", user["Orvos_neve"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "clientUserId", user["eeUser"].ToString(), messageHeaderUri, 0);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationId", AppCore.AppSettings.applicationId, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationName", AppCore.AppSettings.applicationName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "applicationFunction", applicationFunctionValue, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationId", rendelo["euszolgaz"].ToString(), messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationName", organizationName, messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationUnitId", rendelo["R_azon"].ToString(), messageHeaderUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "organizationUnitName", rendelo["R_neve"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "userId", user["eeUser"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "userName", user["Orvos_neve"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "clientUserId", user["eeUser"].ToString(), messageHeaderUri, 0);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationId", vars.applicationId, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationName", vars.applicationName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "applicationFunction", applicationFunctionValue, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationId", rendelo["euszolgaz"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationName", organizationName, messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationUnitId", rendelo["R_azon"].ToString(), messageHeaderUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "organizationUnitName", rendelo["R_neve"].ToString(), messageHeaderUri, 1);
 
                 // body request
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "submitTimestamp", DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"), commonUri, 1);
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "prescriptionId", id, commonUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "submitTimestamp", DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"), commonUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "prescriptionId", id, commonUri, 1);
                 // deleteDesc lives in the endpoint's own namespace, so it follows the coreUri
                 // chosen above.
-                AppCore.XMLHelper.setInnerNs(eRequest.req, "deleteDesc", deleteReason, coreUri, 1);
+                eeszt.XMLHelper.setInnerNs(eRequest.req, "deleteDesc", deleteReason, coreUri, 1);
 
                 if (!eRequest.request())
                 {
-                    AppCore.errorLog.writeError(functionName, eRequest.errorMessage);
+                    eeszt.errorLog.writeError(functionName, eRequest.errorMessage);
                     throw new ArgumentException(eRequest.errorMessage);
                 }
 
@@ -543,14 +544,14 @@ namespace lorrotro
             }
             catch (Exception err)
             {
-                AppCore.errorLog.writeError(functionName, err.Message, err);
+                eeszt.errorLog.writeError(functionName, err.Message, err);
 
                 // The try block's connection is out of scope here, so a new one is opened to
                 // record the failure.
                 myConn Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
-                    AppCore.errorLog.writeError(functionName, Sqlcn.errorString);
+                    eeszt.errorLog.writeError(functionName, Sqlcn.errorString);
                     return;
                 }
 

@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using DocumentFormat.OpenXml;
 using Ionic.Zip;
-using AppCore;
+using eeszt;
 using lorrotro;
 
 namespace lorrotro
@@ -37,25 +37,25 @@ namespace lorrotro
                 getMyData gmd = new getMyData("SELECT * FROM szreg WHERE az='" + MySqlHelper.EscapeString(az) + "'", conn.mc);
                 DataRow dr = gmd.dt.Rows[0];
 
-                AppCore.eesztRequest soap = null;
+                eeszt.eesztRequest soap = null;
 
                 gmd = new getMyData("SELECT techUser, techUserName from intezet ", conn.mc);
 
 
                 bool useTech = (gmd.dt.Rows[0]["techUser"].ToString() == "True" ? true : false);
-                if (AppSettings.techUser && useTech)
+                if (vars.techUser && useTech)
                 {
                     getSamlWithX509();
-                    samls s = AppSettings.xs;
-                    soap = new AppCore.eesztRequest("SZR_dokumentumBekuldes", Helper.geturi("SZR_dokumentumBekuldes"), s.saml, 20000, s.privateCert, -1);
+                    samls s = vars.xs;
+                    soap = new eeszt.eesztRequest("SZR_dokumentumBekuldes", Helper.geturi("SZR_dokumentumBekuldes"), s.saml, 20000, s.privateCert, -1);
                     UserId = gmd.dt.Rows[0]["techUsername"].ToString();
                     UserName = gmd.dt.Rows[0]["techUsername"].ToString();
                     ClientUserId = gmd.dt.Rows[0]["techUsername"].ToString();
                 }
                 else
                 {
-                    soap = new AppCore.eesztRequest("SZR_dokumentumBekuldes", Helper.geturi("SZR_dokumentumBekuldes"),
-                        AppSettings.findSaml(int.Parse(samlId)).saml, 10000, AppSettings.findSaml(int.Parse(samlId)).privateCert, -1);
+                    soap = new eeszt.eesztRequest("SZR_dokumentumBekuldes", Helper.geturi("SZR_dokumentumBekuldes"),
+                        vars.findSaml(int.Parse(samlId)).saml, 10000, vars.findSaml(int.Parse(samlId)).privateCert, -1);
 
                 }
                      
@@ -65,28 +65,28 @@ namespace lorrotro
 
                 soap.node = "v3:businessMessageHeader, v31:initiator";
                 soap.tag_prefix = "v31";
-                soap.req_param_add("userId", UserId, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("userName", UserName, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("userId", UserId, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("userName", UserName, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
 
-                soap.req_param_add("clientUserId", UserId, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("applicationId", AppSettings.applicationId, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("applicationName", AppSettings.applicationName, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("applicationFunction", functionName, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("organizationId", organizationId, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("organizationName", organizationName, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("organizationUnitId", organizationUnitId, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("organizationUnitName", organizationUnitName, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("clientUserId", UserId, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("applicationId", vars.applicationId, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("applicationName", vars.applicationName, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("applicationFunction", functionName, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("organizationId", organizationId, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("organizationName", organizationName, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("organizationUnitId", organizationUnitId, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("organizationUnitName", organizationUnitName, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
 
 
                 soap.node = "v3:businessMessageHeader, v31:representedUser";
                 soap.tag_prefix = "v31";
-                soap.req_param_add("userId", UserId, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("userName", UserName, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("clientUserId", ClientUserId, (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("userId", UserId, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("userName", UserName, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("clientUserId", ClientUserId, (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
 
                 soap.node = "v11:businessMessageContent, v11:dokumentum, v32:businessObjectIdentification";
                 soap.tag_prefix = "v32";
-                soap.req_param_add("integrationId", dr["eeintegrationId"].ToString() + "DOKIPLUS" + DateTime.Now.ToUniversalTime().ToString("yyMMddHHmmss"), (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("integrationId", dr["eeintegrationId"].ToString() + "DOKIPLUS" + DateTime.Now.ToUniversalTime().ToString("yyMMddHHmmss"), (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
 
                 XmlDocument xml = new XmlDocument();
 
@@ -186,8 +186,8 @@ namespace lorrotro
 
                 soap.node = "v11:businessMessageContent, v11:dokumentum";
                 soap.tag_prefix = "v11";
-                soap.req_param_add("dokumentumTartalom", Convert.ToBase64String(Encoding.UTF8.GetBytes(xml.InnerXml)), (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
-                soap.req_param_add("kulsoAzonosito", dr["kulsoAzonosito"].ToString(), (int)AppCore.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("dokumentumTartalom", Convert.ToBase64String(Encoding.UTF8.GetBytes(xml.InnerXml)), (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
+                soap.req_param_add("kulsoAzonosito", dr["kulsoAzonosito"].ToString(), (int)eeszt.eesztRequest.reqFieldProp.fieldRequired);
                 soap.node = "ns5:dokumkentumAzonosito";
                 soap.tag_prefix = "";
 
@@ -201,7 +201,7 @@ namespace lorrotro
                
                 var tt = xml.OuterXml;
                 var bytes = Encoding.UTF8.GetBytes(tt);
-                using (FileStream sourceStream = File.OpenWrite(AppSettings.inifiledir + "\\Dokiplus\\eesztErrorLog\\Debug\\SZR.xml"))
+                using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Dokiplus\\eesztErrorLog\\Debug\\SZR.xml"))
                 {
                     sourceStream.Write(bytes, 0, bytes.Length);
                     sourceStream.Close();
@@ -215,7 +215,7 @@ namespace lorrotro
                 if (dr1["useNNKCert"].ToString() == "True" && pubCert1 != null)
                 {
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
-                    HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(AppSettings.NNKEndpoint);
+                    HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(vars.NNKEndpoint);
                     webRequest.Headers.Clear();
                     webRequest.Headers.Add("Operation", "addJelentesek");
                     webRequest.ContentType = "application/soap+xml;charset=\"utf-8\"";
@@ -243,7 +243,7 @@ namespace lorrotro
 
                     tt = resp;
                     bytes = Encoding.UTF8.GetBytes(tt);
-                    using (FileStream sourceStream = File.OpenWrite(AppSettings.inifiledir + "\\Dokiplus\\eesztErrorLog\\Debug\\SZR_resp.xml"))
+                    using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Dokiplus\\eesztErrorLog\\Debug\\SZR_resp.xml"))
                     {
                         sourceStream.Write(bytes, 0, bytes.Length);
                         sourceStream.Close();
@@ -378,7 +378,7 @@ namespace lorrotro
                 soap.node = "";
                 soap.tag_prefix = "";
 
-                soap.request(AppSettings.UrlTokenExchange);
+                soap.request(vars.UrlTokenExchange);
 
                 XmlElement root = soap.resp.DocumentElement;
                 XmlNodeList l = root.GetElementsByTagName("encodedExchangeToken", "http://schemas.nav.gov.hu/OSA/3.0/api");

@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 using System.Net.Http;
 using System.Text;
 using System.Xml;
-using AppCore;
+using eeszt;
 using System.Globalization;
 
 
@@ -136,7 +136,7 @@ namespace lorrotro
 
                 try
                 {
-                    req.request(AppSettings.UrlTokenExchange);
+                    req.request(vars.UrlTokenExchange);
                 }
                 catch (Exception tex_ex)
                 {
@@ -595,7 +595,7 @@ namespace lorrotro
 
                 // An exception from here on lands in the outer catch and marks the invup row
                 // ERROR. szamla.uploading is not reset on that path.
-                req.request(AppSettings.UrlManageInvoice);
+                req.request(vars.UrlManageInvoice);
 
 
 
@@ -773,7 +773,7 @@ namespace lorrotro
                 req.tag_prefix = "";
                 req.req_param_add("transactionId", row0["transactionId"].ToString(), 0);
 
-                req.request(AppSettings.urlTransactionStatus);
+                req.request(vars.urlTransactionStatus);
 
 
 

@@ -10,11 +10,11 @@ using System.Reflection;
 using MySql.Data;
 using MySql.Data.MySqlClient;
 using System.Windows.Forms;
-using Microsoft.Reporting.WinForms;
 using System.Configuration.Install;
 using System.Drawing.Printing;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using eeszt;
 
 
 namespace lorrotro
@@ -28,7 +28,7 @@ namespace lorrotro
             myConn mc = null;
             MySqlCommand cmd;
             string me = "queryInvoiceCheck";
-            AppCore.NAVRequest myReq;
+            eeszt.NAVRequest myReq;
             string wTitle = getStringParam(msg, "wTitle");
             string az = getStringParam(msg, "szamla");
 
@@ -39,7 +39,7 @@ namespace lorrotro
                 mc = new myConn("mc1", true, "");
                 if (!mc.active)
                 {
-                    AppCore.errorLog.writeError(me, mc.errorString);
+                    eeszt.errorLog.writeError(me, mc.errorString);
                     return;
                 }
                 // ***************************************************
@@ -50,7 +50,7 @@ namespace lorrotro
                 getMyData rs = new getMyData("SELECT " + qs + " from szamla, rendelo WHERE szamla.az = '" + MySqlHelper.EscapeString(az) + "' AND rendelo.az = szamla.kiadta_az", mc.mc);
                 DataRow row = rs.dt.Rows[0];
                 DateTime ts = DateTime.Parse(row["ts"].ToString()).ToUniversalTime();
-                myReq = new AppCore.NAVRequest("QueryInvoiceCheckRequest", 60000);
+                myReq = new eeszt.NAVRequest("QueryInvoiceCheckRequest", 60000);
                 myReq.node = "header";
                 myReq.tag_prefix = "";
                 string megnev_dokum_azon = "3" + int.Parse(row["az"].ToString()).ToString("D6") + DateTime.Parse(row["ts"].ToString()).ToString("yyMMddHHmmss");
@@ -94,7 +94,7 @@ namespace lorrotro
                 myReq.res_param_add("funcCode", 1); // 1
                 myReq.res_param_add("invoiceCheckResult", 1); // 2
 
-                myReq.request(AppSettings.urlInvoiceCheck);
+                myReq.request(vars.urlInvoiceCheck);
 
                 string s_funcCode = myReq.res_param[0].Value;
                 string s_executionResult = myReq.res_param[1].Value;
@@ -104,7 +104,7 @@ namespace lorrotro
             }
             catch (System.Exception error)
             {
-                AppCore.errorLog.writeError(me, error.Message, error);
+                eeszt.errorLog.writeError(me, error.Message, error);
                 cdHandler.sendCdMessage(wTitle, 3003, "ER-" + error.Message);
                 return;
             }
@@ -343,12 +343,12 @@ namespace lorrotro
                     {
                         p.Alignment = Element.ALIGN_CENTER;
                         p.Font = fontSzamla16b;
-                        p.Add("\nSZTORNÓ SZÁMLA/CANCELED INVOICE\n");
+                        p.Add(new Chunk("\nSZTORNÓ SZÁMLA/CANCELED INVOICE\n", p.Font));
                         doc.Add(p);
                         p.Clear();
                         p.Alignment = Element.ALIGN_LEFT;
                         p.Font = fontSzamla8;
-                        p.Add("Tárgy: A " + elozo_szamlaszam + " számú számla sztornó számlája.");
+                        p.Add(new Chunk("Tárgy: A " + elozo_szamlaszam + " számú számla sztornó számlája.", p.Font));
                         doc.Add(p);
                         p.Clear();
                     }
@@ -357,14 +357,14 @@ namespace lorrotro
                         p.Alignment = Element.ALIGN_CENTER;
                         p.Font = fontSzamla16b;
                         if (s_proforma == "True")
-                            p.Add("\nDÍJBEKÉRŐ/FEE REQUEST\n");
+                            p.Add(new Chunk("\nDÍJBEKÉRŐ/FEE REQUEST\n", p.Font));
                         else
-                            p.Add("\nSZÁMLA/INVOICE\n");
+                            p.Add(new Chunk("\nSZÁMLA/INVOICE\n", p.Font));
                         doc.Add(p);
                         p.Clear();
                         p.Alignment = Element.ALIGN_LEFT;
                         p.Font = fontSzamla8;
-                        p.Add("   ");
+                        p.Add(new Chunk("   ", p.Font));
                         doc.Add(p);
                         p.Clear();
                     }
@@ -674,14 +674,14 @@ namespace lorrotro
                         byte[] bytes = ms.ToArray();
                         ms.Dispose();
                         mStream.Dispose();
-                        File.WriteAllBytes(AppSettings.inifiledir + @"\Dokiplus\invoice\print.pdf", bytes);
+                        File.WriteAllBytes(vars.inifiledir + @"\Dokiplus\invoice\print.pdf", bytes);
                         cdHandler.sendCdMessage(wTitle, 3100, "OK-");
                     }
                 }
             }
             catch (System.Exception error)
             {
-                AppCore.errorLog.writeError(me, error.Message, error);
+                eeszt.errorLog.writeError(me, error.Message, error);
                 cdHandler.sendCdMessage(wTitle, 3100, "ER-" + error.Message);
                 return;
             }

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
+using eeszt;
 
 namespace lorrotro
 {
@@ -34,98 +35,98 @@ namespace lorrotro
                 // the template has to contain every element name used below.
                 doc.LoadXml(Properties.Resources.OSZIR_Mikro_Lelet);
 
-                AppCore.XMLHelper.setInner(doc, "vizsgalo_labor_azon_tipus", lelet["vizsgalo_labor_azon_tipus"].ToString());
-                AppCore.XMLHelper.setInner(doc, "vizsgalo_labor_azon", lelet["vizsgalo_labor_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "vizsgalo_labor_nev", lelet["vizsgalo_labor_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "vizsgalo_labor_azon_tipus", lelet["vizsgalo_labor_azon_tipus"].ToString());
+                eeszt.XMLHelper.setInner(doc, "vizsgalo_labor_azon", lelet["vizsgalo_labor_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "vizsgalo_labor_nev", lelet["vizsgalo_labor_nev"].ToString());
 
                 vizsgalat_azon = "";
                 // An empty vizsgalat_azon gets a fresh GUID. The ref parameter hands that value
                 // back to the caller, which can store it and reuse the same identifier later.
                 if (lelet["vizsgalat_azon"].ToString() == "") vizsgalat_azon = System.Guid.NewGuid().ToString(); else vizsgalat_azon = lelet["vizsgalat_azon"].ToString();
-                AppCore.XMLHelper.setInner(doc, "vizsgalat_azon", vizsgalat_azon);
+                eeszt.XMLHelper.setInner(doc, "vizsgalat_azon", vizsgalat_azon);
 
                 // The cast to DateTime throws InvalidCastException when the column holds DBNull.
                 // The catch below then logs the row's "az" and rethrows, so the caller sees the
                 // failure.
-                AppCore.XMLHelper.setInner(doc, "vizsgalat_kezdete", ((DateTime)lelet["vizsgalat_kezdete"]).ToLocalTime().ToString("yyyy.MM.dd"));
-                AppCore.XMLHelper.setInner(doc, "vizsgalat_tipus_azon", lelet["vizsgalat_tipus_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "teritesi_kateg_azon", lelet["teritesi_kateg_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "bekuldo_azon_tipus", lelet["bekuldo_azon_tipus"].ToString());
-                AppCore.XMLHelper.setInner(doc, "bekuldo_azon", lelet["bekuldo_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "bekuldo_nev", lelet["bekuldo_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "vizsgalat_kezdete", ((DateTime)lelet["vizsgalat_kezdete"]).ToLocalTime().ToString("yyyy.MM.dd"));
+                eeszt.XMLHelper.setInner(doc, "vizsgalat_tipus_azon", lelet["vizsgalat_tipus_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "teritesi_kateg_azon", lelet["teritesi_kateg_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "bekuldo_azon_tipus", lelet["bekuldo_azon_tipus"].ToString());
+                eeszt.XMLHelper.setInner(doc, "bekuldo_azon", lelet["bekuldo_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "bekuldo_nev", lelet["bekuldo_nev"].ToString());
                 // When kuldo_labor_azon is empty, the four kuldo_labor_* fields are filled from
                 // the row. When it holds a value, all four are written as empty strings.
                 if (lelet["kuldo_labor_azon"].ToString() == "")
                 {
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_azon_tipus", lelet["kuldo_labor_azon_tipus"].ToString());
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_azon", lelet["kuldo_labor_azon"].ToString());
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_nev", lelet["kuldo_labor_nev"].ToString());
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_minta_sorszam", lelet["kuldo_labor_minta_sorszam"].ToString());
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_azon_tipus", lelet["kuldo_labor_azon_tipus"].ToString());
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_azon", lelet["kuldo_labor_azon"].ToString());
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_nev", lelet["kuldo_labor_nev"].ToString());
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_minta_sorszam", lelet["kuldo_labor_minta_sorszam"].ToString());
                 }
                 else
                 {
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_azon_tipus", "");
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_azon", "");
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_nev", "");
-                    AppCore.XMLHelper.setInner(doc, "kuldo_labor_minta_sorszam", "");
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_azon_tipus", "");
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_azon", "");
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_nev", "");
+                    eeszt.XMLHelper.setInner(doc, "kuldo_labor_minta_sorszam", "");
                 }
-                AppCore.XMLHelper.setInner(doc, "kero_azon", lelet["kero_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "kero_nev", lelet["kero_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "validalo_azon", lelet["validalo_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "validalo_nev", lelet["validalo_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "kero_azon", lelet["kero_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "kero_nev", lelet["kero_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "validalo_azon", lelet["validalo_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "validalo_nev", lelet["validalo_nev"].ToString());
                 // All date-only fields use "yyyy.MM.dd"; 2021.03.05 is an example. ToLocalTime
                 // treats a value of Unspecified kind as UTC, so the date can shift by a day near
                 // midnight.
-                AppCore.XMLHelper.setInner(doc, "validalas_datum", ((DateTime)lelet["validalas_datum"]).ToLocalTime().ToString("yyyy.MM.dd"));
-                AppCore.XMLHelper.setInner(doc, "szero_vizsg_keres_rnev", lelet["szero_vizsg_keres_rnev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "szero_vizsg_keres_hnev", lelet["szero_vizsg_keres_hnev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "szero_keres_kateg_azon", lelet["szero_keres_kateg_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "szero_keres_kateg_nev", lelet["szero_keres_kateg_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "szero_keres_modszer_azon", lelet["szero_keres_modszer_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "szero_keres_modszer_nev", lelet["szero_keres_modszer_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_nem_azon", lelet["beteg_nem_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_nem_nev", lelet["beteg_nem_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "taj_azon", lelet["taj_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_taj", lelet["beteg_taj"].ToString());
+                eeszt.XMLHelper.setInner(doc, "validalas_datum", ((DateTime)lelet["validalas_datum"]).ToLocalTime().ToString("yyyy.MM.dd"));
+                eeszt.XMLHelper.setInner(doc, "szero_vizsg_keres_rnev", lelet["szero_vizsg_keres_rnev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "szero_vizsg_keres_hnev", lelet["szero_vizsg_keres_hnev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "szero_keres_kateg_azon", lelet["szero_keres_kateg_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "szero_keres_kateg_nev", lelet["szero_keres_kateg_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "szero_keres_modszer_azon", lelet["szero_keres_modszer_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "szero_keres_modszer_nev", lelet["szero_keres_modszer_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_nem_azon", lelet["beteg_nem_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_nem_nev", lelet["beteg_nem_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "taj_azon", lelet["taj_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_taj", lelet["beteg_taj"].ToString());
                 // Entity-escapes the text first and then passes it through XMLHelper.esc, so name
                 // and address fields go through two escaping steps. Phone and email further down
                 // get only the Replace chain.
-                AppCore.XMLHelper.setInner(doc, "beteg_nev", AppCore.XMLHelper.esc(lelet["beteg_nev"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
-                AppCore.XMLHelper.setInner(doc, "beteg_szuldat", ((DateTime)lelet["beteg_szuldat"]).ToLocalTime().ToString("yyyy.MM.dd"));
-                AppCore.XMLHelper.setInner(doc, "beteg_anonim_azon", lelet["beteg_anonim_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_allampolg_azon", lelet["beteg_allampolg_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_allampolg_nev", lelet["beteg_allampolg_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_orszag_azon", lelet["beteg_orszag_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_orszag_nev", lelet["beteg_orszag_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_cim_irsz", AppCore.XMLHelper.esc(lelet["beteg_cim_irsz"].ToString()));
-                AppCore.XMLHelper.setInner(doc, "beteg_cim_telepules", AppCore.XMLHelper.esc(lelet["beteg_cim_telepules"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
-                AppCore.XMLHelper.setInner(doc, "beteg_cim_utca_hsz", AppCore.XMLHelper.esc(lelet["beteg_cim_utca_hsz"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
-                AppCore.XMLHelper.setInner(doc, "beteg_bno_azon", lelet["beteg_bno_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_bno_nev", lelet["beteg_bno_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_nev", eeszt.XMLHelper.esc(lelet["beteg_nev"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
+                eeszt.XMLHelper.setInner(doc, "beteg_szuldat", ((DateTime)lelet["beteg_szuldat"]).ToLocalTime().ToString("yyyy.MM.dd"));
+                eeszt.XMLHelper.setInner(doc, "beteg_anonim_azon", lelet["beteg_anonim_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_allampolg_azon", lelet["beteg_allampolg_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_allampolg_nev", lelet["beteg_allampolg_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_orszag_azon", lelet["beteg_orszag_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_orszag_nev", lelet["beteg_orszag_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_cim_irsz", eeszt.XMLHelper.esc(lelet["beteg_cim_irsz"].ToString()));
+                eeszt.XMLHelper.setInner(doc, "beteg_cim_telepules", eeszt.XMLHelper.esc(lelet["beteg_cim_telepules"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
+                eeszt.XMLHelper.setInner(doc, "beteg_cim_utca_hsz", eeszt.XMLHelper.esc(lelet["beteg_cim_utca_hsz"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
+                eeszt.XMLHelper.setInner(doc, "beteg_bno_azon", lelet["beteg_bno_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_bno_nev", lelet["beteg_bno_nev"].ToString());
                 // Only the date and time parts are sent, formatted as "yyyy.MM.dd HH:mm", so
                 // seconds are dropped; a collection at 2021.03.05 14:07:59 goes out as "2021.03.05
                 // 14:07".
-                AppCore.XMLHelper.setInner(doc, "minta_sorszam", lelet["minta_sorszam"].ToString());
-                AppCore.XMLHelper.setInner(doc, "minta_vetel_idopont", ((DateTime)lelet["minta_vetel_idopont"]).ToLocalTime().ToString("yyyy.MM.dd HH:mm"));
-                AppCore.XMLHelper.setInner(doc, "minta_tipus_kateg_azon", lelet["minta_tipus_kateg_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "minta_tipus_kateg_nev", lelet["minta_tipus_kateg_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "minta_nev", lelet["minta_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "korokozo_azon", lelet["korokozo_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "korokozo_nev", lelet["korokozo_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "lelet_kiadas_idopont", ((DateTime)lelet["lelet_kiadas_idopont"]).ToLocalTime().ToString("yyyy.MM.dd HH:mm"));
-                AppCore.XMLHelper.setInner(doc, "szero_eredmeny", lelet["szero_eredmeny"].ToString());
-                AppCore.XMLHelper.setInner(doc, "minosites_azon", lelet["minosites_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "minosites_nev", lelet["minosites_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "szero_ertekeles", lelet["szero_ertekeles"].ToString());
-                AppCore.XMLHelper.setInner(doc, "szero_ertekeles_jarvkod_azon", lelet["szero_ertekeles_jarvkod_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "teny_mikroszkop_eredmeny", lelet["teny_mikroszkop_eredmeny"].ToString());
-                AppCore.XMLHelper.setInner(doc, "teny_szoveges_eredmeny", lelet["teny_szoveges_eredmeny"].ToString());
-                AppCore.XMLHelper.setInner(doc, "beteg_telefonszam", lelet["beteg_telefonszam"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;"));
-                AppCore.XMLHelper.setInner(doc, "beteg_email", lelet["beteg_email"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;"));
-                AppCore.XMLHelper.setInner(doc, "virusvarians_azon", lelet["virusvarians_azon"].ToString());
-                AppCore.XMLHelper.setInner(doc, "virusvarians_nev", lelet["virusvarians_nev"].ToString());
-                AppCore.XMLHelper.setInner(doc, "tipizalo", "");
-                AppCore.XMLHelper.setInner(doc, "hatoanyag", "");
+                eeszt.XMLHelper.setInner(doc, "minta_sorszam", lelet["minta_sorszam"].ToString());
+                eeszt.XMLHelper.setInner(doc, "minta_vetel_idopont", ((DateTime)lelet["minta_vetel_idopont"]).ToLocalTime().ToString("yyyy.MM.dd HH:mm"));
+                eeszt.XMLHelper.setInner(doc, "minta_tipus_kateg_azon", lelet["minta_tipus_kateg_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "minta_tipus_kateg_nev", lelet["minta_tipus_kateg_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "minta_nev", lelet["minta_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "korokozo_azon", lelet["korokozo_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "korokozo_nev", lelet["korokozo_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "lelet_kiadas_idopont", ((DateTime)lelet["lelet_kiadas_idopont"]).ToLocalTime().ToString("yyyy.MM.dd HH:mm"));
+                eeszt.XMLHelper.setInner(doc, "szero_eredmeny", lelet["szero_eredmeny"].ToString());
+                eeszt.XMLHelper.setInner(doc, "minosites_azon", lelet["minosites_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "minosites_nev", lelet["minosites_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "szero_ertekeles", lelet["szero_ertekeles"].ToString());
+                eeszt.XMLHelper.setInner(doc, "szero_ertekeles_jarvkod_azon", lelet["szero_ertekeles_jarvkod_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "teny_mikroszkop_eredmeny", lelet["teny_mikroszkop_eredmeny"].ToString());
+                eeszt.XMLHelper.setInner(doc, "teny_szoveges_eredmeny", lelet["teny_szoveges_eredmeny"].ToString());
+                eeszt.XMLHelper.setInner(doc, "beteg_telefonszam", lelet["beteg_telefonszam"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;"));
+                eeszt.XMLHelper.setInner(doc, "beteg_email", lelet["beteg_email"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;"));
+                eeszt.XMLHelper.setInner(doc, "virusvarians_azon", lelet["virusvarians_azon"].ToString());
+                eeszt.XMLHelper.setInner(doc, "virusvarians_nev", lelet["virusvarians_nev"].ToString());
+                eeszt.XMLHelper.setInner(doc, "tipizalo", "");
+                eeszt.XMLHelper.setInner(doc, "hatoanyag", "");
 
                 string xmlstring = doc.InnerXml;
 
@@ -134,7 +135,7 @@ namespace lorrotro
             }
             catch (System.Exception e)
             {
-                AppCore.errorLog.writeError("OSZIR lelet XML hiba. oszir_mikro_lelet.az=", lelet["az"].ToString());
+                eeszt.errorLog.writeError("OSZIR lelet XML hiba. oszir_mikro_lelet.az=", lelet["az"].ToString());
                 throw e;
             }
 
@@ -173,10 +174,10 @@ namespace lorrotro
                 DataRow dr = data.dt.Rows[0];
 
 
-                AppCore.XMLHelper.setInner(req, "mintaSorszam", dr["minta_sorszam"].ToString());
-                AppCore.XMLHelper.setInner(req, "vizsgalatAzon", dr["vizsgalat_azon"].ToString());
-                AppCore.XMLHelper.setInner(req, "vizsgaloLaborAzon", dr["vizsgalo_labor_azon"].ToString());
-                AppCore.XMLHelper.setInner(req, "vizsgaloLaborAzonTipus", dr["vizsgalo_labor_azon_tipus"].ToString());
+                eeszt.XMLHelper.setInner(req, "mintaSorszam", dr["minta_sorszam"].ToString());
+                eeszt.XMLHelper.setInner(req, "vizsgalatAzon", dr["vizsgalat_azon"].ToString());
+                eeszt.XMLHelper.setInner(req, "vizsgaloLaborAzon", dr["vizsgalo_labor_azon"].ToString());
+                eeszt.XMLHelper.setInner(req, "vizsgaloLaborAzonTipus", dr["vizsgalo_labor_azon_tipus"].ToString());
 
                 // The certificate and its password come from the rendelo row linked through r_az.
                 // A wrong password makes the X509Certificate2 constructor throw before any request
@@ -195,7 +196,7 @@ namespace lorrotro
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     HttpWebRequest request;
-                    request = (HttpWebRequest)WebRequest.Create(AppCore.AppSettings.oszirMikroEndpoint);
+                    request = (HttpWebRequest)WebRequest.Create(vars.oszirMikroEndpoint);
                     request.Headers.Clear();
                     request.Headers.Add("Operation", "leletekVisszavonasa");
                     request.ContentType = "application/soap+xml;charset=\"utf-8\"";
@@ -212,7 +213,7 @@ namespace lorrotro
 
                     // OpenWrite does not truncate the file. A shorter request overwrites only the
                     // start of the previous file and leaves old bytes after it.
-                    using (FileStream f = File.OpenWrite(AppCore.AppSettings.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_req.xml"))
+                    using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_req.xml"))
                     {
                         f.Write(bytes, 0, bytes.Length);
                         f.Close();
@@ -239,7 +240,7 @@ namespace lorrotro
                     string content = resp;
                     byte[] VerziostByteArray = System.Text.Encoding.UTF8.GetBytes(content);
 
-                    using (FileStream f = File.OpenWrite(AppCore.AppSettings.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_resp.xml"))
+                    using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_resp.xml"))
                     {
                         f.Write(VerziostByteArray, 0, VerziostByteArray.Length);
                         f.Close();
@@ -321,7 +322,7 @@ namespace lorrotro
             }
             catch (Exception err)
             {
-                AppCore.errorLog.writeError(functionname, err.Message, err);
+                eeszt.errorLog.writeError(functionname, err.Message, err);
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 6004, "ER-" + err.Message);
             }
@@ -356,10 +357,10 @@ namespace lorrotro
 
                 DataRow dr = data.dt.Rows[0];
 
-                AppCore.XMLHelper.setInner(req, "mintaSorszam", dr["minta_sorszam"].ToString());
-                AppCore.XMLHelper.setInner(req, "vizsgalatAzon", dr["vizsgalat_azon"].ToString());
-                AppCore.XMLHelper.setInner(req, "vizsgaloLaborAzon", dr["vizsgalo_labor_azon"].ToString());
-                AppCore.XMLHelper.setInner(req, "vizsgaloLaborAzonTipus", dr["vizsgalo_labor_azon_tipus"].ToString());
+                eeszt.XMLHelper.setInner(req, "mintaSorszam", dr["minta_sorszam"].ToString());
+                eeszt.XMLHelper.setInner(req, "vizsgalatAzon", dr["vizsgalat_azon"].ToString());
+                eeszt.XMLHelper.setInner(req, "vizsgaloLaborAzon", dr["vizsgalo_labor_azon"].ToString());
+                eeszt.XMLHelper.setInner(req, "vizsgaloLaborAzonTipus", dr["vizsgalo_labor_azon_tipus"].ToString());
 
 
                 getMyData oragData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=\"" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dr["r_az"].ToString()) + "\"", conn.mc);
@@ -374,7 +375,7 @@ namespace lorrotro
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     System.Net.HttpWebRequest request;
-                    request = (HttpWebRequest)WebRequest.Create(AppCore.AppSettings.oszirMikroEndpoint);
+                    request = (HttpWebRequest)WebRequest.Create(vars.oszirMikroEndpoint);
                     request.Headers.Clear();
                     request.Headers.Add("Operation", "leletAllapotLekerdezes");
                     request.ContentType = "application/soap+xml;charset=\"utf-8\"";
@@ -405,7 +406,7 @@ namespace lorrotro
 
                     // Every status query writes to the same MIKRO_resp.xml file, and OpenWrite
                     // leaves leftover bytes from a longer earlier reply.
-                    using (FileStream f = File.OpenWrite(AppCore.AppSettings.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\MIKRO_resp.xml"))
+                    using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\MIKRO_resp.xml"))
                     {
                         f.Write(VerziostByteArray, 0, VerziostByteArray.Length);
                         f.Close();
@@ -478,7 +479,7 @@ namespace lorrotro
                     // reply is not saved.
                     if (!conn.active)
                     {
-                        AppCore.errorLog.writeError(functionname, conn.errorString);
+                        eeszt.errorLog.writeError(functionname, conn.errorString);
                         return;
                     }
 
@@ -500,7 +501,7 @@ namespace lorrotro
             }
             catch (Exception err)
             {
-                AppCore.errorLog.writeError(functionname, err.Message, err);
+                eeszt.errorLog.writeError(functionname, err.Message, err);
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 6003, "ER-" + err.Message);
             }
@@ -524,7 +525,7 @@ namespace lorrotro
             {
                 if (string.IsNullOrEmpty(az))
                 {
-                    AppCore.errorLog.writeError(functionname, "Hiányzó 'az' paraméter");
+                    eeszt.errorLog.writeError(functionname, "Hiányzó 'az' paraméter");
                     if (wTitle != "")
                         cdHandler.sendCdMessage(wTitle, 10001, "ER-Hiányzó 'az' paraméter");
                     return;
@@ -533,7 +534,7 @@ namespace lorrotro
                 myConn conn = new myConn("mc1", true, "");
                 if (!conn.active)
                 {
-                    AppCore.errorLog.writeError(functionname, conn.errorString);
+                    eeszt.errorLog.writeError(functionname, conn.errorString);
                     return;
                 }
 
@@ -542,7 +543,7 @@ namespace lorrotro
 
                 if (dataObj.dt.Rows.Count == 0)
                 {
-                    AppCore.errorLog.writeError(functionname, "Nem található elozo rekord: " + az);
+                    eeszt.errorLog.writeError(functionname, "Nem található elozo rekord: " + az);
                     if (wTitle != "")
                         cdHandler.sendCdMessage(wTitle, 10001, "ER-Nem található elozo rekord");
                     return;
@@ -568,7 +569,7 @@ namespace lorrotro
 
                 // The output has a fixed file name, so each new preview overwrites the previous
                 // PDF.
-                string outputPath = AppCore.AppSettings.inifiledir + "\\Nordebex\\felirasi_igazolas.pdf";
+                string outputPath = vars.inifiledir + "\\Nordebex\\felirasi_igazolas.pdf";
 
                 generatePrescriptionPdf(prescriptions, outputPath, csoportId, conn);
 
@@ -598,7 +599,7 @@ namespace lorrotro
             }
             catch (System.Exception err)
             {
-                AppCore.errorLog.writeError(functionname, err.Message, err);
+                eeszt.errorLog.writeError(functionname, err.Message, err);
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 10001, "ER-" + err.Message);
             }

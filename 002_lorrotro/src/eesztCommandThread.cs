@@ -19,7 +19,7 @@ using System.IdentityModel.Tokens;
 using System.ServiceModel.Security;
 using System.ServiceModel;
 using System.Net.Http;
-using AppCore;
+using eeszt;
 
 
 namespace lorrotro
@@ -58,10 +58,10 @@ namespace lorrotro
                 // catch reports the error to the window. The SAML token and the private
                 // certificate used to sign the request come from the same stored entry.
                 eesztRequest req = new eesztRequest( functionname,
-                                AppCore.Helper.geturi(functionname),
-                                AppSettings.findSaml(int.Parse(samlid)).saml,
+                                eeszt.Helper.geturi(functionname),
+                                vars.findSaml(int.Parse(samlid)).saml,
                                 10000,
-                                AppSettings.findSaml(int.Parse(samlid)).privateCert);
+                                vars.findSaml(int.Parse(samlid)).privateCert);
 
                 // kapcs and tablename tell the request which eekat row its logging belongs to.
                 req.kapcs = eekataz;
@@ -80,8 +80,8 @@ namespace lorrotro
                 // In the initiator block clientUserId is filled with UserId. The representedUser
                 // block below uses ClientUserId from the message instead.
                 req.req_param_add("clientUserId", UserId, 1);
-                req.req_param_add("applicationId", AppSettings.applicationId, 1);
-                req.req_param_add("applicationName", AppSettings.applicationName, 1);
+                req.req_param_add("applicationId", vars.applicationId, 1);
+                req.req_param_add("applicationName", vars.applicationName, 1);
                 req.req_param_add("applicationFunction", functionname, 1);
                 req.req_param_add("organizationId", organizationId, 1);
                 req.req_param_add("organizationName", organizationName, 1);
@@ -340,10 +340,10 @@ namespace lorrotro
 
             try {
                 eesztRequest req = new eesztRequest(functionname,
-                                AppCore.Helper.geturi(functionname),
-                                AppSettings.findSaml(int.Parse(samlid)).saml,
+                                eeszt.Helper.geturi(functionname),
+                                vars.findSaml(int.Parse(samlid)).saml,
                                 10000,
-                                AppSettings.findSaml(int.Parse(samlid)).privateCert);
+                                vars.findSaml(int.Parse(samlid)).privateCert);
 
                 req.kapcs = eekataz;
                 req.tablename = "eekat";
@@ -356,8 +356,8 @@ namespace lorrotro
                 req.req_param_add("userId", UserId, 1);
                 req.req_param_add("userName", UserName, 1);
                 req.req_param_add("clientUserId", UserId, 1);
-                req.req_param_add("applicationId", AppSettings.applicationId, 1);
-                req.req_param_add("applicationName", AppSettings.applicationName, 1);
+                req.req_param_add("applicationId", vars.applicationId, 1);
+                req.req_param_add("applicationName", vars.applicationName, 1);
                 req.req_param_add("applicationFunction", functionname, 1);
                 req.req_param_add("organizationId", organizationId, 1);
                 req.req_param_add("organizationName", organizationName, 1);
@@ -612,9 +612,9 @@ namespace lorrotro
                     paciensTAJ = kartonrow["TAJ"].ToString();
                 }
 
-                string address = AppCore.Helper.geturi(functionname);
-                string saml_data = AppSettings.findSaml(int.Parse(samlId)).saml;
-                X509Certificate2 cert = AppSettings.findSaml(int.Parse(samlId)).privateCert;
+                string address = eeszt.Helper.geturi(functionname);
+                string saml_data = vars.findSaml(int.Parse(samlId)).saml;
+                X509Certificate2 cert = vars.findSaml(int.Parse(samlId)).privateCert;
 
                 // This request passes 20000 where the event-entry handlers pass 10000.
                 eesztRequest req = new eesztRequest(functionname,
@@ -629,8 +629,8 @@ namespace lorrotro
                 req.req_param_add("userId", UserId, 1);
                 req.req_param_add("userName", UserName, 1);
                 req.req_param_add("clientUserId", ClientUserId, 1);
-                req.req_param_add("applicationId", AppSettings.applicationId, 1);
-                req.req_param_add("applicationName", AppSettings.applicationName, 1);
+                req.req_param_add("applicationId", vars.applicationId, 1);
+                req.req_param_add("applicationName", vars.applicationName, 1);
                 req.req_param_add("applicationFunction", functionname, 1);
                 req.req_param_add("organizationId", organizationId, 1);
                 req.req_param_add("organizationName", organizationName, 1);
@@ -684,7 +684,7 @@ namespace lorrotro
                     "hospitalDescr", "caseId", "admTs","dischTs", "deptCode", "deptDescr", "diagnose", "WHO" };
                 // The loop below indexes each of these column names on every row, so all of them
                 // must be present on the table.
-                AppCore.Helper.addColumn(ref dt, cols);
+                eeszt.Helper.addColumn(ref dt, cols);
 
                 // All documents go into one multi-row INSERT. Only users_az and kapcs are
                 // parameters, and every other value is escaped and inlined per row.

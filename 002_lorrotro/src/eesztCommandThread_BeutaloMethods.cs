@@ -1,4 +1,4 @@
-using AppCore;
+using eeszt;
 using MySql.Data.MySqlClient;
 using System;
 using System.Data;
@@ -60,12 +60,12 @@ namespace lorrotro
 
                 eesztRequest _eesztRequest = null;
                 //Tech user esetén:
-                if (AppSettings.techUser && _techUser)
+                if (vars.techUser && _techUser)
                 {
-                    // Must run before AppSettings.xs is read, because the SAML and certificate for
+                    // Must run before vars.xs is read, because the SAML and certificate for
                     // the technical user are taken from there right after.
                     getSamlWithX509();
-                    samls _tsamls = AppSettings.xs;
+                    samls _tsamls = vars.xs;
                     _eesztRequest = new eesztRequest("BEU_searcheBeutalo", Helper.geturi("BEU_searcheBeutalo"), _tsamls.saml, 20000, _tsamls.privateCert, -1);
                     _vuserId = _getMyData.dt.Rows[0]["techUsername"].ToString();
                     _vuserName = _getMyData.dt.Rows[0]["techUsername"].ToString();
@@ -76,7 +76,7 @@ namespace lorrotro
                     // samlId must parse as an int, or int.Parse throws and the window gets an
                     // "ER-" message. The SAML and its private certificate are looked up by the
                     // same id.
-                    _eesztRequest = new eesztRequest("BEU_searcheBeutalo", Helper.geturi("BEU_searcheBeutalo"), AppSettings.findSaml(int.Parse(_samlId)).saml, 20000, AppSettings.findSaml(int.Parse(_samlId)).privateCert, -1);
+                    _eesztRequest = new eesztRequest("BEU_searcheBeutalo", Helper.geturi("BEU_searcheBeutalo"), vars.findSaml(int.Parse(_samlId)).saml, 20000, vars.findSaml(int.Parse(_samlId)).privateCert, -1);
                 }
 
                 _eesztRequest.kapcs = _kapcs;
@@ -92,7 +92,7 @@ namespace lorrotro
                 _eesztRequest.req_param_add("userId", _vuserId, 1);
                 _eesztRequest.req_param_add("userName", _vuserName, 1);
                 _eesztRequest.req_param_add("clientUserId", _vclientUserId, 1);
-                _eesztRequest.req_param_add("applicationId", AppSettings.applicationId, 1);
+                _eesztRequest.req_param_add("applicationId", vars.applicationId, 1);
 
                 string _messageHeaderV1NS = "http://eeszt.gov.hu/ns/common/ws/messageHeaderTypes/v1";
 
@@ -101,8 +101,8 @@ namespace lorrotro
                 XMLHelper.setInnerNs(_eesztRequest.req, "userId", _vuserId, _messageHeaderV1NS);
                 XMLHelper.setInnerNs(_eesztRequest.req, "userName", _vuserName, _messageHeaderV1NS);
                 XMLHelper.setInnerNs(_eesztRequest.req, "clientUserId", _vclientUserId, _messageHeaderV1NS);
-                XMLHelper.setInnerNs(_eesztRequest.req, "applicationId", AppSettings.applicationId, _messageHeaderV1NS, 1);
-                XMLHelper.setInnerNs(_eesztRequest.req, "applicationName", AppSettings.applicationName, _messageHeaderV1NS, 1);
+                XMLHelper.setInnerNs(_eesztRequest.req, "applicationId", vars.applicationId, _messageHeaderV1NS, 1);
+                XMLHelper.setInnerNs(_eesztRequest.req, "applicationName", vars.applicationName, _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "applicationFunction", funcName, _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "organizationId", _vorganizationId, _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "organizationName", _vorganizationName, _messageHeaderV1NS, 1);
@@ -397,7 +397,7 @@ namespace lorrotro
                 eesztRequest _eesztRequest = null;
                 samls _samls = null;
 
-                _samls = AppSettings.findSaml(int.Parse(_sguid));
+                _samls = vars.findSaml(int.Parse(_sguid));
                 _eesztRequest = new eesztRequest("BEU_updateeBeutalo", Helper.geturi("BEU_updateeBeutalo"), _samls.saml, 10000, _samls.privateCert, -1);
                 _eesztRequest.kapcs = _cytbeuaz;
                 _eesztRequest.tablename = "cytbeu";
@@ -408,8 +408,8 @@ namespace lorrotro
                 XMLHelper.setInnerNs(_eesztRequest.req, "userId", _vuserId, _messageHeaderV1NS);
                 XMLHelper.setInnerNs(_eesztRequest.req, "userName", _vuserName, _messageHeaderV1NS);
                 XMLHelper.setInnerNs(_eesztRequest.req, "clientUserId", _vclientUserId, _messageHeaderV1NS);
-                XMLHelper.setInnerNs(_eesztRequest.req, "applicationId", AppSettings.applicationId, _messageHeaderV1NS, 1);
-                XMLHelper.setInnerNs(_eesztRequest.req, "applicationName", AppSettings.applicationName, _messageHeaderV1NS, 1);
+                XMLHelper.setInnerNs(_eesztRequest.req, "applicationId", vars.applicationId, _messageHeaderV1NS, 1);
+                XMLHelper.setInnerNs(_eesztRequest.req, "applicationName", vars.applicationName, _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "applicationFunction", funcName, _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "organizationId", _drr["euszolgaz"].ToString(), _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "organizationName", _vorganizationName, _messageHeaderV1NS, 1);
@@ -605,7 +605,7 @@ namespace lorrotro
                 eesztRequest _eesztRequest = null;
                 samls _samls = null;
 
-                _samls = AppSettings.findSaml(int.Parse(_sguid));
+                _samls = vars.findSaml(int.Parse(_sguid));
                 _eesztRequest = new eesztRequest("BEU_deleteeBeutalo", Helper.geturi("BEU_deleteeBeutalo"), _samls.saml, 10000, _samls.privateCert, -1);
                 _eesztRequest.kapcs = _cytbeuaz;
                 _eesztRequest.tablename = "cytbeu";
@@ -616,8 +616,8 @@ namespace lorrotro
                 XMLHelper.setInnerNs(_eesztRequest.req, "userId", _vuserId, _messageHeaderV1NS);
                 XMLHelper.setInnerNs(_eesztRequest.req, "userName", _vuserName, _messageHeaderV1NS);
                 XMLHelper.setInnerNs(_eesztRequest.req, "clientUserId", _vclientUserId, _messageHeaderV1NS);
-                XMLHelper.setInnerNs(_eesztRequest.req, "applicationId", AppSettings.applicationId, _messageHeaderV1NS, 1);
-                XMLHelper.setInnerNs(_eesztRequest.req, "applicationName", AppSettings.applicationName, _messageHeaderV1NS, 1);
+                XMLHelper.setInnerNs(_eesztRequest.req, "applicationId", vars.applicationId, _messageHeaderV1NS, 1);
+                XMLHelper.setInnerNs(_eesztRequest.req, "applicationName", vars.applicationName, _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "applicationFunction", funcName, _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "organizationId", _drr["euszolgaz"].ToString(), _messageHeaderV1NS, 1);
                 XMLHelper.setInnerNs(_eesztRequest.req, "organizationName", _vorganizationName, _messageHeaderV1NS, 1);

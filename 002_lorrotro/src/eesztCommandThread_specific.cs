@@ -3,6 +3,7 @@ using System.Windows.Forms;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using eeszt;
 namespace lorrotro
 {
     public static partial class eesztCommandThread
@@ -22,7 +23,7 @@ namespace lorrotro
             try
             {
                 myConn myc = new myConn("mc1", true, "");
-                if (!myc.active) { AppCore.errorLog.writeError(methodName, myc.errorString); throw new Exception(myc.errorString); }
+                if (!myc.active) { eeszt.errorLog.writeError(methodName, myc.errorString); throw new Exception(myc.errorString); }
 
                 MySql.Data.MySqlClient.MySqlCommand cmd = new MySql.Data.MySqlClient.MySqlCommand();
                 cmd.Connection = myc.mc;
@@ -125,9 +126,9 @@ namespace lorrotro
                 // an error.
                 string intId = gmd.dt.Rows[0]["mymedioid"].ToString();
 
-                AppCore.HTTPReq req;
+                eeszt.HTTPReq req;
 
-                req = new AppCore.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
+                req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
                 req.method = "POST";
                 req.contentType = "application/json; charset=UTF-8";
                 req.Bearer = myToken;
@@ -137,7 +138,7 @@ namespace lorrotro
                 string ans = req.webRequest();
 
 
-                req = new AppCore.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
+                req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
                 req.method = "POST";
                 req.contentType = "application/json; charset=UTF-8";
                 req.Bearer = myToken;

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Data;
 using MySql.Data.MySqlClient;
-using AppCore;
+using eeszt;
 using System.Xml;
 using System.Xml.Serialization;
 using DocumentFormat.OpenXml;
@@ -84,9 +84,9 @@ namespace lorrotro
 
                 var eesztrequest = new eesztRequest("GYSE_prescriptionCreate",
                                                             Helper.geturi("GYSE_prescriptionCreate"),
-                                                            AppSettings.findSaml(int.Parse(samlId)).saml,
+                                                            vars.findSaml(int.Parse(samlId)).saml,
                                                             15000,
-                                                            AppSettings.findSaml(int.Parse(samlId)).privateCert);
+                                                            vars.findSaml(int.Parse(samlId)).privateCert);
                 eesztrequest.kapcs = elozo_az;
                 eesztrequest.tablename = "elozo";
 
@@ -103,8 +103,8 @@ namespace lorrotro
                 XMLHelper.setInnerNs(eesztrequest.req, "userId", ur["eeUser"].ToString(), messageheaderns, 0);
                 XMLHelper.setInnerNs(eesztrequest.req, "userName", ur["Orvos_neve"].ToString(), messageheaderns, 0);
                 XMLHelper.setInnerNs(eesztrequest.req, "clientUserId", ur["eeUser"].ToString(), messageheaderns, 0);
-                XMLHelper.setInnerNs(eesztrequest.req, "applicationId", AppSettings.applicationId, messageheaderns, 1);
-                XMLHelper.setInnerNs(eesztrequest.req, "applicationName", AppSettings.applicationName, messageheaderns, 1);
+                XMLHelper.setInnerNs(eesztrequest.req, "applicationId", vars.applicationId, messageheaderns, 1);
+                XMLHelper.setInnerNs(eesztrequest.req, "applicationName", vars.applicationName, messageheaderns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "applicationFunction", wADR, messageheaderns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "organizationId", mr["euszolgaz"].ToString(), messageheaderns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "organizationName", intezetNev, messageheaderns, 1);

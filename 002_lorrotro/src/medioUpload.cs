@@ -7,7 +7,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using MySql.Data.MySqlClient;
 using System.Data;
-using AppCore;
+using eeszt;
 using System.Runtime.InteropServices.ComTypes;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;

@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading;
 using System.Xml;
 using MySql.Data.MySqlClient;
+using eeszt;
 
 namespace lorrotro
 {
@@ -24,7 +25,7 @@ namespace lorrotro
                 }
                 catch (Exception ex)
                 {
-                    AppCore.errorLog.writeError(errorPlace, "checkCycle: " + ex.Message);
+                    eeszt.errorLog.writeError(errorPlace, "checkCycle: " + ex.Message);
                     ok = false;
                 }
 
@@ -45,7 +46,7 @@ namespace lorrotro
         {
             // Only the "tst2" environment uses the test feed; every other value, including an
             // unset one, uses the live address.
-            string url = (AppCore.AppSettings.environment == "tst2")
+            string url = (vars.environment == "tst2")
                 ? "https://rss.office.eeszt.gov.hu/teszt/rss/eeszt"
                 : "https://rss.office.eeszt.gov.hu/rss/eeszt";
 
@@ -70,7 +71,7 @@ namespace lorrotro
             }
             catch (Exception ex)
             {
-                AppCore.errorLog.writeError(errorPlace, "downloadRss: " + ex.Message);
+                eeszt.errorLog.writeError(errorPlace, "downloadRss: " + ex.Message);
                 return null;
             }
         }
@@ -99,7 +100,7 @@ namespace lorrotro
                 connection = new myConn("mc1", true, "");
                 if (!connection.active)
                 {
-                    AppCore.errorLog.writeError(errorPlace, "parseAndStore: " + connection.errorString);
+                    eeszt.errorLog.writeError(errorPlace, "parseAndStore: " + connection.errorString);
                     return false;
                 }
 
@@ -126,7 +127,7 @@ namespace lorrotro
             }
             catch (Exception ex)
             {
-                AppCore.errorLog.writeError(errorPlace, "parseAndStore: " + ex.Message);
+                eeszt.errorLog.writeError(errorPlace, "parseAndStore: " + ex.Message);
                 return false;
             }
             finally
@@ -228,7 +229,7 @@ namespace lorrotro
             {
                 // A failed insert is only logged and the loop moves on, so one bad item does not
                 // fail the whole run and the run still counts as successful.
-                AppCore.errorLog.writeError(errorPlace, $"insertOrUpdateItem [{guid}]: " + ex.Message);
+                eeszt.errorLog.writeError(errorPlace, $"insertOrUpdateItem [{guid}]: " + ex.Message);
             }
         }
 

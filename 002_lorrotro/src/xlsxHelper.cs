@@ -5,7 +5,7 @@ using System;
 using System.Linq;
 using System.Data;
 using System.IO;
-using wef;
+using eeszt;
 
 
 namespace lorrotro

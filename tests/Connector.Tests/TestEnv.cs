@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+using eeszt;
+
+namespace Connector.Tests
+{
+    /// <summary>
+    /// The tests' own settings folder (so the user's settings file is never touched), the shipped
+    /// settings file copied into it, and a window registered with the user32 stand-in that
+    /// collects the replies the handlers send.
+    /// </summary>
+    public static class TestEnv
+    {
+        public const string Window = "TESTHOST";
+        public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "connector-tests-" + Environment.UserName);
+        public static string IniPath { get { return Path.Combine(DataHome, "Nordebex", "nordebex.ini"); } }
+        public static readonly List<KeyValuePair<long, string>> Replies = new List<KeyValuePair<long, string>>();
+
+        delegate IntPtr WndProc(IntPtr hwnd, uint msg, UIntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        static extern IntPtr stubRegisterWindow(string title, WndProc proc);
+
+        static readonly WndProc receive = Receive;
+        static bool ready;
+
+        static IntPtr Receive(IntPtr hwnd, uint msg, UIntPtr wParam, IntPtr lParam)
+        {
+            var cds = (lorrotro.cdHandler.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(lorrotro.cdHandler.COPYDATASTRUCT));
+            lock (Replies) Replies.Add(new KeyValuePair<long, string>(cds.dwData.ToInt64(), Marshal.PtrToStringUni(cds.lpData, cds.cbData / 2).TrimEnd('\0')));
+            return (IntPtr)1;
+        }
+
+        public static void Init()
+        {
+            lock (Replies)
+            {
+                if (ready) return;
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+                Directory.CreateDirectory(Path.GetDirectoryName(IniPath));
+                File.Copy(Path.Combine(RepoRoot, "002_lorrotro", "sql", "nordebex.ini"), IniPath, true);
+                stubRegisterWindow(Window, receive);
+                vars.setvars();
+                ready = true;
+            }
+        }
+
+        public static string RepoRoot
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(dir, "002_lorrotro"))) dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
+        }
+
+        /// <summary>
+        /// Runs one command through the dispatcher, waits for its handler and returns the replies
+        /// it sent.
+        /// </summary>
+        public static List<KeyValuePair<long, string>> Run(string msg)
+        {
+            Init();
+            lock (Replies) Replies.Clear();
+            Thread t = lorrotro.commandDispatcher.dispatch(msg + "wTitle=" + Window + ";");
+            if (t != null) t.Join();
+            lock (Replies) return new List<KeyValuePair<long, string>>(Replies);
+        }
+    }
+}
