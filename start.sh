@@ -11,6 +11,8 @@ mode=${1:-run}
 export MONO_IOMAP=all
 export MONO_CONFIG="$root/stubs/user32/mono.config"
 stubs/user32/build.sh
+scripts/db.sh
+stubs/services/start.sh
 
 if [ "$mode" = test ]; then
   exec xvfb-run -a dotnet test tests/Connector.Tests

@@ -10,7 +10,7 @@ namespace eeszt {
 	/// Builds a WS-Security XML signature over three parts of the SOAP message (body, timestamp and
 	/// X.509 token) and places it in the Security header.
 	/// </summary>
-	class SignHelper {
+	public class SignHelper {
 		public static XmlDocument SignMessage( XmlDocument mySoap, X509Certificate2 cert, string IdBody, string IdTs, string idX509) {
 			var signedXml = new PrefixedSignedXML(mySoap);
 			// Exclusive canonicalization keeps namespaces declared on the surrounding envelope out

@@ -70,10 +70,7 @@ namespace eeszt {
 					resp = doRequest.getResponse(null, uri, cert, req, "saml", 4000, out buff);
 					errorLog.writeDebugFile("getSAML_MOTP_RESP.xml",
 						(string.IsNullOrEmpty(buff) ? (resp != null ? resp.OuterXml : "") : buff));
-					XmlNodeList nl = resp.GetElementsByTagName("saml:Assertion");
-					XmlElement e = (XmlElement)nl.Item(0);
-					samlTicket = e.OuterXml;
-					return true;
+					return samlSpHelper.ParseSamlResponse(resp, out samlTicket);
 				}
 			} catch (Exception e) {
 				// Prefers the raw response text, since it exists even when parsing failed.

@@ -55,12 +55,9 @@ namespace eeszt {
 				resp = doRequest.getResponse(null, uri, cert, req, "saml", 4000, out buff);
 				errorLog.writeDebugFile("getSAML_OTP_RESP.xml", 
 					(string.IsNullOrEmpty(buff)? (resp!=null ? resp.OuterXml : "") : buff));
-				// Only the first assertion is kept. If there is none, e is null, and the resulting
-				// exception is caught and reported as failure.
-				XmlNodeList nl = resp.GetElementsByTagName("saml:Assertion");
-				XmlElement e = (XmlElement)nl.Item(0);
-				samlTicket = e.OuterXml;
-				return true;
+				// Only the first assertion is kept. If there is none, the STS's fault text is
+				// thrown, caught and reported as failure.
+				return samlSpHelper.ParseSamlResponse(resp, out samlTicket);
 			} catch (Exception e) {
 				if (!string.IsNullOrEmpty(buff)) {
 					errorLog.writeDebugFile("getSAML_OTP_RESP.xml", buff);

@@ -4,6 +4,8 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using eeszt;
+using MySql.Data.MySqlClient;
+using Xunit;
 
 namespace Connector.Tests
 {
@@ -44,8 +46,20 @@ namespace Connector.Tests
                 File.Copy(Path.Combine(RepoRoot, "002_lorrotro", "sql", "nordebex.ini"), IniPath, true);
                 stubRegisterWindow(Window, receive);
                 vars.setvars();
+                Sql("base.sql");
                 ready = true;
             }
+        }
+
+        /// <summary>
+        /// Runs a file of tests/data through the program's own dpshared connection.
+        /// </summary>
+        public static void Sql(string file)
+        {
+            myConn mc = new myConn("mc1");
+            Assert.True(mc.active, mc.errorString);
+            new MySqlScript(mc.mc, File.ReadAllText(Path.Combine(RepoRoot, "tests", "data", file))).Execute();
+            mc.Close();
         }
 
         public static string RepoRoot
