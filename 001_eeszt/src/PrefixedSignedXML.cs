@@ -11,8 +11,12 @@ namespace eeszt
     public class PrefixedSignedXML : SignedXml
     {
         private const string prefix = "ds";
+        private readonly XmlDocument document;
 
-        public PrefixedSignedXML(XmlDocument document) : base(document) { }
+        public PrefixedSignedXML(XmlDocument document) : base(document)
+        {
+            this.document = document;
+        }
 
         public override XmlElement GetIdElement(XmlDocument document, string idValue)
         {
@@ -26,6 +30,11 @@ namespace eeszt
             doc.PreserveWhitespace = true;
             doc.AppendChild(doc.ImportNode(SignedInfo.GetXml(), true));
             SetPrefix(doc.DocumentElement);
+            // The namespaces in scope in the document take part in the canonical form (the
+            // inclusive prefixes), as they do when the signature is checked in place.
+            foreach (XmlAttribute a in document.DocumentElement.Attributes)
+                if (a.Prefix == "xmlns" && !doc.DocumentElement.HasAttribute(a.Name))
+                    doc.DocumentElement.SetAttribute(a.Name, a.Value);
             Transform c14n = SignedInfo.CanonicalizationMethodObject;
             c14n.LoadInput(doc);
             SignatureDescription description = (SignatureDescription)CryptoConfig.CreateFromName(SignedInfo.SignatureMethod);

@@ -6,7 +6,6 @@ path; each service keeps its own store (saved as JSON under .store/ for inspecti
 Started by start.sh beside this file, which makes the certificates and points the host names here.
 """
 import http.server
-import json
 import os
 import socketserver
 import ssl

@@ -1,7 +1,6 @@
 """EESZT sign-in (STS) stand-in: issues a SAML assertion naming the user it is asked about, for the
 one-time code, mobile token, SP SSO and X.509 requests; an empty one-time code or token is refused.
 Assertions it issued are remembered, so the other services can tell who calls them."""
-import base64
 import subprocess
 from xml.sax.saxutils import escape
 
