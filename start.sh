@@ -2,7 +2,7 @@
 # Builds the connector and its stand-ins, then
 #   ./start.sh        starts the program (its main window; under xvfb-run when there is no display)
 #   ./start.sh host   starts the host stand-in: one command per line on standard input
-#   ./start.sh test   runs the tests
+#   ./start.sh test   runs the tests (further arguments go to dotnet test, e.g. --filter)
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
@@ -15,7 +15,7 @@ scripts/db.sh
 stubs/services/start.sh
 
 if [ "$mode" = test ]; then
-  exec xvfb-run -a dotnet test tests/Connector.Tests
+  exec xvfb-run -a dotnet test tests/Connector.Tests "${@:2}"
 fi
 
 dotnet build stubs/host/host.csproj -nologo -v q

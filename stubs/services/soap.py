@@ -74,3 +74,9 @@ class Store:
         os.makedirs(STORE_DIR, exist_ok=True)
         with open(os.path.join(STORE_DIR, self.name + ".json"), "w") as f:
             json.dump(self.data, f, indent=1, ensure_ascii=False, default=str)
+
+
+def eeszt_error(message, code, severity="ERROR"):
+    """EESZT's error block, as the connector reads it (errorMessages with message, severity, code)."""
+    return ('<errorMessages xmlns="http://eeszt.gov.hu/ns/common/ws/errorTypes/v1"><message>%s</message>'
+            '<severity>%s</severity><code>%s</code></errorMessages>' % (escape(message), severity, escape(code)))

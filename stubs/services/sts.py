@@ -84,3 +84,10 @@ def x509(req):
     if not cn:
         return refuse("Érvénytelen X.509 tanúsítvány")
     return 200, soap.CT12, rstr(cn[0])
+
+
+def refused(root):
+    """None when the request carries an assertion this STS issued, else EESZT's answer refusing it."""
+    if user_of(root) is not None:
+        return None
+    return 200, soap.CT12, soap.envelope(soap.eeszt_error("Érvénytelen vagy hiányzó SAML tiket", "AUTH001"))
