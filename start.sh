@@ -10,11 +10,22 @@ mode=${1:-run}
 
 export MONO_IOMAP=all
 export MONO_CONFIG="$root/stubs/user32/mono.config"
+# stubs/bin first: its xdg-open stands in for the PDF viewer the shell opens a file with.
+export PATH="$root/stubs/bin:$PATH"
+# The PDF font that the installer puts in the program-files folder: under Mono
+# GetFolderPath(ProgramFilesX86) is "", so the code loads "Nordebex\ARIALUNI.TTF" from the working
+# directory (File.Exists looks for that very name, reading maps it to Nordebex/ARIALUNI.TTF).
+pdf_font() {
+  mkdir -p "$1/Nordebex"
+  cp /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf "$1/Nordebex/ARIALUNI.TTF"
+  ln -sf Nordebex/ARIALUNI.TTF "$1/Nordebex\\ARIALUNI.TTF"
+}
 stubs/user32/build.sh
 scripts/db.sh
 stubs/services/start.sh
 
 if [ "$mode" = test ]; then
+  pdf_font tests/Connector.Tests/bin/Debug/net48
   exec xvfb-run -a dotnet test tests/Connector.Tests "${@:2}"
 fi
 
@@ -25,7 +36,9 @@ if [ ! -f "$settings" ]; then
   cp 002_lorrotro/sql/nordebex.ini "$settings"
 fi
 
+pdf_font "$root"
 if [ "$mode" = host ]; then
+  if [ -z "${DISPLAY:-}" ]; then exec xvfb-run -a mono stubs/host/bin/Debug/net48/host.exe HOST; fi
   exec mono stubs/host/bin/Debug/net48/host.exe HOST
 fi
 if [ -n "${DISPLAY:-}" ]; then

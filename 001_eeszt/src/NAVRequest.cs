@@ -92,6 +92,7 @@ namespace eeszt
                 if (vars.detailedLog)
                 {
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(req.InnerXml);
+                    Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug");
                     using (FileStream fs = File.OpenWrite(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug\\req_" + func + ".xml"))
                     {
                         fs.Write(data, 0, data.Length);

@@ -23,8 +23,8 @@ namespace eeszt
                 oHrw.Timeout = timeout;
                 string stringData = XMLRequest.OuterXml;
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(stringData);
-                // Every call overwrites the same debug file, and the folder must already exist or
-                // the request fails here before anything is sent.
+                // Every call overwrites the same debug file; its folder is created first.
+                Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug");
                 using (FileStream fs = File.OpenWrite(vars.inifiledir+"\\Nordebex\\NAVErrorLog\\Debug\\__getToken_REQ.xml"))
                 {
                     fs.Write(data, 0, data.Length);

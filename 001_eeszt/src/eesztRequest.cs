@@ -315,7 +315,7 @@ namespace eeszt
                 XmlElement xn2 = xe.CreateElement(prefix, nodenameX, xn.NamespaceURI);
                 xn2.Prefix = prefix;
                 xn.AppendChild(xn2);
-                xlist = xn.GetElementsByTagName(prefix + ":" + nodenameX);
+                xlist = xn.GetElementsByTagName(xn2.Name);
                 xn = (XmlElement)xlist.Item(0);
             }
 

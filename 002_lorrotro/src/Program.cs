@@ -22,6 +22,8 @@ namespace lorrotro
         {
             vars.setvars();
             if (vars.NAVThreadOperator) startCycle(NAVThread.invoiceAutoStatusCheck);
+            if (vars.medioUploader) startCycle(() => new medioUpload().checkCycle());
+            if (vars.NNKUpload) startCycle(nnkupload.checkCycle);
             startCycle(rss.checkCycle);
         }
 

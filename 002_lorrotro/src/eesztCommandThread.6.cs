@@ -201,7 +201,7 @@ namespace lorrotro
                
                 var tt = xml.OuterXml;
                 var bytes = Encoding.UTF8.GetBytes(tt);
-                using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Dokiplus\\eesztErrorLog\\Debug\\SZR.xml"))
+                using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR.xml"))
                 {
                     sourceStream.Write(bytes, 0, bytes.Length);
                     sourceStream.Close();
@@ -243,7 +243,7 @@ namespace lorrotro
 
                     tt = resp;
                     bytes = Encoding.UTF8.GetBytes(tt);
-                    using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Dokiplus\\eesztErrorLog\\Debug\\SZR_resp.xml"))
+                    using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR_resp.xml"))
                     {
                         sourceStream.Write(bytes, 0, bytes.Length);
                         sourceStream.Close();

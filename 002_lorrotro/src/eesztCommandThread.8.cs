@@ -72,14 +72,14 @@ namespace lorrotro
                 //software
                 myReq.node = "software";
                 myReq.tag_prefix = "";
-                myReq.req_param_add("softwareId", "<SOFTWARE_ID>", 0);
+                myReq.req_param_add("softwareId", "SOFTWARE_ID_PLACEHOLDER", 0);
                 myReq.req_param_add("softwareName", "Nordebex", 0);
                 myReq.req_param_add("softwareOperation", "LOCAL_SOFTWARE", 0);
                 myReq.req_param_add("softwareMainVersion", Assembly.GetEntryAssembly().GetName().Version.ToString(), 0);
                 myReq.req_param_add("softwareDevName", "Example Developer ev.", 0);
                 myReq.req_param_add("softwareDevContact", "developer@devcontact.example", 0);
                 myReq.req_param_add("softwareDevCountryCode", "HU", 0);
-                myReq.req_param_add("softwareDevTaxNumber", "<DEV_TAX_NUMBER>", 0);
+                myReq.req_param_add("softwareDevTaxNumber", "DEV_TAX_NUMBER_PLACEHOLDER", 0);
 
 
                 //invoice

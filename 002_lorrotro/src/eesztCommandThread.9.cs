@@ -143,6 +143,113 @@ namespace lorrotro
         #endregion
 
         /// <summary>
+        /// Sends the result row named by "az", built with OSZIRXML, with the "addLeletek"
+        /// operation. It stores vizsgalat_azon and the raw reply in status_resp and moves NNKNotify
+        /// off 4: 1 when NNK accepts the result, 3 when it refuses it. It reports to wTitle under
+        /// code 6002 only when the message has one; without one (the NNK cycle) a failure is
+        /// logged here and thrown on as "_", which the cycle does not log again.
+        /// </summary>
+        public static void OSZIRLeletKuldes(string msg)
+        {
+            string functionname = "OSZIRLeletKuldes";
+
+            string az = getStringParam(msg, "az");
+            string wTitle = getStringParam(msg, "wTitle");
+
+            try
+            {
+                myConn conn = new myConn("mc1", true, "");
+                if (!conn.active) throw new Exception(conn.errorString);
+
+                getMyData data = new getMyData("SELECT * FROM oszir_mikro_lelet WHERE az=@az", conn.mc, new MySqlParameter("@az", az));
+                DataRow dr = data.dt.Rows[0];
+
+                string vizsgalat_azon = "";
+                string req = OSZIRXML(dr, ref vizsgalat_azon);
+
+                getMyData oragData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=@r_az", conn.mc, new MySqlParameter("@r_az", dr["r_az"]));
+                DataRow orag = oragData.dt.Rows[0];
+                X509Certificate2 oscss = new X509Certificate2((byte[])orag["NNKCert"], orag["NNKCertPw"].ToString());
+                oragData = null;
+
+                if (orag["useNNKCert"].ToString() != "True")
+                    throw new Exception("A rendelő nem használ NNK tanúsítványt (rendelo.useNNKCert), a lelet nem küldhető.");
+
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(vars.oszirMikroEndpoint);
+                request.Headers.Clear();
+                request.Headers.Add("Operation", "addLeletek");
+                request.ContentType = "application/soap+xml;charset=\"utf-8\"";
+                request.Accept = "application/soap+xml";
+                request.Method = "POST";
+                request.ClientCertificates.Add(oscss);
+                request.Timeout = 100000;
+
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(req);
+                eeszt.errorLog.writeDebugFile("OSZIRLeletKuldes_req.xml", req);
+
+                using (Stream reqStream = request.GetRequestStream())
+                {
+                    reqStream.Write(bytes, 0, bytes.Length);
+                }
+                bytes = null;
+
+                string resp = String.Empty;
+                using (WebResponse response = request.GetResponse())
+                using (var sr = new StreamReader(response.GetResponseStream()))
+                {
+                    resp = sr.ReadToEnd();
+                }
+                eeszt.errorLog.writeDebugFile("OSZIRLeletKuldes_resp.xml", resp);
+
+                string op = "";
+                string errorcode = "";
+                string errormessage = "";
+                XmlDocument resDoc = new XmlDocument();
+                resDoc.LoadXml(resp);
+                XmlElement resDocEl = resDoc.DocumentElement;
+
+                XmlNodeList resPar = resDocEl.GetElementsByTagName("sikeresMuvelet");
+                if (resPar.Count > 0) op = resPar.Item(0).InnerXml;
+                resPar = resDocEl.GetElementsByTagName("hibaKod");
+                if (resPar.Count > 0) errorcode = resPar.Item(0).InnerXml;
+                resPar = resDocEl.GetElementsByTagName("hibaUzenet");
+                if (resPar.Count > 0) errormessage = resPar.Item(0).InnerXml;
+
+                // Accepted only with sikeresMuvelet true and no error; anything else is a refusal.
+                string notify = (op == "true" && errorcode == "" && errormessage == "") ? "1" : "3";
+
+                MySqlCommand updC = new MySqlCommand();
+                updC.Connection = conn.mc;
+                updC.CommandText = "UPDATE oszir_mikro_lelet SET vizsgalat_azon=@vizsgalat_azon, status_resp=@status_resp, NNKNotify=@NNKNotify WHERE az=@az";
+                updC.Parameters.AddWithValue("@vizsgalat_azon", vizsgalat_azon);
+                updC.Parameters.AddWithValue("@status_resp", resp);
+                updC.Parameters.AddWithValue("@NNKNotify", notify);
+                updC.Parameters.AddWithValue("@az", az);
+                updC.ExecuteNonQuery();
+                updC = null;
+                conn.Close();
+
+                if (wTitle != "")
+                {
+                    if (notify == "1")
+                        cdHandler.sendCdMessage(wTitle, 6002, "OK-vizsgalatAzon:" + vizsgalat_azon);
+                    else
+                        cdHandler.sendCdMessage(wTitle, 6002, "ER-Hibakód:" + errorcode + ", Hibaüzenet:" + errormessage);
+                }
+            }
+            catch (Exception err)
+            {
+                eeszt.errorLog.writeError(functionname, err.Message, err);
+                if (wTitle != "")
+                    cdHandler.sendCdMessage(wTitle, 6002, "ER-" + err.Message);
+                else
+                    throw new Exception("_");
+            }
+        }
+
+        /// <summary>
         /// Builds a withdrawal request for the result row named by "az" and posts it with the
         /// "leletekVisszavonasa" Operation header. The reply is reported to window wTitle under
         /// code 6004.

@@ -19,10 +19,11 @@ namespace lorrotro
             string wTitle = getStringParam(msg, "wTitle");
             string mId = getStringParam(msg, "mymedioid");
             string uaz = getStringParam(msg, "usersaz");
+            myConn myc = null;
 
             try
             {
-                myConn myc = new myConn("mc1", true, "");
+                myc = new myConn("mc1", true, "");
                 if (!myc.active) { eeszt.errorLog.writeError(methodName, myc.errorString); throw new Exception(myc.errorString); }
 
                 MySql.Data.MySqlClient.MySqlCommand cmd = new MySql.Data.MySqlClient.MySqlCommand();
@@ -149,11 +150,99 @@ namespace lorrotro
             {
                 cdHandler.sendCdMessage(wTitle, 8002, "ER-" + ex.Message);
             }
+            if (myc != null && myc.mc != null) myc.Close();
 
             // This runs after the catch as well, so a failed upload sends "ER-" followed by "DONE"
             // to the same window.
             cdHandler.sendCdMessage(wTitle, 8002, "DONE");
 
+        }
+
+        /// <summary>
+        /// Asks the token server for a MyMedio token; returns "" when none could be had (the reason
+        /// goes to the MyMedio error log).
+        /// </summary>
+        public static string medioGetToken()
+        {
+            try
+            {
+                return webReq.getToken(webReq.userName);
+            }
+            catch (Exception ex)
+            {
+                eeszt.errorLog.writeErrorMedio("medioGetToken", ex.Message);
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// Sends one booking (keys elojegyaz, modify, user_az, tol, ig) to the institution's MyMedio
+        /// reservations. Throws on any failure; the message says why (MyMedio's own reason when it
+        /// refused the booking).
+        /// </summary>
+        public static void medioUploadReservation(string msg)
+        {
+            string myToken = medioGetToken();
+            if (myToken == "") throw new Exception("Sikertelen tokenkérés");
+
+            string intId;
+            myConn myc = new myConn("mc1", true, "");
+            try
+            {
+                if (!myc.active) throw new Exception(myc.errorString);
+                getMyData gmd = new getMyData("SELECT mymedioid FROM intezet", myc.mc);
+                intId = gmd.dt.Rows[0]["mymedioid"].ToString();
+            }
+            finally
+            {
+                myc.Close();
+            }
+
+            dynamic j = new JObject();
+            j.id = getStringParam(msg, "elojegyaz");
+            j.modify = getStringParam(msg, "modify");
+            j.userAz = getStringParam(msg, "user_az");
+            j.timeStart = getStringParam(msg, "tol");
+            j.timeEnd = getStringParam(msg, "ig");
+
+            eeszt.HTTPReq req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/reservations/" + intId);
+            req.method = "POST";
+            req.contentType = "application/json; charset=UTF-8";
+            req.Bearer = myToken;
+            req.data = ((string)j.ToString());
+            try
+            {
+                req.webRequest();
+            }
+            catch (System.Net.WebException wex) when (wex.Response != null)
+            {
+                string ans;
+                using (var sr = new System.IO.StreamReader(wex.Response.GetResponseStream())) ans = sr.ReadToEnd();
+                JObject err = JObject.Parse(ans);
+                throw new Exception("MyMedio: " + (string)err["message"], wex);
+            }
+        }
+
+        /// <summary>
+        /// Checks that MyMedio answers (token, then its health query). Never throws; a failure is
+        /// written to the MyMedio error log.
+        /// </summary>
+        public static void medioHealthCheck(string msg)
+        {
+            try
+            {
+                string myToken = medioGetToken();
+                if (myToken == "") throw new Exception("Sikertelen tokenkérés");
+
+                eeszt.HTTPReq req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/health");
+                req.Bearer = myToken;
+                string ans = req.webRequest();
+                if ((string)JObject.Parse(ans)["status"] != "OK") throw new Exception("MyMedio: " + ans);
+            }
+            catch (Exception ex)
+            {
+                eeszt.errorLog.writeErrorMedio("medioHealthCheck", ex.Message);
+            }
         }
 
     }

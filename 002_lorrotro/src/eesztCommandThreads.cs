@@ -167,7 +167,7 @@ namespace lorrotro
                     XMLHelper.setInner(doc, "patient, cm:nationality", "<cm:code>" + a + "</cm:code><cm:name>" + b + "</cm:name>");
                 }
                 XMLHelper.setInner(doc, "patient, cm:birthDate", ((DateTime)er["szül"]).ToString("yyyy-MM-dd"));
-                if (er["neme"].ToString() == "1")
+                if (er["neme"].ToString() == "True")
                 {
                     XMLHelper.setInner(doc, "patient, cm:gender, cm:code", "F");
                     XMLHelper.setInner(doc, "patient, cm:gender, cm:name", "Férfi");

@@ -19,6 +19,16 @@ sys.path.insert(0, HERE)
 
 import soap  # noqa: E402
 import sts  # noqa: E402
+import nav  # noqa: E402
+import medio  # noqa: E402
+import rss  # noqa: E402
+import nnk  # noqa: E402
+import szr  # noqa: E402
+import rec  # noqa: E402
+import kat  # noqa: E402
+import ehr  # noqa: E402
+import beu  # noqa: E402
+import gyse  # noqa: E402
 
 # (host test, path prefix, handler); the first match answers.
 ROUTES = [
@@ -26,6 +36,23 @@ ROUTES = [
     (lambda h: h.endswith("eeszt.gov.hu"), "/STS_MOTP", sts.motp),
     (lambda h: h.endswith("eeszt.gov.hu"), "/STS_x509", sts.x509),
     (lambda h: h.endswith("eeszt.gov.hu"), "/sp_sso_backend/SamlEESZTService", sts.sp_sso),
+    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v3/tokenExchange", nav.tokenExchange),
+    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v3/manageInvoice", nav.manageInvoice),
+    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v3/queryTransactionStatus", nav.queryTransactionStatus),
+    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v2/queryInvoiceCheck", nav.queryInvoiceCheck),
+    (lambda h: h == "nordebex.hu", "/sms/sms.php", medio.token),
+    (lambda h: h == "app.kvery.io", "/query/api/", medio.api),
+    (lambda h: h == "rss.office.eeszt.gov.hu", "/", rss.feed),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/SZR/DokumentumService", szr.service),
+    (lambda h: h.endswith("antsz.hu"), "/AntszAuth/proxy", nnk.proxy),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/REC/Service", rec.service),
+    (lambda h: h.endswith("sp-if.eeszt.gov.hu"), "/sp_recbcp/EReceptBcpService", rec.bcp),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/KAT/Public_v2", kat.v2),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/KAT/Public", kat.v1),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/EHR_v2", ehr.v2),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/BEU-EPU/Service", beu.service),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/EGYSE/SPService", gyse.sp),
+    (lambda h: h.endswith("eeszt.gov.hu"), "/EGYSE/Service", gyse.core),
 ]
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -62,6 +63,25 @@ namespace Connector.Tests
             mc.Close();
         }
 
+        /// <summary>
+        /// The rows a query gives on the program's dpshared connection.
+        /// </summary>
+        public static DataRow[] Rows(string sql)
+        {
+            myConn mc = new myConn("mc1");
+            DataRow[] rows = new getMyData(sql, mc.mc).dt.Select();
+            mc.Close();
+            return rows;
+        }
+
+        /// <summary>
+        /// A service stand-in's store, as it wrote it to stubs/services/.store.
+        /// </summary>
+        public static string Store(string name)
+        {
+            return File.ReadAllText(Path.Combine(RepoRoot, "stubs", "services", ".store", name + ".json"));
+        }
+
         public static string RepoRoot
         {
             get
@@ -82,6 +102,9 @@ namespace Connector.Tests
             lock (Replies) Replies.Clear();
             Thread t = lorrotro.commandDispatcher.dispatch(msg + "wTitle=" + Window + ";");
             if (t != null) t.Join();
+            // Some handlers' error and "none found" paths leave their connection open; a fresh pool
+            // keeps those from using up the pool of the tests that follow.
+            MySqlConnection.ClearAllPools();
             lock (Replies) return new List<KeyValuePair<long, string>>(Replies);
         }
     }

@@ -1,0 +1,7 @@
+-- Care events and documents: eekat rows to fill, a patient with documents (700, TAJ 222222220 in
+-- stubs/services/data/ehr.json) and one without (701) who still has a stale list row.
+REPLACE INTO dptemp.eekat (az, beutaloOsztaly) VALUES (700, NULL), (701, NULL), (702, 'régi');
+DELETE FROM dptemp.onvizsgalat WHERE kapcs BETWEEN 700 AND 799;
+REPLACE INTO dpshared.karton (az, nev, TAJ, AZ_TIP) VALUES (700, 'Minta Márta', '222222220', 1), (701, 'Minta Pál', '111111110', 1);
+DELETE FROM dpshared.eeEhr WHERE kapcs BETWEEN 700 AND 799;
+INSERT INTO dpshared.eeEhr (users_az, kapcs, id) VALUES (1, 701, 'EHR-regi');
