@@ -30,29 +30,38 @@ import ehr  # noqa: E402
 import beu  # noqa: E402
 import gyse  # noqa: E402
 
+
+def eeszt(host):
+    return host.endswith("eeszt.gov.hu")
+
+
+def nav_host(host):
+    return host.endswith("onlineszamla.nav.gov.hu")
+
+
 # (host test, path prefix, handler); the first match answers.
 ROUTES = [
-    (lambda h: h.endswith("eeszt.gov.hu"), "/STS_OTP", sts.otp),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/STS_MOTP", sts.motp),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/STS_x509", sts.x509),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/sp_sso_backend/SamlEESZTService", sts.sp_sso),
-    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v3/tokenExchange", nav.tokenExchange),
-    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v3/manageInvoice", nav.manageInvoice),
-    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v3/queryTransactionStatus", nav.queryTransactionStatus),
-    (lambda h: h.endswith("onlineszamla.nav.gov.hu"), "/invoiceService/v2/queryInvoiceCheck", nav.queryInvoiceCheck),
+    (eeszt, "/STS_OTP", sts.otp),
+    (eeszt, "/STS_MOTP", sts.motp),
+    (eeszt, "/STS_x509", sts.x509),
+    (eeszt, "/sp_sso_backend/SamlEESZTService", sts.sp_sso),
+    (nav_host, "/invoiceService/v3/tokenExchange", nav.tokenExchange),
+    (nav_host, "/invoiceService/v3/manageInvoice", nav.manageInvoice),
+    (nav_host, "/invoiceService/v3/queryTransactionStatus", nav.queryTransactionStatus),
+    (nav_host, "/invoiceService/v2/queryInvoiceCheck", nav.queryInvoiceCheck),
     (lambda h: h == "nordebex.hu", "/sms/sms.php", medio.token),
     (lambda h: h == "app.kvery.io", "/query/api/", medio.api),
     (lambda h: h == "rss.office.eeszt.gov.hu", "/", rss.feed),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/SZR/DokumentumService", szr.service),
+    (eeszt, "/SZR/DokumentumService", szr.service),
     (lambda h: h.endswith("antsz.hu"), "/AntszAuth/proxy", nnk.proxy),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/REC/Service", rec.service),
+    (eeszt, "/REC/Service", rec.service),
     (lambda h: h.endswith("sp-if.eeszt.gov.hu"), "/sp_recbcp/EReceptBcpService", rec.bcp),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/KAT/Public_v2", kat.v2),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/KAT/Public", kat.v1),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/EHR_v2", ehr.v2),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/BEU-EPU/Service", beu.service),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/EGYSE/SPService", gyse.sp),
-    (lambda h: h.endswith("eeszt.gov.hu"), "/EGYSE/Service", gyse.core),
+    (eeszt, "/KAT/Public_v2", kat.v2),
+    (eeszt, "/KAT/Public", kat.v1),
+    (eeszt, "/EHR_v2", ehr.v2),
+    (eeszt, "/BEU-EPU/Service", beu.service),
+    (eeszt, "/EGYSE/SPService", gyse.sp),
+    (eeszt, "/EGYSE/Service", gyse.core),
 ]
 
 
