@@ -326,7 +326,7 @@ namespace lorrotro
                 if (preliminaryCountersign_validTo == "") preliminaryCountersign_validTo = "NULL"; else try { preliminaryCountersign_validTo = "'" + MySqlHelper.EscapeString(preliminaryCountersign_validTo.Substring(0, 10)) + "'"; } catch (Exception x) { };
 
                 string custommade = "false";
-                if (eeszt.XMLHelper.getElementValue(el, "custommade", 1, "").ToLower() == "true")
+                if (eeszt.XMLHelper.getElementValue(el, "customMade", 1, "").ToLower() == "true")
                     custommade = "true";
 
                 string substitutable = "false";

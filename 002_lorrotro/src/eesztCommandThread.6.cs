@@ -201,6 +201,7 @@ namespace lorrotro
                
                 var tt = xml.OuterXml;
                 var bytes = Encoding.UTF8.GetBytes(tt);
+                Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
                 using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR.xml"))
                 {
                     sourceStream.Write(bytes, 0, bytes.Length);
@@ -274,7 +275,7 @@ namespace lorrotro
                     ua.ExecuteNonQuery();
                     ua = null;
 
-                    if (notify == "2")
+                    if (notify == "3")
                         throw new Exception(resp);
                 }
             

@@ -172,9 +172,8 @@ namespace lorrotro
 
                 _myCom = new MySqlCommand();
                 _myCom.Connection = _mc.mc;
-                // The command text is built here but never executed, so the token data does not
-                // reach invup from this point.
                 _myCom.CommandText = "UPDATE invup SET kapcs='" + row0["az"].ToString() + "', ido='" + ts.ToString("yyyy-MM-dd HH:mm:ss") + "', token='" + ExchangeToken + "', tokenFrom ='" + ExchangeToken_ValidFrom.ToString("yyyy-MM-dd HH:mm:ss") + "', tokenTo='" + ExchangeToken_ValidTo.ToString("yyyy-MM-dd HH:mm:ss") + "', tokenResponseText='" + MySqlHelper.EscapeString(req.ResponseText) + "' WHERE az='" + invup_az + "'";
+                _myCom.ExecuteNonQuery();
                 _myCom = null;
 
                 req = null;

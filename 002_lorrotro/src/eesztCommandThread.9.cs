@@ -54,9 +54,9 @@ namespace lorrotro
                 eeszt.XMLHelper.setInner(doc, "bekuldo_azon_tipus", lelet["bekuldo_azon_tipus"].ToString());
                 eeszt.XMLHelper.setInner(doc, "bekuldo_azon", lelet["bekuldo_azon"].ToString());
                 eeszt.XMLHelper.setInner(doc, "bekuldo_nev", lelet["bekuldo_nev"].ToString());
-                // When kuldo_labor_azon is empty, the four kuldo_labor_* fields are filled from
-                // the row. When it holds a value, all four are written as empty strings.
-                if (lelet["kuldo_labor_azon"].ToString() == "")
+                // When kuldo_labor_azon holds a value, the four kuldo_labor_* fields are filled
+                // from the row. When it is empty, all four are written as empty strings.
+                if (lelet["kuldo_labor_azon"].ToString() != "")
                 {
                     eeszt.XMLHelper.setInner(doc, "kuldo_labor_azon_tipus", lelet["kuldo_labor_azon_tipus"].ToString());
                     eeszt.XMLHelper.setInner(doc, "kuldo_labor_azon", lelet["kuldo_labor_azon"].ToString());
@@ -88,10 +88,9 @@ namespace lorrotro
                 eeszt.XMLHelper.setInner(doc, "beteg_nem_nev", lelet["beteg_nem_nev"].ToString());
                 eeszt.XMLHelper.setInner(doc, "taj_azon", lelet["taj_azon"].ToString());
                 eeszt.XMLHelper.setInner(doc, "beteg_taj", lelet["beteg_taj"].ToString());
-                // Entity-escapes the text first and then passes it through XMLHelper.esc, so name
-                // and address fields go through two escaping steps. Phone and email further down
-                // get only the Replace chain.
-                eeszt.XMLHelper.setInner(doc, "beteg_nev", eeszt.XMLHelper.esc(lelet["beteg_nev"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
+                // Name and address fields are entity-escaped by XMLHelper.esc. Phone and email
+                // further down get the same escaping through a Replace chain.
+                eeszt.XMLHelper.setInner(doc, "beteg_nev", eeszt.XMLHelper.esc(lelet["beteg_nev"].ToString()));
                 eeszt.XMLHelper.setInner(doc, "beteg_szuldat", ((DateTime)lelet["beteg_szuldat"]).ToLocalTime().ToString("yyyy.MM.dd"));
                 eeszt.XMLHelper.setInner(doc, "beteg_anonim_azon", lelet["beteg_anonim_azon"].ToString());
                 eeszt.XMLHelper.setInner(doc, "beteg_allampolg_azon", lelet["beteg_allampolg_azon"].ToString());
@@ -99,8 +98,8 @@ namespace lorrotro
                 eeszt.XMLHelper.setInner(doc, "beteg_orszag_azon", lelet["beteg_orszag_azon"].ToString());
                 eeszt.XMLHelper.setInner(doc, "beteg_orszag_nev", lelet["beteg_orszag_nev"].ToString());
                 eeszt.XMLHelper.setInner(doc, "beteg_cim_irsz", eeszt.XMLHelper.esc(lelet["beteg_cim_irsz"].ToString()));
-                eeszt.XMLHelper.setInner(doc, "beteg_cim_telepules", eeszt.XMLHelper.esc(lelet["beteg_cim_telepules"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
-                eeszt.XMLHelper.setInner(doc, "beteg_cim_utca_hsz", eeszt.XMLHelper.esc(lelet["beteg_cim_utca_hsz"].ToString().Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;")));
+                eeszt.XMLHelper.setInner(doc, "beteg_cim_telepules", eeszt.XMLHelper.esc(lelet["beteg_cim_telepules"].ToString()));
+                eeszt.XMLHelper.setInner(doc, "beteg_cim_utca_hsz", eeszt.XMLHelper.esc(lelet["beteg_cim_utca_hsz"].ToString()));
                 eeszt.XMLHelper.setInner(doc, "beteg_bno_azon", lelet["beteg_bno_azon"].ToString());
                 eeszt.XMLHelper.setInner(doc, "beteg_bno_nev", lelet["beteg_bno_nev"].ToString());
                 // Only the date and time parts are sent, formatted as "yyyy.MM.dd HH:mm", so
@@ -320,6 +319,7 @@ namespace lorrotro
 
                     // OpenWrite does not truncate the file. A shorter request overwrites only the
                     // start of the previous file and leaves old bytes after it.
+                    Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
                     using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_req.xml"))
                     {
                         f.Write(bytes, 0, bytes.Length);
@@ -513,6 +513,7 @@ namespace lorrotro
 
                     // Every status query writes to the same MIKRO_resp.xml file, and OpenWrite
                     // leaves leftover bytes from a longer earlier reply.
+                    Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
                     using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\MIKRO_resp.xml"))
                     {
                         f.Write(VerziostByteArray, 0, VerziostByteArray.Length);

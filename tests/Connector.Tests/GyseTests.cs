@@ -74,6 +74,7 @@ namespace Connector.Tests
             Assert.Equal("1", r["queried"].ToString());
             Assert.Equal("GYSE/több termék", r["productType_name"]);
             Assert.Equal("1 nap: 2X1", r["usageDescription"]);
+            Assert.Equal(true, r["custommade"]);
             var amounts = TestEnv.Rows("SELECT amount FROM eeGYSETTT WHERE kapcs=" + az + " ORDER BY productName").Select(p => p["amount"]);
             Assert.Equal(new object[] { "10", "2", "30" }, amounts);
         }

@@ -71,6 +71,7 @@ namespace Connector.Tests
             DataRow row = Invoice(1000);
             Assert.Equal("1 3", row["upload_status"] + " " + row["nav_ver"]);
             Assert.Contains("\"" + row["transactionId"] + "\"", TestEnv.Store("nav"));
+            Assert.True((DateTime)row["tokenTo"] > (DateTime)row["tokenFrom"]);
             Assert.Contains("<vatExemption><case>AAM</case><reason>Alanyi adómentes</reason></vatExemption>", row["szamlaXML"].ToString());
         }
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Threading;
 using eeszt;
 using MySql.Data.MySqlClient;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Connector.Tests
@@ -14,7 +15,8 @@ namespace Connector.Tests
         {
             TestEnv.Init();
             TestEnv.Sql("nnk.sql");
-            Directory.CreateDirectory(Path.Combine(TestEnv.DataHome, "Nordebex", "eesztErrorLog", "Debug"));
+            string debug = Path.Combine(TestEnv.DataHome, "Nordebex", "eesztErrorLog", "Debug");
+            if (Directory.Exists(debug)) Directory.Delete(debug, true);
         }
 
         static string Row(string table, int az, string column)
@@ -52,7 +54,7 @@ namespace Connector.Tests
         [Fact]
         public void RefusedReportIsMarkedAndNoTicketAnswersAnError()
         {
-            Assert.Equal("OK-", Reply(Szr + "903;", 701));
+            Assert.StartsWith("ER-", Reply(Szr + "903;", 701));
             Assert.Equal("3", Row("szreg", 903, "NNKNotify"));
             Assert.Contains("<hibaKod>101</hibaKod>", Row("szreg", 903, "resp"));
 
@@ -68,7 +70,9 @@ namespace Connector.Tests
             Assert.Equal("OK-vizsgalatAzon:" + azon, reply);
             Assert.Equal("1", Row("oszir_mikro_lelet", 911, "NNKNotify"));
             Assert.Contains("<sikeresMuvelet>true</sikeresMuvelet>", Row("oszir_mikro_lelet", 911, "status_resp"));
-            Assert.Contains("\"" + azon + "\"", TestEnv.Store("nnk_leletek"));
+            JToken sent = JObject.Parse(TestEnv.Store("nnk_leletek"))[azon];
+            Assert.Equal("Tóth-D'Arcy Anna", sent["beteg_nev"]);
+            Assert.Equal("1 L02 Küldő Labor KM911", sent["kuldo_labor_azon_tipus"] + " " + sent["kuldo_labor_azon"] + " " + sent["kuldo_labor_nev"] + " " + sent["kuldo_labor_minta_sorszam"]);
         }
 
         [Fact]

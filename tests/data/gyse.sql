@@ -1,6 +1,6 @@
 -- Assistive-device prescription rows (ids 600-): a male patient with a case, a one-product
 -- prescription (600), a three-product one (601), a several-product one without products (602)
--- and one whose id the service does not hold (603).
+-- and one whose id the service does not hold (603). The catalogue makes 601's first product custom-made.
 INSERT INTO dpconstdata.T_ORSZAG (ALPHA3, KOD, ALLAMPOLGARSAG, ORSZAG) SELECT 'HUN', 'HU', 'magyar', 'Magyarország'
 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM dpconstdata.T_ORSZAG WHERE ALPHA3 = 'HUN');
 REPLACE INTO dpshared.karton (az, nev, TAJ, EU, AZ_TIP, irsz, hely, utca, hsz, `szül`, neme, allamp, country)
@@ -17,3 +17,10 @@ VALUES (600, 600, 'Járókeret', 'ALT', '2026-03-02 10:00', '12345', 'M1710', 'T
 REPLACE INTO dpshared.elozoTTT (az, kapcs, OEP_NEV, OEP_TTT, OEP_KSZ, MENNY, lifespan)
 VALUES (600, 601, 'Sztómazsák', '11000001', 'db', 30, 0), (601, 601, 'Bőrvédő lap', '11000002', 'db', 10, 0),
   (602, 601, 'Sztómapaszta', '11000003', 'tubus', 2, 0);
+UPDATE dpshared.elozoTTT SET id = 11000001, id_kategtam = 1 WHERE az = 600;
+DELETE FROM dpconstdata.puphax_termek WHERE ID_TERMEK = 11000001;
+DELETE FROM dpconstdata.puphax_tamalap WHERE id_tamalap = 1;
+DELETE FROM dpconstdata.puphax_kategtam WHERE ID_KATEGTAM = 1;
+INSERT INTO dpconstdata.puphax_termek (ID_TERMEK, KISZNEV, egyedi) VALUES (11000001, 'Sztómazsák', 1);
+INSERT INTO dpconstdata.puphax_tamalap (id_tamalap, termek_id) VALUES (1, 11000001);
+INSERT INTO dpconstdata.puphax_kategtam (ID_KATEGTAM, tamalap_id) VALUES (1, 1);

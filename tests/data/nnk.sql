@@ -1,6 +1,6 @@
 -- NNK tests: practice 900 reports through EESZT SZR (useNNKCert 0), practice 1 straight to NNK.
 -- szreg 903 lacks the reporting doctor (NNK refuses it); oszir_mikro_lelet 912 and 913 are queued
--- for the NNK cycle (NNKNotify 4), 913 without its pathogen (NNK refuses it).
+-- for the NNK cycle (NNKNotify 4), 913 without its pathogen (NNK refuses it). 911 names its sending laboratory.
 REPLACE INTO dpshared.rendelo (az, useNNKCert, NNKCert, NNKCertPw) SELECT 900, 0, NNKCert, NNKCertPw FROM dpshared.rendelo WHERE az = 1;
 REPLACE INTO dpshared.szreg (az, r_az, eeintegrationId, kulsoAzonosito, jelentesTipusAzon, betegTaj, betegNev, betegSzuletesiDatum,
   betegsegBno, megbetegedesKezdete, apolasHelye, megbetegedesKimenetelDatum, bejelentoOrvosAzon, antigenGyorstesztDatum,
@@ -15,3 +15,5 @@ REPLACE INTO dpshared.oszir_mikro_lelet (az, r_az, NNKNotify, vizsgalo_labor_azo
 (913, 1, 4, 'L01', 'M913', NULL, '123456788', 'Minta Páciens', '2024-03-01', '2024-03-02', '1970-05-06', '2024-03-01 08:00', '2024-03-02 10:00'),
 (914, 1, 0, 'L01', 'M914', 'SARS2', '123456788', 'Minta Páciens', '2024-03-01', '2024-03-02', '1970-05-06', '2024-03-01 08:00', '2024-03-02 10:00'),
 (915, 1, 0, 'L01', 'M915', 'SARS2', '123456788', 'Minta Páciens', '2024-03-01', '2024-03-02', '1970-05-06', '2024-03-01 08:00', '2024-03-02 10:00');
+UPDATE dpshared.oszir_mikro_lelet SET beteg_nev = 'Tóth-D''Arcy Anna', kuldo_labor_azon_tipus = '1', kuldo_labor_azon = 'L02',
+  kuldo_labor_nev = 'Küldő Labor', kuldo_labor_minta_sorszam = 'KM911' WHERE az = 911;
