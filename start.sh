@@ -10,8 +10,6 @@ mode=${1:-run}
 
 export MONO_IOMAP=all
 export MONO_CONFIG="$root/stubs/user32/mono.config"
-# stubs/bin first: its xdg-open stands in for the PDF viewer the shell opens a file with.
-export PATH="$root/stubs/bin:$PATH"
 # The PDF font that the installer puts in the program-files folder: under Mono
 # GetFolderPath(ProgramFilesX86) is "", so the code loads "Nordebex\ARIALUNI.TTF" from the working
 # directory (File.Exists looks for that very name, reading maps it to Nordebex/ARIALUNI.TTF).
@@ -20,6 +18,12 @@ pdf_font() {
   cp /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf "$1/Nordebex/ARIALUNI.TTF"
   ln -sf Nordebex/ARIALUNI.TTF "$1/Nordebex\\ARIALUNI.TTF"
 }
+# The PDF viewer stand-in, put in the program's folder as the installer puts spv.exe.
+dotnet build stubs/spv/spv.csproj -nologo -v q
+for dir in 002_lorrotro stubs/host tests/Connector.Tests; do
+  mkdir -p "$dir/bin/Debug/net48"
+  cp stubs/spv/bin/Debug/net48/spv.exe "$dir/bin/Debug/net48/"
+done
 stubs/user32/build.sh
 scripts/db.sh
 stubs/services/start.sh

@@ -49,7 +49,9 @@ namespace Connector.Tests
             TestEnv.Init();
             TestEnv.Sql("pdf.sql");
             string pdf = Path.Combine(vars.inifiledir, "Nordebex", "felirasi_igazolas.pdf");
+            string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "spv.log");
             File.Delete(pdf);
+            File.Delete(log);
 
             string reply = Assert.Single(TestEnv.Run("func=prescPreview;az=1100;group=True;print=False;")).Value;
             Shows(Text(pdf), "Felírási igazolás", "Receptcsoport azonosító: RCS1100", "Naplószám: 00001100", "Dr. Teszt Orvos",
@@ -57,9 +59,14 @@ namespace Connector.Tests
                 "2. Vérnyomásmérő", "1 x Felkaros vérnyomásmérő", "Recept azonosító: REC1100A", "Recept azonosító: REC1101B", "1/1 oldal");
             // The group barcode, the two prescription barcodes and the page-count template.
             Assert.Equal(4, new PdfReader(pdf).GetPageN(1).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).Size);
-            // spv.exe is absent, so the PDF goes to Process.Start(path). Debian's Mono 6.8 never
-            // hands a document to xdg-open (mono/mono#17204, fixed in 6.12) and throws instead.
-            Assert.Equal("ER-Access denied", reply);
+            // The viewer beside the program shows it, and prints it when asked.
+            Assert.Equal("OK-", reply);
+            Assert.Equal("OK-", Assert.Single(TestEnv.Run("func=prescPreview;az=1100;group=True;print=True;")).Value);
+            string passed = vars.inifiledir + "\\Nordebex\\felirasi_igazolas.pdf";
+            // The viewer runs on after it is started; its log line comes when it has read the file.
+            for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal(new[] { "show " + passed, "print " + passed }, File.ReadAllLines(log));
         }
 
         [Fact]
