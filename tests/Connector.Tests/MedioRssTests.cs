@@ -22,6 +22,8 @@ namespace Connector.Tests
         {
             TestEnv.Init();
             TestEnv.Sql("medio.sql");
+            const string sql = "SELECT * FROM elojegy WHERE az BETWEEN 1200 AND 1202 ORDER BY az";
+            Func<bool> queued = () => TestEnv.Rows(sql).Any(r => r["mediobcpcommand"].ToString() == "1");
             if (!cycleStarted)
             {
                 string saved = File.ReadAllText(TestEnv.IniPath);
@@ -30,6 +32,8 @@ namespace Connector.Tests
                     new IniFile(TestEnv.IniPath).Write("uploader", "true", "mymedio");
                     lorrotro.Program.startup();
                     cycleStarted = true;
+                    // The settings stay until the bookings are handled: the cycle reads them when it connects.
+                    for (int i = 0; i < 120 && queued(); i++) Thread.Sleep(500);
                 }
                 finally
                 {
@@ -37,8 +41,7 @@ namespace Connector.Tests
                     vars.setvars();
                 }
             }
-            const string sql = "SELECT * FROM elojegy WHERE az BETWEEN 1200 AND 1202 ORDER BY az";
-            for (int i = 0; i < 120 && TestEnv.Rows(sql).Any(r => r["mediobcpcommand"].ToString() == "1"); i++) Thread.Sleep(500);
+            for (int i = 0; i < 120 && queued(); i++) Thread.Sleep(500);
             return TestEnv.Rows(sql);
         }
 

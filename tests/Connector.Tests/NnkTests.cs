@@ -85,14 +85,15 @@ namespace Connector.Tests
             {
                 new IniFile(TestEnv.IniPath).Write("NNKUpload", "true", "NNK");
                 lorrotro.Program.startup();
+                // The settings stay until the rows are sent: the cycle reads them when it connects.
+                for (int i = 0; i < 60 && (Row("oszir_mikro_lelet", 912, "NNKNotify") == "4" || Row("oszir_mikro_lelet", 913, "NNKNotify") == "4"); i++)
+                    Thread.Sleep(500);
             }
             finally
             {
                 File.WriteAllText(TestEnv.IniPath, saved);
                 vars.setvars();
             }
-            for (int i = 0; i < 60 && (Row("oszir_mikro_lelet", 912, "NNKNotify") == "4" || Row("oszir_mikro_lelet", 913, "NNKNotify") == "4"); i++)
-                Thread.Sleep(500);
 
             Assert.Equal("1", Row("oszir_mikro_lelet", 912, "NNKNotify"));
             Assert.Contains(Row("oszir_mikro_lelet", 912, "vizsgalat_azon"), Row("oszir_mikro_lelet", 912, "status_resp"));
