@@ -26,6 +26,8 @@ for dir in 002_lorrotro stubs/host tests/Connector.Tests; do
 done
 stubs/user32/build.sh
 scripts/db.sh
+# The services' stand-in keeps its stores across starts; the tests begin from empty ones.
+if [ "$mode" = test ]; then rm -rf stubs/services/.store; fi
 stubs/services/start.sh
 
 if [ "$mode" = test ]; then

@@ -22,10 +22,9 @@ MSG = "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1"
 HDR = "http://eeszt.gov.hu/ns/common/ws/messageHeaderTypes/v1"
 DOC = "http://eeszt.gov.hu/ns/epu/ws/eBeutalo/v1"
 
-store = soap.Store("beu")
 with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "data", "beu.json"), encoding="utf-8") as f:
     seed = json.load(f)
-store.data = {"nextId": seed["nextId"], "referrals": {r["id"]: r for r in seed["referrals"]}}
+store = soap.Store("beu", {"nextId": seed["nextId"], "referrals": {r["id"]: r for r in seed["referrals"]}})
 store.save()
 
 

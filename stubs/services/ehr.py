@@ -15,9 +15,8 @@ FIELDS = ["id", "version", "documentId", "documentType", "firstName", "lastName"
           "mimeType", "caseType", "hospitalCode", "hospitalDescr", "caseId", "admTs", "dischTs", "deptCode", "deptDescr",
           "diagnose", "WHO"]
 
-store = soap.Store("ehr")
 with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "data", "ehr.json"), encoding="utf-8") as f:
-    store.data = {d["id"]: d for d in json.load(f)["documents"]}
+    store = soap.Store("ehr", {d["id"]: d for d in json.load(f)["documents"]})
 store.save()
 
 

@@ -22,8 +22,7 @@ P = {"p": "http://egyse.eeszt.okfo.hu/payload/prescription/V1", "c": "http://egy
 INITIATOR = ["userId", "userName", "organizationId", "organizationName", "organizationUnitId", "organizationUnitName"]
 VALID_DAYS = 90
 
-store = soap.Store("gyse")
-store.data = {"last": 0, "prescriptions": {}}
+store = soap.Store("gyse", {"last": 0, "prescriptions": {}})
 
 
 def issue():

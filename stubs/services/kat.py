@@ -16,9 +16,8 @@ FIELDS = ["ellatasVege", "beutaloOsztaly", "beutaloOrvos", "eBeutaloId", "iranyd
           "paciensEletkora", "paciensTovabbiSorsa", "mentesFelvetelHelye", "torzsszam", "apolastIndokloFodiagnozis",
           "ambulansNaploszam"]
 
-store = soap.Store("kat")
 with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "data", "kat.json"), encoding="utf-8") as f:
-    store.data = {e["id"]: e for e in json.load(f)["events"]}
+    store = soap.Store("kat", {e["id"]: e for e in json.load(f)["events"]})
 store.save()
 
 

@@ -9,8 +9,7 @@ from datetime import datetime, timedelta
 
 import soap
 
-store = soap.Store("medio")
-store.data.update({"tokens": {}, "calendars": {}, "reservations": {}, "health": {"checks": 0}})
+store = soap.Store("medio", {"tokens": {}, "calendars": {}, "reservations": {}, "health": {"checks": 0}})
 TOKEN_LIFE = timedelta(hours=1)
 CT = "application/json; charset=utf-8"
 HHMM = re.compile(r"^([01]\d|2[0-3]):[0-5]\d$")

@@ -33,8 +33,7 @@ with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "data", "nav.
 
 # tokens: token -> login, validity, used; transactions: id -> the upload and its invoices' progress;
 # invoices: tax number -> invoice number -> transaction id (the invoices NAV knows).
-store = soap.Store("nav")
-store.data = {"tokens": {}, "transactions": {}, "invoices": {}}
+store = soap.Store("nav", {"tokens": {}, "transactions": {}, "invoices": {}})
 
 
 class NavError(Exception):

@@ -48,8 +48,7 @@ LIST = ["id", "csoportId", "receptId", "ismetlodoVeny", "receptStatusz", "venyir
         "hatoanyagNev", "kozgyogyIgazolvanySzama", "kozgyogyIgazolvanyErvenyessege",
         "szakorvosiJavaslatotKiallitoOrvosId", "szakorvosiJavaslatKiallitasiDatuma"]
 
-store = soap.Store("rec")
-store.data = {"last": 0, "receptek": {}}
+store = soap.Store("rec", {"last": 0, "receptek": {}})
 
 
 def issue():

@@ -63,16 +63,22 @@ def new_id():
 
 
 class Store:
-    """A service's records, kept in memory and written to .store/<name>.json after each change."""
+    """A service's records, written to .store/<name>.json after each change and read back when the
+    server starts, so they outlive a restart; a new store begins with `initial`."""
 
-    def __init__(self, name):
+    def __init__(self, name, initial=None):
         self.name = name
         self.lock = threading.Lock()
-        self.data = {}
+        path = os.path.join(STORE_DIR, name + ".json")
+        if os.path.exists(path):
+            with open(path, encoding="utf-8") as f:
+                self.data = json.load(f)
+        else:
+            self.data = initial if initial is not None else {}
 
     def save(self):
         os.makedirs(STORE_DIR, exist_ok=True)
-        with open(os.path.join(STORE_DIR, self.name + ".json"), "w") as f:
+        with open(os.path.join(STORE_DIR, self.name + ".json"), "w", encoding="utf-8") as f:
             json.dump(self.data, f, indent=1, ensure_ascii=False, default=str)
 
 
