@@ -67,18 +67,17 @@ class Store:
     server starts, so they outlive a restart; a new store begins with `initial`."""
 
     def __init__(self, name, initial=None):
-        self.name = name
+        self.path = os.path.join(STORE_DIR, name + ".json")
         self.lock = threading.Lock()
-        path = os.path.join(STORE_DIR, name + ".json")
-        if os.path.exists(path):
-            with open(path, encoding="utf-8") as f:
+        if os.path.exists(self.path):
+            with open(self.path, encoding="utf-8") as f:
                 self.data = json.load(f)
         else:
             self.data = initial if initial is not None else {}
 
     def save(self):
         os.makedirs(STORE_DIR, exist_ok=True)
-        with open(os.path.join(STORE_DIR, self.name + ".json"), "w", encoding="utf-8") as f:
+        with open(self.path, "w", encoding="utf-8") as f:
             json.dump(self.data, f, indent=1, ensure_ascii=False, default=str)
 
 

@@ -23,25 +23,26 @@ namespace Connector.Tests
             TestEnv.Init();
             TestEnv.Sql("medio.sql");
             const string sql = "SELECT * FROM elojegy WHERE az BETWEEN 1200 AND 1202 ORDER BY az";
-            Func<bool> queued = () => TestEnv.Rows(sql).Any(r => r["mediobcpcommand"].ToString() == "1");
-            if (!cycleStarted)
+            // The settings stay until the bookings are handled: the cycle reads them when it connects.
+            string saved = cycleStarted ? null : File.ReadAllText(TestEnv.IniPath);
+            try
             {
-                string saved = File.ReadAllText(TestEnv.IniPath);
-                try
+                if (saved != null)
                 {
                     new IniFile(TestEnv.IniPath).Write("uploader", "true", "mymedio");
                     lorrotro.Program.startup();
                     cycleStarted = true;
-                    // The settings stay until the bookings are handled: the cycle reads them when it connects.
-                    for (int i = 0; i < 120 && queued(); i++) Thread.Sleep(500);
                 }
-                finally
+                for (int i = 0; i < 120 && TestEnv.Rows(sql).Any(r => r["mediobcpcommand"].ToString() == "1"); i++) Thread.Sleep(500);
+            }
+            finally
+            {
+                if (saved != null)
                 {
                     File.WriteAllText(TestEnv.IniPath, saved);
                     vars.setvars();
                 }
             }
-            for (int i = 0; i < 120 && queued(); i++) Thread.Sleep(500);
             return TestEnv.Rows(sql);
         }
 

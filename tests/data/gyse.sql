@@ -14,10 +14,9 @@ VALUES (600, 600, 'Járókeret', 'ALT', '2026-03-02 10:00', '12345', 'M1710', 'T
   'Gyakoriság szerint', '', '2', '1', '1', 'nap', 0, 1, NULL),
   (602, 600, 'Sztómaellátás', 'ALT', '2026-03-02 10:00', '12345', 'K6380', 'Sztóma', 0, '7', 'gyse', 1, '', '', '', '', '', '', 0, 1, NULL),
   (603, 600, 'Járókeret', 'ALT', '2026-03-02 10:00', '12345', 'M1710', 'Térdízületi kopás', 10046001, '6', 'db', 1, '', '', '', '', '', '', 0, 1, '279999999999');
-REPLACE INTO dpshared.elozoTTT (az, kapcs, OEP_NEV, OEP_TTT, OEP_KSZ, MENNY, lifespan)
-VALUES (600, 601, 'Sztómazsák', '11000001', 'db', 30, 0), (601, 601, 'Bőrvédő lap', '11000002', 'db', 10, 0),
-  (602, 601, 'Sztómapaszta', '11000003', 'tubus', 2, 0);
-UPDATE dpshared.elozoTTT SET id = 11000001, id_kategtam = 1 WHERE az = 600;
+REPLACE INTO dpshared.elozoTTT (az, kapcs, OEP_NEV, OEP_TTT, OEP_KSZ, MENNY, lifespan, id, id_kategtam)
+VALUES (600, 601, 'Sztómazsák', '11000001', 'db', 30, 0, 11000001, 1), (601, 601, 'Bőrvédő lap', '11000002', 'db', 10, 0, NULL, NULL),
+  (602, 601, 'Sztómapaszta', '11000003', 'tubus', 2, 0, NULL, NULL);
 DELETE FROM dpconstdata.puphax_termek WHERE ID_TERMEK = 11000001;
 DELETE FROM dpconstdata.puphax_tamalap WHERE id_tamalap = 1;
 DELETE FROM dpconstdata.puphax_kategtam WHERE ID_KATEGTAM = 1;
