@@ -11,8 +11,8 @@ namespace eeszt
     class EncryptHelper
     {
         /// <summary>
-        /// Created once and then reused for the life of the process, so every message encrypted by
-        /// this class shares the same symmetric key until the process restarts.
+        /// Created anew for each message that EncryptMessage encrypts and reused within that
+        /// message only.
         /// </summary>
         static SymmetricAlgorithm _sessionKey;
 		static string _sessionKeyAlgorithm = EncryptedXml.XmlEncAES128Url;
@@ -54,6 +54,7 @@ namespace eeszt
             string EK_ID = "EK-" + Guid.NewGuid().ToString().Replace("-", "");
             string ED_ID = "ED-" + Guid.NewGuid().ToString().Replace("-", "");
             SessionKeyAlgorithm = EncryptedXml.XmlEncAES128Url;
+            _sessionKey = null;
             TransportKey = (RSA)oamcert.PublicKey.Key;
             EncryptedData encryptedData = new EncryptedData
             {

@@ -49,9 +49,8 @@ namespace eeszt
                 oHrw.Timeout = timeout;
 
 
-                // The check is against a single space, so the default empty usr still sends a
-                // Basic header built from ":".
-                if (usr != " ")
+                // The default empty usr sends no Basic header.
+                if (usr != "")
                 {
 
                     // Credentials are encoded as ISO-8859-1, so characters outside that set are

@@ -231,8 +231,8 @@ namespace eeszt
         {
             if (str.Length < length)
             {
-                // Each pass adds one copy of character. A multi-character filler can overshoot,
-                // and the Substring below trims the excess.
+                // Each pass adds one copy of character. A multi-character filler can overshoot;
+                // the excess is trimmed from the filler's side.
                 while (str.Length < length)
                 {
                     if(before)
@@ -240,6 +240,7 @@ namespace eeszt
                     else
                     str = str + character;
                 }
+                if (before) str = str.Substring(str.Length - length);
             }
 
             // A longer str is cut to its first length characters; a negative length throws.

@@ -93,7 +93,7 @@ namespace eeszt
                 {
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(req.InnerXml);
                     Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug");
-                    using (FileStream fs = File.OpenWrite(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug\\req_" + func + ".xml"))
+                    using (FileStream fs = File.Create(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug\\req_" + func + ".xml"))
                     {
                         fs.Write(data, 0, data.Length);
                         fs.Close();
@@ -106,7 +106,7 @@ namespace eeszt
                 if (vars.detailedLog)
                 {
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(resp.InnerXml);
-                    using (FileStream fs = File.OpenWrite(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug\\resp_" + func + ".xml"))
+                    using (FileStream fs = File.Create(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug\\resp_" + func + ".xml"))
                     {
                         fs.Write(data, 0, data.Length);
                         fs.Close();
@@ -126,9 +126,8 @@ namespace eeszt
                     if (res_param[i].prefix != "") Key += ":";
                     Key += res_param[i].Key;
                     string errText = "";
-                    // Answer lookups always take the first match; the stored Number is not used
-                    // here.
-                    if (!getElementValue(resp, Key, 1, ref errText))
+                    // The stored Number picks the match, one-based.
+                    if (!getElementValue(resp, Key, res_param[i].Number, ref errText))
                     {
                         string error = "--Hiba: A megadott tag ('" + Key + "') nem található webszervíz válaszában.";
                         throw new Exception(error);
@@ -195,8 +194,7 @@ namespace eeszt
             if (nodename != "" && nodename != null)
             {
                 xnl = xel.GetElementsByTagName(nodename);
-                // nodenumber is one-based here, while in the path walk below it is used as a
-                // zero-based index.
+                // nodenumber is one-based, here and in the path walk below.
                 xel = (XmlElement)xnl.Item(nodenumber - 1);
             }
 
@@ -204,7 +202,7 @@ namespace eeszt
             {
                 xnl = xel.GetElementsByTagName(l[i]);
                 int num = 0;
-                if (l[i] == nodename) num = nodenumber;
+                if (l[i] == nodename) num = nodenumber - 1;
                 xel = (XmlElement)xnl.Item(num);
             }
             xnl = xel.GetElementsByTagName(l[l.Count - 1]);
@@ -227,7 +225,7 @@ namespace eeszt
                 XmlElement xeln = xe.CreateElement(nameSpace, name, xel.NamespaceURI);
                 xeln.Prefix = nameSpace;
                 xel.AppendChild(xeln);
-                xnl = xel.GetElementsByTagName(nameSpace + ":" + name);
+                xnl = xel.GetElementsByTagName(xeln.Name);
                 xel = (XmlElement)xnl.Item(0);
             }
             if (empty)
@@ -359,9 +357,7 @@ namespace eeszt
                 if (vars.detailedLog)
                 {
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(req.OuterXml);
-                    // OpenWrite does not truncate, so a shorter document leaves the old file's
-                    // trailing bytes in place.
-                    using (FileStream fs = File.OpenWrite(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\_invoicedata.xml"))
+                    using (FileStream fs = File.Create(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\_invoicedata.xml"))
                     {
                         fs.Write(data, 0, data.Length);
                         fs.Close();

@@ -206,7 +206,8 @@ namespace eeszt
                 var ns = att.NamespaceURI == originalNamespace ? targetNamespace : att.NamespaceURI;
 
                 XmlAttribute newAtt = doc.CreateAttribute(att.LocalName, ns);
-                newAtt.Value = att.Value;
+                // A declaration of the original namespace declares the target one instead.
+                newAtt.Value = att.NamespaceURI == "http://www.w3.org/2000/xmlns/" && att.Value == originalNamespace ? targetNamespace : att.Value;
 
                 localFragment.Attributes.Append(newAtt);
             }
@@ -364,7 +365,7 @@ namespace eeszt
                     data = (XmlElement)nodeList.Item(0);
                 }
 
-                nodeList = data.GetElementsByTagName(tagList[tagList.Count - 1]);  // kell tudni hány darab megajánlat van !
+                if (tagList.Count > 1) nodeList = data.GetElementsByTagName(tagList[tagList.Count - 1]);  // kell tudni hány darab megajánlat van !
 
                 if (nodeList.Count != 0) data = (XmlElement)nodeList.Item(0); else
                 {

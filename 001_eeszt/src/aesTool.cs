@@ -29,8 +29,7 @@ namespace eeszt
                 aesAlg.Key = Key;
                 aesAlg.IV = IV;
 
-                ICryptoTransform encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV);
-
+                using (ICryptoTransform encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV))
                 using (MemoryStream msEncrypt = new MemoryStream())
                 {
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
@@ -54,8 +53,8 @@ namespace eeszt
         }
 
         /// <summary>
-        /// Decrypts with ECB mode and PKCS7 padding, so the IV argument is checked for emptiness
-        /// but has no effect on the result.
+        /// Decrypts with the provider's default mode and PKCS7 padding and the given Key and IV, as
+        /// EncryptStringToBytes_Aes encrypts.
         /// </summary>
         public static string DecryptStringFromBytes_Aes(byte[] cipherText, byte[] Key, byte[] IV)
         {
@@ -77,17 +76,14 @@ namespace eeszt
             using (AesCryptoServiceProvider aesAlg = new AesCryptoServiceProvider())
             {
                 aesAlg.Key = Key;
-                // This mode differs from the one EncryptStringToBytes_Aes uses, so bytes produced
-                // there do not round-trip through this method.
-                aesAlg.Mode = CipherMode.ECB;
                 aesAlg.Padding = PaddingMode.PKCS7;
-                // Setting KeySize after Key replaces the key with a freshly generated one, which
-                // is why CreateDecryptor is given Key explicitly.
+                // Setting KeySize and BlockSize after Key replaces the key and the IV with freshly
+                // generated ones, which is why CreateDecryptor is given Key and IV explicitly.
                 aesAlg.KeySize = 128;
                 aesAlg.BlockSize = 128;
 
                 // Create a decrytor to perform the stream transform.
-                ICryptoTransform decryptor = aesAlg.CreateDecryptor(Key, aesAlg.IV);
+                using (ICryptoTransform decryptor = aesAlg.CreateDecryptor(Key, IV))
 
                 // Create the streams used for decryption.
                 using (MemoryStream msDecrypt = new MemoryStream(cipherText))

@@ -25,7 +25,7 @@ namespace eeszt
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(stringData);
                 // Every call overwrites the same debug file; its folder is created first.
                 Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug");
-                using (FileStream fs = File.OpenWrite(vars.inifiledir+"\\Nordebex\\NAVErrorLog\\Debug\\__getToken_REQ.xml"))
+                using (FileStream fs = File.Create(vars.inifiledir+"\\Nordebex\\NAVErrorLog\\Debug\\__getToken_REQ.xml"))
                 {
                     fs.Write(data, 0, data.Length);
                     fs.Close();

@@ -18,7 +18,7 @@ namespace eeszt
     
     public class doRequest
     {
-        static int _timeout; 
+        [ThreadStatic] static int _timeout; 
         public static XmlDocument getResponse(eesztRequest req, string stsUri, X509Certificate2 sslAuthCert, XmlDocument soapRequest, string func, int timeout)
         {
             string rawTemp;
@@ -275,11 +275,11 @@ namespace eeszt
                     if (contentTypeHeader != null && contentTypeHeader.StartsWith("application/"))
                     {
                         // Keresd meg az eredeti streamben, melyik byte sorozat jön ez után:
-                        byte[] contentBytes = Encoding.UTF8.GetBytes(content);
+                        byte[] contentBytes = Encoding.UTF8.GetBytes(headers);
                         // The body was decoded as UTF-8 for header parsing, which can alter binary
                         // bytes, so the attachment is copied from the raw byte array. The part's
-                        // re-encoded text only serves to find its position there, and a part not
-                        // found that way is skipped.
+                        // re-encoded headers (plain text) only serve to find its position there,
+                        // and a part not found that way is skipped.
                         int fullIndex = IndexOfSequence(fullBody, contentBytes);
                         if (fullIndex < 0)
                         {

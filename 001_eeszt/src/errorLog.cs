@@ -7,6 +7,8 @@ namespace eeszt
 {
     public static class errorLog
     {
+        // Two writers that pass the flag check at the same moment append one after the other.
+        static readonly object appendLock = new object();
 
         public static void writeError(string errorPlace, string error)
         {
@@ -50,6 +52,7 @@ namespace eeszt
                 tmpDir = @vars.inifiledir + @"\Nordebex\eesztErrorLog\";
                 // The yyyyMMdd prefix gives one file per local calendar day; appending creates the
                 // file if it does not exist.
+                lock (appendLock)
                 using (var sw = File.AppendText(tmpDir + act_date_time.ToString("yyyyMMdd") + "eesztErrorLog.txt"))
                 {
                     string logLine = "";
@@ -63,7 +66,7 @@ namespace eeszt
                 globals.errorFileWriting = false;
             }
             catch (Exception exi)
-            { }
+            { globals.errorFileWriting = false; }
         }
 
         public static void writeDebugFile(string fileName, string content)
@@ -100,6 +103,7 @@ namespace eeszt
                 if (!Directory.Exists(tmpDir))
                     Directory.CreateDirectory(tmpDir);
                 tmpDir = @vars.inifiledir + @"\Nordebex\NAVErrorLog\";
+                lock (appendLock)
                 using (var sw = File.AppendText(tmpDir + act_date_time.ToString("yyyyMMdd") + "NAVErrorLog.txt"))
                 {
                     string logLine = errorPlace + ": " + act_date_time.ToString("yyyy-MM-dd HH:mm:ss.fffZ;  ") + error;
@@ -109,7 +113,7 @@ namespace eeszt
                 globals.errorFileWriting = false;
             }
             catch (Exception exi)
-            { }
+            { globals.errorFileWriting = false; }
         }
         public static void writeErrorMedio(string errorPlace, string error)
         {
@@ -135,6 +139,7 @@ namespace eeszt
                     Directory.CreateDirectory(tmpDir);
 
                 tmpDir = @vars.inifiledir + @"\Nordebex\MedioErrorLog\";
+                lock (appendLock)
                 using (var sw = File.AppendText(tmpDir + act_date_time.ToString("yyyyMMdd") + "MedioErrorLog.txt"))
                 {
                     string logLine = errorPlace + ": " + act_date_time.ToString("yyyy-MM-dd HH:mm:ss.fffZ;  ") + error;
@@ -144,7 +149,7 @@ namespace eeszt
                 globals.errorFileWriting = false;
             }
             catch (Exception exi)
-            { }
+            { globals.errorFileWriting = false; }
         }
 
 
@@ -155,9 +160,10 @@ namespace eeszt
         /// </summary>
         public static void commdebug(string kapcs, string esetkapcs, string tablename, string tipname, string details)
         {
+            myConn mConn = null;
             try
             {
-                myConn mConn = new myConn("mc4", true);
+                mConn = new myConn("mc4", true);
                 if (!mConn.active)
                 {
                     // If the connection is not active, the reason goes to the eeszt error file and
@@ -184,7 +190,7 @@ namespace eeszt
                 mConn = null;
             }
             catch (Exception exc)
-            { }
+            { if (mConn != null && mConn.mc != null) mConn.Close(); }
         }
     }
 }

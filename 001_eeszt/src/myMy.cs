@@ -13,16 +13,16 @@ namespace eeszt
         /// </summary>
         public static string getValue(string keyField, string keyValue, string valueField, string connection, string table)
         {
+            myConn c = new myConn(connection, true);
             try
             {
-                myConn c = new myConn(connection, true);
                 // Only keyValue is sent as a parameter; the field and table names are concatenated
                 // into the SQL, and a null keyValue is matched as "".
                 getMyData gmd = new getMyData("SELECT " + valueField + " FROM "+table+" WHERE " + keyField + " = @keyValue", c.mc, new MySqlParameter("@keyValue", keyValue ?? ""));
                 if (gmd.dt.Rows.Count == 0)
                 {
-                    // The connection is closed on both the empty and found paths, but not when an
-                    // exception is thrown.
+                    // The connection is closed on the empty and found paths, and by the catch when
+                    // the query throws.
                     c.Close();
                     return "_";
                 }
@@ -36,6 +36,7 @@ namespace eeszt
             }
             catch (Exception ex)
             {
+                c.Close();
                 throw ex;
             }
 
@@ -52,11 +53,10 @@ namespace eeszt
             String fldname = str;
             fldname = fldname.Replace("#", "");
             fldname = fldname.Replace("-", "_");
-            // Replace removes every copy of the rejected character, and the index still advances,
-            // so the character after it is not checked. For example "a..b" becomes "ab" only
-            // because each Replace strips all dots.
+            // Replace removes every copy of the rejected character; the index steps back so the
+            // character that moved into its place is checked too.
             for (int i = 0; i < fldname.Length; i++)
-                if (!(pattern.Contains(fldname.Substring(i, 1)))) fldname = fldname.Replace(fldname.Substring(i, 1), "");
+                if (!(pattern.Contains(fldname.Substring(i, 1)))) { fldname = fldname.Replace(fldname.Substring(i, 1), ""); i--; }
             return fldname;
         }
         /// <summary>

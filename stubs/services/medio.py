@@ -35,13 +35,9 @@ def token(req):
 
 
 def bearer(req):
-    """The Bearer token among the Authorization values (the connector also sends a Basic one)."""
-    for value in req.headers.get_all("Authorization") or []:
-        for part in value.split(","):
-            part = part.strip()
-            if part.startswith("Bearer "):
-                return part[7:].strip()
-    return ""
+    """The token of the request's one Authorization credential, which must be a Bearer one."""
+    values = [p.strip() for v in req.headers.get_all("Authorization") or [] for p in v.split(",")]
+    return values[0][7:].strip() if len(values) == 1 and values[0].startswith("Bearer ") else ""
 
 
 def authorized(req):
