@@ -40,7 +40,7 @@ namespace lorrotro
             string javpecset = "";
             Int32 hany = 1;
             getMyData q0;
-            myConn Conn0;
+            myConn Conn0 = null;
             eesztRequest req;
             string integrId = "";
             try
@@ -529,9 +529,10 @@ namespace lorrotro
             catch (Exception e)
             {
                 // The connection is reopened here because the failure may have happened before it
-                // was usable or after it was closed.
+                // was usable or after it was closed; one still open is closed first.
                 sendError(event_type, e.Message, org, org, pecset);
                 errorLog.writeError(event_type, e.Message, e);
+                if (Conn0 != null && Conn0.mc != null) Conn0.Close();
                 Conn0 = new myConn("mc1");
                 if (!Conn0.active)
                 {

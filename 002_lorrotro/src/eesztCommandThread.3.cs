@@ -52,6 +52,7 @@ namespace lorrotro
                 // pairs. The return skips the request and the local UPDATE below, so that path
                 // must record its own result.
                 if (eeID.Substring(0, 2) == "27") {
+                    mcek.Close();
                     GYSE_prescriptionDelete(msg + "id=" + eeID + ";eedeletereason=" + indok + ";");
                     return;
                 }
@@ -260,6 +261,7 @@ namespace lorrotro
             {
 
                 errorLog.writeError(comm, e.Message, e);
+                if (mcek != null && mcek.mc != null) mcek.Close();
                 // Outside backup mode (bcpMode other than "1") every failure counts as permanent.
                 // In backup mode only messages that isNonRetryablePrescriptionDeleteError
                 // recognises are permanent.
@@ -330,6 +332,7 @@ namespace lorrotro
         public static void REC_searchPrescriptionByPatient(String msg)
         {
             string comm = "REC_searchPrescriptionByPatient";
+            myConn mc1 = null, mcek = null;
             try
             {
                 string samlId = getStringParam(msg, "samlId");
@@ -359,7 +362,7 @@ namespace lorrotro
                 string users_az = getStringParam(msg, "users_az");
                 string r_az = getStringParam(msg, "r_az");
 
-                myConn mc1 = new myConn("mc1");
+                mc1 = new myConn("mc1");
                 if (!mc1.active)
                 {
                     errorLog.writeError(comm, mc1.errorString);
@@ -455,7 +458,7 @@ namespace lorrotro
                     throw new ArgumentException(er.errorMessage);
                 }
 
-                myConn mcek = new myConn("mc4");
+                mcek = new myConn("mc4");
                 if (!mcek.active)
                 {
                     errorLog.writeError(comm, mcek.errorString);
@@ -558,6 +561,11 @@ namespace lorrotro
                 // wTitle is read again because the one inside the try is out of scope here.
                 string wTitle = getStringParam(msg, "wTitle");
                 cdHandler.sendCdMessage(wTitle, 203, "ER" + "-" + e.Message);
+            }
+            finally
+            {
+                if (mc1 != null && mc1.mc != null) mc1.Close();
+                if (mcek != null && mcek.mc != null) mcek.Close();
             }
         }
 

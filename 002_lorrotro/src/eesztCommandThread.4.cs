@@ -21,6 +21,7 @@ namespace lorrotro
         public static void REC_getPrescriptionDetailExt(string msg)
         {
             string myPath = "REC_getPresciptionDetailExt";
+            myConn MyConn = null, MyConn4 = null;
             try
             {
                 string samlId = getStringParam(msg, "samlId");
@@ -40,7 +41,7 @@ namespace lorrotro
                 string users_az = getStringParam(msg, "users_az");
                 string r_az = getStringParam(msg, "r_az");
 
-                myConn MyConn = new myConn("mc1", true, "");
+                MyConn = new myConn("mc1", true, "");
                 if (!MyConn.active)
                 {
                     errorLog.writeError(myPath, MyConn.errorString);
@@ -194,7 +195,7 @@ namespace lorrotro
 
 				// The update runs on a separate connection, mc4. A failure to open it is only
 				// logged and returns without replying to the window.
-				myConn MyConn4 = new myConn("mc4", true, "");
+				MyConn4 = new myConn("mc4", true, "");
 				if (!MyConn4.active)
 				{
 					errorLog.writeError(myPath, MyConn4.errorString);
@@ -215,7 +216,7 @@ namespace lorrotro
 
 
 
-				// This closes the mc1 connection, not MyConn4.
+				// This closes the mc1 connection; MyConn4 is closed below, as on every path.
 				MyConn.Close();
                 MyConn = null;
                 cmpres = null;
@@ -231,6 +232,11 @@ namespace lorrotro
                 // is out of scope.
                 string wTitle = getStringParam(msg, "wTitle");
                 cdHandler.sendCdMessage(wTitle, 205, "ER-" + exc.Message);  // 205 gyógyszerDetails
+            }
+            finally
+            {
+                if (MyConn != null && MyConn.mc != null) MyConn.Close();
+                if (MyConn4 != null && MyConn4.mc != null) MyConn4.Close();
             }
         }
 

@@ -27,12 +27,13 @@ namespace lorrotro
             string endDate = getStringParam(msg, "endDate");
             string kapcs = getStringParam(msg, "kapcs");
             string active = getStringParam(msg, "active");
+            myConn Sqlcn = null;
 
             try
             {
                 // If the connection fails, only the log records it and the window gets no 222
                 // message.
-                myConn Sqlcn = new myConn("mc1", true, "");
+                Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
                     eeszt.errorLog.writeError(functionName, Sqlcn.errorString);
@@ -206,6 +207,10 @@ namespace lorrotro
                 eeszt.errorLog.writeError(functionName, err.Message, err);
                 cdHandler.sendCdMessage(targetWnd, 222, "ER-" + err.Message);
             }
+            finally
+            {
+                if (Sqlcn != null && Sqlcn.mc != null) Sqlcn.Close();
+            }
             return;
         }
         /// <summary>
@@ -221,11 +226,11 @@ namespace lorrotro
             string rendelo_az = getStringParam(msg, "rendelo_az");
             string id = getStringParam(msg, "id");
             string eegyse_az = getStringParam(msg, "eegyse_az");
-           
+            myConn Sqlcn = null;
 
             try
             {
-                myConn Sqlcn = new myConn("mc1", true, "");
+                Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
                     eeszt.errorLog.writeError(functionName, Sqlcn.errorString);
@@ -386,6 +391,10 @@ namespace lorrotro
                 eeszt.errorLog.writeError(functionName, err.Message, err);
                 cdHandler.sendCdMessage(targetWnd, 223, "ER-" + err.Message);
             }
+            finally
+            {
+                if (Sqlcn != null && Sqlcn.mc != null) Sqlcn.Close();
+            }
             return;
         }
         /// <summary>
@@ -407,10 +416,11 @@ namespace lorrotro
             // Fixed at "1", so useSP is true here and every branch below takes the SP endpoint,
             // namespace and application function.
             string deleteEndpoint = "1";
+            myConn Sqlcn = null;
 
             try
             {
-                myConn Sqlcn = new myConn("mc1", true, "");
+                Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
                     eeszt.errorLog.writeError(functionName, Sqlcn.errorString);
@@ -546,9 +556,10 @@ namespace lorrotro
             {
                 eeszt.errorLog.writeError(functionName, err.Message, err);
 
-                // The try block's connection is out of scope here, so a new one is opened to
-                // record the failure.
-                myConn Sqlcn = new myConn("mc1", true, "");
+                // A new connection is opened to record the failure; the try block's one, when
+                // still open, is closed first.
+                if (Sqlcn != null && Sqlcn.mc != null) Sqlcn.Close();
+                Sqlcn = new myConn("mc1", true, "");
                 if (!Sqlcn.active)
                 {
                     eeszt.errorLog.writeError(functionName, Sqlcn.errorString);

@@ -30,10 +30,11 @@ namespace lorrotro
             string organizationUnitName = getStringParam(msg, "organizationUnitName");
             string az = getStringParam(msg, "az");
             string wTitle = getStringParam(msg, "wTitle");
+            myConn conn = null;
 
             try
             {
-                myConn conn = new myConn("mc1", true, "");
+                conn = new myConn("mc1", true, "");
                 getMyData gmd = new getMyData("SELECT * FROM szreg WHERE az='" + MySqlHelper.EscapeString(az) + "'", conn.mc);
                 DataRow dr = gmd.dt.Rows[0];
 
@@ -314,6 +315,10 @@ namespace lorrotro
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 701, "ER-" + ex.Message);
 
+            }
+            finally
+            {
+                if (conn != null && conn.mc != null) conn.Close();
             }
         }
 

@@ -146,6 +146,7 @@ namespace lorrotro
                     _myCom.CommandText = "UPDATE szamla SET uploading=0 WHERE az='" + MySqlHelper.EscapeString(az) + "'";
                     _myCom.ExecuteNonQuery();
                     _myCom = null;
+                    _mc.Close();
                     _mc = null;
                     return;
                 }
@@ -629,6 +630,8 @@ namespace lorrotro
                 _myCom.CommandText = "UPDATE szamla SET lets_up_to_nav= 1, uploading=0, upload_status = '" + ss + "', nav_ver=3 WHERE az='" + MySqlHelper.EscapeString(az) + "'";
                 _myCom.ExecuteNonQuery();
                 _myCom = null;
+                _mc.Close();
+                _mc = null;
 
 
 
@@ -854,6 +857,7 @@ namespace lorrotro
                     _myCom = null;
                 }
                 errorLog.writeErrorNAV(meth, ex.Message);
+                if (_mc != null && _mc.mc != null) _mc.Close();
 
                 throw new Exception(ex.Message);
             }

@@ -108,6 +108,10 @@ namespace lorrotro
                 cdHandler.sendCdMessage(wTitle, 3003, "ER-" + error.Message);
                 return;
             }
+            finally
+            {
+                if (mc != null && mc.mc != null) mc.Close();
+            }
         }
 
 
@@ -227,13 +231,14 @@ namespace lorrotro
             string printerName = getStringParam(msg, "printerName");
             string paperSource = getStringParam(msg, "paperSource");
             string s_proforma = getStringParam(msg, "proforma");
+            myConn mc = null;
 
             try
             {
                 BaseFont bf;
 
                 // ***************************************************
-                myConn mc = new myConn("mc1", true, "");
+                mc = new myConn("mc1", true, "");
                 if (!mc.active)
                 {
                     throw new System.Exception("Adatbázis kapcsolódási hiba");
@@ -684,6 +689,10 @@ namespace lorrotro
                 eeszt.errorLog.writeError(me, error.Message, error);
                 cdHandler.sendCdMessage(wTitle, 3100, "ER-" + error.Message);
                 return;
+            }
+            finally
+            {
+                if (mc != null && mc.mc != null) mc.Close();
             }
 
         }

@@ -259,12 +259,13 @@ namespace lorrotro
 
             string az = getStringParam(msg, "az");
             string wTitle = getStringParam(msg, "wTitle");
+            myConn conn = null;
 
             try {
                 XmlDocument req = new XmlDocument();
                 req.LoadXml(Properties.Resources.OSZIR_Mikro_Lelet_Delete);
 
-                myConn conn = new myConn("mc1", true, "");
+                conn = new myConn("mc1", true, "");
 
                 getMyData data = new getMyData("SELECT " +
                                                     "* " +
@@ -433,6 +434,10 @@ namespace lorrotro
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 6004, "ER-" + err.Message);
             }
+            finally
+            {
+                if (conn != null && conn.mc != null) conn.Close();
+            }
         }
 
         /// <summary>
@@ -445,13 +450,14 @@ namespace lorrotro
 
             string az = getStringParam(msg, "az");
             string wTitle = getStringParam(msg, "wTitle");
+            myConn conn = null;
 
             try
             {
                 XmlDocument req = new XmlDocument();
                 req.LoadXml(Properties.Resources.OSZIR_Mikro_Lelet_Query);
 
-                myConn conn = new myConn("mc1", true, "");
+                conn = new myConn("mc1", true, "");
 
                 getMyData data = new getMyData("SELECT " +
                                                    "* " +
@@ -613,6 +619,10 @@ namespace lorrotro
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 6003, "ER-" + err.Message);
             }
+            finally
+            {
+                if (conn != null && conn.mc != null) conn.Close();
+            }
         }
 
         /// <summary>
@@ -628,6 +638,7 @@ namespace lorrotro
             string wTitle = getStringParam(msg, "wTitle");
             string group = getStringParam(msg, "group");
             string print = getStringParam(msg, "print");
+            myConn conn = null;
 
             try
             {
@@ -639,7 +650,7 @@ namespace lorrotro
                     return;
                 }
 
-                myConn conn = new myConn("mc1", true, "");
+                conn = new myConn("mc1", true, "");
                 if (!conn.active)
                 {
                     eeszt.errorLog.writeError(functionname, conn.errorString);
@@ -710,6 +721,10 @@ namespace lorrotro
                 eeszt.errorLog.writeError(functionname, err.Message, err);
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 10001, "ER-" + err.Message);
+            }
+            finally
+            {
+                if (conn != null && conn.mc != null) conn.Close();
             }
         }
 

@@ -50,6 +50,7 @@ namespace lorrotro
             string eekataz = getStringParam(msg, "eekataz");
             string eekatverzio = getStringParam(msg, "verzio");
             string evententry = getStringParam(msg, "id");
+            myConn c = null;
 
 
             try
@@ -156,7 +157,7 @@ namespace lorrotro
                 string xmldata = Encoding.UTF8.GetString(Convert.FromBase64String(XMLHelper.getElementValue(businessContent, "data", 1, "")));
                 string mimeType = XMLHelper.getElementValue(businessContent, "mimeType", 1, "");
 
-                myConn c = new myConn("mc4");
+                c = new myConn("mc4");
                 if (!c.active)
                 {
                     errorLog.writeError(functionname, c.errorString);
@@ -308,6 +309,10 @@ namespace lorrotro
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 105, "ER-" + ex.Message);
             }
+            finally
+            {
+                if (c != null && c.mc != null) c.Close();
+            }
             // This empty 105 message is sent on every path that reaches the end of the method.
             // After a failure, the window first receives "ER-..." and then this empty message, so
             // the receiver must not treat the second message as overriding the error.
@@ -337,6 +342,7 @@ namespace lorrotro
             string breakGlassOk = getStringParam(msg, "breakGlassOk");
             string eekataz = getStringParam(msg, "eekataz");
             string evententry = getStringParam(msg, "id");
+            myConn c = null;
 
             try {
                 eesztRequest req = new eesztRequest(functionname,
@@ -413,7 +419,7 @@ namespace lorrotro
                 string xmldata = Encoding.UTF8.GetString(Convert.FromBase64String(XMLHelper.getElementValue(businessContent, "data", 1, "")));
                 string mimeType = XMLHelper.getElementValue(businessContent, "mimeType", 1, "");
 
-                myConn c = new myConn("mc4");
+                c = new myConn("mc4");
                 if (!c.active) {
                     errorLog.writeError(functionname, c.errorString);
                     return;
@@ -534,6 +540,9 @@ namespace lorrotro
                 if (wTitle != "")
                     cdHandler.sendCdMessage(wTitle, 105, "ER-" + ex.Message);
             }
+            finally {
+                if (c != null && c.mc != null) c.Close();
+            }
             cdHandler.sendCdMessage(wTitle, 105, "");
         }
 
@@ -545,6 +554,7 @@ namespace lorrotro
         public static void EHR_getDocumentListV2(string msg)
         {
             string functionname = "EHR_getDocumentListV2";
+            myConn conn = null;
             try
             {
                 string samlId = getStringParam(msg, "samlId");
@@ -565,7 +575,7 @@ namespace lorrotro
                 string users_az = getStringParam(msg, "users_az");
                 string r_az = getStringParam(msg, "r_az");
 
-                myConn conn = new myConn("mc1");
+                conn = new myConn("mc1");
                 if (!conn.active) {
                     errorLog.writeError(functionname, conn.errorString);
                     return;
@@ -751,6 +761,10 @@ namespace lorrotro
                 // wTitle is read again because the copy inside the try block is out of scope here.
                 string wTitle = getStringParam(msg, "wTitle");
                 cdHandler.sendCdMessage(wTitle, 301, "ER-" + ex.Message);
+            }
+            finally
+            {
+                if (conn != null && conn.mc != null) conn.Close();
             }
         }
 

@@ -12,9 +12,9 @@ namespace lorrotro
         public static void BEU_searcheBeutalo(string msg)
         {
             string funcName = "BEU_searcheBeutalo";
+            myConn _mc = null;
             try
             {
-                myConn _mc;
                 getMyData _getMyData;
                 DataRow _dr;
 
@@ -331,6 +331,10 @@ namespace lorrotro
                 string _wtitle = getStringParam(msg, "wTitle");
                 cdHandler.sendCdMessage(_wtitle, CommThreadActionEnum.cte_eeBeuEsztSearch, "ER-" + e.Message);
             }
+            finally
+            {
+                if (_mc != null && _mc.mc != null) _mc.Close();
+            }
         }
 
         /// <summary>
@@ -551,6 +555,7 @@ namespace lorrotro
                 errorLog.writeError(funcName, e.Message, e);
                 string _wtitle = getStringParam(msg, "wTitle");
                 cdHandler.sendCdMessage(_wtitle, CommThreadActionEnum.cte_eeBeuEsztUplo, "ER-" + e.Message);
+                if (_mc != null && _mc.mc != null) _mc.Close();
                 _mc = null;
                 _cmd = null;
             }
@@ -670,6 +675,7 @@ namespace lorrotro
                 errorLog.writeError(funcName, e.Message, e);
                 string _wtitle = getStringParam(msg, "wTitle");
                 cdHandler.sendCdMessage(_wtitle, CommThreadActionEnum.cte_eeBeuEsztDele, "ER-" + e.Message);
+                if (_mc != null && _mc.mc != null) _mc.Close();
                 _mc = null;
                 _cmd = null;
             }

@@ -27,7 +27,7 @@ namespace lorrotro
             string rendelo_az = getStringParam(msg, "rendelo_az");
             string ful = "";
             string recStamp = "";
-            myConn MyC, WSC;
+            myConn MyC = null, WSC = null;
             getMyData q;
             DataRow mr, ur, ir, er, ker;
             string integrationId = "";
@@ -548,7 +548,8 @@ namespace lorrotro
                 sendError(wADR, ex.Message, ful, ful, recStamp);
                 errorLog.writeError(wADR, ex.Message, ex);
                 // A fresh connection is opened here because the original one may be the cause of
-                // the failure, or may never have been opened.
+                // the failure, or may never have been opened; one still open is closed first.
+                if (MyC != null && MyC.mc != null) MyC.Close();
                 MyC = new myConn("mc1", true);
                 if (!MyC.active)
                 {
@@ -567,6 +568,11 @@ namespace lorrotro
                 comm.ExecuteNonQuery();
                 MyC.Close();
                 MyC = null;
+            }
+            finally
+            {
+                if (MyC != null && MyC.mc != null) MyC.Close();
+                if (WSC != null && WSC.mc != null) WSC.Close();
             }
         }
     }

@@ -44,6 +44,7 @@ namespace Connector.Tests
         {
             var reply = Assert.Single(TestEnv.Run(Search + "samlId=8;kapcs=1;fromDate=2001-01-01;toDate=2001-12-31;"));
             Assert.Equal("401 ER-Nem található beutaló.", reply.Key + " " + reply.Value);
+            Assert.Equal(0, TestEnv.Leaked);
         }
 
         [Fact]

@@ -40,6 +40,7 @@ namespace Connector.Tests
         public void CreateStoresTheIdsOfAOneAndAThreeProductPrescription()
         {
             string one = Create(600), three = Create(601);
+            Assert.Equal(0, TestEnv.Leaked);
             DataRow r = Elozo(601);
             Assert.Equal("1", r["eeup"].ToString());
             Assert.StartsWith("27", three);
@@ -54,6 +55,7 @@ namespace Connector.Tests
         {
             string one = Create(600), three = Create(601);
             Assert.Equal(Reply(222, "OK-"), Assert.Single(TestEnv.Run(Search + March)));
+            Assert.Equal(0, TestEnv.Leaked);
             DataRow r = TestEnv.Rows("SELECT * FROM eeGYSE WHERE kapcs=600 AND prescriptionId='" + three + "'")[0];
             Assert.Equal("Sztómazsák", r["productName"]);
             Assert.Equal("O12345", r["userId"]);
@@ -70,6 +72,7 @@ namespace Connector.Tests
             TestEnv.Run(Search + March);
             object az = TestEnv.Rows("SELECT az FROM eeGYSE WHERE prescriptionId='" + three + "'")[0]["az"];
             Assert.Equal(Reply(223, "OK-"), Assert.Single(TestEnv.Run("func=GYSE_prescriptionSearchById;" + Who + "id=" + three + ";eegyse_az=" + az + ";")));
+            Assert.Equal(0, TestEnv.Leaked);
             DataRow r = TestEnv.Rows("SELECT * FROM eeGYSE WHERE az=" + az)[0];
             Assert.Equal("1", r["queried"].ToString());
             Assert.Equal("GYSE/több termék", r["productType_name"]);

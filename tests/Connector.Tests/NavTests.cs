@@ -68,6 +68,7 @@ namespace Connector.Tests
         public void UploadGivesTheInvoiceATransaction()
         {
             Assert.Equal("OK-", Upload(1000));
+            Assert.Equal(0, TestEnv.Leaked);
             DataRow row = Invoice(1000);
             Assert.Equal("1 3", row["upload_status"] + " " + row["nav_ver"]);
             Assert.Contains("\"" + row["transactionId"] + "\"", TestEnv.Store("nav"));

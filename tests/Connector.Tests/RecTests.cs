@@ -76,6 +76,7 @@ namespace Connector.Tests
         {
             string id = Add(500);
             Assert.Equal(Reply(203, "OK-"), Assert.Single(TestEnv.Run(Search + "samlId=1;idoszakKezdete=2026-03-01;")));
+            Assert.Equal(0, TestEnv.Leaked);
             DataRow r = Row("SELECT * FROM dptemp.eerec WHERE id='" + id + "'");
             Assert.Equal("Metformin 500 mg", r["termekNev"]);
             Assert.Equal("Dr. Teszt Orvos", r["feliroOrvos"]);
@@ -87,6 +88,7 @@ namespace Connector.Tests
         {
             Add(500);
             Assert.Equal(Reply(203, "OK-A megadott időszakban nem található felírt vény. "), Assert.Single(TestEnv.Run(Search + "samlId=1;idoszakKezdete=2025-03-01;")));
+            Assert.Equal(0, TestEnv.Leaked);
             Assert.Equal("0", Row("SELECT COUNT(*) n FROM dptemp.eerec")["n"].ToString());
         }
 
@@ -100,6 +102,7 @@ namespace Connector.Tests
         public void DetailExtFillsTheEerecRow()
         {
             Assert.Equal(Reply(205, ""), Assert.Single(TestEnv.Run("func=REC_getPrescriptionDetailExt;" + Header + "eerec_az=500;users_az=1;r_az=1;EESZTID=" + Add(500) + ";")));
+            Assert.Equal(0, TestEnv.Leaked);
             DataRow r = Row("SELECT * FROM dptemp.eerec WHERE az=500");
             Assert.Equal("Metformin 500 mg 60x", r["gyogyszerTermekLeiras"]);
             Assert.Equal("Cukorbetegség", r["diagnozisMegnevezes"]);

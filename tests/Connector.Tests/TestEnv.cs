@@ -21,6 +21,8 @@ namespace Connector.Tests
         public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "connector-tests-" + Environment.UserName);
         public static string IniPath { get { return Path.Combine(DataHome, "Nordebex", "nordebex.ini"); } }
         public static readonly List<KeyValuePair<long, string>> Replies = new List<KeyValuePair<long, string>>();
+        /// <summary>The server connections that the last Run's command left open.</summary>
+        public static long Leaked;
 
         delegate IntPtr WndProc(IntPtr hwnd, uint msg, UIntPtr wParam, IntPtr lParam);
 
@@ -93,18 +95,40 @@ namespace Connector.Tests
         }
 
         /// <summary>
+        /// On a connection of its own (not pooled): with since -1 its server id, which is above the
+        /// id of every connection opened before; else how many of the program user's connections
+        /// opened after since are open besides it.
+        /// </summary>
+        static long ServerConnections(long since)
+        {
+            myConn mc = new myConn("mc1", false);
+            MySqlCommand cmd = new MySqlCommand(since < 0 ? "SELECT CONNECTION_ID()" : "SELECT COUNT(*) FROM information_schema.PROCESSLIST "
+                + "WHERE USER = SUBSTRING_INDEX(USER(), '@', 1) AND ID > @since AND ID <> CONNECTION_ID()", mc.mc);
+            cmd.Parameters.AddWithValue("@since", since);
+            long n = Convert.ToInt64(cmd.ExecuteScalar());
+            mc.Close();
+            return n;
+        }
+
+        /// <summary>
         /// Runs one command through the dispatcher, waits for its handler and returns the replies
-        /// it sent.
+        /// it sent; Leaked counts the connections it left open.
         /// </summary>
         public static List<KeyValuePair<long, string>> Run(string msg)
         {
             Init();
             lock (Replies) Replies.Clear();
+            // A connection left open closes when the collector finalizes it; collecting first makes
+            // that unlikely before it is counted, so it is counted once, at once.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            MySqlConnection.ClearAllPools();
+            long since = ServerConnections(-1);
             Thread t = lorrotro.commandDispatcher.dispatch(msg + "wTitle=" + Window + ";");
             if (t != null) t.Join();
-            // Some handlers' error and "none found" paths leave their connection open; a fresh pool
-            // keeps those from using up the pool of the tests that follow.
+            // The connections the handler closed go with the pools; one it left open stays.
             MySqlConnection.ClearAllPools();
+            Leaked = ServerConnections(since);
             lock (Replies) return new List<KeyValuePair<long, string>>(Replies);
         }
     }
