@@ -90,8 +90,10 @@ namespace lorrotro
         {
             try
             {
-                if (s.IndexOf(param + "=") == -1) return "";
-                string st = s.Substring(s.IndexOf(param + "=") + param.Length + 1); //ez vissza adja a param mögötti részt
+                // A key counts only at the start or after a ";", so "UserId" is not found inside
+                // "ClientUserId".
+                if ((";" + s).IndexOf(";" + param + "=") == -1) return "";
+                string st = (";" + s).Substring((";" + s).IndexOf(";" + param + "=") + param.Length + 2); //ez vissza adja a param mögötti részt
                 // If no ";" follows the value, Substring throws, and the exception reaches the
                 // caller.
                 st = st.Substring(0, st.IndexOf(";")); //ez vissza adja csak a value részt.

@@ -426,10 +426,10 @@ namespace lorrotro
                             st += "<v14:WSGyseTermek>" +
                                 "<v1:termek>" +
                                   "<v15:termekTipus>6</v15:termekTipus>" +
-                                  "<v15:termekNev>" + dr["OEP_NEV"].ToString() + "</v15:termekNev>" +
+                                  "<v15:termekNev>" + XMLHelper.esc(dr["OEP_NEV"].ToString()) + "</v15:termekNev>" +
                                   "<v15:termekId>" + dr["OEP_TTT"].ToString() + "</v15:termekId></v1:termek>" +
                               "<v1:mennyiseg>" + dr["MENNY"].ToString() + "</v1:mennyiseg>";
-                            if (dr["OEP_KSZ"].ToString() == "") st += "<v1:mennyisegiEgyseg>db</v1:mennyisegiEgyseg>"; else st += "<v1:mennyisegiEgyseg>" + dr["OEP_KSZ"].ToString() + "</v1:mennyisegiEgyseg>";
+                            if (dr["OEP_KSZ"].ToString() == "") st += "<v1:mennyisegiEgyseg>db</v1:mennyisegiEgyseg>"; else st += "<v1:mennyisegiEgyseg>" + XMLHelper.esc(dr["OEP_KSZ"].ToString()) + "</v1:mennyisegiEgyseg>";
                             if (dr["bal"].ToString() == "True" && dr["jobb"].ToString() == "True") st += "<v1:oldalisag>mindkettő</v1:oldalisag>";
                             if (dr["bal"].ToString() == "True" && dr["jobb"].ToString() == "False") st += "<v1:oldalisag>bal</v1:oldalisag>";
                             if (dr["bal"].ToString() == "False" && dr["jobb"].ToString() == "True") st += "<v1:oldalisag>jobb</v1:oldalisag>";

@@ -45,7 +45,7 @@ namespace lorrotro
                 DataRow dr = null;
                 if (md.dt.Rows.Count > 0) dr = md.dt.Rows[0];
                 //ha nem volt megadva törlés indoka akkor lekérjük az adatbázisból
-                if (indok == "") indok = dr["eedeletereason"].ToString();
+                if (indok == "" && dr != null) indok = dr["eedeletereason"].ToString();
 
                 // Prescription ids starting with "27" go to GYSE_prescriptionDelete instead. The
                 // id and the resolved reason are appended to the message as extra "key=value;"

@@ -203,7 +203,7 @@ namespace lorrotro
                 var tt = xml.OuterXml;
                 var bytes = Encoding.UTF8.GetBytes(tt);
                 Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
-                using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR.xml"))
+                using (FileStream sourceStream = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR.xml"))
                 {
                     sourceStream.Write(bytes, 0, bytes.Length);
                     sourceStream.Close();
@@ -245,7 +245,7 @@ namespace lorrotro
 
                     tt = resp;
                     bytes = Encoding.UTF8.GetBytes(tt);
-                    using (FileStream sourceStream = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR_resp.xml"))
+                    using (FileStream sourceStream = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR_resp.xml"))
                     {
                         sourceStream.Write(bytes, 0, bytes.Length);
                         sourceStream.Close();

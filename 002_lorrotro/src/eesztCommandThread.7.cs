@@ -188,9 +188,9 @@ namespace lorrotro
                 //token header
                 req.node = "common:header";
                 req.tag_prefix = "";
-                // Unlike the token requestId, this one has no millisecond suffix, so two uploads
-                // of the same invoice within one DB second produce the same id.
-                requestId = "2" + int.Parse(row0["az"].ToString()).ToString("D6") + DateTime.Parse(row0["ts"].ToString()).ToString("yyMMddHHmmss");
+                // Like the token requestId, this one ends in the local milliseconds, so two uploads
+                // of the same invoice within one DB second get different ids.
+                requestId = "2" + int.Parse(row0["az"].ToString()).ToString("D6") + DateTime.Parse(row0["ts"].ToString()).ToString("yyMMddHHmmss") + DateTime.Now.ToString("fff");
                 req.req_param_add("common:requestId", requestId, 0);
                 req.req_param_add("common:timestamp", ts.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), 0);
                 //token user

@@ -192,10 +192,10 @@ namespace lorrotro
         {
             try
             {
-                //param neve...
-                if (s.IndexOf(param + "=") == -1) return "";
+                //param neve... (only at the start or after a ";", so "UserId" is not found inside "ClientUserId")
+                if ((";" + s).IndexOf(";" + param + "=") == -1) return "";
                 //a stringtől az magától a paraméterig tartó részt vagdossuk le.
-                string s_param = s.Substring(s.IndexOf(param + "=") + param.Length + 1);
+                string s_param = (";" + s).Substring((";" + s).IndexOf(";" + param + "=") + param.Length + 2);
 
                 //param értéke.
                 if (s_param.IndexOf(";") != -1) s_param = s_param.Substring(0, s_param.IndexOf(";"));
@@ -515,11 +515,11 @@ namespace lorrotro
                         pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 0, 2, 0f, 2f, 0f, 0f, row["megnev"].ToString()));
                         pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 0, 2, 0f, 2f, 0f, 0f, row["VTSZ_SZJ"].ToString()));
                         pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 0f, row["me"].ToString() + " " + row["mee"].ToString()));
-                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", float.Parse(row["netto"].ToString())) + penz));
-                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", float.Parse(row["ossznetto"].ToString())) + penz));
+                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", double.Parse(row["netto"].ToString())) + penz));
+                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", double.Parse(row["ossznetto"].ToString())) + penz));
                         pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 0f, row["afaKey"].ToString()));
-                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", float.Parse(row["afaertek"].ToString())) + penz));
-                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", float.Parse(row["osszbrutto"].ToString())) + penz));
+                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", double.Parse(row["afaertek"].ToString())) + penz));
+                        pdfTable.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 2, 2, 0f, 2f, 0f, 0f, String.Format("{0:#,0.00}", double.Parse(row["osszbrutto"].ToString())) + penz));
 
                         pdfTable.SpacingBefore = 10f;
                         pdfTable.SpacingAfter = 0.0f;
@@ -566,9 +566,9 @@ namespace lorrotro
                     foreach (DataRow row in rs3.dt.Rows)
                     {
                         pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, row["afaKey"].ToString()));
-                        pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, String.Format("{0:#,0.00}", float.Parse(row["ossznetto"].ToString())) + penz));
-                        pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, String.Format("{0:#,0.00}", float.Parse(row["afaertek"].ToString())) + penz));
-                        pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, String.Format("{0:#,0.00}", float.Parse(row["osszbrutto"].ToString())) + penz));
+                        pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, String.Format("{0:#,0.00}", double.Parse(row["ossznetto"].ToString())) + penz));
+                        pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, String.Format("{0:#,0.00}", double.Parse(row["afaertek"].ToString())) + penz));
+                        pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, String.Format("{0:#,0.00}", double.Parse(row["osszbrutto"].ToString())) + penz));
                     }
 
                     //
@@ -582,11 +582,11 @@ namespace lorrotro
                     pdfTable2.SpacingAfter = 0.0f;
 
                     pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla8b, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, "Adóalap\nTAX base:"));
-                    pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla12, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, String.Format("{0:#,0.00}", float.Parse(szamla["ossznetto"].ToString())) + penz));
+                    pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla12, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, String.Format("{0:#,0.00}", double.Parse(szamla["ossznetto"].ToString())) + penz));
                     pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla8b, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, "Áfa értéke\nTotal VAT:"));
-                    pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla12, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, String.Format("{0:#,0.00}", float.Parse(szamla["afaertek"].ToString())) + penz));
+                    pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla12, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, String.Format("{0:#,0.00}", double.Parse(szamla["afaertek"].ToString())) + penz));
                     pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla8b, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, "Bruttó számlaérték\nGross value:"));
-                    pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla12, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, String.Format("{0:#,0.00}", float.Parse(szamla["osszbrutto"].ToString())) + penz));
+                    pdfTable2.AddCell(PdfEncryptor.pc(fontSzamla12, PdfEncryptor.mmToP(10.0f), 0, 2, 2, 0f, 0f, 0f, 0f, String.Format("{0:#,0.00}", double.Parse(szamla["osszbrutto"].ToString())) + penz));
 
 
 
@@ -602,14 +602,14 @@ namespace lorrotro
                     else
                         c1 = new PdfPCell(new Phrase(" "));
                     c1.Border = PdfPCell.NO_BORDER;
-                    c1.VerticalAlignment = Element.ALIGN_CENTER;
+                    c1.VerticalAlignment = Element.ALIGN_MIDDLE;
                     buildtable.AddCell(c1);
 
 
 
                     PdfPCell c2 = new PdfPCell(pdfTable2);
                     c2.Border = PdfPCell.NO_BORDER;
-                    c2.VerticalAlignment = Element.ALIGN_CENTER;
+                    c2.VerticalAlignment = Element.ALIGN_MIDDLE;
                     buildtable.AddCell(c2);
                     doc.Add(buildtable);
 

@@ -318,10 +318,8 @@ namespace lorrotro
                     // Create POST data and convert it to a byte array.
                     byte[] bytes = System.Text.Encoding.UTF8.GetBytes(req.OuterXml);
 
-                    // OpenWrite does not truncate the file. A shorter request overwrites only the
-                    // start of the previous file and leaves old bytes after it.
                     Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
-                    using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_req.xml"))
+                    using (FileStream f = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_req.xml"))
                     {
                         f.Write(bytes, 0, bytes.Length);
                         f.Close();
@@ -348,7 +346,7 @@ namespace lorrotro
                     string content = resp;
                     byte[] VerziostByteArray = System.Text.Encoding.UTF8.GetBytes(content);
 
-                    using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_resp.xml"))
+                    using (FileStream f = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_resp.xml"))
                     {
                         f.Write(VerziostByteArray, 0, VerziostByteArray.Length);
                         f.Close();
@@ -517,10 +515,9 @@ namespace lorrotro
                     string content = resp;
                     byte[] VerziostByteArray = System.Text.Encoding.UTF8.GetBytes(content);
 
-                    // Every status query writes to the same MIKRO_resp.xml file, and OpenWrite
-                    // leaves leftover bytes from a longer earlier reply.
+                    // Every status query overwrites the same MIKRO_resp.xml file.
                     Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
-                    using (FileStream f = File.OpenWrite(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\MIKRO_resp.xml"))
+                    using (FileStream f = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\MIKRO_resp.xml"))
                     {
                         f.Write(VerziostByteArray, 0, VerziostByteArray.Length);
                         f.Close();

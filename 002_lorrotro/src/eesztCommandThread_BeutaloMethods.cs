@@ -308,9 +308,8 @@ namespace lorrotro
                     i++;
                 }
 
-                // With an empty result table, the command ends in "VALUES " with no groups and
-                // fails.
-                _cmd.ExecuteNonQuery();
+                // With an empty result table there is nothing to insert, and eeBeu stays empty.
+                if (i != 0) _cmd.ExecuteNonQuery();
 
                 _mc.Close();
                 _mc = null;

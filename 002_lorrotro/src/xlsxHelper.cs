@@ -46,7 +46,8 @@ namespace lorrotro
             {
                 cell = new Cell();
                 cell.CellReference = cellReference;
-                var refCell = row.Elements<Cell>().FirstOrDefault(c => string.Compare(c.CellReference.Value, cellReference, StringComparison.OrdinalIgnoreCase) > 0);
+                // Columns order by length first, so AA comes after Z.
+                var refCell = row.Elements<Cell>().FirstOrDefault(c => c.CellReference.Value.Length > cellReference.Length || (c.CellReference.Value.Length == cellReference.Length && string.Compare(c.CellReference.Value, cellReference, StringComparison.OrdinalIgnoreCase) > 0));
                 if (refCell != null)
                     row.InsertBefore(cell, refCell);
                 else
@@ -77,7 +78,8 @@ namespace lorrotro
             {
                 cell = new Cell();
                 cell.CellReference = cellReference;
-                var refCell = row.Elements<Cell>().FirstOrDefault(c => string.Compare(c.CellReference.Value, cellReference, StringComparison.OrdinalIgnoreCase) > 0);
+                // Columns order by length first, so AA comes after Z.
+                var refCell = row.Elements<Cell>().FirstOrDefault(c => c.CellReference.Value.Length > cellReference.Length || (c.CellReference.Value.Length == cellReference.Length && string.Compare(c.CellReference.Value, cellReference, StringComparison.OrdinalIgnoreCase) > 0));
                 if (refCell != null)
                     row.InsertBefore(cell, refCell);
                 else
@@ -206,14 +208,17 @@ namespace lorrotro
             
             if (t.Length == 0) return t;
             var sb = new System.Text.StringBuilder(t.Length);
-            foreach (char c in t)
+            for (int i = 0; i < t.Length; i++)
             {
+                char c = t[i];
+                // Both halves of a surrogate pair (a character beyond U+FFFF) are kept.
                 bool isValid =
                     c == 0x9 ||
                     c == 0xA ||
                     c == 0xD ||
                     (c >= 0x20 && c <= 0xD7FF) ||
-                    (c >= 0xE000 && c <= 0xFFFD);
+                    (c >= 0xE000 && c <= 0xFFFD) ||
+                    char.IsSurrogatePair(t, i) || (i > 0 && char.IsSurrogatePair(t, i - 1));
                 if (isValid)
                     sb.Append(c);
             }
