@@ -146,6 +146,8 @@ CREATE TABLE IF NOT EXISTS elozo (
   preliminaryCountersignValidTo DATE NOT NULL,
   preliminaryApproval TINYINT(1) NOT NULL DEFAULT 0,
   PreliminaryApprovalNeakApprovalNumber VARCHAR(50),
+  PreliminaryApprovalValidFrom DATE NOT NULL,
+  PreliminaryApprovalValidTo DATE NOT NULL,
   patientStatementAvailable TINYINT(1) NOT NULL DEFAULT 0,
   stateChangeDescription TEXT,
   sizeChangeDescription TEXT,

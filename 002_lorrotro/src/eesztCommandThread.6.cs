@@ -109,7 +109,7 @@ namespace lorrotro
                 XMLHelper.setInner(xml, "megbetegedesHelyUtcatol", dr["megbetegedesHelyUtcatol"].ToString());
                 string tStr = dr["betegsegBno"].ToString();
                 
-                XMLHelper.setInner(xml, "betegsegBno", tStr.Substring(0, tStr.IndexOf(":")));
+                XMLHelper.setInner(xml, "betegsegBno", tStr.Split(':')[0]);
                 if (dr["jelentesTipusAzon"].ToString().Substring(0, 1) == "1")
                 {
                     XMLHelper.setInner(xml, "megbetegedesKezdete", ((DateTime)dr["megbetegedesKezdete"]).ToLocalTime().ToString("yyyy.MM.dd"));
@@ -123,7 +123,7 @@ namespace lorrotro
                     XMLHelper.setInner(xml, "megbetegedesKimenetelDatum", ((DateTime)dr["megbetegedesKimenetelDatum"]).ToLocalTime().ToString("yyyy.MM.dd"));
                     tStr = dr["betegsegBno"].ToString();
                     if (tStr != "")
-                        XMLHelper.setInner(xml, "megbetegedesKimenetelDiagnozis", tStr.Substring(0, tStr.IndexOf(":")));
+                        XMLHelper.setInner(xml, "megbetegedesKimenetelDiagnozis", tStr.Split(':')[0]);
                     else
                         XMLHelper.setInner(xml, "megbetegedesKimenetelDiagnozis", "");
                 }
@@ -212,7 +212,8 @@ namespace lorrotro
                 gmd = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=\"" + MySqlHelper.EscapeString(dr["r_az"].ToString()) + "\"", conn.mc);
                 DataRow dr1 = gmd.dt.Rows[0];
                 
-                X509Certificate2 pubCert1 = new X509Certificate2((byte[])dr1["NNKCert"], dr1["NNKCertPw"].ToString());
+                // The certificate is read only when the practice sends straight to NNK.
+                X509Certificate2 pubCert1 = dr1["useNNKCert"].ToString() == "True" ? new X509Certificate2((byte[])dr1["NNKCert"], dr1["NNKCertPw"].ToString()) : null;
                 gmd = null;
                 if (dr1["useNNKCert"].ToString() == "True" && pubCert1 != null)
                 {

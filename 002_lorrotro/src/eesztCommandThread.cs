@@ -148,7 +148,7 @@ namespace lorrotro
                 string paciensTovabbiSorsa = XMLHelper.getElementValue(businessContent, "paciensTovabbiSorsa", 1, "");
                 string mentesFelvetelHelye = XMLHelper.getElementValue(businessContent, "mentesFelvetelHelye", 1, "");
                 string torzsszam = XMLHelper.getElementValue(businessContent, "torzsszam", 1, "");
-                string apolastIndolkoFodiagnozis = XMLHelper.getElementValue(businessContent, "apolastIndolkoFodiagnozis", 1, "");
+                string apolastIndolkoFodiagnozis = XMLHelper.getElementValue(businessContent, "apolastIndokloFodiagnozis", 1, "");
                 string ambulansNaploszam = XMLHelper.getElementValue(businessContent, "ambulansNaploszam", 1, "");
                 // When the response has no data element, getElementValue returns "". Decoding ""
                 // from Base64 gives an empty byte array, so xmldata is "" and the XML block below
@@ -196,16 +196,15 @@ namespace lorrotro
 
                     XmlDocument xml = new XmlDocument();
                     xml.LoadXml(xmldata);
-                    // Any failure while reading the self-assessment or the report classification
-                    // is caught here and not reported. The eekat row updated above keeps its new
-                    // values either way.
+                    // A failure while storing the self-assessment or the report classification
+                    // is logged and reported like any other. The eekat row updated above keeps its
+                    // new values either way.
                     try
                     {
                         nodeList = xml.GetElementsByTagName("covid19Onfelmero1");
                         // GetElementsByTagName returns an empty list rather than null when the tag
-                        // is absent. In that case Item(0) is null and onf1node is null, so the
-                        // outcome depends on how getElementValue treats a null element.
-                        if (nodeList != null)
+                        // is absent, so only a found self-assessment is stored.
+                        if (nodeList.Count != 0)
                         {
                             XmlElement onf1node = (XmlElement)nodeList.Item(0);
                             string altAllapotValtozaKod = XMLHelper.getElementValue(onf1node, "altalanosAllapotValtozasa, kod", 1, "");
@@ -278,7 +277,7 @@ namespace lorrotro
                         // The report classification goes onto the same eekat row, keyed by
                         // eekataz, as the main update above.
                         nodeList = xml.GetElementsByTagName("leletAdatok");
-                        if (nodeList != null)
+                        if (nodeList.Count != 0)
                         {
                             XmlElement lelnode = (XmlElement)nodeList.Item(0);
                             string minosites_nev= XMLHelper.getElementValue(lelnode, "minosites_nev", 1, "");
@@ -298,6 +297,7 @@ namespace lorrotro
                     }
                     catch (Exception exc)
                     {
+                        throw;
                     }
                 }
             }
@@ -456,9 +456,8 @@ namespace lorrotro
                     try
                     {
                         nodeList = xml.GetElementsByTagName("covid19Onfelmero1");
-                        // There is no presence check here. When the data has no covid19Onfelmero1
-                        // element, onf1node is null, and any exception goes to the inner catch
-                        // without a report.
+                        // When the data has no covid19Onfelmero1 element, onf1node is null and no
+                        // row is inserted; a failure is reported like any other.
                         XmlElement onf1node = (XmlElement)nodeList.Item(0);
                         string altAllapotValtozaKod = XMLHelper.getElementValue(onf1node, "altalanosAllapotValtozasa, kod", 1, "");
                         string altAllapotValtozaJel = XMLHelper.getElementValue(onf1node, "altalanosAllapotValtozasa, jelentes", 1, "");
@@ -519,14 +518,13 @@ namespace lorrotro
                         comma.Parameters.AddWithValue("@idopontKodKod", idopontKodKod);
                         comma.Parameters.AddWithValue("@idopontKodJel", idopontKodJel);
                         comma.Parameters.AddWithValue("@idopont", idopont);
-                        comma.ExecuteNonQuery();
-                        // The connection is closed here only when the self-assessment insert
-                        // succeeded.
+                        if (onf1node != null) comma.ExecuteNonQuery();
                         c.Close();
                         c = null;
                         comma = null;
                     }
                     catch (Exception exc) {
+                        throw;
                     }
                 }
 
@@ -676,6 +674,9 @@ namespace lorrotro
 
 
                 comm.Connection = conn.mc;
+                // The delete and the insert are one transaction, so a document that cannot be
+                // stored leaves the old list in place.
+                comm.Transaction = conn.mc.BeginTransaction();
 
                 // The old list is deleted only after a successful response. Rows with a null
                 // users_az are removed as well as those for this user, so the new list replaces
@@ -704,7 +705,7 @@ namespace lorrotro
                     // admTs and dischTs are converted to local time. They are stored with dots,
                     // for example 2021.03.05 10:30:00, while tS uses dashes, for example
                     // 2021-03-05 10:30:00. An empty or unparsable value throws and aborts the
-                    // whole list after the delete has already run.
+                    // whole list, and the delete is rolled back.
                     DateTime date = DateTime.Parse(row["admTs"].ToString());
                     date = date.ToLocalTime();
                     string admTs = date.ToString("yyyy.MM.dd HH:mm:ss");
@@ -739,6 +740,7 @@ namespace lorrotro
                 // at least one tuple was added.
                 if (n != 0)
                     comm.ExecuteNonQuery();
+                comm.Transaction.Commit();
                 conn.Close();
                 conn = null;
                 comm = null;

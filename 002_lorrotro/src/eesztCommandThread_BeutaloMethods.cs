@@ -218,7 +218,7 @@ namespace lorrotro
                     // including an empty one, is stored as "1".
                     string _bErtesites = _r["betegErtesites"].ToString() == "false" ? "0" : "1";
                     string _oErtesites = _r["orvosErtesites"].ToString() == "false" ? "0" : "1";
-                    string _tEKK = _r["teruletiEllatasiKozelettsegFennall"].ToString() == "false" ? "0" : "1";
+                    string _tEKK = _r["teruletiEllatasiKotelezettsegFennal"].ToString() == "false" ? "0" : "1";
                     string _keresokep = _r["keresoKeptelensegMiattSoronKivul"].ToString() == "false" ? "0" : "1";
                     string _kidat = Convert.ToDateTime(_r["kiallitasDatuma"]).ToString("yyyy-MM-dd");
                     string _ervdat = Convert.ToDateTime(_r["ervenytessegDatuma"]).ToString("yyyy-MM-dd");

@@ -43,12 +43,14 @@ namespace lorrotro
                     {
                         dynamic j = new JObject();
                         j.type = "3";
-                        j.year = Convert.ToDateTime(dr["enabled_from"]).Year.ToString();
                         // Weeks start on Monday and week 1 is the first with four days in the new
-                        // year, so early January dates can land in week 52 or 53 while year still
-                        // reads the new year.
+                        // year. The Thursday of the slot's week names both its year and its week,
+                        // so an early January date in week 52 or 53 goes with the year before.
+                        DateTime thursday = Convert.ToDateTime(dr["enabled_from"]);
+                        thursday = thursday.AddDays(3 - ((int)thursday.DayOfWeek + 6) % 7);
+                        j.year = thursday.Year.ToString();
                         j.week = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(
-                                        Convert.ToDateTime(dr["enabled_from"]),
+                                        thursday,
                                         System.Globalization.CalendarWeekRule.FirstFourDayWeek,
                                         DayOfWeek.Monday);
                         // DayOfWeek counts Sunday as 0, while the target counts Monday as 0, so

@@ -276,8 +276,8 @@ namespace lorrotro
                 if (er["preliminaryApproval"].ToString() == "True")
                 {
                     XMLHelper.setInner(doc, "preliminaryApproval, neakApprovalNumber", er["PreliminaryApprovalNeakApprovalNumber"].ToString().Trim());
-                    XMLHelper.setInner(doc, "preliminaryApproval, validFrom", ((DateTime)er["preliminaryCountersignValidFrom"]).ToLocalTime().ToString("yyyy-MM-dd"));
-                    XMLHelper.setInner(doc, "preliminaryApproval, validTo", ((DateTime)er["preliminaryCountersignValidTo"]).ToLocalTime().ToString("yyyy-MM-dd"));
+                    XMLHelper.setInner(doc, "preliminaryApproval, validFrom", ((DateTime)er["PreliminaryApprovalValidFrom"]).ToLocalTime().ToString("yyyy-MM-dd"));
+                    XMLHelper.setInner(doc, "preliminaryApproval, validTo", ((DateTime)er["PreliminaryApprovalValidTo"]).ToLocalTime().ToString("yyyy-MM-dd"));
                 }
                 else XMLHelper.setInner(doc, "preliminaryApproval", "");
 

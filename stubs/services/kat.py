@@ -32,7 +32,7 @@ def entry(event_id, version):
         return next((v for v in event["versions"] if v["version"] == version), None)
 
 
-def answer(req, ns, operation, id_tag, names={}):
+def answer(req, ns, operation, id_tag):
     root = soap.parse(req.body)
     refused = sts.refused(root)
     if refused:
@@ -45,7 +45,7 @@ def answer(req, ns, operation, id_tag, names={}):
         return 200, soap.CT12, soap.envelope(soap.eeszt_error(
             "A keresett esemény nem található (EESZT azonosító: %s%s)" % (event_id, ", verzió: " + version if version else ""),
             "KAT-404"))
-    content = "".join("<%s>%s</%s>" % (names.get(k, k), escape(e[k]), names.get(k, k)) for k in FIELDS if e.get(k))
+    content = "".join("<%s>%s</%s>" % (k, escape(e[k]), k) for k in FIELDS if e.get(k))
     if e.get("data"):
         content += "<data>%s</data><mimeType>%s</mimeType>" % (
             base64.b64encode(e["data"].encode("utf-8")).decode(), escape(e["mimeType"]))
@@ -56,9 +56,7 @@ def answer(req, ns, operation, id_tag, names={}):
 
 
 def v1(req):
-    # The V1 layout spells this element apolastIndolkoFodiagnozis.
-    return answer(req, "http://eeszt.gov.hu/ns/kat/ws/KATService/v1", "getEventEntryV2", "esemenyID",
-                  {"apolastIndokloFodiagnozis": "apolastIndolkoFodiagnozis"})
+    return answer(req, "http://eeszt.gov.hu/ns/kat/ws/KATService/v1", "getEventEntryV2", "esemenyID")
 
 
 def v2(req):

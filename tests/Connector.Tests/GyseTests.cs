@@ -48,6 +48,7 @@ namespace Connector.Tests
             Assert.Single(Stored(one)["products"]);
             Assert.Equal(3, Stored(three)["products"].Count());
             Assert.Equal("F", Stored(one)["gender"].ToString());
+            Assert.Contains("<preliminaryApproval><neakApprovalNumber>NEAK-600</neakApprovalNumber><validFrom>2026-03-10</validFrom><validTo>2026-06-10</validTo>", Stored(one)["xml"].ToString());
         }
 
         [Fact]

@@ -46,6 +46,21 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void AnEventWithoutSelfAssessmentOrDataStoresWhatItHasAndClosesItsConnection()
+        {
+            const string Other = "breakGlass=false;eekataz=703;id=KAT-20250610-000342;";
+            Assert.Equal("105 ", Assert.Single(TestEnv.Run("func=KAT_getEventEntry;" + Who + Other + "verzio=1;")).Key + " ");
+            DataRow kat = TestEnv.Rows("SELECT * FROM dptemp.eekat WHERE az=703")[0];
+            Assert.Equal("2 Negatív", kat["mlelet_minosites_azon"] + " " + kat["mlelet_minosites_nev"]);
+            Assert.Empty(TestEnv.Rows("SELECT * FROM dptemp.onvizsgalat WHERE kapcs=703"));
+            Assert.Equal("", Assert.Single(TestEnv.Run("func=KAT_getEventEntry;" + Who + Other + "verzio=2;")).Value);
+            Assert.Equal(0, TestEnv.Leaked);
+            Assert.Equal("", Assert.Single(TestEnv.Run("func=KAT_getEventEntryV2;" + Who + Other)).Value);
+            Assert.Equal(0, TestEnv.Leaked);
+            Assert.Equal("J0690", TestEnv.Rows("SELECT * FROM dptemp.eekat WHERE az=703")[0]["apolastIndokloFodiagnozis"]);
+        }
+
+        [Fact]
         public void DocumentListReplacesThePatientsStoredListWithTheDocumentsOfThePeriod()
         {
             var reply = Assert.Single(TestEnv.Run("func=EHR_getDocumentListV2;samlId=7;users_az=1;r_az=1;kapcs=700;" + Period));
@@ -62,6 +77,15 @@ namespace Connector.Tests
             var reply = Assert.Single(TestEnv.Run("func=EHR_getDocumentListV2;samlId=7;users_az=1;r_az=1;kapcs=701;" + Period));
             Assert.Equal("OK-A lekérdezés nem adott vissza egyetlen dokumentumot sem! ", reply.Value);
             Assert.Empty(TestEnv.Rows("SELECT * FROM dpshared.eeEhr WHERE kapcs=701"));
+        }
+
+        [Fact]
+        public void ADocumentThatCannotBeStoredKeepsTheStoredList()
+        {
+            var reply = Assert.Single(TestEnv.Run("func=EHR_getDocumentListV2;samlId=7;users_az=1;r_az=1;kapcs=702;" + Period));
+            Assert.StartsWith("301 ER-", reply.Key + " " + reply.Value);
+            Assert.Equal(0, TestEnv.Leaked);
+            Assert.Equal("EHR-regi", Assert.Single(TestEnv.Rows("SELECT * FROM dpshared.eeEhr WHERE kapcs=702"))["id"]);
         }
 
         [Fact]

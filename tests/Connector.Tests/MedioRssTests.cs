@@ -61,7 +61,7 @@ namespace Connector.Tests
                 Assert.Equal("8002 DONE", string.Join("|", TestEnv.Run("func=medioUploadScedule;mymedioid=doc-1200;usersaz=1;").Select(r => r.Key + " " + r.Value)));
             var slots = JObject.Parse(TestEnv.Store("medio"))["calendars"]["intezet-cal-1/doc-1200"]["slots"]
                 .Select(s => s["type"] + " " + s["year"] + " " + s["week"] + " " + s["day"] + " " + s["timeStart"] + "-" + s["timeEnd"]);
-            Assert.Equal(new[] { "3 2026 10 2 08:00-12:00", "0   0 13:00-17:00", "1   3 09:00-11:00" }, slots);
+            Assert.Equal(new[] { "3 2026 10 2 08:00-12:00", "0   0 13:00-17:00", "1   3 09:00-11:00", "3 2026 53 4 08:00-10:00" }, slots);
         }
 
         [Fact]

@@ -51,6 +51,7 @@ namespace Connector.Tests
             Assert.Equal("OK-", Reply(Szr + "902;", 701));
             Assert.Contains("\"" + Row("szreg", 902, "dokumentumId") + "\"", TestEnv.Store("szr"));
             Assert.Contains(Row("szreg", 902, "tranzakcioId"), TestEnv.Store("nnk_jelentesek"));
+            Assert.Contains("\"betegsegBno\": \"B0190\"", TestEnv.Store("nnk_jelentesek"));
         }
 
         [Fact]

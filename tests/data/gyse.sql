@@ -1,6 +1,7 @@
 -- Assistive-device prescription rows (ids 600-): a male patient with a case, a one-product
 -- prescription (600), a three-product one (601), a several-product one without products (602)
--- and one whose id the service does not hold (603). The catalogue makes 601's first product custom-made.
+-- and one whose id the service does not hold (603). The catalogue makes 601's first product custom-made;
+-- 600 has a preliminary approval.
 INSERT INTO dpconstdata.T_ORSZAG (ALPHA3, KOD, ALLAMPOLGARSAG, ORSZAG) SELECT 'HUN', 'HU', 'magyar', 'Magyarország'
 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM dpconstdata.T_ORSZAG WHERE ALPHA3 = 'HUN');
 REPLACE INTO dpshared.karton (az, nev, TAJ, EU, AZ_TIP, irsz, hely, utca, hsz, `szül`, neme, allamp, country)
@@ -23,3 +24,5 @@ DELETE FROM dpconstdata.puphax_kategtam WHERE ID_KATEGTAM = 1;
 INSERT INTO dpconstdata.puphax_termek (ID_TERMEK, KISZNEV, egyedi) VALUES (11000001, 'Sztómazsák', 1);
 INSERT INTO dpconstdata.puphax_tamalap (id_tamalap, termek_id) VALUES (1, 11000001);
 INSERT INTO dpconstdata.puphax_kategtam (ID_KATEGTAM, tamalap_id) VALUES (1, 1);
+UPDATE dpshared.elozo SET preliminaryApproval = 1, PreliminaryApprovalNeakApprovalNumber = 'NEAK-600',
+  PreliminaryApprovalValidFrom = '2026-03-10', PreliminaryApprovalValidTo = '2026-06-10' WHERE IND = 600;
