@@ -5,9 +5,9 @@ receives, or that name no receiver; updateeBeutalo records a practice's referral
 integrationId, or changes it when that integrationId is already recorded (the store issues the
 id, answered as EESZTID/id); deleteeBeutalo withdraws a referral by its id. Referrals issued
 elsewhere are created by EESZT itself, so the store is seeded from data/beu.json. Answers name
-their elements as the connector reads them (including ervenytessegDatuma, which the connector also
-sends). A search with no match answers without businessMessageContent; a missing
-or unknown key gets EESZT's error block; a ticket the STS did not issue is refused."""
+their elements as the connector reads and sends them (ervenytessegDatuma among them). A search with
+no match answers without businessMessageContent; a missing or unknown key gets EESZT's error block;
+a ticket the STS did not issue is refused."""
 import copy
 import json
 import os

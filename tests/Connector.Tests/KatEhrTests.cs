@@ -49,7 +49,8 @@ namespace Connector.Tests
         public void AnEventWithoutSelfAssessmentOrDataStoresWhatItHasAndClosesItsConnection()
         {
             const string Other = "breakGlass=false;eekataz=703;id=KAT-20250610-000342;";
-            Assert.Equal("105 ", Assert.Single(TestEnv.Run("func=KAT_getEventEntry;" + Who + Other + "verzio=1;")).Key + " ");
+            var reply = Assert.Single(TestEnv.Run("func=KAT_getEventEntry;" + Who + Other + "verzio=1;"));
+            Assert.Equal("105 ", reply.Key + " " + reply.Value);
             DataRow kat = TestEnv.Rows("SELECT * FROM dptemp.eekat WHERE az=703")[0];
             Assert.Equal("2 Negatív", kat["mlelet_minosites_azon"] + " " + kat["mlelet_minosites_nev"]);
             Assert.Empty(TestEnv.Rows("SELECT * FROM dptemp.onvizsgalat WHERE kapcs=703"));
