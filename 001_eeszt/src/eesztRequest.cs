@@ -229,8 +229,8 @@ namespace eeszt
                     string _url = res_param[i].url;
                     string value = "";
                     // The first missing tag stops the loop. Values found before it are already
-                    // stored in res_param.
-                    if (!getElementValue(resp, node, 1, ref value, _url))
+                    // stored in res_param. The stored Number picks the match, one-based.
+                    if (!getElementValue(resp, node, res_param[i].Number, ref value, _url))
                     {
                         if (warning) errorMessage += "\r\n";
                         errorMessage += "Hiba: A megadott tag nem található webszervíz válaszában.";
