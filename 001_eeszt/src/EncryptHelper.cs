@@ -81,36 +81,36 @@ namespace eeszt
                 Id = EK_ID,
             };
 
-            KeyInfo KeyInfo1 = new KeyInfo();
+            KeyInfo keyInfo = new KeyInfo();
 
-            KeyInfo1.Id = "KI-" + Guid.NewGuid().ToString().Replace("-", "");
+            keyInfo.Id = "KI-" + Guid.NewGuid().ToString().Replace("-", "");
 
             XmlElement SecurityTokenReference = mySoap.CreateElement("wsse", "SecurityTokenReference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
 
             SecurityTokenReference.SetAttribute("Id", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd", "STR-" + Guid.NewGuid().ToString().Replace("-", ""));
 
-            XmlElement Reference = mySoap.CreateElement("wsse", "Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+            XmlElement referenceElement = mySoap.CreateElement("wsse", "Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
 
-            Reference.SetAttribute("ValueType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3");
-            Reference.SetAttribute("URI", idOamCert);
+            referenceElement.SetAttribute("ValueType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3");
+            referenceElement.SetAttribute("URI", idOamCert);
 
-            SecurityTokenReference.AppendChild(Reference);
+            SecurityTokenReference.AppendChild(referenceElement);
 
-            KeyInfoNode str = new KeyInfoNode();
+            KeyInfoNode keyInfoNode = new KeyInfoNode();
 
-            str.Value = SecurityTokenReference;
+            keyInfoNode.Value = SecurityTokenReference;
 
-            KeyInfo1.AddClause(str);
+            keyInfo.AddClause(keyInfoNode);
 
-            encryptedKey.KeyInfo = KeyInfo1;
+            encryptedKey.KeyInfo = keyInfo;
 
-            DataReference DataReference1 = new DataReference();
+            DataReference dataReference = new DataReference();
 
             // The leading hash makes this a same-document reference to the EncryptedData Id
             // generated above.
-            DataReference1.Uri = "#" + ED_ID;
+            dataReference.Uri = "#" + ED_ID;
 
-            encryptedKey.AddReference(DataReference1);
+            encryptedKey.AddReference(dataReference);
 
             XmlElement SecurityElement = Helper.GetElement("Security", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd", mySoap.DocumentElement);
 
@@ -118,19 +118,17 @@ namespace eeszt
 
             // The EncryptedKey XML is built in its own document, so it must be imported before it
             // can be inserted into the SOAP envelope.
-            XmlNode ImportedElement = SecurityElement.OwnerDocument.ImportNode(encryptedKey.GetXml(), true);
+            XmlElement encryptedKeyElement = SecurityElement.OwnerDocument.ImportNode(encryptedKey.GetXml(), true) as XmlElement;
 
-            XmlElement ImportedElement2 = ImportedElement as XmlElement;
-
-            SetEncPrefix(ImportedElement2);
+            SetEncPrefix(encryptedKeyElement);
 
             XmlElement OamCert = Helper.GetElementId(mySoap, idOamCert.Replace("#", ""));            
 
             // Places the EncryptedKey directly after the certificate token it references; if no
             // element with that Id exists, InsertAfter receives null.
-            SecurityElement.InsertAfter(ImportedElement2, OamCert);
+            SecurityElement.InsertAfter(encryptedKeyElement, OamCert);
 
-            KeyInfo1 = new KeyInfo();
+            keyInfo = new KeyInfo();
 
             SecurityTokenReference = mySoap.CreateElement("wsse", "SecurityTokenReference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
 
@@ -138,19 +136,19 @@ namespace eeszt
 
             SecurityTokenReference.SetAttribute("TokenType", "http://docs.oasis-open.org/wss/oasis-wss-wssecurity-secext-1.1.xsd", "http://docs.oasis-open.org/wss/oasis-wss-soap-message-security-1.1#EncryptedKey");
 
-            Reference = mySoap.CreateElement("wsse", "Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+            referenceElement = mySoap.CreateElement("wsse", "Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
 
-            Reference.SetAttribute("URI", "#" + EK_ID);
+            referenceElement.SetAttribute("URI", "#" + EK_ID);
 
-            SecurityTokenReference.AppendChild(Reference);
+            SecurityTokenReference.AppendChild(referenceElement);
 
-            str = new KeyInfoNode();
+            keyInfoNode = new KeyInfoNode();
 
-            str.Value = SecurityTokenReference;
+            keyInfoNode.Value = SecurityTokenReference;
 
-            KeyInfo1.AddClause(str);            
+            keyInfo.AddClause(keyInfoNode);            
             
-            encryptedData.KeyInfo = KeyInfo1;
+            encryptedData.KeyInfo = keyInfo;
 
             // The true flag replaces only the Body's content, so the Body element itself stays in
             // place and now holds the EncryptedData.
@@ -165,11 +163,9 @@ namespace eeszt
 
 		public static XmlDocument DecryptMessageAll(XmlDocument mySoap, X509Certificate2 userCert)
 		{
-            RSA AsmKey = userCert.GetRSAPrivateKey();
-
             // ToSymmetricKey reads TransportKey, so it must hold the private key before the
             // session key is extracted.
-            TransportKey = AsmKey;
+            TransportKey = userCert.GetRSAPrivateKey();
 
             XmlElement SoapBody = Helper.GetElement("Body", "http://www.w3.org/2003/05/soap-envelope", mySoap.DocumentElement);
 
@@ -179,14 +175,12 @@ namespace eeszt
 
             EncryptedData encryptedData = new EncryptedData();
 			encryptedData.LoadXml(el);
-			string algorithm;
 			SymmetricAlgorithm key;
 			// Without an EncryptionMethod an empty algorithm is passed on, which GetKeyInstance
 			// maps to a 256-bit Rijndael key.
 			if (encryptedData.EncryptionMethod != null)
 			{
-				algorithm = encryptedData.EncryptionMethod.KeyAlgorithm;
-				key = ExtractSessionKey(Security, el, algorithm);
+				key = ExtractSessionKey(Security, el, encryptedData.EncryptionMethod.KeyAlgorithm);
 			}
 			else
 			{

@@ -23,14 +23,14 @@ namespace eeszt {
 			// KeyInfo points at the token by reference instead of embedding the certificate.
 			// idX509 must be a "#id" fragment because the insertion step below strips the "#" to
 			// find the element.
-			XmlElement node = mySoap.CreateElement("wsse", "SecurityTokenReference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-			node.SetAttribute("Id", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd", "STR-" + Guid.NewGuid().ToString().Replace("-", ""));
-			XmlElement node2 = mySoap.CreateElement("wsse", "Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
-			node2.SetAttribute("ValueType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3");
-			node2.SetAttribute("URI", idX509);
-			node.AppendChild(node2);
+			XmlElement securityTokenReference = mySoap.CreateElement("wsse", "SecurityTokenReference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+			securityTokenReference.SetAttribute("Id", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd", "STR-" + Guid.NewGuid().ToString().Replace("-", ""));
+			XmlElement referenceElement = mySoap.CreateElement("wsse", "Reference", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+			referenceElement.SetAttribute("ValueType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3");
+			referenceElement.SetAttribute("URI", idX509);
+			securityTokenReference.AppendChild(referenceElement);
 			KeyInfoNode keyInfoNode = new KeyInfoNode();
-			keyInfoNode.Value = node;
+			keyInfoNode.Value = securityTokenReference;
 			keyInfo.AddClause(keyInfoNode);
 			signedXml.Signature.KeyInfo = keyInfo;
 			XmlDsigExcC14NTransform xmlDsigExcC14NTransform = (XmlDsigExcC14NTransform)signedXml.SignedInfo.CanonicalizationMethodObject;
@@ -58,12 +58,12 @@ namespace eeszt {
 			reference.AddTransform(t);
 			signedXml.AddReference(reference);
 			signedXml.ComputeSignature();
-			bool test=signedXml.CheckSignature(cert, true);
+			signedXml.CheckSignature(cert, true);
 			XmlElement xml = signedXml.GetXml();
-			XmlElement xmlElement = Helper.GetElement("Security", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd", mySoap.DocumentElement);
+			XmlElement securityElement = Helper.GetElement("Security", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd", mySoap.DocumentElement);
 			// The Signature element goes directly after the token element inside the Security
 			// header.
-			xmlElement.InsertAfter(mySoap.ImportNode(xml, true), Helper.GetElementId(mySoap, idX509.Replace("#", "")));
+			securityElement.InsertAfter(mySoap.ImportNode(xml, true), Helper.GetElementId(mySoap, idX509.Replace("#", "")));
 			// The returned document never starts with an XML declaration.
 			if (mySoap.FirstChild is XmlDeclaration) {
 				mySoap.RemoveChild(mySoap.FirstChild);
@@ -77,8 +77,8 @@ namespace eeszt {
 		/// </summary>
 		public static bool CheckSignature(XmlDocument mySoap, X509Certificate2 cert) {
 			var signedXml = new PrefixedSignedXML(mySoap);
-			XmlElement s = Helper.GetElement("Signature", "http://www.w3.org/2000/09/xmldsig#", mySoap.DocumentElement);
-			signedXml.LoadXml(s);
+			XmlElement signatureElement = Helper.GetElement("Signature", "http://www.w3.org/2000/09/xmldsig#", mySoap.DocumentElement);
+			signedXml.LoadXml(signatureElement);
 			return signedXml.CheckSignature(cert, true);
 		}
 	}
