@@ -40,15 +40,15 @@ namespace eeszt
             {
                 // For example "InvoiceData0302" inserts three invoiceLine blocks and two
                 // summaryByVatRate blocks.
-                int il = Int32.Parse(func.Substring(11, 2));
-                int sl = Int32.Parse(func.Substring(13, 2));
+                int invoiceLineCount = Int32.Parse(func.Substring(11, 2));
+                int vatSummaryCount = Int32.Parse(func.Substring(13, 2));
                 // This reassigns the parameter only; this.func keeps the full name, which also
                 // forms the debug file name.
                 func = "InvoiceData";
                 s = Resources.ResourceManager.GetString("InvoiceData", Resources.Culture);
-                for (int i = 0; i < il; i++)
+                for (int i = 0; i < invoiceLineCount; i++)
                     s = s.Insert(s.IndexOf("<!--invoiceLines-->"), Resources.ResourceManager.GetString("invoiceLine", Resources.Culture));
-                for (int i = 0; i < sl; i++)
+                for (int i = 0; i < vatSummaryCount; i++)
                     s = s.Insert(s.IndexOf("<!--summaryByVatRate-->"), Resources.ResourceManager.GetString("summaryByVatRate", Resources.Culture));
                 // The markers are removed after all insertions; 19 and 23 are the lengths of the
                 // two marker comments.
@@ -77,7 +77,7 @@ namespace eeszt
                         // The path is "node, prefix:Key", and the comma-separated parts are walked
                         // in order by setInner.
                         if (item.node != "") Key += ", ";
-                        Key += item.prefix; ;
+                        Key += item.prefix;
                         if (item.prefix != "") Key += ":";
                         Key += item.Key;
                         setInner(req, Key, item.Value, item.Number, item.nodename, item.nodenumber);
@@ -125,18 +125,17 @@ namespace eeszt
                     Key += res_param[i].prefix; 
                     if (res_param[i].prefix != "") Key += ":";
                     Key += res_param[i].Key;
-                    string errText = "";
+                    string value = "";
                     // The stored Number picks the match, one-based.
-                    if (!getElementValue(resp, Key, res_param[i].Number, ref errText))
+                    if (!getElementValue(resp, Key, res_param[i].Number, ref value))
                     {
                         string error = "--Hiba: A megadott tag ('" + Key + "') nem található webszervíz válaszában.";
                         throw new Exception(error);
                     }
-                    // req_resp_params is copied out, changed and written back, which suggests it
-                    // is a value type; assigning through the list indexer would not compile for a
-                    // struct.
+                    // req_resp_params is a struct, so the list hands out a copy and the changed
+                    // copy has to be written back.
                     req_resp_params rrp = res_param[i];
-                    rrp.Value = errText;
+                    rrp.Value = value;
                     res_param[i] = rrp;
                 }
 
@@ -222,10 +221,10 @@ namespace eeszt
                 }
                 // The new element takes its parent's namespace URI, and the text before ":" is
                 // used as its prefix.
-                XmlElement xeln = xe.CreateElement(nameSpace, name, xel.NamespaceURI);
-                xeln.Prefix = nameSpace;
-                xel.AppendChild(xeln);
-                xnl = xel.GetElementsByTagName(xeln.Name);
+                XmlElement newElement = xe.CreateElement(nameSpace, name, xel.NamespaceURI);
+                newElement.Prefix = nameSpace;
+                xel.AppendChild(newElement);
+                xnl = xel.GetElementsByTagName(newElement.Name);
                 xel = (XmlElement)xnl.Item(0);
             }
             if (empty)
@@ -234,22 +233,21 @@ namespace eeszt
             }
             else
             {
-                XmlNodeList xnlild = xnl;
-                if (xnlild.Count == 0) return;
+                if (xnl.Count == 0) return;
                 // Number 0 writes every matching element; otherwise it is a one-based index, and a
                 // number out of range throws.
                 if (number == 0)
                 {
-                    for (int i = 0; i < xnlild.Count; i++)
+                    for (int i = 0; i < xnl.Count; i++)
                     {
-                        XmlElement xelild = (XmlElement)xnlild.Item(i);
-                        xelild.InnerXml = inner;
+                        XmlElement element = (XmlElement)xnl.Item(i);
+                        element.InnerXml = inner;
                     }
                 }
                 else
                 {
-                    XmlElement xell = (XmlElement)xnlild.Item(number - 1);
-                    xell.InnerXml = inner;
+                    XmlElement element = (XmlElement)xnl.Item(number - 1);
+                    element.InnerXml = inner;
                 }
             }
         }
@@ -283,10 +281,9 @@ namespace eeszt
                 {
                     return false;
                 }
-                XmlNodeList xnlc2 = xnl;
-                if (xnlc2.Count == 0) return false;
-                XmlElement xelc2 = (XmlElement)xnlc2.Item(number - 1);
-                value = xelc2.InnerXml.ToString();
+                if (xnl.Count == 0) return false;
+                XmlElement element = (XmlElement)xnl.Item(number - 1);
+                value = element.InnerXml;
                 return true;
             }
             catch
@@ -343,7 +340,7 @@ namespace eeszt
                         hiba++;
                         Key = item.node;
                         if (item.node != "") Key += ", ";
-                        Key += item.prefix; ;
+                        Key += item.prefix;
                         if (item.prefix != "") Key += ":";
                         Key += item.Key;
                         setInner(req, Key, item.Value, item.Number, item.nodename, item.nodenumber);

@@ -76,12 +76,12 @@ namespace eeszt
 
                 // The new element takes its parent's namespace, and the prefix comes from a
                 // "pref:name" last part. Example: "ns:id" creates prefix ns and local name id.
-                XmlElement orange = xe.CreateElement(pref, tagN, data.NamespaceURI);
-                orange.Prefix = pref;
+                XmlElement newElement = xe.CreateElement(pref, tagN, data.NamespaceURI);
+                newElement.Prefix = pref;
 
 
 
-                data.AppendChild(orange);
+                data.AppendChild(newElement);
                 // This lookup matches the element just appended only if no earlier descendant has
                 // the same name; otherwise the earlier element is the one that gets the content.
                 nodeList = data.GetElementsByTagName(pref == "" ? tagN : pref + ":" + tagN);
@@ -90,9 +90,8 @@ namespace eeszt
             if (deleteME) data.ParentNode.RemoveChild(data);
             else
             {
-                var nodes = nodeList;
-                if (nodes.Count == 0) return;
-                XmlElement element = (XmlElement)nodes.Item(0);
+                if (nodeList.Count == 0) return;
+                XmlElement element = (XmlElement)nodeList.Item(0);
                 element.InnerXml = inner;
 
 
@@ -228,7 +227,7 @@ namespace eeszt
 
 
 
-        public static void deleteNamesapcePrefixes(ref string s)
+        public static void deleteNamespacePrefixes(ref string s)
         {
             // Removes any prefix in element tags, but leaves prefixes on attributes and xmlns
             // declarations in place.
@@ -270,8 +269,8 @@ namespace eeszt
                         {
 
                             inner.MoveToContent();
-                            XmlDocument doc2 = new XmlDocument();
-                            XmlNode node = doc2.ReadNode(inner);
+                            XmlDocument rowDocument = new XmlDocument();
+                            XmlNode node = rowDocument.ReadNode(inner);
 
                             DataRow dr = dt.NewRow();
 
@@ -372,10 +371,9 @@ namespace eeszt
                     return false;
                 }
 
-                var nodes = nodeList;
-                if (nodes.Count == 0) return false;
-                XmlElement element = (XmlElement)nodes.Item(number - 1);
-                value = element.InnerXml.ToString();
+                if (nodeList.Count == 0) return false;
+                XmlElement element = (XmlElement)nodeList.Item(number - 1);
+                value = element.InnerXml;
 
 
                 return true;

@@ -43,8 +43,8 @@ namespace eeszt
         /// Request parameters are only collected here and are applied to the template when
         /// request() runs.
         /// </summary>
-        List<req_resp_params> req_param = new System.Collections.Generic.List<req_resp_params>();
-        public List<req_resp_params> res_param = new System.Collections.Generic.List<req_resp_params>();
+        List<req_resp_params> req_param = new List<req_resp_params>();
+        public List<req_resp_params> res_param = new List<req_resp_params>();
 
         
 
@@ -180,7 +180,7 @@ namespace eeszt
 
                 // Transport and parse failures land in the catch below, with the message escaped
                 // for SQL.
-                resp = doRequest.getResponse(this, uri, privateCert, req, func, (int)_timeout);
+                resp = doRequest.getResponse(this, uri, privateCert, req, func, _timeout);
 
                 if (vars.detailedLog)
                     try
@@ -221,16 +221,16 @@ namespace eeszt
             {
                 for (int i = 0; i < res_param.Count; i++)
                 {
-                    string node = res_param[i].node;
-                    if (res_param[i].node != "") node = node + ",";
-                    node = node + res_param[i].prefix;
-                    if (res_param[i].prefix != "") node = node + ":";
-                    node = node + res_param[i].Key;
+                    string path = res_param[i].node;
+                    if (res_param[i].node != "") path = path + ",";
+                    path = path + res_param[i].prefix;
+                    if (res_param[i].prefix != "") path = path + ":";
+                    path = path + res_param[i].Key;
                     string _url = res_param[i].url;
                     string value = "";
                     // The first missing tag stops the loop. Values found before it are already
                     // stored in res_param. The stored Number picks the match, one-based.
-                    if (!getElementValue(resp, node, res_param[i].Number, ref value, _url))
+                    if (!getElementValue(resp, path, res_param[i].Number, ref value, _url))
                     {
                         if (warning) errorMessage += "\r\n";
                         errorMessage += "Hiba: A megadott tag nem található webszervíz válaszában.";
@@ -240,7 +240,7 @@ namespace eeszt
                             string _raw = resp.OuterXml;
                             // The response excerpt is capped at 800 characters.
                             if (_raw.Length > 800) _raw = _raw.Substring(0, 800);
-                            errorMessage = errorMessage + " [hiányzó tag=" + node + "] válaszrészlet: " + _raw;
+                            errorMessage = errorMessage + " [hiányzó tag=" + path + "] válaszrészlet: " + _raw;
                         }
                         return false;
                     }
@@ -303,41 +303,40 @@ namespace eeszt
             else
             {
                 if (delete) return;
-                string nodenameX = fulNodes[fulNodes.Count - 1];
+                string elementName = fulNodes[fulNodes.Count - 1];
                 string prefix = "";
-                if (nodenameX.Contains(":"))
+                if (elementName.Contains(":"))
                 {
-                    prefix = (nodenameX.Substring(0, nodenameX.IndexOf(":"))).Trim();
-                    nodenameX = nodenameX.Substring(nodenameX.IndexOf(":") + 1, nodenameX.Length - nodenameX.IndexOf(":") - 1).Trim();
+                    prefix = (elementName.Substring(0, elementName.IndexOf(":"))).Trim();
+                    elementName = elementName.Substring(elementName.IndexOf(":") + 1, elementName.Length - elementName.IndexOf(":") - 1).Trim();
                 }
                 // A missing last element is created under its parent, in the parent's namespace,
                 // with the prefix given in the path.
-                XmlElement xn2 = xe.CreateElement(prefix, nodenameX, xn.NamespaceURI);
-                xn2.Prefix = prefix;
-                xn.AppendChild(xn2);
-                xlist = xn.GetElementsByTagName(xn2.Name);
+                XmlElement newElement = xe.CreateElement(prefix, elementName, xn.NamespaceURI);
+                newElement.Prefix = prefix;
+                xn.AppendChild(newElement);
+                xlist = xn.GetElementsByTagName(newElement.Name);
                 xn = (XmlElement)xlist.Item(0);
             }
 
             if (delete) { xn.ParentNode.RemoveChild(xn); return; }
             
-            var nodes = xlist;
-            if (nodes.Count == 0) return;
+            if (xlist.Count == 0) return;
             if (number == 0)
             {
 
-                for (int i = 0; i < nodes.Count; i++)
+                for (int i = 0; i < xlist.Count; i++)
                 {
-                    XmlElement xnn = (XmlElement)nodes.Item(i);
+                    XmlElement element = (XmlElement)xlist.Item(i);
                     // InnerXml parses inner as markup, so text containing '<' or '&' must arrive
                     // already escaped, or the assignment throws.
-                    xnn.InnerXml = inner;
+                    element.InnerXml = inner;
                 }
             }
             else
             {
-                XmlElement xnn = (XmlElement)nodes.Item(number - 1);
-                xnn.InnerXml = inner;
+                XmlElement element = (XmlElement)xlist.Item(number - 1);
+                element.InnerXml = inner;
             }
             
         }
@@ -463,11 +462,11 @@ namespace eeszt
             
             // An element named with the lowercase form of errorNode counts as an error, and its
             // raw inner XML is appended to errorMessage.
-            XmlNodeList xlist6 = resp.GetElementsByTagName(errorNode.ToLower());
-            if (xlist6.Count != 0)
+            XmlNodeList lowercaseNodes = resp.GetElementsByTagName(errorNode.ToLower());
+            if (lowercaseNodes.Count != 0)
             {
-                XmlElement x3 = (XmlElement)xlist6.Item(0);
-                errorMessage = errorMessage + x3.InnerXml;
+                XmlElement lowercaseElement = (XmlElement)lowercaseNodes.Item(0);
+                errorMessage = errorMessage + lowercaseElement.InnerXml;
                 return true;
             }
 
@@ -515,11 +514,10 @@ namespace eeszt
                 return false;
             }
 
-            var nodes = xlist;
-            if (nodes.Count == 0) return false;
+            if (xlist.Count == 0) return false;
 
-            XmlElement xnn = (XmlElement)nodes.Item(number - 1);
-            value = xnn.InnerXml.ToString();
+            XmlElement element = (XmlElement)xlist.Item(number - 1);
+            value = element.InnerXml;
             return true;
             }
             catch 
@@ -558,7 +556,6 @@ namespace eeszt
 
         xn = (XmlElement)xlist.Item(0);
         xn.ParentNode.RemoveChild(xn);
-        return;
         }
     }
 }
