@@ -130,9 +130,7 @@ namespace eeszt
             byte[] base64EncodedBytes = Convert.FromBase64String(base64Encoded);
             // Bytes that do not form a certificate make this constructor throw
             // CryptographicException.
-            X509Certificate2 loadedCert = new X509Certificate2(base64EncodedBytes);
-
-            return loadedCert;
+            return new X509Certificate2(base64EncodedBytes);
         }
 
         public static string geturi(string func)
@@ -259,13 +257,13 @@ namespace eeszt
                     continue;
                 }
 
-                DataColumn Cname = new DataColumn();
+                DataColumn column = new DataColumn();
                 // Every added column is a writable, non-unique string column that allows nulls.
-                Cname.DataType = Type.GetType("System.String");
-                Cname.ColumnName = c;
-                Cname.ReadOnly = false;
-                Cname.Unique = false;
-                table.Columns.Add(Cname);
+                column.DataType = typeof(string);
+                column.ColumnName = c;
+                column.ReadOnly = false;
+                column.Unique = false;
+                table.Columns.Add(column);
             }
         }
 
@@ -277,13 +275,13 @@ namespace eeszt
                 // Characters outside ASCII are encoded as '?' before hashing. Inputs that differ
                 // only in such characters therefore give the same hash.
                 byte[] data = md5hash.ComputeHash(Encoding.ASCII.GetBytes(input));
-                StringBuilder sb0 = new StringBuilder();
+                StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < data.Length; i++)
                 {
                     // X2 gives uppercase hex, so the result is always 32 characters.
-                    sb0.Append(data[i].ToString("X2"));
+                    sb.Append(data[i].ToString("X2"));
                 }
-                return sb0.ToString();
+                return sb.ToString();
             }
         }
 

@@ -21,8 +21,7 @@ namespace eeszt
                 oHrw.Accept = "application/xml";
                 oHrw.ContentType = "application/xml";
                 oHrw.Timeout = timeout;
-                string stringData = XMLRequest.OuterXml;
-                byte[] data = System.Text.Encoding.UTF8.GetBytes(stringData);
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(XMLRequest.OuterXml);
                 // Every call overwrites the same debug file; its folder is created first.
                 Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\NAVErrorLog\\Debug");
                 using (FileStream fs = File.Create(vars.inifiledir+"\\Nordebex\\NAVErrorLog\\Debug\\__getToken_REQ.xml"))
@@ -44,8 +43,7 @@ namespace eeszt
                 {
                     sResponse = sr.ReadToEnd();
                 }
-                XmlDocument xd = ThrowIfMessageFault(sResponse);
-                return xd;
+                return ThrowIfMessageFault(sResponse);
             }
             catch (WebException ex)
             {
@@ -57,9 +55,9 @@ namespace eeszt
                     using (var sr = new StreamReader(ex.Response.GetResponseStream()))
                     {
                         ErrorResponse = sr.ReadToEnd();
-                        XmlDocument XmR = new XmlDocument();
-                        XmR.LoadXml(ErrorResponse);
-                        return XmR;
+                        XmlDocument errorDocument = new XmlDocument();
+                        errorDocument.LoadXml(ErrorResponse);
+                        return errorDocument;
                     }
                 }
                 else throw ex;

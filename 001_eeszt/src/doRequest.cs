@@ -52,7 +52,7 @@ namespace eeszt
             }
             catch (WebException ex)
             {
-                string messag = ex.Message;
+                string errorBody = ex.Message;
                 // HTTP error statuses that carry a body, such as a SOAP fault, are returned as a
                 // parsed document so the caller can read the fault. Only a body that is not XML
                 // turns into an exception.
@@ -60,16 +60,16 @@ namespace eeszt
                 {
                     using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
                     {
-                        messag = reader.ReadToEnd();
-                        rawResponse = messag;
+                        errorBody = reader.ReadToEnd();
+                        rawResponse = errorBody;
                         try
                         {
-                            string fn = (func != null && func == "GYSE_prescriptionDeleteSP") ? "GyseSp_raw_resp.txt"
+                            string dumpFileName = (func != null && func == "GYSE_prescriptionDeleteSP") ? "GyseSp_raw_resp.txt"
                                       : (func != null && func.Contains("SpBcp")) ? "SpBcp_raw_resp.txt"
                                       : "HttpEx_raw_resp.txt";
                             // The dump is best effort and overwrites the previous file of that
                             // name. Its failure must not hide the fault body.
-                            errorLog.writeDebugFile(fn, "URI=" + stsUri + "\r\nSTATUS=" + ((int)((HttpWebResponse)ex.Response).StatusCode).ToString() + "\r\n" + messag);
+                            errorLog.writeDebugFile(dumpFileName, "URI=" + stsUri + "\r\nSTATUS=" + ((int)((HttpWebResponse)ex.Response).StatusCode).ToString() + "\r\n" + errorBody);
                         }
                         catch
                         {
@@ -77,7 +77,7 @@ namespace eeszt
                         try
                         {
                             XmlDocument doc = new XmlDocument();
-                            doc.LoadXml(messag);
+                            doc.LoadXml(errorBody);
                             return doc;
                         }
                         catch (Exception e)
@@ -151,10 +151,7 @@ namespace eeszt
 
         static WebResponse WriteToHttpStream(HttpWebRequest request, XmlDocument Request)
         {
-            string requestInner = Request.OuterXml;
-            byte[] payload = Encoding.UTF8.GetBytes(requestInner);
-
-            WebResponse response;
+            byte[] payload = Encoding.UTF8.GetBytes(Request.OuterXml);
 
             using (Stream outgoingStream = request.GetRequestStream())
             {
@@ -166,8 +163,7 @@ namespace eeszt
 
             payload = null;
 
-            response = request.GetResponse();
-            return response;
+            return request.GetResponse();
         }
 
         static XmlDocument ThrowIfSoapFault(WebResponse response, out string rawResponse)
@@ -175,9 +171,9 @@ namespace eeszt
             rawResponse = "";
             using (Stream stream = response.GetResponseStream())
             {
-                using (StreamReader sw = new StreamReader(stream))
+                using (StreamReader reader = new StreamReader(stream))
                 {
-                    rawResponse = sw.ReadToEnd();
+                    rawResponse = reader.ReadToEnd();
                                         XmlDocument result = ExtractDocumentFromResponse(rawResponse);
 
                     if (result == null) throw new Exception("Nem megfelelő SOAP válasz formátum");
@@ -275,12 +271,12 @@ namespace eeszt
                     if (contentTypeHeader != null && contentTypeHeader.StartsWith("application/"))
                     {
                         // Keresd meg az eredeti streamben, melyik byte sorozat jön ez után:
-                        byte[] contentBytes = Encoding.UTF8.GetBytes(headers);
+                        byte[] headerBytes = Encoding.UTF8.GetBytes(headers);
                         // The body was decoded as UTF-8 for header parsing, which can alter binary
                         // bytes, so the attachment is copied from the raw byte array. The part's
                         // re-encoded headers (plain text) only serve to find its position there,
                         // and a part not found that way is skipped.
-                        int fullIndex = IndexOfSequence(fullBody, contentBytes);
+                        int fullIndex = IndexOfSequence(fullBody, headerBytes);
                         if (fullIndex < 0)
                         {
                             continue; // nem találtuk meg

@@ -17,13 +17,13 @@ namespace eeszt
 
         public static void writeError(string errorPlace, string error, Exception ex)
         {
-            string tmpStr = "";
+            string entryText = "";
             try
             {
                 // Only the stack trace is added, not the exception message, and it follows the
                 // text with no separator.
-                if (ex != null) tmpStr = error + ex.StackTrace;
-                else tmpStr = error;
+                if (ex != null) entryText = error + ex.StackTrace;
+                else entryText = error;
 
                 // Waits up to ten seconds (ten one-second sleeps) for another writer sharing the
                 // flag to finish; if it is still set after that, the entry is dropped without
@@ -58,8 +58,8 @@ namespace eeszt
                     string logLine = "";
                     // The Z is copied literally; the time comes from DateTime.Now and is local
                     // time, not UTC.
-                    if (ex != null) logLine = errorPlace + ": " + act_date_time.ToString("yyyy-MM-dd HH:mm:ss.fffZ;  ") + tmpStr;
-                    else logLine = errorPlace + ": " + act_date_time.ToString("yyyy-MM-dd HH:mm:ss.fffZ;  ") + tmpStr;
+                    if (ex != null) logLine = errorPlace + ": " + act_date_time.ToString("yyyy-MM-dd HH:mm:ss.fffZ;  ") + entryText;
+                    else logLine = errorPlace + ": " + act_date_time.ToString("yyyy-MM-dd HH:mm:ss.fffZ;  ") + entryText;
                     sw.WriteLine(logLine);
                 }
 

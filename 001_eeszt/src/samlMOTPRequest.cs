@@ -40,7 +40,7 @@ namespace eeszt {
 			cert = new X509Certificate2((byte[])privateCert["privateCert"], privateCert["privateCertPw"].ToString());
 		}
 		public bool getSamlTicket() {
-			string buff = "";
+			string rawResponse = "";
 			try {
 				if (spSite) {
 					// In SP mode the constructor leaves req empty, so the request is rebuilt on
@@ -55,9 +55,9 @@ namespace eeszt {
 					}
 					errorLog.writeDebugFile("getSAML_MOTP_REQ.xml", req.OuterXml);
 					// Uses a longer timeout than the plain path.
-					resp = doRequest.getResponse(null, uri, cert, req, "SP_SSO_MOBIL", 10000, out buff);
+					resp = doRequest.getResponse(null, uri, cert, req, "SP_SSO_MOBIL", 10000, out rawResponse);
 					errorLog.writeDebugFile("getSAML_MOTP_RESP.xml",
-						(string.IsNullOrEmpty(buff) ? (resp != null ? resp.OuterXml : "") : buff));
+						(string.IsNullOrEmpty(rawResponse) ? (resp != null ? resp.OuterXml : "") : rawResponse));
 					if (vars.detailedLog) {
 						try {
 							errorLog.commdebug("0", "0", "", "getSAML_SP_OTP_RESP", resp.InnerXml);
@@ -67,16 +67,16 @@ namespace eeszt {
 					return samlSpHelper.ParseSamlResponse(resp, out samlTicket);
 				} else {
 					errorLog.writeDebugFile("getSAML_MOTP_REQ.xml", req.OuterXml);
-					resp = doRequest.getResponse(null, uri, cert, req, "saml", 4000, out buff);
+					resp = doRequest.getResponse(null, uri, cert, req, "saml", 4000, out rawResponse);
 					errorLog.writeDebugFile("getSAML_MOTP_RESP.xml",
-						(string.IsNullOrEmpty(buff) ? (resp != null ? resp.OuterXml : "") : buff));
+						(string.IsNullOrEmpty(rawResponse) ? (resp != null ? resp.OuterXml : "") : rawResponse));
 					return samlSpHelper.ParseSamlResponse(resp, out samlTicket);
 				}
 			} catch (Exception e) {
 				// Prefers the raw response text, since it exists even when parsing failed.
 				// Otherwise it falls back to the parsed document.
-				if (!string.IsNullOrEmpty(buff)) {
-					errorLog.writeDebugFile("getSAML_MOTP_RESP.xml", buff);
+				if (!string.IsNullOrEmpty(rawResponse)) {
+					errorLog.writeDebugFile("getSAML_MOTP_RESP.xml", rawResponse);
 				} else if (resp != null) {
 					try {
 						errorLog.writeDebugFile("getSAML_MOTP_RESP.xml", resp.OuterXml);

@@ -42,7 +42,7 @@ namespace eeszt {
 			cert = new X509Certificate2((byte[])privateCert["privateCert"], privateCert["privateCertPw"].ToString());
 		}
 		public bool getSamlTicket() {
-			string buff = "";
+			string rawResponse = "";
 			try {
 				// The request is cloned so that masking the password in the logged copy leaves the
 				// sent request unchanged.
@@ -52,15 +52,15 @@ namespace eeszt {
 					pwNodes[0].InnerText = "***";
 				}
 				errorLog.writeDebugFile("getSAML_OTP_REQ.xml", logReq.OuterXml);
-				resp = doRequest.getResponse(null, uri, cert, req, "saml", 4000, out buff);
+				resp = doRequest.getResponse(null, uri, cert, req, "saml", 4000, out rawResponse);
 				errorLog.writeDebugFile("getSAML_OTP_RESP.xml", 
-					(string.IsNullOrEmpty(buff)? (resp!=null ? resp.OuterXml : "") : buff));
+					(string.IsNullOrEmpty(rawResponse)? (resp!=null ? resp.OuterXml : "") : rawResponse));
 				// Only the first assertion is kept. If there is none, the STS's fault text is
 				// thrown, caught and reported as failure.
 				return samlSpHelper.ParseSamlResponse(resp, out samlTicket);
 			} catch (Exception e) {
-				if (!string.IsNullOrEmpty(buff)) {
-					errorLog.writeDebugFile("getSAML_OTP_RESP.xml", buff);
+				if (!string.IsNullOrEmpty(rawResponse)) {
+					errorLog.writeDebugFile("getSAML_OTP_RESP.xml", rawResponse);
 				} else if (resp != null) {
 					try {
 						errorLog.writeDebugFile("getSAML_OTP_RESP.xml", resp.OuterXml);

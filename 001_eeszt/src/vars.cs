@@ -33,7 +33,7 @@ namespace eeszt
 
 
         // NORDEBEX DB VARS in MEMORY
-        public static bool dbVarsCopleted;
+        public static bool dbVarsCompleted;
         public static bool detailedLog;           // részletes naplózás
         public static int detailedLogDays;        // naplómegtartás napokban
 

@@ -40,11 +40,11 @@ namespace eeszt
 
                 using (WebResponse webResponse = myHttpWebRequest.GetResponse())
                 {
-                    using (StreamReader responseStream = new StreamReader(webResponse.GetResponseStream()))
+                    using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
                     {
                         // Leading and trailing whitespace and line breaks are removed from the
                         // body before it is returned.
-                        string result = responseStream.ReadToEnd() ?? "";
+                        string result = reader.ReadToEnd() ?? "";
                         return result.Trim();
                     }
                 }
@@ -126,8 +126,8 @@ namespace eeszt
             // checked, so a nested element with the same name can be the one read.
             if (((XmlElement)resultDocument.DocumentElement.GetElementsByTagName("status").Item(0)).InnerText == "ERROR")
             {
-                string exc = "ERRORCODE: " + ((XmlElement)resultDocument.DocumentElement.GetElementsByTagName("code").Item(0)).InnerText + "; MESSAGE: " + ((XmlElement)resultDocument.DocumentElement.GetElementsByTagName("message").Item(0)).InnerText;
-                throw new Exception(exc);
+                string message = "ERRORCODE: " + ((XmlElement)resultDocument.DocumentElement.GetElementsByTagName("code").Item(0)).InnerText + "; MESSAGE: " + ((XmlElement)resultDocument.DocumentElement.GetElementsByTagName("message").Item(0)).InnerText;
+                throw new Exception(message);
             }
             return resultDocument;
         }
