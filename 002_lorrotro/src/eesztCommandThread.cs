@@ -148,7 +148,7 @@ namespace lorrotro
                 string paciensTovabbiSorsa = XMLHelper.getElementValue(businessContent, "paciensTovabbiSorsa", 1, "");
                 string mentesFelvetelHelye = XMLHelper.getElementValue(businessContent, "mentesFelvetelHelye", 1, "");
                 string torzsszam = XMLHelper.getElementValue(businessContent, "torzsszam", 1, "");
-                string apolastIndolkoFodiagnozis = XMLHelper.getElementValue(businessContent, "apolastIndokloFodiagnozis", 1, "");
+                string apolastIndokloFodiagnozis = XMLHelper.getElementValue(businessContent, "apolastIndokloFodiagnozis", 1, "");
                 string ambulansNaploszam = XMLHelper.getElementValue(businessContent, "ambulansNaploszam", 1, "");
                 // When the response has no data element, getElementValue returns "". Decoding ""
                 // from Base64 gives an empty byte array, so xmldata is "" and the XML block below
@@ -184,7 +184,7 @@ namespace lorrotro
                 comma.Parameters.AddWithValue("@paciensTovabbiSorsa", paciensTovabbiSorsa);
                 comma.Parameters.AddWithValue("@mentesFelvetelHelye", mentesFelvetelHelye);
                 comma.Parameters.AddWithValue("@torzsszam", torzsszam);
-                comma.Parameters.AddWithValue("@apolastIndokloFodiagnozis", apolastIndolkoFodiagnozis);
+                comma.Parameters.AddWithValue("@apolastIndokloFodiagnozis", apolastIndokloFodiagnozis);
                 comma.Parameters.AddWithValue("@ambulansNaploszam", ambulansNaploszam);
                 comma.Parameters.AddWithValue("@data", xmldata);
                 comma.Parameters.AddWithValue("@mimeType", mimeType);
@@ -413,8 +413,7 @@ namespace lorrotro
                 string paciensTovabbiSorsa = XMLHelper.getElementValue(businessContent, "paciensTovabbiSorsa", 1, "");
                 string mentesFelvetelHelye = XMLHelper.getElementValue(businessContent, "mentesFelvetelHelye", 1, "");
                 string torzsszam = XMLHelper.getElementValue(businessContent, "torzsszam", 1, "");
-                // The response tag read here is apolastIndokloFodiagnozis.
-                string apolastIndolkoFodiagnozis = XMLHelper.getElementValue(businessContent, "apolastIndokloFodiagnozis", 1, "");
+                string apolastIndokloFodiagnozis = XMLHelper.getElementValue(businessContent, "apolastIndokloFodiagnozis", 1, "");
                 string ambulansNaploszam = XMLHelper.getElementValue(businessContent, "ambulansNaploszam", 1, "");
                 string xmldata = Encoding.UTF8.GetString(Convert.FromBase64String(XMLHelper.getElementValue(businessContent, "data", 1, "")));
                 string mimeType = XMLHelper.getElementValue(businessContent, "mimeType", 1, "");
@@ -441,7 +440,7 @@ namespace lorrotro
                 comma.Parameters.AddWithValue("@paciensTovabbiSorsa", paciensTovabbiSorsa);
                 comma.Parameters.AddWithValue("@mentesFelvetelHelye", mentesFelvetelHelye);
                 comma.Parameters.AddWithValue("@torzsszam", torzsszam);
-                comma.Parameters.AddWithValue("@apolastIndokloFodiagnozis", apolastIndolkoFodiagnozis);
+                comma.Parameters.AddWithValue("@apolastIndokloFodiagnozis", apolastIndokloFodiagnozis);
                 comma.Parameters.AddWithValue("@ambulansNaploszam", ambulansNaploszam);
                 comma.Parameters.AddWithValue("@data", xmldata);
                 comma.Parameters.AddWithValue("@mimeType", mimeType);
@@ -593,7 +592,7 @@ namespace lorrotro
                     DataRow userrow = gd.dt.Rows[0];
 
                     gd = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(r_az) + "'", conn.mc);
-                    DataRow rendlorow = gd.dt.Rows[0];
+                    DataRow rendelorow = gd.dt.Rows[0];
 
                     // Only the first intezet row is used, and only as a fallback for the
                     // organization name.
@@ -609,25 +608,21 @@ namespace lorrotro
                     UserId = userrow["eeUser"].ToString();
                     UserName = userrow["eeUser"].ToString();
                     ClientUserId = userrow["eeUser"].ToString();
-                    organizationId = rendlorow["euszolgaz"].ToString();
-                    string intezetnev = rendlorow["szolg_nev"].ToString();
+                    organizationId = rendelorow["euszolgaz"].ToString();
+                    string intezetnev = rendelorow["szolg_nev"].ToString();
                     // The name of the rendelo row takes precedence, and the institute name is used
                     // only when that field is empty.
                     if (intezetnev == "") intezetnev = intezetrow["Int_nev"].ToString();
                     organizationName = intezetnev;
-                    organizationUnitId = rendlorow["R_azon"].ToString();
-                    organizationUnitName = rendlorow["R_neve"].ToString();
+                    organizationUnitId = rendelorow["R_azon"].ToString();
+                    organizationUnitName = rendelorow["R_neve"].ToString();
                     paciensTAJ = kartonrow["TAJ"].ToString();
                 }
 
-                string address = eeszt.Helper.geturi(functionname);
-                string saml_data = vars.findSaml(int.Parse(samlId)).saml;
-                X509Certificate2 cert = vars.findSaml(int.Parse(samlId)).privateCert;
-
                 // This request passes 20000 where the event-entry handlers pass 10000.
                 eesztRequest req = new eesztRequest(functionname,
-                                address, saml_data,
-                                20000, cert);
+                                eeszt.Helper.geturi(functionname), vars.findSaml(int.Parse(samlId)).saml,
+                                20000, vars.findSaml(int.Parse(samlId)).privateCert);
                 req.kapcs = kapcs;
                 req.tablename = "karton";
                 req.logging_add("ns3");
