@@ -21,11 +21,9 @@ namespace lorrotro
             string samlId = getStringParam(msg, "samlId");
             string users_az = getStringParam(msg, "users_az");
             string rendelo_az = getStringParam(msg, "rendelo_az");
-            bool gyse = false;
-            if (getStringParam(msg, "gyse") == "1") gyse = true;
             // Aid prescriptions flagged with gyse=1 go to a separate builder and return before any
             // connection is opened.
-            if (gyse) { GYSE_prescriptionCreate(msg); return; }
+            if (getStringParam(msg, "gyse") == "1") { GYSE_prescriptionCreate(msg); return; }
 
             string user = getStringParam(msg, "eeUser"); //eeszt belépő
             string pecset = getStringParam(msg, "pecset"); //orvos eüdoc azonosító
@@ -39,38 +37,38 @@ namespace lorrotro
 
             string javpecset = "";
             Int32 hany = 1;
-            getMyData q0;
-            myConn Conn0 = null;
+            getMyData query;
+            myConn conn = null;
             eesztRequest req;
             string integrId = "";
             try
             {
-                Conn0 = new myConn("mc1");
-                if (!Conn0.active)
+                conn = new myConn("mc1");
+                if (!conn.active)
                 {
-                    errorLog.writeError(event_type, Conn0.errorString);
+                    errorLog.writeError(event_type, conn.errorString);
                     return;
                 }
                 // elozoaz is placed straight into the query text below, so it must parse as a
                 // whole number first. Otherwise the message here is what gets stored on the
                 // record.
                 if (!long.TryParse(elozoaz, out _)) throw new Exception("Érvénytelen előzmény azonosító");
-                q0 = new getMyData("SELECT elozo.kapcs as esetaz, karton.*, eset.*, elozo.* FROM karton, eset, elozo WHERE karton.az=eset.kapcs AND eset.az=elozo.kapcs AND elozo.IND=" + elozoaz, Conn0.mc);
+                query = new getMyData("SELECT elozo.kapcs as esetaz, karton.*, eset.*, elozo.* FROM karton, eset, elozo WHERE karton.az=eset.kapcs AND eset.az=elozo.kapcs AND elozo.IND=" + elozoaz, conn.mc);
                 // Rows[0] throws when the three-table join finds no row, for example when the case
                 // or patient row is missing. The catch then records that error.
-                DataRow dr0 = q0.dt.Rows[0];
-                string eaz = dr0["esetaz"].ToString(); //páciens azonosító
+                DataRow dr0 = query.dt.Rows[0];
+                string eaz = dr0["esetaz"].ToString(); //eset azonosító
 
                 //csoport azonosító ezek szerint működjön
                 //ha az előző assz második vagy többedik elemére hív recepteket akkor a csoport id-je alapján hívja
                 //egyébként üres karaktersorozattal
-                q0 = new getMyData("SELECT eeCsoportId FROM elozo WHERE kapcs=" + eaz + " AND IND<>" + elozoaz + " AND eeCsoportId is not null AND eeCsoportId<>'' LIMIT 1", Conn0.mc);
+                query = new getMyData("SELECT eeCsoportId FROM elozo WHERE kapcs=" + eaz + " AND IND<>" + elozoaz + " AND eeCsoportId is not null AND eeCsoportId<>'' LIMIT 1", conn.mc);
                 // The group id comes from another elozo row of the same case that already has one.
                 // If there is none, this is the first prescription and the group id is sent empty.
                 string eeCsoport = "";
-                if (q0.dt.Rows.Count > 0)
+                if (query.dt.Rows.Count > 0)
                 {
-                    eeCsoport = q0.dt.Rows[0]["eeCsoportId"].ToString(); //eeszt csoportazonosító
+                    eeCsoport = query.dt.Rows[0]["eeCsoportId"].ToString(); //eeszt csoportazonosító
                 }
                 DateTime d;
                 // Example: org "A1", subsystem "Dent", ind 42 gives "A1_Dent_REC_0000000000042".
@@ -226,12 +224,12 @@ namespace lorrotro
                     req.req_param_add("allampolgarsag", dr0["allamp"].ToString(), 1);
                     req.req_param_add("biztosito", "", 1); //üresen hagyottam
                     //v1:businessMessageContent, v1:recept, v14:businessContent, v14:veny
-                    string we = "";
+                    string suffix = "";
                     // With x at 0 the suffix stays empty, so the columns read are ervkezd and
                     // ervveg. For x=1 they would be ervkezd1 and ervveg1.
-                    if (x != 0) we = x.ToString();
-                    string ee = "ervkezd" + we;
-                    string vv = "ervveg" + we;
+                    if (x != 0) suffix = x.ToString();
+                    string ervkezdColumn = "ervkezd" + suffix;
+                    string ervvegColumn = "ervveg" + suffix;
                     req.node = "v1:businessMessageContent, v1:recept, v14:businessContent, v14:veny";
                     req.tag_prefix = "v1";
                     // mikor has no guard of its own. A null value throws a cast error, and the
@@ -240,13 +238,13 @@ namespace lorrotro
                     req.req_param_add("venyKiallitasDatuma", d.ToString("yyyy-MM-dd"), 1);
                     try
                     {
-                        d = (DateTime)dr0[ee];
+                        d = (DateTime)dr0[ervkezdColumn];
                         req.req_param_add("ervenyessegKezdete", d.ToString("yyyy-MM-dd"), 1);
                     }
                     catch (Exception) { throw new Exception("Érvénytelen dátum az ervenyessegKezdete mezőben!"); }
                     try
                     {
-                        d = (DateTime)dr0[vv];
+                        d = (DateTime)dr0[ervvegColumn];
                         req.req_param_add("ervenyessegVege", d.ToString("yyyy-MM-dd"), 1);
                     }
                     catch (Exception) { throw new Exception("Érvénytelen dátum az ervenyessegVege mezőben!"); }
@@ -373,13 +371,12 @@ namespace lorrotro
                     if (dr0["adagolasTipusa"].ToString() == "Gyakoriság szerint") atip = "2";
                     if (dr0["adagolasTipusa"].ToString() == "Szöveges") atip = "3";
                     req.req_param_add("adagolasTipusa", atip, 1);
-                    string adadolasszoveges = "";
-                    adadolasszoveges = dr0["adag"].ToString();
+                    string adagolasSzovegesen = dr0["adag"].ToString();
                     // Magistral products with no dosage text get a pointer to the product
                     // description instead of an empty value.
-                    if (adadolasszoveges == "" && (tp == "4" || tp == "5")) //magisztrális
-                        adadolasszoveges = "ld. termékleírásban";
-                    req.req_param_add("adagolasSzovegesen", adadolasszoveges, 1);
+                    if (adagolasSzovegesen == "" && (tp == "4" || tp == "5")) //magisztrális
+                        adagolasSzovegesen = "ld. termékleírásban";
+                    req.req_param_add("adagolasSzovegesen", adagolasSzovegesen, 1);
                     req.req_param_add("orvosiUtasitas", dr0["utasitas"].ToString(), 1);
                     req.req_param_add("megjegyzes", dr0["megjegy"].ToString(), 1);
                     req.req_param_add("dozisTullepes", "", 1);
@@ -419,8 +416,7 @@ namespace lorrotro
                     // an empty unit becomes "db".
                     if (tp == "7")
                     {
-                        getMyData q1;
-                        q1 = new getMyData("SELECT * FROM elozoTTT WHERE kapcs=" + elozoaz, Conn0.mc);
+                        getMyData q1 = new getMyData("SELECT * FROM elozoTTT WHERE kapcs=" + elozoaz, conn.mc);
                         foreach (DataRow dr in q1.dt.Rows)
                         {
                             st += "<v14:WSGyseTermek>" +
@@ -490,11 +486,11 @@ namespace lorrotro
                         Helper.addColumn(ref dt, "id");
                     }
                     catch (Exception) { throw new Exception("addPrescription request read error"); }
-                    Int32 db2 = 0;
+                    Int32 idIndex = 0;
                     foreach (DataRow dr in dt.Rows)
                     {
-                        ids[db2] = dr["id"].ToString();
-                        db2++;
+                        ids[idIndex] = dr["id"].ToString();
+                        idIndex++;
                     }
                 }
                 string feldatum = req.res_param[4].Value;
@@ -507,7 +503,7 @@ namespace lorrotro
                 // earlier error text.
                 if (req.warning) warning = req.errorMessage;
                 MySqlCommand cmd0 = new MySqlCommand();
-                cmd0.Connection = Conn0.mc;
+                cmd0.Connection = conn.mc;
 
                 // eeup=1 marks the row as sent. The group id returned here is what later
                 // prescriptions of the same case pick up as their csoportId.
@@ -523,8 +519,8 @@ namespace lorrotro
                 cmd0.Parameters.AddWithValue("@integrationId", integrId);
                 cmd0.Parameters.AddWithValue("@ind", elozoaz);
                 cmd0.ExecuteNonQuery();
-                Conn0.Close();
-                Conn0 = null;
+                conn.Close();
+                conn = null;
             }
             catch (Exception e)
             {
@@ -532,25 +528,25 @@ namespace lorrotro
                 // was usable or after it was closed; one still open is closed first.
                 sendError(event_type, e.Message, org, org, pecset);
                 errorLog.writeError(event_type, e.Message, e);
-                if (Conn0 != null && Conn0.mc != null) Conn0.Close();
-                Conn0 = new myConn("mc1");
-                if (!Conn0.active)
+                if (conn != null && conn.mc != null) conn.Close();
+                conn = new myConn("mc1");
+                if (!conn.active)
                 {
-                    errorLog.writeError(event_type, Conn0.errorString);
+                    errorLog.writeError(event_type, conn.errorString);
                     return;
                 }
                 MySqlCommand cmd0 = new MySqlCommand();
-                cmd0.Connection = Conn0.mc;
-                Int32 hu = e.Message.Length;
+                cmd0.Connection = conn.mc;
+                Int32 messageLength = e.Message.Length;
                 // The message is cut to at most 200 characters before being stored.
-                if (e.Message.Length > 200) hu = 200;
+                if (e.Message.Length > 200) messageLength = 200;
                 // The text is concatenated into the statement, so it is escaped first. Only the
                 // row index is passed as a parameter.
-                cmd0.CommandText = "UPDATE elozo SET eeUpMessage='" + MySqlHelper.EscapeString(e.Message.Substring(0, hu)) + "' WHERE IND=@ind";
+                cmd0.CommandText = "UPDATE elozo SET eeUpMessage='" + MySqlHelper.EscapeString(e.Message.Substring(0, messageLength)) + "' WHERE IND=@ind";
                 cmd0.Parameters.AddWithValue("@ind", elozoaz);
                 cmd0.ExecuteNonQuery();
-                Conn0.Close();
-                Conn0 = null;
+                conn.Close();
+                conn = null;
             }
         }
     }
