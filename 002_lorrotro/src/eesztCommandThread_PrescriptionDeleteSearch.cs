@@ -15,13 +15,13 @@ namespace lorrotro
             string samlId = getStringParam(msg, "samlId");
             string users_az = getStringParam(msg, "users_az");
             string rendelo_az = getStringParam(msg, "rendelo_az");
-            string kapcs = getStringParam(msg, "csoportId");
+            string csoportId = getStringParam(msg, "csoportId");
             string eeUser = getStringParam(msg, "eeUser");
             string pecset = getStringParam(msg, "pecset");
             string orvosNeve = getStringParam(msg, "orvosNeve");
             string euszolgaz = getStringParam(msg, "euszolgaz");
             string r_azon = getStringParam(msg, "r_azon");
-            string toroltId = getStringParam(msg, "lekerdezoId");
+            string lekerdezoId = getStringParam(msg, "lekerdezoId");
             string intezmenyId = getStringParam(msg, "intezmenyId");
             string indok = getStringParam(msg, "indoklas");
             string subSystem = getStringParam(msg, "subSystem");
@@ -84,7 +84,7 @@ namespace lorrotro
                     er.req_param_add("userName", eeUser);
                     // In backup mode clientUserId carries lekerdezoId, not eeUser as in normal
                     // mode.
-                    er.req_param_add("clientUserId", toroltId);
+                    er.req_param_add("clientUserId", lekerdezoId);
                     er.req_param_add("applicationId", vars.applicationId);
                     er.req_param_add("applicationName", vars.applicationName);
                     er.req_param_add("applicationFunction", "REC_DELETE_SP");
@@ -96,7 +96,7 @@ namespace lorrotro
                     er.tag_prefix = "v31";
                     er.req_param_add("userId", eeUser);
                     er.req_param_add("userName", eeUser);
-                    er.req_param_add("clientUserId", toroltId);
+                    er.req_param_add("clientUserId", lekerdezoId);
 
                     er.node = "v11:businessMessageContent, v11:receptId, v32:EESZTID";
                     er.tag_prefix = "v32";
@@ -110,7 +110,7 @@ namespace lorrotro
 
                     er.node = "v11:businessMessageContent";
                     er.tag_prefix = "v11";
-                    er.req_param_add("lekerdezoId", toroltId);
+                    er.req_param_add("lekerdezoId", lekerdezoId);
                     // In backup mode the institution id sent is the service id (euszolgaz), not
                     // the intezmenyId from the message.
                     er.req_param_add("intezmenyId", sp_organizationId);
@@ -141,7 +141,7 @@ namespace lorrotro
 
                     er.node = "v1:businessMessageContent";
                     er.tag_prefix = "v1";
-                    er.req_param_add("csoportId", kapcs);
+                    er.req_param_add("csoportId", csoportId);
 
                     er.node = "v1:businessMessageContent, v1:receptId, v13:EESZTID";
                     er.tag_prefix = "v13";
@@ -158,7 +158,7 @@ namespace lorrotro
 
                     er.node = "v1:businessMessageContent";
                     er.tag_prefix = "v1";
-                    er.req_param_add("lekerdezoId", toroltId);
+                    er.req_param_add("lekerdezoId", lekerdezoId);
                     er.req_param_add("intezmenyId", intezmenyId);
                     er.req_param_add("torlesIndoklas", indok);
 
@@ -181,8 +181,7 @@ namespace lorrotro
                 if (!er.request())
                 {
                     errorLog.writeError("REC_deletePrescription", er.errorMessage);
-                    Exception e = new Exception(er.errorMessage);
-                    throw e;
+                    throw new Exception(er.errorMessage);
                 }
 
                 // BCP SOAP Fault detection
@@ -210,8 +209,7 @@ namespace lorrotro
                 if (bSpMode)
                 {
                     // SP válasz-ból közvetlenül olvassuk a processedAt-ot
-                    DateTime dt_helyes = DateTime.Now;
-                    processed_date = dt_helyes.ToString("yyyy-MM-dd HH:mm:ss");
+                    processed_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     try
                     {
                         string sp_proc_raw = "";
@@ -245,16 +243,16 @@ namespace lorrotro
                 if (er.warning) warningString = er.errorMessage;
                 er = null;
 
-                MySql.Data.MySqlClient.MySqlCommand mc = new MySql.Data.MySqlClient.MySqlCommand();
-                mc.Connection = mcek.mc;
+                MySql.Data.MySqlClient.MySqlCommand cmd = new MySql.Data.MySqlClient.MySqlCommand();
+                cmd.Connection = mcek.mc;
                 // The row is marked deleted with the service's processing time and keeps any
                 // warning text.
-                mc.CommandText = "UPDATE elozo SET eedeleteMessage='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(warningString) + "', eedeleted=1, eedeleteDate='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(processed_date) + "'  WHERE eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'";
-                mc.ExecuteNonQuery();
+                cmd.CommandText = "UPDATE elozo SET eedeleteMessage='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(warningString) + "', eedeleted=1, eedeleteDate='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(processed_date) + "'  WHERE eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'";
+                cmd.ExecuteNonQuery();
                 mcek.Close();
                 mcek = null;
-                // Code 202 tells the calling window that the delete succeeded. Failures only reach
-                // it through sendError.
+                // Code 202 tells the calling window that the delete succeeded. A failure sends it
+                // no reply: sendError only writes the error log.
                 cdHandler.sendCdMessage(wTitle, 202, "");
             }
             catch (Exception e)
@@ -285,8 +283,8 @@ namespace lorrotro
                 mcErr.Connection = mcek.mc;
                 // Stored error text is capped at 200 characters, for example a 350-character
                 // message keeps its first 200.
-                int endMessage = e.Message.Length; if (e.Message.Length > 200) endMessage = 200;
-                mcErr.CommandText = "UPDATE elozo SET deleteErrorMessage='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(e.Message.Substring(0, endMessage)) + "', deleteError =1 WHERE eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'";
+                int messageLength = e.Message.Length; if (e.Message.Length > 200) messageLength = 200;
+                mcErr.CommandText = "UPDATE elozo SET deleteErrorMessage='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(e.Message.Substring(0, messageLength)) + "', deleteError =1 WHERE eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'";
                 mcErr.ExecuteNonQuery();
                 mcek.Close();
                 mcek = null;
@@ -635,10 +633,9 @@ namespace lorrotro
                     throw new ArgumentException(er.errorMessage);
                 }
 
-                string warningResp= "";
                 // Code 204 reports the detail query. An empty payload means success and "ER-"
                 // means failure.
-                cdHandler.sendCdMessage(wTitle, 204, warningResp);
+                cdHandler.sendCdMessage(wTitle, 204, "");
             }
             catch (Exception e)
             {
