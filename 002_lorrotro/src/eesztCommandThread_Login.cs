@@ -54,17 +54,17 @@ namespace lorrotro
                 DataRow cert = institutionCertificate();
                 bool ok;
                 string ticket, error;
-                X509Certificate2 c;
+                X509Certificate2 privateCert;
                 if (motp != "")
                 {
                     bool spSite = getStringParam(msg, "spSite") == "True";
                     samlMOTPRequest r = new samlMOTPRequest(Helper.geturi(spSite ? "SP_SSO" : "msaml"), usr, motp.Trim(), ref cert, spSite);
-                    ok = r.getSamlTicket(); ticket = r.samlTicket; error = r.errorMessage; c = r.cert;
+                    ok = r.getSamlTicket(); ticket = r.samlTicket; error = r.errorMessage; privateCert = r.cert;
                 }
                 else
                 {
                     samlOTPRequest r = new samlOTPRequest(Helper.geturi("saml"), usr, getStringParam(msg, "pw").Trim(), getStringParam(msg, "otp").Trim(), ref cert);
-                    ok = r.getSamlTicket(); ticket = r.samlTicket; error = r.errorMessage; c = r.cert;
+                    ok = r.getSamlTicket(); ticket = r.samlTicket; error = r.errorMessage; privateCert = r.cert;
                 }
                 if (!ok)
                 {
@@ -72,7 +72,7 @@ namespace lorrotro
                     return;
                 }
                 vars.deleteSaml(samlId);
-                vars.samlTickets.Add(new samls { samlId = samlId, saml = ticket, privateCert = c });
+                vars.samlTickets.Add(new samls { samlId = samlId, saml = ticket, privateCert = privateCert });
                 cdHandler.sendCdMessage(wTitle, 101, "OK-");
             }
             catch (Exception e)

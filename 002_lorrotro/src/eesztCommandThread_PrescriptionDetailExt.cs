@@ -32,7 +32,7 @@ namespace lorrotro
                 string organizationName = getStringParam(msg, "organizationName");
                 string organizationUnitId = getStringParam(msg, "organizationUnitId");
                 string organizationUnitName = getStringParam(msg, "organizationUnitName");
-                string eserept_az = getStringParam(msg, "eerec_az");
+                string eerec_az = getStringParam(msg, "eerec_az");
                 string eeszt_id = getStringParam(msg, "EESZTID");
                 string version = getStringParam(msg, "version");
                 string wTitle = getStringParam(msg, "wTitle");
@@ -53,27 +53,27 @@ namespace lorrotro
                 // tables. If either is empty, the message values are sent as they are.
                 if (users_az != "" && r_az != "")
                 {
-                    getMyData USR = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(users_az) + "'", MyConn.mc);
+                    getMyData adatok = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(users_az) + "'", MyConn.mc);
                     // Each lookup takes the first row without a check, so an unknown az throws
                     // here and the caller receives an "ER-" reply through the catch block.
-                    DataRow USR1 = USR.dt.Rows[0];
-                    USR = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(r_az) + "'", MyConn.mc);
-                    DataRow R1 = USR.dt.Rows[0];
-                    USR = new getMyData("SELECT * FROM intezet", MyConn.mc);
-                    DataRow I1 = USR.dt.Rows[0];
+                    DataRow user = adatok.dt.Rows[0];
+                    adatok = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(r_az) + "'", MyConn.mc);
+                    DataRow rendelo = adatok.dt.Rows[0];
+                    adatok = new getMyData("SELECT * FROM intezet", MyConn.mc);
+                    DataRow intezet = adatok.dt.Rows[0];
 
                     // The same eeUser value is used for userId, userName and clientUserId.
-                    UserId = USR1["eeUser"].ToString();
-                    UserName = USR1["eeUser"].ToString();
-                    ClientUserId = USR1["eeUser"].ToString();
-                    organizationId = R1["euszolgaz"].ToString();
-                    string s = R1["szolg_nev"].ToString();
+                    UserId = user["eeUser"].ToString();
+                    UserName = user["eeUser"].ToString();
+                    ClientUserId = user["eeUser"].ToString();
+                    organizationId = rendelo["euszolgaz"].ToString();
+                    string s = rendelo["szolg_nev"].ToString();
                     // An empty service name on the office row falls back to the institution name
                     // from the first intezet row.
-                    if (s == "") s = I1["Int_nev"].ToString();
+                    if (s == "") s = intezet["Int_nev"].ToString();
                     organizationName = s;
-                    organizationUnitId = R1["R_azon"].ToString();
-                    organizationUnitName = R1["R_neve"].ToString();
+                    organizationUnitId = rendelo["R_azon"].ToString();
+                    organizationUnitName = rendelo["R_neve"].ToString();
                 }
 
 
@@ -140,9 +140,8 @@ namespace lorrotro
 
                 
 
-                bool boolResult = request.request();
 
-				if (!boolResult)
+				if (!request.request())
 				{
 					errorLog.writeError(myPath, request.errorMessage);
 					
@@ -165,32 +164,28 @@ namespace lorrotro
 				// These four fields are optional in the reply. A missing tag leaves its value as
 				// an empty string, and that empty string still overwrites the stored column. Only
 				// the first occurrence of each tag is used.
-				XmlNodeList SzorvosJNode = request.resp.GetElementsByTagName("szakorvosiJavaslatotKiallitoOrvosId");
-				XmlNodeList SKD1Node = request.resp.GetElementsByTagName("szakorvosiJavaslatKiallitasiDatuma");
+				XmlNodeList szakorvosiJavaslatotKiallitoOrvosIdNodes = request.resp.GetElementsByTagName("szakorvosiJavaslatotKiallitoOrvosId");
+				XmlNodeList szakorvosiJavaslatKiallitasiDatumaNodes = request.resp.GetElementsByTagName("szakorvosiJavaslatKiallitasiDatuma");
 				XmlNodeList kozIs = request.resp.GetElementsByTagName("kozgyogyIgazolvanySzama");
 				XmlNodeList kozIEr = request.resp.GetElementsByTagName("kozgyogyIgazolvanyErvenyessege");
 				if (kozIs.Count != 0)
 				{
-					XmlNode xmlDataNode = kozIs.Item(0);
-					kozgyogyIgazolvanySzama = xmlDataNode.InnerText.ToString();
+					kozgyogyIgazolvanySzama = kozIs.Item(0).InnerText;
 
 				}
 				if (kozIEr.Count != 0)
 				{
-					XmlNode xmlDataNode = kozIEr.Item(0);
-					kozgyogyIgazolvanyErvenyessege = xmlDataNode.InnerText.ToString();
+					kozgyogyIgazolvanyErvenyessege = kozIEr.Item(0).InnerText;
 
 				}
-				if (SzorvosJNode.Count != 0)
+				if (szakorvosiJavaslatotKiallitoOrvosIdNodes.Count != 0)
 				{
-					XmlNode xmlDataNode = SzorvosJNode.Item(0);
-					szakorvosiJavaslatotKiallitoOrvosId = xmlDataNode.InnerText.ToString();
+					szakorvosiJavaslatotKiallitoOrvosId = szakorvosiJavaslatotKiallitoOrvosIdNodes.Item(0).InnerText;
 				}
-				if (SKD1Node.Count != 0)
+				if (szakorvosiJavaslatKiallitasiDatumaNodes.Count != 0)
 				{
-					XmlNode xmlDataNode = SKD1Node.Item(0);
 
-					szakorvosiJavaslatKiallitasiDatuma = xmlDataNode.InnerText.ToString();
+					szakorvosiJavaslatKiallitasiDatuma = szakorvosiJavaslatKiallitasiDatumaNodes.Item(0).InnerText;
 				}
 
 				// The update runs on a separate connection, mc4. A failure to open it is only
@@ -201,17 +196,17 @@ namespace lorrotro
 					errorLog.writeError(myPath, MyConn4.errorString);
 					return;
 				}
-				MySqlCommand cmpres = new MySqlCommand();
-				cmpres.Connection = MyConn4.mc;
-				cmpres.CommandText = "UPDATE eerec SET gyogyszerTermekLeiras = @gyogyszerTermekLeiras, diagnozisMegnevezes = @diagnozisMegnevezes,  kozgyogyIgazolvanySzama = @kozgyogyIgazolvanySzama,  kozgyogyIgazolvanyErvenyessege = @kozgyogyIgazolvanyErvenyessege,  szakorvosiJavaslatotKiallitoOrvosId = @szakorvosiJavaslatotKiallitoOrvosId,  szakorvosiJavaslatKiallitasiDatuma = @szakorvosiJavaslatKiallitasiDatuma WHERE az = @az";
-				cmpres.Parameters.AddWithValue("@gyogyszerTermekLeiras", request.res_param[0].Value.ToString());
-				cmpres.Parameters.AddWithValue("@diagnozisMegnevezes", request.res_param[1].Value.ToString());
-				cmpres.Parameters.AddWithValue("@kozgyogyIgazolvanySzama", kozgyogyIgazolvanySzama);
-				cmpres.Parameters.AddWithValue("@kozgyogyIgazolvanyErvenyessege", kozgyogyIgazolvanyErvenyessege);
-				cmpres.Parameters.AddWithValue("@szakorvosiJavaslatotKiallitoOrvosId", szakorvosiJavaslatotKiallitoOrvosId);
-				cmpres.Parameters.AddWithValue("@szakorvosiJavaslatKiallitasiDatuma", szakorvosiJavaslatKiallitasiDatuma);
-				cmpres.Parameters.AddWithValue("@az", eserept_az);
-				cmpres.ExecuteNonQuery();
+				MySqlCommand updateCmd = new MySqlCommand();
+				updateCmd.Connection = MyConn4.mc;
+				updateCmd.CommandText = "UPDATE eerec SET gyogyszerTermekLeiras = @gyogyszerTermekLeiras, diagnozisMegnevezes = @diagnozisMegnevezes,  kozgyogyIgazolvanySzama = @kozgyogyIgazolvanySzama,  kozgyogyIgazolvanyErvenyessege = @kozgyogyIgazolvanyErvenyessege,  szakorvosiJavaslatotKiallitoOrvosId = @szakorvosiJavaslatotKiallitoOrvosId,  szakorvosiJavaslatKiallitasiDatuma = @szakorvosiJavaslatKiallitasiDatuma WHERE az = @az";
+				updateCmd.Parameters.AddWithValue("@gyogyszerTermekLeiras", request.res_param[0].Value.ToString());
+				updateCmd.Parameters.AddWithValue("@diagnozisMegnevezes", request.res_param[1].Value.ToString());
+				updateCmd.Parameters.AddWithValue("@kozgyogyIgazolvanySzama", kozgyogyIgazolvanySzama);
+				updateCmd.Parameters.AddWithValue("@kozgyogyIgazolvanyErvenyessege", kozgyogyIgazolvanyErvenyessege);
+				updateCmd.Parameters.AddWithValue("@szakorvosiJavaslatotKiallitoOrvosId", szakorvosiJavaslatotKiallitoOrvosId);
+				updateCmd.Parameters.AddWithValue("@szakorvosiJavaslatKiallitasiDatuma", szakorvosiJavaslatKiallitasiDatuma);
+				updateCmd.Parameters.AddWithValue("@az", eerec_az);
+				updateCmd.ExecuteNonQuery();
 
 
 
@@ -219,11 +214,10 @@ namespace lorrotro
 				// This closes the mc1 connection; MyConn4 is closed below, as on every path.
 				MyConn.Close();
                 MyConn = null;
-                cmpres = null;
-                string retResult = "";
+                updateCmd = null;
                 // Code 205 with an empty payload tells the waiting window that the update
                 // succeeded.
-                cdHandler.sendCdMessage(wTitle, 205, retResult);
+                cdHandler.sendCdMessage(wTitle, 205, "");
             }
             catch (Exception exc)
             {
@@ -260,7 +254,7 @@ namespace lorrotro
                 string organizationName = getStringParam(msg, "organizationName");
                 string organizationUnitId = getStringParam(msg, "organizationUnitId");
                 string organizationUnitName = getStringParam(msg, "organizationUnitName");
-                string eserept_az = getStringParam(msg, "eerec_az");
+                string eerec_az = getStringParam(msg, "eerec_az");
                 string eeszt_id = getStringParam(msg, "EESZTID");
                 string version = getStringParam(msg, "version");
                 string wTitle = getStringParam(msg, "wTitle");
@@ -326,9 +320,8 @@ namespace lorrotro
 
 
 
-                bool boolResult = request.request();
 
-                if (!boolResult)
+                if (!request.request())
                 {
                     errorLog.writeError(myPath, request.errorMessage);
                     
@@ -346,19 +339,18 @@ namespace lorrotro
                     errorLog.writeError(myPath, MyConn4.errorString);
                     return;
                 }
-                MySqlCommand cmpres = new MySqlCommand();
-                cmpres.Connection = MyConn4.mc;
-                cmpres.CommandText = "UPDATE eerec SET gyogyszerTermekLeiras = @gyogyszerTermekLeiras, diagnozisMegnevezes = @diagnozisMegnevezes WHERE az = @az";
-                cmpres.Parameters.AddWithValue("@gyogyszerTermekLeiras", request.res_param[0].Value.ToString());
-                cmpres.Parameters.AddWithValue("@diagnozisMegnevezes", request.res_param[1].Value.ToString());
-                cmpres.Parameters.AddWithValue("@az", eserept_az);
-                cmpres.ExecuteNonQuery();
+                MySqlCommand updateCmd = new MySqlCommand();
+                updateCmd.Connection = MyConn4.mc;
+                updateCmd.CommandText = "UPDATE eerec SET gyogyszerTermekLeiras = @gyogyszerTermekLeiras, diagnozisMegnevezes = @diagnozisMegnevezes WHERE az = @az";
+                updateCmd.Parameters.AddWithValue("@gyogyszerTermekLeiras", request.res_param[0].Value.ToString());
+                updateCmd.Parameters.AddWithValue("@diagnozisMegnevezes", request.res_param[1].Value.ToString());
+                updateCmd.Parameters.AddWithValue("@az", eerec_az);
+                updateCmd.ExecuteNonQuery();
 
 
-                // Unlike the method above, this closes the connection the update actually ran on.
                 MyConn4.Close();
                 MyConn4 = null;
-                cmpres = null;
+                updateCmd = null;
             }
             catch (Exception exc)
             {
