@@ -43,15 +43,15 @@ namespace lorrotro
                 getMyData adatok = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(rendelo_az) + "'", Sqlcn.mc);
                 // Rows[0] throws when no rendelo row matches. The outer catch turns that into an
                 // "ER-" reply.
-                System.Data.DataRow rendelo = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow rendelo = adatok.dt.Rows[0];
 
                 string euszolgaz = rendelo["euszolgaz"].ToString();                
 
                 adatok = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(users_az) + "'", Sqlcn.mc);
-                System.Data.DataRow user = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow user = adatok.dt.Rows[0];
 
                 adatok = new getMyData("SELECT * FROM intezet", Sqlcn.mc);
-                System.Data.DataRow intezet = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow intezet = adatok.dt.Rows[0];
                 
                 string organizationName = rendelo["szolg_nev"].ToString();                
                 // An empty szolg_nev falls back to the institution name from the first intezet
@@ -103,8 +103,8 @@ namespace lorrotro
                 }
 
                 //torlunk és beirunk a mysqlbe
-                MySqlCommand SqlCommand = new MySqlCommand();
-                SqlCommand.Connection = Sqlcn.mc;
+                MySqlCommand cmd = new MySqlCommand();
+                cmd.Connection = Sqlcn.mc;
 
                 //MySql törlés
                 string deleteLine = " false ";
@@ -114,12 +114,12 @@ namespace lorrotro
                 adatok = new getMyData("SELECT az FROM eeGYSE WHERE (users_az = '" + MySqlHelper.EscapeString(users_az) + "' OR ISNULL(users_az)) AND kapcs='" + MySqlHelper.EscapeString(kapcs) + "'", Sqlcn.mc);
                 foreach (System.Data.DataRow dr in adatok.dt.Rows)
                     deleteLine += " OR kapcs = '" + MySqlHelper.EscapeString(dr["az"].ToString()) + "' ";
-                SqlCommand.CommandText = "DELETE FROM eeGYSETTT WHERE " + deleteLine;
-                SqlCommand.ExecuteNonQuery();
+                cmd.CommandText = "DELETE FROM eeGYSETTT WHERE " + deleteLine;
+                cmd.ExecuteNonQuery();
                 // Rows with a NULL users_az are cleared along with the current user's rows for
                 // this kapcs.
-                SqlCommand.CommandText = "DELETE FROM eeGYSE WHERE (users_az = '" + MySqlHelper.EscapeString(users_az) + "' OR ISNULL(users_az)) AND kapcs='" + MySqlHelper.EscapeString(kapcs) + "'";
-                SqlCommand.ExecuteNonQuery();
+                cmd.CommandText = "DELETE FROM eeGYSE WHERE (users_az = '" + MySqlHelper.EscapeString(users_az) + "' OR ISNULL(users_az)) AND kapcs='" + MySqlHelper.EscapeString(kapcs) + "'";
+                cmd.ExecuteNonQuery();
 
                 // Compose CD message
                 string cdWarning = "";
@@ -151,16 +151,16 @@ namespace lorrotro
                     // Namespace prefixes are stripped from tag names so ToTable can match bare
                     // names, e.g. "<ns2:prescription>" becomes "<prescription>" and
                     // "</ns2:status>" becomes "</status>".
-                    string tmp = System.Text.RegularExpressions.Regex.Replace(tmpxml.OuterXml, @"(?<=\</|\<)\w*:", "");
+                    string prescriptionXml = System.Text.RegularExpressions.Regex.Replace(tmpxml.OuterXml, @"(?<=\</|\<)\w*:", "");
 
-                    System.Data.DataTable dreceptTable = eeszt.xmlToTable.ToTable(ref tmp, "parentNode", "prescription", false);
+                    System.Data.DataTable dreceptTable = eeszt.xmlToTable.ToTable(ref prescriptionXml, "parentNode", "prescription", false);
                     string[] addColumns = new string[] { "productName", "ttt", "iso", "prescriptionId", "status", "validFrom", "validTo", "prescriptionTimestamp"
                     , "userId" , "userName" ,"organizationId" ,"organizationName" ,"organizationUnitId" ,"organizationUnitName" };
                     // The listed columns are added so later lookups by name do not throw when the
                     // response leaves an element out.
                     eeszt.Helper.addColumn(ref dreceptTable, addColumns);
 
-                    System.Data.DataTable dProductTable = eeszt.xmlToTable.ToTable(ref tmp, "prescription", "products", false);
+                    System.Data.DataTable dProductTable = eeszt.xmlToTable.ToTable(ref prescriptionXml, "prescription", "products", false);
                     string[] addProductColumns = new string[] { "productName", "ttt", "iso" };
                     eeszt.Helper.addColumn(ref dProductTable, addProductColumns);                                       
 
@@ -177,26 +177,26 @@ namespace lorrotro
                     string prescriptionTimestamp = receptRow["prescriptionTimestamp"].ToString();
                     prescriptionTimestamp = prescriptionTimestamp.Substring(0, 10) + " " + prescriptionTimestamp.Substring(11, 8);
                    
-                    SqlCommand.CommandText = "INSERT INTO eeGYSE (kapcs , users_az, queried, productName, ttt, iso, prescriptionId , status , validFrom, validTo, prescriptionTimestamp"
+                    cmd.CommandText = "INSERT INTO eeGYSE (kapcs , users_az, queried, productName, ttt, iso, prescriptionId , status , validFrom, validTo, prescriptionTimestamp"
                     + ", userId, userName, organizationId, organizationName, organizationUnitId, organizationUnitName) VALUES ";
                     // queried is set to '0' here. GYSE_prescriptionSearchById later fills the
                     // detail columns and sets it to '1'.
-                    SqlCommand.CommandText += "('" + MySqlHelper.EscapeString(kapcs) + "' , '" + MySqlHelper.EscapeString(users_az) + "', '0', '" + MySqlHelper.EscapeString(receptRow["productName"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["ttt"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["iso"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["prescriptionId"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["status"].ToString()) + "', '" + MySqlHelper.EscapeString(validFrom) + "', '" + MySqlHelper.EscapeString(validTo)
+                    cmd.CommandText += "('" + MySqlHelper.EscapeString(kapcs) + "' , '" + MySqlHelper.EscapeString(users_az) + "', '0', '" + MySqlHelper.EscapeString(receptRow["productName"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["ttt"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["iso"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["prescriptionId"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["status"].ToString()) + "', '" + MySqlHelper.EscapeString(validFrom) + "', '" + MySqlHelper.EscapeString(validTo)
                         + "', '" + MySqlHelper.EscapeString(prescriptionTimestamp) + "', '" + MySqlHelper.EscapeString(receptRow["userId"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["userName"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["organizationId"].ToString()) + "', '" 
                         + MySqlHelper.EscapeString(receptRow["organizationName"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["organizationUnitId"].ToString()) + "', '" + MySqlHelper.EscapeString(receptRow["organizationUnitName"].ToString()) + "')";
                     // last_insert_id runs on the same connection in the same command, so it
                     // returns the az of the row just inserted.
-                    SqlCommand.CommandText += ";SELECT last_insert_id();";
-                    int newRecipeId = Convert.ToInt32(SqlCommand.ExecuteScalar());
+                    cmd.CommandText += ";SELECT last_insert_id();";
+                    int newRecipeId = Convert.ToInt32(cmd.ExecuteScalar());
 
                     foreach(System.Data.DataRow productRow in dProductTable.Rows)
                     {
-                        SqlCommand.CommandText = "INSERT INTO eeGYSETTT (kapcs , productName, ttt, iso) VALUES ";
+                        cmd.CommandText = "INSERT INTO eeGYSETTT (kapcs , productName, ttt, iso) VALUES ";
                         // The new parent az becomes the kapcs of each product row. It is an int,
                         // so it is not escaped.
-                        SqlCommand.CommandText += string.Format("('{0}' , '{1}', '{2}', '{3}')",
+                        cmd.CommandText += string.Format("('{0}' , '{1}', '{2}', '{3}')",
                             newRecipeId, MySqlHelper.EscapeString(productRow["productName"].ToString()), MySqlHelper.EscapeString(productRow["ttt"].ToString()), MySqlHelper.EscapeString(productRow["iso"].ToString()));
-                        SqlCommand.ExecuteNonQuery();
+                        cmd.ExecuteNonQuery();
                     }
                 }
 
@@ -238,16 +238,16 @@ namespace lorrotro
                 }
                
                 getMyData adatok = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(rendelo_az) + "'", Sqlcn.mc);
-                System.Data.DataRow rendelo = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow rendelo = adatok.dt.Rows[0];
                 
                 string euszolgaz = rendelo["euszolgaz"].ToString();
 
                 adatok = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(users_az) + "'", Sqlcn.mc);
-                System.Data.DataRow user = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow user = adatok.dt.Rows[0];
                 
 
                 adatok = new getMyData("SELECT * FROM intezet", Sqlcn.mc);
-                System.Data.DataRow intezet = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow intezet = adatok.dt.Rows[0];
                 
                 
                 string organizationName = rendelo["szolg_nev"].ToString();
@@ -428,15 +428,15 @@ namespace lorrotro
                 }
 
                 getMyData adatok = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(rendelo_az) + "'", Sqlcn.mc);
-                System.Data.DataRow rendelo = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow rendelo = adatok.dt.Rows[0];
 
                 string euszolgaz = rendelo["euszolgaz"].ToString();
 
                 adatok = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(users_az) + "'", Sqlcn.mc);
-                System.Data.DataRow user = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow user = adatok.dt.Rows[0];
 
                 adatok = new getMyData("SELECT * FROM intezet", Sqlcn.mc);
-                System.Data.DataRow intezet = (System.Data.DataRow)adatok.dt.Rows[0];
+                System.Data.DataRow intezet = adatok.dt.Rows[0];
 
                 string organizationName = rendelo["szolg_nev"].ToString();
                 if (organizationName == "") organizationName = intezet["Int_nev"].ToString();
@@ -506,12 +506,12 @@ namespace lorrotro
 
                 // Item(0) is null when the response has no messageTypes status. The resulting
                 // exception is recorded as a delete error.
-                string statusValue = eRequest.resp.GetElementsByTagName("status", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3").Item(0).InnerText.ToString();
+                string statusValue = eRequest.resp.GetElementsByTagName("status", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3").Item(0).InnerText;
                 XmlNodeList processedAtList = eRequest.resp.GetElementsByTagName("processedAt", "http://eeszt.gov.hu/ns/common/ws/messageHeaderTypes/v3");
                 string processedAt;
                 if (processedAtList.Count > 0 && !string.IsNullOrEmpty(processedAtList.Item(0).InnerText))
                 {
-                    processedAt = processedAtList.Item(0).InnerText.ToString();
+                    processedAt = processedAtList.Item(0).InnerText;
                     // Cut to "yyyy-MM-dd HH:mm:ss", as in the search.
                     processedAt = processedAt.Substring(0, 10) + " " + processedAt.Substring(11, 8);
                 }
@@ -523,11 +523,11 @@ namespace lorrotro
 
                 if (statusValue == "OK")
                 {
-                    MySqlCommand Sqlcomm2 = new MySqlCommand();
-                    Sqlcomm2.Connection = Sqlcn.mc;
-                    Sqlcomm2.CommandText = "UPDATE elozo SET eedeleted=1, eedeleteDate='" + MySqlHelper.EscapeString(processedAt) + "'" + 
+                    MySqlCommand Sqlcomm = new MySqlCommand();
+                    Sqlcomm.Connection = Sqlcn.mc;
+                    Sqlcomm.CommandText = "UPDATE elozo SET eedeleted=1, eedeleteDate='" + MySqlHelper.EscapeString(processedAt) + "'" + 
                         " WHERE eeid='" + MySqlHelper.EscapeString(id) + "'";
-                    Sqlcomm2.ExecuteNonQuery();
+                    Sqlcomm.ExecuteNonQuery();
 
                     // The window is notified only after the elozo update has run.
                     Sqlcn.Close();
@@ -566,8 +566,8 @@ namespace lorrotro
                     return;
                 }
 
-                MySqlCommand Sqlcomm2 = new MySqlCommand();
-                Sqlcomm2.Connection = Sqlcn.mc;
+                MySqlCommand Sqlcomm = new MySqlCommand();
+                Sqlcomm.Connection = Sqlcn.mc;
 
                 int errLen = err.Message.Length;
                 // At most 200 characters of the message are stored, e.g. a 350-character message
@@ -576,9 +576,9 @@ namespace lorrotro
 
                 // The window gets no reply on failure. The error is recorded only in
                 // deleteErrorMessage and deleteError on the elozo row.
-                Sqlcomm2.CommandText = "UPDATE elozo SET deleteErrorMessage='" + MySqlHelper.EscapeString(err.Message.Substring(0,errLen)) +
+                Sqlcomm.CommandText = "UPDATE elozo SET deleteErrorMessage='" + MySqlHelper.EscapeString(err.Message.Substring(0,errLen)) +
                     "', deleteError =1 WHERE eeid='" + MySqlHelper.EscapeString(id) + "'";
-                Sqlcomm2.ExecuteNonQuery();
+                Sqlcomm.ExecuteNonQuery();
 
                 Sqlcn.Close();
                 Sqlcn = null;
