@@ -43,7 +43,7 @@ namespace lorrotro
                 gmd = new getMyData("SELECT techUser, techUserName from intezet ", conn.mc);
 
 
-                bool useTech = (gmd.dt.Rows[0]["techUser"].ToString() == "True" ? true : false);
+                bool useTech = (gmd.dt.Rows[0]["techUser"].ToString() == "True");
                 if (vars.techUser && useTech)
                 {
                     getSamlWithX509();
@@ -200,8 +200,7 @@ namespace lorrotro
 
                 soap.res_param_add("ns5:verzio", 1, "");
                
-                var tt = xml.OuterXml;
-                var bytes = Encoding.UTF8.GetBytes(tt);
+                var bytes = Encoding.UTF8.GetBytes(xml.OuterXml);
                 Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
                 using (FileStream sourceStream = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR.xml"))
                 {
@@ -210,12 +209,12 @@ namespace lorrotro
                 }
 
                 gmd = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=\"" + MySqlHelper.EscapeString(dr["r_az"].ToString()) + "\"", conn.mc);
-                DataRow dr1 = gmd.dt.Rows[0];
+                DataRow rendeloNnk = gmd.dt.Rows[0];
                 
                 // The certificate is read only when the practice sends straight to NNK.
-                X509Certificate2 pubCert1 = dr1["useNNKCert"].ToString() == "True" ? new X509Certificate2((byte[])dr1["NNKCert"], dr1["NNKCertPw"].ToString()) : null;
+                X509Certificate2 nnkClientCert = rendeloNnk["useNNKCert"].ToString() == "True" ? new X509Certificate2((byte[])rendeloNnk["NNKCert"], rendeloNnk["NNKCertPw"].ToString()) : null;
                 gmd = null;
-                if (dr1["useNNKCert"].ToString() == "True" && pubCert1 != null)
+                if (rendeloNnk["useNNKCert"].ToString() == "True" && nnkClientCert != null)
                 {
                     System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                     HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(vars.NNKEndpoint);
@@ -224,7 +223,7 @@ namespace lorrotro
                     webRequest.ContentType = "application/soap+xml;charset=\"utf-8\"";
                     webRequest.Accept = "application/soap+xml";
                     webRequest.Method = "POST";
-                    webRequest.ClientCertificates.Add(pubCert1);
+                    webRequest.ClientCertificates.Add(nnkClientCert);
                     webRequest.Timeout = 100000;
 
                     byte[] encdata = Encoding.UTF8.GetBytes(xml.OuterXml);
@@ -244,8 +243,7 @@ namespace lorrotro
                         resp = sr.ReadToEnd();
                     }
 
-                    tt = resp;
-                    bytes = Encoding.UTF8.GetBytes(tt);
+                    bytes = Encoding.UTF8.GetBytes(resp);
                     using (FileStream sourceStream = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\SZR_resp.xml"))
                     {
                         sourceStream.Write(bytes, 0, bytes.Length);
@@ -281,7 +279,7 @@ namespace lorrotro
                         throw new Exception(resp);
                 }
             
-                if (dr1["useNNKCert"].ToString() == "False")
+                if (rendeloNnk["useNNKCert"].ToString() == "False")
                     if (!soap.request())
                     {
                         errorLog.writeError(functionName, soap.errorMessage);
@@ -388,15 +386,15 @@ namespace lorrotro
                 soap.request(vars.UrlTokenExchange);
 
                 XmlElement root = soap.resp.DocumentElement;
-                XmlNodeList l = root.GetElementsByTagName("encodedExchangeToken", "http://schemas.nav.gov.hu/OSA/3.0/api");
-                XmlNodeList l2 = root.GetElementsByTagName("tokenValidityFrom", "http://schemas.nav.gov.hu/OSA/3.0/api");
-                XmlNodeList l3 = root.GetElementsByTagName("tokenValidityTo", "http://schemas.nav.gov.hu/OSA/3.0/api");
+                XmlNodeList tokenNodes = root.GetElementsByTagName("encodedExchangeToken", "http://schemas.nav.gov.hu/OSA/3.0/api");
+                XmlNodeList validFromNodes = root.GetElementsByTagName("tokenValidityFrom", "http://schemas.nav.gov.hu/OSA/3.0/api");
+                XmlNodeList validToNodes = root.GetElementsByTagName("tokenValidityTo", "http://schemas.nav.gov.hu/OSA/3.0/api");
 
-                byte[] encryptedBytes = System.Convert.FromBase64String(l.Item(0).InnerXml);
+                byte[] encryptedBytes = System.Convert.FromBase64String(tokenNodes.Item(0).InnerXml);
                 token = EncryptAES(encryptedBytes, exchangeKey, false);
                 if (token == null) throw new Exception("A NAV onlineszámla cserekulcs nem megfelelő!");
-                tokenValidityFrom = DateTime.Parse(l2.Item(0).InnerXml);
-                tokenValidityTo = DateTime.Parse(l3.Item(0).InnerXml);
+                tokenValidityFrom = DateTime.Parse(validFromNodes.Item(0).InnerXml);
+                tokenValidityTo = DateTime.Parse(validToNodes.Item(0).InnerXml);
                 cdHandler.sendCdMessage(wTitle, 3004, "OK-");
             }
             catch (Exception e)
