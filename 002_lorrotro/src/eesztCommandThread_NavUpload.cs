@@ -59,8 +59,8 @@ namespace lorrotro
                 // The columns come from a join of the invoice, its lines and the issuing rendelo
                 // row, so every row repeats the header and credential fields. row0 is used for
                 // those, and each row is one invoice line.
-                string fromcomm = " szamla.*, szamlatetel.megnev, szamlatetel.mee, szamlatetel.me, szamlatetel.netto as t_netto, szamlatetel.afa as t_afa, szamlatetel.afaKey as t_afaKey, szamlatetel.afaertek as t_afaertek, szamlatetel.brutto as t_brutto, szamlatetel.ossznetto as t_ossznetto, szamlatetel.osszbrutto as t_osszbrutto, szamlatetel.afa1 as t_afa1, szamlatetel.arfolyam as t_arfolyam, szamlatetel.netto1 as t_netto1, szamlatetel.afaertek1 as t_afaertek1, szamlatetel.brutto1 as t_brutto1, szamlatetel.ossznetto1 as t_ossznetto1, szamlatetel.osszbrutto1 as t_osszbrutto1, szamlatetel.VTSZ_SZJ, szamlatetel.productCodeCategory, rendelo.nav, rendelo.navUserName, rendelo.navPassword, rendelo.navSignKey, rendelo.navExchangeKey, rendelo.kisadozo, NOW() as ts ";
-                getMyData gmd = new getMyData("SELECT " + fromcomm + " from szamla, szamlatetel, rendelo WHERE szamla.az = '" + MySqlHelper.EscapeString(az) + "' AND rendelo.az = szamla.kiadta_az AND szamla.az = szamlatetel.kapcs ORDER BY szamlatetel.az", _mc.mc);
+                string selectColumns = " szamla.*, szamlatetel.megnev, szamlatetel.mee, szamlatetel.me, szamlatetel.netto as t_netto, szamlatetel.afa as t_afa, szamlatetel.afaKey as t_afaKey, szamlatetel.afaertek as t_afaertek, szamlatetel.brutto as t_brutto, szamlatetel.ossznetto as t_ossznetto, szamlatetel.osszbrutto as t_osszbrutto, szamlatetel.afa1 as t_afa1, szamlatetel.arfolyam as t_arfolyam, szamlatetel.netto1 as t_netto1, szamlatetel.afaertek1 as t_afaertek1, szamlatetel.brutto1 as t_brutto1, szamlatetel.ossznetto1 as t_ossznetto1, szamlatetel.osszbrutto1 as t_osszbrutto1, szamlatetel.VTSZ_SZJ, szamlatetel.productCodeCategory, rendelo.nav, rendelo.navUserName, rendelo.navPassword, rendelo.navSignKey, rendelo.navExchangeKey, rendelo.kisadozo, NOW() as ts ";
+                getMyData gmd = new getMyData("SELECT " + selectColumns + " from szamla, szamlatetel, rendelo WHERE szamla.az = '" + MySqlHelper.EscapeString(az) + "' AND rendelo.az = szamla.kiadta_az AND szamla.az = szamlatetel.kapcs ORDER BY szamlatetel.az", _mc.mc);
 
                 // Throws when the invoice has no lines or no matching rendelo row. That exception
                 // is caught below while invup_az is still empty, so nothing is written to invup.
@@ -152,20 +152,20 @@ namespace lorrotro
                 }
 
                 XmlElement resp_root = req.resp.DocumentElement;
-                XmlNodeList ru0 = resp_root.GetElementsByTagName("encodedExchangeToken", "http://schemas.nav.gov.hu/OSA/3.0/api");
-                XmlNodeList ru1 = resp_root.GetElementsByTagName("tokenValidityFrom", "http://schemas.nav.gov.hu/OSA/3.0/api");
-                XmlNodeList ru2 = resp_root.GetElementsByTagName("tokenValidityTo", "http://schemas.nav.gov.hu/OSA/3.0/api");
+                XmlNodeList tokenNodes = resp_root.GetElementsByTagName("encodedExchangeToken", "http://schemas.nav.gov.hu/OSA/3.0/api");
+                XmlNodeList validFromNodes = resp_root.GetElementsByTagName("tokenValidityFrom", "http://schemas.nav.gov.hu/OSA/3.0/api");
+                XmlNodeList validToNodes = resp_root.GetElementsByTagName("tokenValidityTo", "http://schemas.nav.gov.hu/OSA/3.0/api");
 
                 // The token arrives base64 encoded and encrypted with the exchange key, and
                 // EncryptAES(..., false) decrypts it. A null result means the key did not fit, and
                 // it is reported as a bad exchange key.
-                byte[] cryp = Convert.FromBase64String(ru0.Item(0).InnerXml);
+                byte[] cryp = Convert.FromBase64String(tokenNodes.Item(0).InnerXml);
                 ExchangeToken = EncryptAES(cryp, row0["navExchangeKey"].ToString(), false);
                 if (ExchangeToken == null)
                     throw new Exception("A NAV onlineszámla cserekulcs nem megfelelő!");
 
-                ExchangeToken_ValidFrom = DateTime.Parse(ru1.Item(0).InnerXml);
-                ExchangeToken_ValidTo = DateTime.Parse(ru2.Item(0).InnerXml);
+                ExchangeToken_ValidFrom = DateTime.Parse(validFromNodes.Item(0).InnerXml);
+                ExchangeToken_ValidTo = DateTime.Parse(validToNodes.Item(0).InnerXml);
 
 
 
@@ -177,7 +177,6 @@ namespace lorrotro
                 _myCom.ExecuteNonQuery();
                 _myCom = null;
 
-                req = null;
 
 
                 //==================================================
@@ -236,17 +235,17 @@ namespace lorrotro
                 {
                     // The number of lines on the original invoice. Storno lines are numbered after
                     // them, so an original with 3 lines makes storno line 1 reference line 4.
-                    getMyData gmd0 = new getMyData("SELECT COUNT(az) as C FROM szamlatetel WHERE kapcs='" + row0["storno"].ToString() + "'", _mc.mc);
-                    szamlatetel_count = int.Parse(gmd0.dt.Rows[0]["C"].ToString());
+                    getMyData origLineCountQuery = new getMyData("SELECT COUNT(az) as C FROM szamlatetel WHERE kapcs='" + row0["storno"].ToString() + "'", _mc.mc);
+                    szamlatetel_count = int.Parse(origLineCountQuery.dt.Rows[0]["C"].ToString());
                 }
 
 
-                getMyData gmdo = new getMyData("SELECT afa, afaKey, SUM(ossznetto) as ossznetto, SUM(osszbrutto) as osszbrutto, SUM(afaertek) as afaertek, SUM(ossznetto1) as ossznetto1, SUM(osszbrutto1) as osszbrutto1, SUM(afaertek1) as afaertek1 FROM szamlatetel WHERE kapcs = '" + MySqlHelper.EscapeString(az) + "' GROUP BY afaKey", _mc.mc);
+                getMyData vatGroups = new getMyData("SELECT afa, afaKey, SUM(ossznetto) as ossznetto, SUM(osszbrutto) as osszbrutto, SUM(afaertek) as afaertek, SUM(ossznetto1) as ossznetto1, SUM(osszbrutto1) as osszbrutto1, SUM(afaertek1) as afaertek1 FROM szamlatetel WHERE kapcs = '" + MySqlHelper.EscapeString(az) + "' GROUP BY afaKey", _mc.mc);
 
                 // The template name depends on the number of lines and the number of VAT groups,
                 // both padded to 2 digits. For example, 3 lines in 2 VAT groups gives
                 // "InvoiceData0302". A count of 100 or more yields a 3-digit part.
-                NAVRequest r2 = new NAVRequest("InvoiceData" + gmd.dt.Rows.Count.ToString("D2") + gmdo.dt.Rows.Count.ToString("D2"), 60000);
+                NAVRequest r2 = new NAVRequest("InvoiceData" + gmd.dt.Rows.Count.ToString("D2") + vatGroups.dt.Rows.Count.ToString("D2"), 60000);
                 //====================
                 //		INVOICE
                 //====================
@@ -283,7 +282,7 @@ namespace lorrotro
                 r2.node = "supplierAddress, base:simpleAddress";
                 // The country code is cut to 2 characters. Substring throws if the value is
                 // shorter.
-                r2.req_param_add("base:countryCode", row0["sz_countryCode"].ToString().ToString().Substring(0, 2), 0);
+                r2.req_param_add("base:countryCode", row0["sz_countryCode"].ToString().Substring(0, 2), 0);
                 r2.req_param_add("base:postalCode", row0["sz_irsz"].ToString(), 0);
                 r2.req_param_add("base:city", row0["sz_hely"].ToString(), 0);
                 // Free-text address and name fields are XML-escaped by hand before they are added.
@@ -497,7 +496,7 @@ namespace lorrotro
                 // There is one summary per VAT key, taken from the GROUP BY afaKey query. afa is
                 // not in the GROUP BY, so each group's rate comes from one of its rows. The group
                 // count must match the one used in the template name.
-                foreach (DataRow row1 in gmdo.dt.Rows)
+                foreach (DataRow row1 in vatGroups.dt.Rows)
                 {
                     i++;
                     r2.nodenumber = i;
@@ -599,35 +598,35 @@ namespace lorrotro
 
 
 
-                string funcC = "";
+                string funcCode = "";
                 string transactionId = "";
 
 
                 resp_root = req.resp.DocumentElement;
                 XmlNodeList r4 = resp_root.GetElementsByTagName("funcCode", "http://schemas.nav.gov.hu/NTCA/1.0/common");
-                if (r4.Count > 0) funcC = r4.Item(0).InnerXml;
+                if (r4.Count > 0) funcCode = r4.Item(0).InnerXml;
 
                 r4 = resp_root.GetElementsByTagName("transactionId", "http://schemas.nav.gov.hu/OSA/3.0/api");
                 if (r4.Count > 0) transactionId = r4.Item(0).InnerXml;
 
-                string ss = "0";
+                string uploadStatus = "0";
 
                 // Only a funcCode of OK counts as accepted (status 1). Anything else, including a
                 // missing funcCode, is stored as 0, and the transactionId may be empty.
-                if (funcC == "OK") ss = "1";
+                if (funcCode == "OK") uploadStatus = "1";
 
                 _myCom = new MySqlCommand();
                 _myCom.Connection = _mc.mc;
-                _myCom.CommandText = "UPDATE invup SET transactionId='" + MySqlHelper.EscapeString(transactionId) + "', szamlaStatus='" + ss + "', szamlaResponseText='" + MySqlHelper.EscapeString(req.ResponseText) + "' WHERE az='" + invup_az + "'";
+                _myCom.CommandText = "UPDATE invup SET transactionId='" + MySqlHelper.EscapeString(transactionId) + "', szamlaStatus='" + uploadStatus + "', szamlaResponseText='" + MySqlHelper.EscapeString(req.ResponseText) + "' WHERE az='" + invup_az + "'";
                 _myCom.ExecuteNonQuery();
                 _myCom = null;
 
 
                 _myCom = new MySqlCommand();
                 _myCom.Connection = _mc.mc;
-                // The invoice is marked as sent regardless of ss, and the uploading flag is
+                // The invoice is marked as sent regardless of uploadStatus, and the uploading flag is
                 // cleared.
-                _myCom.CommandText = "UPDATE szamla SET lets_up_to_nav= 1, uploading=0, upload_status = '" + ss + "', nav_ver=3 WHERE az='" + MySqlHelper.EscapeString(az) + "'";
+                _myCom.CommandText = "UPDATE szamla SET lets_up_to_nav= 1, uploading=0, upload_status = '" + uploadStatus + "', nav_ver=3 WHERE az='" + MySqlHelper.EscapeString(az) + "'";
                 _myCom.ExecuteNonQuery();
                 _myCom = null;
                 _mc.Close();
@@ -671,7 +670,7 @@ namespace lorrotro
             {
                 string upload_status = "1";
                 queryTransactionStatus(num, ref upload_status);
-                cdHandler.sendCdMessage(wTitle, 3002, "OK-"+upload_status.ToString());
+                cdHandler.sendCdMessage(wTitle, 3002, "OK-"+upload_status);
 
             }
             catch (Exception ex)
@@ -707,11 +706,11 @@ namespace lorrotro
                     return;
                 }
 
-                string fromcomm = " szamla.az as az, invup.az as invupaz, szamla.sz_adosz as sz_adosz, invup.transactionId as transactionId, NOW() as ts, rendelo.nav, rendelo.navUserName, rendelo.navPassword, rendelo.navSignKey, rendelo.navExchangeKey  ";
+                string selectColumns = " szamla.az as az, invup.az as invupaz, szamla.sz_adosz as sz_adosz, invup.transactionId as transactionId, NOW() as ts, rendelo.nav, rendelo.navUserName, rendelo.navPassword, rendelo.navSignKey, rendelo.navExchangeKey  ";
 
 
 
-                getMyData gmd = new getMyData("SELECT " + fromcomm + " from szamla, invup, rendelo WHERE szamla.az = '" + MySqlHelper.EscapeString(az) + "' AND szamla.az=invup.kapcs AND rendelo.az = szamla.kiadta_az", _mc.mc);
+                getMyData gmd = new getMyData("SELECT " + selectColumns + " from szamla, invup, rendelo WHERE szamla.az = '" + MySqlHelper.EscapeString(az) + "' AND szamla.az=invup.kapcs AND rendelo.az = szamla.kiadta_az", _mc.mc);
 
                 // With several invup rows for one invoice, only the first is used.
                 DataRow row0 = gmd.dt.Rows.Count > 0 ? gmd.dt.Rows[0] : null;
@@ -737,7 +736,6 @@ namespace lorrotro
                 // NAV
                 invup_az = row0["invupaz"].ToString();
 
-                req = null;
                 req = new NAVRequest("queryTransactionStatus", 60000);
                 //token header
                 req.node = "common:header";
@@ -780,24 +778,22 @@ namespace lorrotro
 
 
 
-                string funcC = "";
+                string funcCode = "";
                 string invoiceStatus = "";
 
                 XmlElement resp_root = req.resp.DocumentElement;
                 XmlNodeList r4 = resp_root.GetElementsByTagName("funcCode", "http://schemas.nav.gov.hu/NTCA/1.0/common");
-                if (r4.Count > 0) funcC = r4.Item(0).InnerXml;
+                if (r4.Count > 0) funcCode = r4.Item(0).InnerXml;
                 r4 = resp_root.GetElementsByTagName("invoiceStatus", "http://schemas.nav.gov.hu/OSA/3.0/api");
                 if (r4.Count > 0) invoiceStatus = r4.Item(0).InnerXml;
 
                 string stext = "";
                 // The message lookup is by local name in any namespace, and only the first match
                 // is used.
-                XmlNodeList l0 = req.resp.GetElementsByTagName("message");
-                XmlElement rn0 = null;
-                if (l0.Count > 0)
+                XmlNodeList messageNodes = req.resp.GetElementsByTagName("message");
+                if (messageNodes.Count > 0)
                 {
-                    rn0 = (XmlElement)l0.Item(0);
-                    stext = rn0.InnerText;
+                    stext = messageNodes.Item(0).InnerText;
                 }
 
                 // Any other non-empty status leaves upload_status as the caller passed it.
@@ -832,7 +828,7 @@ namespace lorrotro
                     _myCom.Connection = _mc.mc;
                     // Storing the status also clears the checking flag. This update is written
                     // before the message text is appended, so the DB gets only the code.
-                    _myCom.CommandText = "UPDATE szamla SET upload_status='" + upload_status.ToString() + "', checking =0 WHERE az='" + MySqlHelper.EscapeString(az) + "'";
+                    _myCom.CommandText = "UPDATE szamla SET upload_status='" + upload_status + "', checking =0 WHERE az='" + MySqlHelper.EscapeString(az) + "'";
                     _myCom.ExecuteNonQuery();
                     _myCom = null;
                 }
