@@ -19,13 +19,13 @@ namespace lorrotro
         /// </summary>
         public static void GYSE_prescriptionCreate(string msg)
         {
-            string wADR = "GYSE_prescriptionCreate";
+            string funcName = "GYSE_prescriptionCreate";
             string elozo_az = getStringParam(msg, "elozo_az");
             string wTitle = getStringParam(msg, "wTitle");
             string samlId = getStringParam(msg, "samlId");
             string users_az = getStringParam(msg, "users_az");
             string rendelo_az = getStringParam(msg, "rendelo_az");
-            string ful = "";
+            string euszolgaz = "";
             string recStamp = "";
             myConn MyC = null, WSC = null;
             getMyData q;
@@ -38,20 +38,20 @@ namespace lorrotro
                 MyC = new myConn("mc1", true);
                 if (!MyC.active)
                 {
-                    errorLog.writeError(wADR, MyC.errorString);
+                    errorLog.writeError(funcName, MyC.errorString);
                     return;
                 }
                 WSC = new myConn("mc3", true);
                 if (!WSC.active)
                 {
-                    errorLog.writeError(wADR, WSC.errorString);
+                    errorLog.writeError(funcName, WSC.errorString);
                     return;
                 }
 
                 q = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(rendelo_az) + "'", MyC.mc);
                 mr = q.dt.Rows[0];
                 DataRowHelper.trimDataRowStrings(mr);
-                ful = mr["euszolgaz"].ToString();
+                euszolgaz = mr["euszolgaz"].ToString();
 
                 q = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(users_az) + "'", MyC.mc);
                 ur = q.dt.Rows[0];
@@ -105,7 +105,7 @@ namespace lorrotro
                 XMLHelper.setInnerNs(eesztrequest.req, "clientUserId", ur["eeUser"].ToString(), messageheaderns, 0);
                 XMLHelper.setInnerNs(eesztrequest.req, "applicationId", vars.applicationId, messageheaderns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "applicationName", vars.applicationName, messageheaderns, 1);
-                XMLHelper.setInnerNs(eesztrequest.req, "applicationFunction", wADR, messageheaderns, 1);
+                XMLHelper.setInnerNs(eesztrequest.req, "applicationFunction", funcName, messageheaderns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "organizationId", mr["euszolgaz"].ToString(), messageheaderns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "organizationName", intezetNev, messageheaderns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "organizationUnitId", mr["R_azon"].ToString(), messageheaderns, 1);
@@ -116,7 +116,7 @@ namespace lorrotro
                 XMLHelper.setInnerNs(eesztrequest.req, "integrationId", integrationId + "DOKIPLUS" + DateTime.Now.ToUniversalTime().ToString("yyMMddHHmmss"), payloadns, 1);
                 XMLHelper.setInnerNs(eesztrequest.req, "xmlVersion", "1", payloadns, 1);
 
-                //procedure xml
+                //prescription xml
                 XmlDocument doc = new XmlDocument();
 
                 doc.LoadXml(Properties.Resources.GYSE_recept);
@@ -125,20 +125,20 @@ namespace lorrotro
                 string schemainstensp = "http://www.w3.org/2001/XMLSchema-instance";
                 string cmnamesp = "http://egyse.eeszt.okfo.hu/payload/common/V1";
 
-                string pt = "", ptnev = "";
-                // When mire has no case here, pt and ptnev stay empty. The product title is then
+                string titleCode = "", titleName = "";
+                // When mire has no case here, titleCode and titleName stay empty. The product title is then
                 // sent empty, and the KGY block below is skipped.
                 switch (er["mire"].ToString())
                 {
-                    case "ALT": pt = "1"; ptnev = "Normatív"; break;
-                    case "002": pt = "4"; ptnev = "Eü kiemelt"; break;
-                    case "003": pt = "3"; ptnev = "Eü emelt"; break;
-                    case "001": pt = "5"; ptnev = "közgyógy (KGY)"; break;
-                    case "011": pt = "6"; ptnev = "KGY+Eü emelt"; break;
-                    case "012": pt = "7"; ptnev = "KGY+Eü kiemelt"; break;
-                    case "005": pt = "9"; ptnev = "Üzemi baleset"; break;
-                    case "006": pt = "2"; ptnev = "Teljes ár"; break;
-                    case "991": pt = "10"; ptnev = "Egyedi tám."; break;
+                    case "ALT": titleCode = "1"; titleName = "Normatív"; break;
+                    case "002": titleCode = "4"; titleName = "Eü kiemelt"; break;
+                    case "003": titleCode = "3"; titleName = "Eü emelt"; break;
+                    case "001": titleCode = "5"; titleName = "közgyógy (KGY)"; break;
+                    case "011": titleCode = "6"; titleName = "KGY+Eü emelt"; break;
+                    case "012": titleCode = "7"; titleName = "KGY+Eü kiemelt"; break;
+                    case "005": titleCode = "9"; titleName = "Üzemi baleset"; break;
+                    case "006": titleCode = "2"; titleName = "Teljes ár"; break;
+                    case "991": titleCode = "10"; titleName = "Egyedi tám."; break;
                 }
 
                 string az_tip = er["AZ_TIP"].ToString();
@@ -162,9 +162,9 @@ namespace lorrotro
                 // Otherwise the template node is left as it is.
                 if (er["allamp"].ToString().Length > 2)
                 {
-                    string a = DataRowHelper.getValue("ALPHA3", er["allamp"].ToString(), "KOD", "mc3", "T_ORSZAG", WSC);
-                    string b = DataRowHelper.getValue("ALPHA3", er["allamp"].ToString(), "ALLAMPOLGARSAG", "mc3", "T_ORSZAG", WSC);
-                    XMLHelper.setInner(doc, "patient, cm:nationality", "<cm:code>" + a + "</cm:code><cm:name>" + b + "</cm:name>");
+                    string allampKod = DataRowHelper.getValue("ALPHA3", er["allamp"].ToString(), "KOD", "mc3", "T_ORSZAG", WSC);
+                    string allampolgarsag = DataRowHelper.getValue("ALPHA3", er["allamp"].ToString(), "ALLAMPOLGARSAG", "mc3", "T_ORSZAG", WSC);
+                    XMLHelper.setInner(doc, "patient, cm:nationality", "<cm:code>" + allampKod + "</cm:code><cm:name>" + allampolgarsag + "</cm:name>");
                 }
                 XMLHelper.setInner(doc, "patient, cm:birthDate", ((DateTime)er["szül"]).ToString("yyyy-MM-dd"));
                 if (er["neme"].ToString() == "True")
@@ -182,9 +182,9 @@ namespace lorrotro
                 // of the country column. Both columns must be long enough, or Substring throws.
                 if (er["countryCode"].ToString().Length > 2)
                 {
-                    string myC1 = DataRowHelper.getValue("ALPHA3", er["country"].ToString().Substring(0, 3), "KOD", "mc3", "T_ORSZAG", WSC);
-                    string myC2 = DataRowHelper.getValue("ALPHA3", er["country"].ToString().Substring(0, 3), "ORSZAG", "mc3", "T_ORSZAG", WSC);
-                    XMLHelper.setInner(doc, "patient, cm:address, cm:countryCode", "<cm:code>" + myC1 + "</cm:code><cm:name>" + myC2 + "</cm:name>");
+                    string orszagKod = DataRowHelper.getValue("ALPHA3", er["country"].ToString().Substring(0, 3), "KOD", "mc3", "T_ORSZAG", WSC);
+                    string orszagNev = DataRowHelper.getValue("ALPHA3", er["country"].ToString().Substring(0, 3), "ORSZAG", "mc3", "T_ORSZAG", WSC);
+                    XMLHelper.setInner(doc, "patient, cm:address, cm:countryCode", "<cm:code>" + orszagKod + "</cm:code><cm:name>" + orszagNev + "</cm:name>");
                 }
                 XMLHelper.setInner(doc, "patient, cm:address, cm:postalCode", er["irsz"].ToString());
                 XMLHelper.setInner(doc, "patient, cm:address, cm:city", er["hely"].ToString());
@@ -195,10 +195,10 @@ namespace lorrotro
                 // Values 5, 6 and 7 are the public-health (KGY) titles from the switch above. Only
                 // these titles carry the KGY id and its expiry date. kgyerv must then be a
                 // non-null date, or the cast throws.
-                if (pt == "5" || pt == "6" || pt == "7")
+                if (titleCode == "5" || titleCode == "6" || titleCode == "7")
                 {
-                    string myC = "<cm:id>" + er["kgy"].ToString() + "</cm:id><cm:validTo>" + ((DateTime)er["kgyerv"]).ToString("yyyy-MM-dd") + "</cm:validTo>";
-                    XMLHelper.setInner(doc, "patient, cm:publicHealthIdentifier", myC);
+                    string kgyXml = "<cm:id>" + er["kgy"].ToString() + "</cm:id><cm:validTo>" + ((DateTime)er["kgyerv"]).ToString("yyyy-MM-dd") + "</cm:validTo>";
+                    XMLHelper.setInner(doc, "patient, cm:publicHealthIdentifier", kgyXml);
                 }
                 else XMLHelper.setInner(doc, "patient, cm:publicHealthIdentifier", "");
 
@@ -313,7 +313,7 @@ namespace lorrotro
                         // product!1, the third uses product!3.
                         string productPath = "products, product!" + product + ", ";
 
-                        XMLHelper.setInner(doc, productPath + "prescriptionTitle", "<cm:code>" + pt + "</cm:code><cm:name>" + ptnev + "</cm:name>");
+                        XMLHelper.setInner(doc, productPath + "prescriptionTitle", "<cm:code>" + titleCode + "</cm:code><cm:name>" + titleName + "</cm:name>");
                         if (pdt == "8")
                         {
                             string kod = er["isokod"].ToString();
@@ -404,7 +404,7 @@ namespace lorrotro
 
                     doc.LoadXml(doc.OuterXml.Insert(doc.OuterXml.IndexOf("<!--product-->"), Properties.Resources.gyseProduct));
 
-                    XMLHelper.setInner(doc, "product, prescriptionTitle", "<cm:code>" + pt + "</cm:code><cm:name>" + ptnev + "</cm:name>");
+                    XMLHelper.setInner(doc, "product, prescriptionTitle", "<cm:code>" + titleCode + "</cm:code><cm:name>" + titleName + "</cm:name>");
                     if (pdt == "8")
                     {
                         string kod = er["isokod"].ToString();
@@ -473,8 +473,7 @@ namespace lorrotro
 
                 // The finished prescription document is sent UTF-8 encoded and Base64 wrapped
                 // inside the envelope's xml element.
-                string eszt_data = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(doc.OuterXml));
-                XMLHelper.setInnerNs(eesztrequest.req, "xml", eszt_data, payloadns, 1);
+                XMLHelper.setInnerNs(eesztrequest.req, "xml", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(doc.OuterXml)), payloadns, 1);
 
                 //make request
 
@@ -498,16 +497,14 @@ namespace lorrotro
                 {
                     if (eesztrequest.resp.InnerText != "")
                     {
-                        errorLog.writeError(wADR, eesztrequest.errorMessage);
-                        Exception myEx = new Exception(eesztrequest.errorMessage);
-                        throw myEx;
+                        errorLog.writeError(funcName, eesztrequest.errorMessage);
+                        throw new Exception(eesztrequest.errorMessage);
                     }
 
                     if (!eesztrequest.request())
                     {
-                        errorLog.writeError(wADR, eesztrequest.errorMessage);
-                        Exception myEx = new Exception(eesztrequest.errorMessage);
-                        throw myEx;
+                        errorLog.writeError(funcName, eesztrequest.errorMessage);
+                        throw new Exception(eesztrequest.errorMessage);
                     }
                 }
 
@@ -526,9 +523,9 @@ namespace lorrotro
 
                 // The message is cut to 200 characters before it is stored in eeUpMessage. A
                 // warning of 250 characters keeps its first 200.
-                int myL = warnText.Length;
-                if (warnText.Length > 200) myL = 200;
-                warnText = warnText.Substring(0, myL);
+                int messageLength = warnText.Length;
+                if (warnText.Length > 200) messageLength = 200;
+                warnText = warnText.Substring(0, messageLength);
 
                 MySqlCommand comm = new MySqlCommand();
                 comm.Connection = MyC.mc;
@@ -545,25 +542,25 @@ namespace lorrotro
             }
             catch (Exception ex)
             {
-                sendError(wADR, ex.Message, ful, ful, recStamp);
-                errorLog.writeError(wADR, ex.Message, ex);
+                sendError(funcName, ex.Message, euszolgaz, euszolgaz, recStamp);
+                errorLog.writeError(funcName, ex.Message, ex);
                 // A fresh connection is opened here because the original one may be the cause of
                 // the failure, or may never have been opened; one still open is closed first.
                 if (MyC != null && MyC.mc != null) MyC.Close();
                 MyC = new myConn("mc1", true);
                 if (!MyC.active)
                 {
-                    errorLog.writeError(wADR, MyC.errorString);
+                    errorLog.writeError(funcName, MyC.errorString);
                     return;
                 }
 
 
                 MySqlCommand comm = new MySqlCommand();
                 comm.Connection = MyC.mc;
-                int myL = ex.Message.Length;
-                if (ex.Message.Length > 200) myL = 200;
+                int messageLength = ex.Message.Length;
+                if (ex.Message.Length > 200) messageLength = 200;
                 comm.CommandText = "UPDATE elozo SET eeUpMessage=@eeUpMessage WHERE IND=@ind";
-                comm.Parameters.AddWithValue("@eeUpMessage", ex.Message.Substring(0, myL));
+                comm.Parameters.AddWithValue("@eeUpMessage", ex.Message.Substring(0, messageLength));
                 comm.Parameters.AddWithValue("@ind", elozo_az);
                 comm.ExecuteNonQuery();
                 MyC.Close();
