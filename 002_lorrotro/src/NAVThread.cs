@@ -55,10 +55,10 @@ namespace lorrotro
                         // Only one invoice is checked per pass, and the one with the lowest status
                         // of 1, 3, 4 or 5 goes first.
                         md = new getMyData("SELECT az from szamla WHERE upload_status = 1 OR upload_status = 3 OR upload_status = 4 OR upload_status = 5 ORDER BY upload_status LIMIT 1", mc1.mc);
-                        DataRowCollection drc1 = md.dt.Rows;
-                        if(drc1.Count >0 )
+                        DataRowCollection rows = md.dt.Rows;
+                        if(rows.Count >0 )
                         {
-                            string az = drc1[0]["az"].ToString();
+                            string az = rows[0]["az"].ToString();
                             #region NAV request status
                             string requeststatus = "1";
 
@@ -67,13 +67,13 @@ namespace lorrotro
                         }
                         md = null;
                     }
-                    catch (Exception mysqlError1)
+                    catch (Exception ex)
                     {
                         // The connection is dropped so that the outer loop opens a fresh one.
                         mc1.Close();
                         mc1 = null;
                         md = null;
-                        eeszt.errorLog.writeError(errorPlace, mysqlError1.Message);
+                        eeszt.errorLog.writeError(errorPlace, ex.Message);
                         Thread.Sleep(10000);
                         break;
                     }

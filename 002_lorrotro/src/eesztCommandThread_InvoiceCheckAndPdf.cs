@@ -53,8 +53,8 @@ namespace lorrotro
                 myReq = new eeszt.NAVRequest("QueryInvoiceCheckRequest", 60000);
                 myReq.node = "header";
                 myReq.tag_prefix = "";
-                string megnev_dokum_azon = "3" + int.Parse(row["az"].ToString()).ToString("D6") + DateTime.Parse(row["ts"].ToString()).ToString("yyMMddHHmmss");
-                myReq.req_param_add("requestId", megnev_dokum_azon, 0);
+                string requestId = "3" + int.Parse(row["az"].ToString()).ToString("D6") + DateTime.Parse(row["ts"].ToString()).ToString("yyMMddHHmmss");
+                myReq.req_param_add("requestId", requestId, 0);
                 myReq.req_param_add("timestamp", ts.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"), 0);
 
                 //user
@@ -62,12 +62,11 @@ namespace lorrotro
                 myReq.tag_prefix = "";
                 myReq.req_param_add("login", row["navUserName"].ToString(), 0);
 
-                string pass = sha512hash(row["navPassword"].ToString());
-                myReq.req_param_add("passwordHash", pass, 0);
+                myReq.req_param_add("passwordHash", sha512hash(row["navPassword"].ToString()), 0);
                 myReq.req_param_add("taxNumber", row["sz_adosz"].ToString().Substring(0, 8), 0);
 
-                string key = megnev_dokum_azon + ts.ToString("yyyyMMddHHmmss") + row["navSignKey"].ToString();
-                myReq.req_param_add("requestSignature", sha3512hash(key), 0);
+                string signature = requestId + ts.ToString("yyyyMMddHHmmss") + row["navSignKey"].ToString();
+                myReq.req_param_add("requestSignature", sha3512hash(signature), 0);
 
                 //software
                 myReq.node = "software";
@@ -97,10 +96,10 @@ namespace lorrotro
                 myReq.request(vars.urlInvoiceCheck);
 
                 string s_funcCode = myReq.res_param[0].Value;
-                string s_executionResult = myReq.res_param[1].Value;
+                string s_invoiceCheckResult = myReq.res_param[1].Value;
 
                 if (s_funcCode == "OK")
-                    cdHandler.sendCdMessage(wTitle, 3003, "OK-" + s_executionResult);
+                    cdHandler.sendCdMessage(wTitle, 3003, "OK-" + s_invoiceCheckResult);
             }
             catch (System.Exception error)
             {
@@ -262,7 +261,7 @@ namespace lorrotro
                     s_szamlaszam = szamla["szamlaszam"].ToString();
 
                 qs = "SELECT * FROM szamlatetel WHERE kapcs =" + szamla["az"].ToString();
-                getMyData rs2 = new getMyData(qs, mc.mc);
+                getMyData rsTetelek = new getMyData(qs, mc.mc);
                 //sztornó számla megjelenítése:
                 string elozo_szamlaszam = "";
                 if (int.Parse(szamla["storno"].ToString()) > -1)
@@ -277,7 +276,7 @@ namespace lorrotro
 
 
                 qs = "SELECT afa, afaKey, SUM(ossznetto) as ossznetto, SUM(osszbrutto) as osszbrutto, SUM(afaertek) as afaertek FROM szamlatetel WHERE kapcs = '" + MySqlHelper.EscapeString(szamla_az) + "' GROUP BY afa";
-                getMyData rs3 = new getMyData(qs, mc.mc);
+                getMyData rsAfa = new getMyData(qs, mc.mc);
 
                 qs = "SELECT sz_bottomtext, sz_kesedelmes, sz_megjegy FROM rendelo WHERE az = '" + MySqlHelper.EscapeString(r_az) + "'";
                 rs = new getMyData(qs, mc.mc);
@@ -290,9 +289,9 @@ namespace lorrotro
 
                 string font_path;
                 if (File.Exists(Environment.GetEnvironmentVariable("windir") + "\\Fonts\\CALIBRI.TTF"))
-                    font_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86).ToString(), Environment.GetEnvironmentVariable("windir") + "\\Fonts\\CALIBRI.TTF");
+                    font_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetEnvironmentVariable("windir") + "\\Fonts\\CALIBRI.TTF");
                 else
-                    font_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86).ToString(), "Nordebex\\ARIALUNI.TTF");
+                    font_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Nordebex\\ARIALUNI.TTF");
 
 
 
@@ -505,7 +504,7 @@ namespace lorrotro
                     //               tételek
                     // --------------------
                     //
-                    foreach (DataRow row in rs2.dt.Rows)
+                    foreach (DataRow row in rsTetelek.dt.Rows)
                     {
                         pdfTable = new PdfPTable(8);
                         widths = new float[] { PdfEncryptor.mmToP(60), 40f, 35f, 60f, 60f, 30f, 40f, 60f };
@@ -563,7 +562,7 @@ namespace lorrotro
 
 
 
-                    foreach (DataRow row in rs3.dt.Rows)
+                    foreach (DataRow row in rsAfa.dt.Rows)
                     {
                         pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, row["afaKey"].ToString()));
                         pdfTable1.AddCell(PdfEncryptor.pc(fontSzamla8, 0f, 0, 1, 2, 0f, 2f, 0f, 2f, String.Format("{0:#,0.00}", double.Parse(row["ossznetto"].ToString())) + penz));
