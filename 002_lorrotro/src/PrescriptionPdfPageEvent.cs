@@ -25,12 +25,12 @@ namespace lorrotro
             try
             {
                 // Identity-H encoding lets any Unicode character in the font be shown.
-                _bf = BaseFont.CreateFont(fontPath, BaseFont.IDENTITY_H, false);
+                _bf = BaseFont.CreateFont(fontPath, BaseFont.IDENTITY_H, BaseFont.NOT_EMBEDDED);
             }
             catch
             {
                 // Fallback ha a font file hiányzik.
-                _bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1250, false);
+                _bf = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1250, BaseFont.NOT_EMBEDDED);
             }
         }
 
@@ -76,7 +76,7 @@ namespace lorrotro
             // Feltöltjük a végső total page számot.
             _totalPageTemplate.BeginText();
             _totalPageTemplate.SetFontAndSize(_bf, PageNumberFontSize);
-            _totalPageTemplate.ShowText((_totalPages).ToString() + " oldal");
+            _totalPageTemplate.ShowText(_totalPages.ToString() + " oldal");
             _totalPageTemplate.EndText();
         }
     }

@@ -127,9 +127,7 @@ namespace lorrotro
                 eeszt.XMLHelper.setInner(doc, "tipizalo", "");
                 eeszt.XMLHelper.setInner(doc, "hatoanyag", "");
 
-                string xmlstring = doc.InnerXml;
-
-                return xmlstring;
+                return doc.InnerXml;
 
             }
             catch (System.Exception e)
@@ -166,12 +164,12 @@ namespace lorrotro
                 string vizsgalat_azon = "";
                 string req = OSZIRXML(dr, ref vizsgalat_azon);
 
-                getMyData oragData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=@r_az", conn.mc, new MySqlParameter("@r_az", dr["r_az"]));
-                DataRow orag = oragData.dt.Rows[0];
-                X509Certificate2 oscss = new X509Certificate2((byte[])orag["NNKCert"], orag["NNKCertPw"].ToString());
-                oragData = null;
+                getMyData rendeloData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=@r_az", conn.mc, new MySqlParameter("@r_az", dr["r_az"]));
+                DataRow rendelo = rendeloData.dt.Rows[0];
+                X509Certificate2 nnkCert = new X509Certificate2((byte[])rendelo["NNKCert"], rendelo["NNKCertPw"].ToString());
+                rendeloData = null;
 
-                if (orag["useNNKCert"].ToString() != "True")
+                if (rendelo["useNNKCert"].ToString() != "True")
                     throw new Exception("A rendelő nem használ NNK tanúsítványt (rendelo.useNNKCert), a lelet nem küldhető.");
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -182,7 +180,7 @@ namespace lorrotro
                 request.ContentType = "application/soap+xml;charset=\"utf-8\"";
                 request.Accept = "application/soap+xml";
                 request.Method = "POST";
-                request.ClientCertificates.Add(oscss);
+                request.ClientCertificates.Add(nnkCert);
                 request.Timeout = 100000;
 
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(req);
@@ -289,13 +287,13 @@ namespace lorrotro
                 // The certificate and its password come from the rendelo row linked through r_az.
                 // A wrong password makes the X509Certificate2 constructor throw before any request
                 // is sent.
-                getMyData oragData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=\"" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dr["r_az"].ToString()) + "\"", conn.mc);
-                DataRow orag = oragData.dt.Rows[0];
-                X509Certificate2 oscss = new X509Certificate2((byte[])orag["NNKCert"], orag["NNKCertPw"].ToString());
-                oragData = null;
+                getMyData rendeloData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=\"" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dr["r_az"].ToString()) + "\"", conn.mc);
+                DataRow rendelo = rendeloData.dt.Rows[0];
+                X509Certificate2 nnkCert = new X509Certificate2((byte[])rendelo["NNKCert"], rendelo["NNKCertPw"].ToString());
+                rendeloData = null;
 
                 //send soap message to endpoint
-                if (orag["useNNKCert"].ToString() == "True" && oscss != null)
+                if (rendelo["useNNKCert"].ToString() == "True" && nnkCert != null)
                 {
 
                     // This sets the process-wide SecurityProtocol, so every later HTTPS call in
@@ -309,7 +307,7 @@ namespace lorrotro
                     request.ContentType = "application/soap+xml;charset=\"utf-8\"";
                     request.Accept = "application/soap+xml";
                     request.Method = "POST";
-                    request.ClientCertificates.Add(oscss);
+                    request.ClientCertificates.Add(nnkCert);
                     // Timeout is in milliseconds, so 100000 ms is 100 seconds for GetRequestStream
                     // and GetResponse.
                     request.Timeout = 100000;
@@ -343,12 +341,11 @@ namespace lorrotro
                         resp = sr.ReadToEnd();
                     }
 
-                    string content = resp;
-                    byte[] VerziostByteArray = System.Text.Encoding.UTF8.GetBytes(content);
+                    byte[] respBytes = System.Text.Encoding.UTF8.GetBytes(resp);
 
                     using (FileStream f = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\OSZIRLeletDelete_resp.xml"))
                     {
-                        f.Write(VerziostByteArray, 0, VerziostByteArray.Length);
+                        f.Write(respBytes, 0, respBytes.Length);
                         f.Close();
                     }
 
@@ -474,13 +471,13 @@ namespace lorrotro
                 eeszt.XMLHelper.setInner(req, "vizsgaloLaborAzonTipus", dr["vizsgalo_labor_azon_tipus"].ToString());
 
 
-                getMyData oragData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=\"" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dr["r_az"].ToString()) + "\"", conn.mc);
-                DataRow orag = oragData.dt.Rows[0];
-                X509Certificate2 oscss = new X509Certificate2((byte[])orag["NNKCert"], orag["NNKCertPw"].ToString());
-                oragData = null;
+                getMyData rendeloData = new getMyData("SELECT useNNKCert, NNKCert, NNKCertPw FROM rendelo WHERE az=\"" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dr["r_az"].ToString()) + "\"", conn.mc);
+                DataRow rendelo = rendeloData.dt.Rows[0];
+                X509Certificate2 nnkCert = new X509Certificate2((byte[])rendelo["NNKCert"], rendelo["NNKCertPw"].ToString());
+                rendeloData = null;
 
                 //send soap message to endpoint
-                if (orag["useNNKCert"].ToString() == "True" && oscss != null)
+                if (rendelo["useNNKCert"].ToString() == "True" && nnkCert != null)
                 {
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -492,7 +489,7 @@ namespace lorrotro
                     request.ContentType = "application/soap+xml;charset=\"utf-8\"";
                     request.Accept = "application/soap+xml";
                     request.Method = "POST";
-                    request.ClientCertificates.Add(oscss);
+                    request.ClientCertificates.Add(nnkCert);
                     request.Timeout = 100000;
 
                     // Create POST data and convert it to a byte array.
@@ -512,14 +509,13 @@ namespace lorrotro
                         resp = sr.ReadToEnd();
                     }
 
-                    string content = resp;
-                    byte[] VerziostByteArray = System.Text.Encoding.UTF8.GetBytes(content);
+                    byte[] respBytes = System.Text.Encoding.UTF8.GetBytes(resp);
 
                     // Every status query overwrites the same MIKRO_resp.xml file.
                     Directory.CreateDirectory(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug");
                     using (FileStream f = File.Create(vars.inifiledir + "\\Nordebex\\eesztErrorLog\\Debug\\MIKRO_resp.xml"))
                     {
-                        f.Write(VerziostByteArray, 0, VerziostByteArray.Length);
+                        f.Write(respBytes, 0, respBytes.Length);
                         f.Close();
                     }
 
@@ -557,18 +553,18 @@ namespace lorrotro
                                 resPar = resDocEl.GetElementsByTagName("sikeresVisszavonas"); //Sikeres lekérdezés ha nincs hiba
                                 if (resPar.Count > 0) sikeresVisszavonas = resPar.Item(0).InnerXml;
 
-                                string jsr = "Sikeres lekérdezés:";
+                                string statusText = "Sikeres lekérdezés:";
                                 // This check repeats the outer condition op == "true", so the
                                 // "nem" branch cannot run.
                                 if (op == "true")
                                 {
-                                    jsr += "igen\r\n";
-                                    if (sikeresVisszavonas == "true") jsr += "státusz: VISSZAVONT!!!";
-                                    else jsr += "státusz: AKTÍV";
+                                    statusText += "igen\r\n";
+                                    if (sikeresVisszavonas == "true") statusText += "státusz: VISSZAVONT!!!";
+                                    else statusText += "státusz: AKTÍV";
                                 }
-                                else jsr += "nem\r\n";
+                                else statusText += "nem\r\n";
 
-                                cdHandler.sendCdMessage(wTitle, 6003, "OK-" + jsr);
+                                cdHandler.sendCdMessage(wTitle, 6003, "OK-" + statusText);
                             }
                         }
 
@@ -740,7 +736,7 @@ namespace lorrotro
                 iTextSharp.text.pdf.PdfWriter writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, ms);
 
                 DataRow firstRow = prescriptions.Rows[0];
-                string generalPracticeDate = System.DateTime.Now.ToString("yyyy.MM.dd");
+                string kiallitasDatuma = System.DateTime.Now.ToString("yyyy.MM.dd");
 
                 writer.PageEvent = new PrescriptionPdfPageEvent();
 
@@ -750,7 +746,7 @@ namespace lorrotro
                 // encoding. Unicode encoding lets accented Hungarian characters render. CreateFont
                 // throws if the file is missing.
                 string fontPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86), "Nordebex\\ARIALUNI.TTF");
-                iTextSharp.text.pdf.BaseFont baseFont = iTextSharp.text.pdf.BaseFont.CreateFont(fontPath, iTextSharp.text.pdf.BaseFont.IDENTITY_H, false);
+                iTextSharp.text.pdf.BaseFont baseFont = iTextSharp.text.pdf.BaseFont.CreateFont(fontPath, iTextSharp.text.pdf.BaseFont.IDENTITY_H, iTextSharp.text.pdf.BaseFont.NOT_EMBEDDED);
                 iTextSharp.text.Font normalFont = new iTextSharp.text.Font(baseFont, 8, iTextSharp.text.Font.NORMAL);
                 iTextSharp.text.Font boldFont = new iTextSharp.text.Font(baseFont, 8, iTextSharp.text.Font.BOLD);
                 iTextSharp.text.Font smallFont = new iTextSharp.text.Font(baseFont, 10, iTextSharp.text.Font.NORMAL);
@@ -761,18 +757,18 @@ namespace lorrotro
 
                 // The header needs to know whether any row has one of these MIRE codes, so the
                 // flag is computed over all rows before the header is drawn.
-                bool hasEuPrescriptions = false;
+                bool vanKozgyogyo = false;
                 foreach (DataRow row in prescriptions.Rows)
                 {
                     string mire = row["MIRE"].ToString();
                     if (mire == "001" || mire == "Kgy" || mire == "011" || mire == "EÜem-Kgy" || mire == "012" || mire == "EÜkiem-Kgy")
                     {
-                        hasEuPrescriptions = true;
+                        vanKozgyogyo = true;
                         break;
                     }
                 }
 
-                addPrescriptionHeader(document, writer, firstRow, csoportId, generalPracticeDate, hasEuPrescriptions, baseFont, normalFont, boldFont, smallFont, smallBoldFont, mediumBoldFont, largeBoldFont, tinyFont);
+                addPrescriptionHeader(document, writer, firstRow, csoportId, kiallitasDatuma, vanKozgyogyo, baseFont, normalFont, boldFont, smallFont, smallBoldFont, mediumBoldFont, largeBoldFont, tinyFont);
 
                 // gridTop is assigned here and never read again.
                 float gridTop = writer.GetVerticalPosition(false);
@@ -793,10 +789,10 @@ namespace lorrotro
                     addPrescriptionItem(document, writer, row, itemCount, baseFont, normalFont, boldFont, smallFont, smallBoldFont, mc);
                 }
 
-                bool placeSignatureOnNext = false;
+                bool compactSignature = false;
                 // Space left above the bottom margin. Under 38 points, a new page starts. From 38
-                // up to just under 72, placeSignatureOnNext is set instead; at 50 points left, the
-                // flag is set.
+                // up to just under 72, compactSignature is set instead, so the signature section
+                // keeps to the page with less spacing (at 50 points left, for example).
                 float remainingVertical = writer.GetVerticalPosition(false) - document.BottomMargin;
 
                 if (remainingVertical < 38)
@@ -805,10 +801,10 @@ namespace lorrotro
                 }
                 else if (remainingVertical < 72)
                 {
-                    placeSignatureOnNext = true;
+                    compactSignature = true;
                 }
 
-                addSignatureSection(document, firstRow, smallFont, smallBoldFont, placeSignatureOnNext);
+                addSignatureSection(document, firstRow, smallFont, smallBoldFont, compactSignature);
 
                 document.Close();
 

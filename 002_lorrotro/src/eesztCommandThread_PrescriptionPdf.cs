@@ -117,7 +117,7 @@ namespace lorrotro
             table.SpacingBefore = 5f;
 
             iTextSharp.text.pdf.PdfPCell cell1 = new iTextSharp.text.pdf.PdfPCell();
-            cell1.Border = 0;
+            cell1.Border = iTextSharp.text.Rectangle.NO_BORDER;
             cell1.AddElement(new iTextSharp.text.Paragraph(row["szolg_nev"].ToString(), f10b));
             cell1.AddElement(new iTextSharp.text.Paragraph(row["r_neve"].ToString(), f8n));
 
@@ -130,7 +130,7 @@ namespace lorrotro
             table.AddCell(cell1);
 
             iTextSharp.text.pdf.PdfPCell cell2 = new iTextSharp.text.pdf.PdfPCell();
-            cell2.Border = 0;
+            cell2.Border = iTextSharp.text.Rectangle.NO_BORDER;
             cell2.AddElement(new iTextSharp.text.Paragraph("Felíró orvos:", f8n));
             cell2.AddElement(new iTextSharp.text.Paragraph(row["orvos_neve"].ToString(), f10b));
             cell2.AddElement(new iTextSharp.text.Paragraph("Pecsétszám: " + row["pecset"].ToString(), f8n));
@@ -248,7 +248,7 @@ namespace lorrotro
         private static void addPatientCell(iTextSharp.text.pdf.PdfPTable table, string text, iTextSharp.text.Font font)
         {
             iTextSharp.text.pdf.PdfPCell cell = new iTextSharp.text.pdf.PdfPCell(new iTextSharp.text.Phrase(text, font));
-            cell.Border = 0;
+            cell.Border = iTextSharp.text.Rectangle.NO_BORDER;
             cell.PaddingTop = 2f;
             cell.PaddingBottom = 2f;
             table.AddCell(cell);
@@ -278,7 +278,7 @@ namespace lorrotro
             string kiSzer = row["KISZER"].ToString();
             string csomag = row["CSOMAG"].ToString();
             string menny = row["MENNY"].ToString();
-            string adat = row["ADAG"].ToString();
+            string adag = row["ADAG"].ToString();
             string bno = row["BNO"].ToString();
             string mire = row["MIRE"].ToString();
             string eeid = row["eeid"].ToString();
@@ -316,7 +316,7 @@ namespace lorrotro
 
             if (magiszt > 0)
             {
-                string magisztText2 = "";
+                string magisztText = "";
                 try
                 {
                     object o = row["magiszt_text"];
@@ -327,28 +327,28 @@ namespace lorrotro
                         byte[] ba = o as byte[];
                         if (ba != null)
                         {
-                            magisztText2 = System.Text.Encoding.Default.GetString(ba);
+                            magisztText = System.Text.Encoding.Default.GetString(ba);
                         }
                         else
                         {
-                            magisztText2 = o.ToString();
+                            magisztText = o.ToString();
                         }
                         // Stored text starting with an RTF header is converted to plain text so
                         // control words are not printed.
-                        if (magisztText2.StartsWith("{\\rtf"))
+                        if (magisztText.StartsWith("{\\rtf"))
                         {
-                            magisztText2 = stripRtf(magisztText2);
+                            magisztText = stripRtf(magisztText);
                         }
                     }
                 }
                 catch { }
                 // Text starting with "System.Byte" is treated as unusable, and the component list
                 // is read from elozoTTT instead.
-                if (!string.IsNullOrEmpty(magisztText2) && !magisztText2.StartsWith("System.Byte"))
+                if (!string.IsNullOrEmpty(magisztText) && !magisztText.StartsWith("System.Byte"))
                 {
                     // Empty lines are dropped, so blank lines in the stored text produce no empty
                     // paragraphs.
-                    string[] lines = magisztText2.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] lines = magisztText.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string line in lines)
                     {
                         iTextSharp.text.Paragraph mp = new iTextSharp.text.Paragraph(line.Trim(), f8n);
@@ -358,20 +358,20 @@ namespace lorrotro
                 else
                 {
                     // Components are linked by the item's IND value through the kapcs column.
-                    getMyData mdd2 = new getMyData("SELECT * FROM elozoTTT WHERE kapcs=" + ind, mc.mc);
-                    if (mdd2.dt.Rows.Count > 0)
+                    getMyData mdd = new getMyData("SELECT * FROM elozoTTT WHERE kapcs=" + ind, mc.mc);
+                    if (mdd.dt.Rows.Count > 0)
                     {
                         itemHeader = new iTextSharp.text.Paragraph();
                         itemHeader.Add(new iTextSharp.text.Chunk("Összetétel:", f8n));
                         boxCell.AddElement(itemHeader);
-                        foreach (System.Data.DataRow mr2 in mdd2.dt.Rows)
+                        foreach (System.Data.DataRow mr in mdd.dt.Rows)
                         {
-                            string mnev2 = mr2["OEP_NEV"].ToString();
-                            string mmenny2 = mr2["MENNY"].ToString();
+                            string mnev = mr["OEP_NEV"].ToString();
+                            string mmenny = mr["MENNY"].ToString();
                             string mstring = "";
-                            try { mstring = mr2["lstring"].ToString(); } catch { }
+                            try { mstring = mr["lstring"].ToString(); } catch { }
                             itemHeader = new iTextSharp.text.Paragraph();
-                            itemHeader.Add(new iTextSharp.text.Chunk("  • " + mnev2, f8b));
+                            itemHeader.Add(new iTextSharp.text.Chunk("  • " + mnev, f8b));
                             if (!string.IsNullOrEmpty(mstring))
                                 itemHeader.Add(new iTextSharp.text.Chunk(" (" + mstring + ")", f8n));
                             boxCell.AddElement(itemHeader);
@@ -518,18 +518,18 @@ namespace lorrotro
 
             // Dosage text is labelled "Utasítás" for every kind except "gyse", where the same
             // field is labelled "Felhasználás".
-            if (!string.IsNullOrEmpty(adat) && kiSzer != "gyse")
+            if (!string.IsNullOrEmpty(adag) && kiSzer != "gyse")
             {
                 itemHeader = new iTextSharp.text.Paragraph();
                 itemHeader.Add(new iTextSharp.text.Chunk("Utasítás: ", f8n));
-                itemHeader.Add(new iTextSharp.text.Chunk(adat, f8b));
+                itemHeader.Add(new iTextSharp.text.Chunk(adag, f8b));
                 boxCell.AddElement(itemHeader);
             }
-            else if (kiSzer == "gyse" && !string.IsNullOrEmpty(adat))
+            else if (kiSzer == "gyse" && !string.IsNullOrEmpty(adag))
             {
                 itemHeader = new iTextSharp.text.Paragraph();
                 itemHeader.Add(new iTextSharp.text.Chunk("Felhasználás: ", f8n));
-                itemHeader.Add(new iTextSharp.text.Chunk(adat, f8b));
+                itemHeader.Add(new iTextSharp.text.Chunk(adag, f8b));
                 boxCell.AddElement(itemHeader);
             }
 
