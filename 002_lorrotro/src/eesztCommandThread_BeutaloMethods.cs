@@ -56,7 +56,7 @@ namespace lorrotro
                 _getMyData = new getMyData("SELECT techUser, techUserName from intezet ", _mc.mc);
                 // Only the first intezet row is read. Its techUser column counts as set only when
                 // its text is exactly "True".
-                bool _techUser = _getMyData.dt.Rows[0]["techUser"].ToString() == "True" ? true : false;
+                bool _techUser = _getMyData.dt.Rows[0]["techUser"].ToString() == "True";
 
                 eesztRequest _eesztRequest = null;
                 //Tech user esetén:
@@ -172,8 +172,8 @@ namespace lorrotro
                 _cmd.CommandText = "DELETE FROM eeBeu";
                 _cmd.ExecuteNonQuery();
 
-                string tmpCurrPNode = _eesztRequest.resp.OuterXml;
-                DataTable _dt = xmlToTable.ToTable(ref tmpCurrPNode, "businessMessageContent", "s01:eBeutalo");
+                string _respXml = _eesztRequest.resp.OuterXml;
+                DataTable _dt = xmlToTable.ToTable(ref _respXml, "businessMessageContent", "s01:eBeutalo");
 
                 string[] colNames = {"id","integrationId","nem"
         ,"firstName","lastName","TAJ"
@@ -213,7 +213,7 @@ namespace lorrotro
                     // The date columns are turned into MySQL date text. Convert.ToDateTime throws
                     // on an empty or unparsable value, which aborts the whole search after eeBeu
                     // has already been emptied.
-                    string _dTmp = Convert.ToDateTime(_r["szuletesiDatum"]).ToString("yyyy-MM-dd");
+                    string _szulDat = Convert.ToDateTime(_r["szuletesiDatum"]).ToString("yyyy-MM-dd");
                     // Flags are stored as "0" only for the exact text "false". Any other text,
                     // including an empty one, is stored as "1".
                     string _bErtesites = _r["betegErtesites"].ToString() == "false" ? "0" : "1";
@@ -252,7 +252,7 @@ namespace lorrotro
                         _r["ZIP"].ToString(),
                         _r["1_firstName"].ToString(),
                         _r["1_lastName"].ToString(),
-                        _dTmp,
+                        _szulDat,
                         _bErtesites,
                         _r["2_firstName"].ToString(),
                         _r["2_lastName"].ToString(),
@@ -316,9 +316,7 @@ namespace lorrotro
                 _cmd = null;
 
                 // An empty reply string tells the window the search succeeded and eeBeu is filled.
-                string reStr = "";
-
-                cdHandler.sendCdMessage(_wtitle, CommThreadActionEnum.cte_eeBeuEsztSearch, reStr);
+                cdHandler.sendCdMessage(_wtitle, CommThreadActionEnum.cte_eeBeuEsztSearch, "");
 
             }
             catch (System.Exception e)
@@ -358,16 +356,16 @@ namespace lorrotro
             try
             {
                 string _wtitle = getStringParam(msg, "wTitle");
-                string _sguid = getStringParam(msg, "samlId");
+                string _samlId = getStringParam(msg, "samlId");
                 string _useraz = getStringParam(msg, "users_az");
-                string _razon = getStringParam(msg, "r_az");
+                string _rendeloAz = getStringParam(msg, "r_az");
                 string _cytbeuaz = getStringParam(msg, "cytbeu_az");
 
                 getMyData _getMyData = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(_useraz) + "'", _mc.mc);
 
                 DataRow _dru = _getMyData.dt.Rows[0];
 
-                _getMyData = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(_razon) + "'", _mc.mc);
+                _getMyData = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(_rendeloAz) + "'", _mc.mc);
                 DataRow _drr = _getMyData.dt.Rows[0];
 
                 _getMyData = new getMyData("SELECT * FROM intezet", _mc.mc);
@@ -400,7 +398,7 @@ namespace lorrotro
                 eesztRequest _eesztRequest = null;
                 samls _samls = null;
 
-                _samls = vars.findSaml(int.Parse(_sguid));
+                _samls = vars.findSaml(int.Parse(_samlId));
                 _eesztRequest = new eesztRequest("BEU_updateeBeutalo", Helper.geturi("BEU_updateeBeutalo"), _samls.saml, 10000, _samls.privateCert, -1);
                 _eesztRequest.kapcs = _cytbeuaz;
                 _eesztRequest.tablename = "cytbeu";
@@ -579,16 +577,16 @@ namespace lorrotro
             try
             {
                 string _wtitle = getStringParam(msg, "wTitle");
-                string _sguid = getStringParam(msg, "samlId");
+                string _samlId = getStringParam(msg, "samlId");
                 string _useraz = getStringParam(msg, "users_az");
                 string _cytbeuaz = getStringParam(msg, "cytbeu_az");
-                string _razon = getStringParam(msg, "r_az");
+                string _rendeloAz = getStringParam(msg, "r_az");
 
                 getMyData _getMyData = new getMyData("SELECT * FROM users WHERE az='" + MySqlHelper.EscapeString(_useraz) + "'", _mc.mc);
 
                 DataRow _dru = _getMyData.dt.Rows[0];
 
-                _getMyData = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(_razon) + "'", _mc.mc);
+                _getMyData = new getMyData("SELECT * FROM rendelo WHERE az='" + MySqlHelper.EscapeString(_rendeloAz) + "'", _mc.mc);
                 DataRow _drr = _getMyData.dt.Rows[0];
 
                 _getMyData = new getMyData("SELECT * FROM intezet", _mc.mc);
@@ -609,7 +607,7 @@ namespace lorrotro
                 eesztRequest _eesztRequest = null;
                 samls _samls = null;
 
-                _samls = vars.findSaml(int.Parse(_sguid));
+                _samls = vars.findSaml(int.Parse(_samlId));
                 _eesztRequest = new eesztRequest("BEU_deleteeBeutalo", Helper.geturi("BEU_deleteeBeutalo"), _samls.saml, 10000, _samls.privateCert, -1);
                 _eesztRequest.kapcs = _cytbeuaz;
                 _eesztRequest.tablename = "cytbeu";

@@ -17,8 +17,8 @@ namespace lorrotro
         {
             string methodName = "medioUploadScedule";
             string wTitle = getStringParam(msg, "wTitle");
-            string mId = getStringParam(msg, "mymedioid");
-            string uaz = getStringParam(msg, "usersaz");
+            string mymedioId = getStringParam(msg, "mymedioid");
+            string usersAz = getStringParam(msg, "usersaz");
             myConn myc = null;
 
             try
@@ -30,13 +30,13 @@ namespace lorrotro
                 cmd.Connection = myc.mc;
 
                 cmd.CommandText = "SELECT * FROM idopontok WHERE users_az=@uaz";
-                cmd.Parameters.AddWithValue("@uaz", uaz);
+                cmd.Parameters.AddWithValue("@uaz", usersAz);
                 System.Data.DataTable slots = new System.Data.DataTable();
                 using (MySql.Data.MySqlClient.MySqlDataAdapter adapter = new MySql.Data.MySqlClient.MySqlDataAdapter(cmd))
                 {
                     adapter.Fill(slots);
                 }
-                string scedJ = "[";
+                string scheduleJson = "[";
                 foreach (System.Data.DataRow dr in slots.Rows)
                 {
                     if (dr["tip"].ToString() == "1")
@@ -70,8 +70,8 @@ namespace lorrotro
                         j.timeEnd = dr["ig"].ToString().Substring(0, 5);
                         // A separator goes in only after the first element, so no rows give "[]"
                         // and a valid empty array.
-                        if (scedJ != "[") scedJ += ",\r\n";
-                        scedJ += ((string)j.ToString());
+                        if (scheduleJson != "[") scheduleJson += ",\r\n";
+                        scheduleJson += ((string)j.ToString());
                     }
                     if (dr["tip"].ToString() == "2")
                     {
@@ -84,8 +84,8 @@ namespace lorrotro
                         j.day = (int)dr["nap"] - 1;
                         j.timeStart = dr["tol"].ToString().Substring(0, 5);
                         j.timeEnd = dr["ig"].ToString().Substring(0, 5);
-                        if (scedJ != "[") scedJ += ",\r\n";
-                        scedJ += ((string)j.ToString());
+                        if (scheduleJson != "[") scheduleJson += ",\r\n";
+                        scheduleJson += ((string)j.ToString());
                     }
                     if (dr["tip"].ToString() == "3")
                     {
@@ -113,11 +113,11 @@ namespace lorrotro
                         }
                         j.timeStart = dr["tol"].ToString().Substring(0, 5);
                         j.timeEnd = dr["ig"].ToString().Substring(0, 5);
-                        if (scedJ != "[") scedJ += ",\r\n";
-                        scedJ += ((string)j.ToString());
+                        if (scheduleJson != "[") scheduleJson += ",\r\n";
+                        scheduleJson += ((string)j.ToString());
                     }
                 }
-                scedJ += "]";
+                scheduleJson += "]";
 
                 string myToken = medioGetToken();
                 // An empty token stops the upload before anything is cleared remotely.
@@ -127,26 +127,26 @@ namespace lorrotro
 
                 // Takes the first row only; an empty intezet table throws here and is reported as
                 // an error.
-                string intId = gmd.dt.Rows[0]["mymedioid"].ToString();
+                string intezetMedioId = gmd.dt.Rows[0]["mymedioid"].ToString();
 
                 eeszt.HTTPReq req;
 
-                req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
+                req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intezetMedioId + "/" + mymedioId);
                 req.method = "POST";
                 req.contentType = "application/json; charset=UTF-8";
                 req.Bearer = myToken;
                 // This single all-empty entry is posted first to clear the remote calendar; the
                 // real schedule must follow it, never precede it.
                 req.data = "{\"type\": 0, \"year\": null,\"week\": null,\"day\": 0,\"timeStart\": null,\"timeEnd\": null}";
-                string ans = req.webRequest();
+                req.webRequest();
 
 
-                req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intId + "/" + mId);
+                req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/calendars/" + intezetMedioId + "/" + mymedioId);
                 req.method = "POST";
                 req.contentType = "application/json; charset=UTF-8";
                 req.Bearer = myToken;
-                req.data = scedJ;
-                ans = req.webRequest();
+                req.data = scheduleJson;
+                req.webRequest();
             }
             catch (Exception ex)
             {
@@ -187,13 +187,13 @@ namespace lorrotro
             string myToken = medioGetToken();
             if (myToken == "") throw new Exception("Sikertelen tokenkérés");
 
-            string intId;
+            string intezetMedioId;
             myConn myc = new myConn("mc1", true, "");
             try
             {
                 if (!myc.active) throw new Exception(myc.errorString);
                 getMyData gmd = new getMyData("SELECT mymedioid FROM intezet", myc.mc);
-                intId = gmd.dt.Rows[0]["mymedioid"].ToString();
+                intezetMedioId = gmd.dt.Rows[0]["mymedioid"].ToString();
             }
             finally
             {
@@ -207,7 +207,7 @@ namespace lorrotro
             j.timeStart = getStringParam(msg, "tol");
             j.timeEnd = getStringParam(msg, "ig");
 
-            eeszt.HTTPReq req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/reservations/" + intId);
+            eeszt.HTTPReq req = new eeszt.HTTPReq("https://app.kvery.io/query/api/YOUR_API_ID/reservations/" + intezetMedioId);
             req.method = "POST";
             req.contentType = "application/json; charset=UTF-8";
             req.Bearer = myToken;

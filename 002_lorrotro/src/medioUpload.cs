@@ -68,17 +68,17 @@ namespace lorrotro
                 watch.Start();
                 // Starting at five minutes makes the health check run on the first pass after
                 // every reconnect, then once every five minutes.
-                TimeSpan nextBackup = TimeSpan.FromMinutes(5);
+                TimeSpan healthCheckHeadStart = TimeSpan.FromMinutes(5);
 
                 while (true)
                 {
 
-                    if ((watch.Elapsed + nextBackup) >= TimeSpan.FromMinutes(5))
+                    if ((watch.Elapsed + healthCheckHeadStart) >= TimeSpan.FromMinutes(5))
                     {
                         // automata health check
                         eesztCommandThread.medioHealthCheck("");
                         watch.Restart();
-                        nextBackup = TimeSpan.Zero;
+                        healthCheckHeadStart = TimeSpan.Zero;
                     }
 
 
@@ -89,7 +89,7 @@ namespace lorrotro
                         var elojegyok = CurrentQuery.dt.Rows;
                         if (elojegyok.Count > 0)
                         {
-                            string aa = elojegyok[0]["az"].ToString();
+                            string elojegyAz = elojegyok[0]["az"].ToString();
                             string uploadRes = upload(elojegyok[0]);
                             if (uploadRes == "OK")
                             {
@@ -98,29 +98,29 @@ namespace lorrotro
                                 // Setting the counter to 0 takes the row out of both branches of
                                 // the polling query.
                                 command.CommandText = "UPDATE elojegy SET uploadedtomymedio = 1, mediobcpcommand=0 WHERE az=@az";
-                                command.Parameters.AddWithValue("@az", aa);
+                                command.Parameters.AddWithValue("@az", elojegyAz);
                                 command.ExecuteNonQuery();
                             }
                             else
                             {
                                 // feltöltés sikertelen, buci növelés és hibaüzenet tárolása
-                                int cc = int.Parse(elojegyok[0]["mediobcpcommand"].ToString());
+                                int retryCounter = int.Parse(elojegyok[0]["mediobcpcommand"].ToString());
                                 // A first failure, where the flag is '1', starts the wait at 20
                                 // seconds.
-                                int nextc = 20;
+                                int nextRetryCounter = 20;
 
                                 // The retry counter doubles as the wait in seconds used by the
                                 // polling query. Each failure adds 20, so 20, 40, … 280 becomes
                                 // 300, and values above 290 stay where they are.
-                                if (cc >= 20 && cc < 290)
-                                    nextc = cc + 20;
-                                if (cc > 290)
-                                    nextc = cc;
+                                if (retryCounter >= 20 && retryCounter < 290)
+                                    nextRetryCounter = retryCounter + 20;
+                                if (retryCounter > 290)
+                                    nextRetryCounter = retryCounter;
 
                                 command.Parameters.Clear();
-                                command.CommandText = "UPDATE elojegy SET mediobcpcommand = '" + nextc.ToString() + "', medioerror= @medioerror, medioerrorts=NOW() WHERE az=@az";
+                                command.CommandText = "UPDATE elojegy SET mediobcpcommand = '" + nextRetryCounter.ToString() + "', medioerror= @medioerror, medioerrorts=NOW() WHERE az=@az";
                                 command.Parameters.AddWithValue("@medioerror", uploadRes);
-                                command.Parameters.AddWithValue("@az", aa);
+                                command.Parameters.AddWithValue("@az", elojegyAz);
                                 command.ExecuteNonQuery();
                             }
                         }
