@@ -20,7 +20,7 @@ pdf_font() {
 }
 # The PDF viewer stand-in, put in the program's folder as the installer puts spv.exe.
 dotnet build stubs/spv/spv.csproj -nologo -v q
-for dir in 002_lorrotro stubs/host tests/Connector.Tests; do
+for dir in lorrotro stubs/host tests/Connector.Tests; do
   mkdir -p "$dir/bin/Debug/net48"
   cp stubs/spv/bin/Debug/net48/spv.exe "$dir/bin/Debug/net48/"
 done
@@ -39,7 +39,7 @@ dotnet build stubs/host/host.csproj -nologo -v q
 settings="${XDG_DATA_HOME:-$HOME/.local/share}/Nordebex/nordebex.ini"
 if [ ! -f "$settings" ]; then
   mkdir -p "$(dirname "$settings")"
-  cp 002_lorrotro/sql/nordebex.ini "$settings"
+  cp lorrotro/sql/nordebex.ini "$settings"
 fi
 
 pdf_font "$root"
@@ -48,6 +48,6 @@ if [ "$mode" = host ]; then
   exec mono stubs/host/bin/Debug/net48/host.exe HOST
 fi
 if [ -n "${DISPLAY:-}" ]; then
-  exec mono 002_lorrotro/bin/Debug/net48/lorrotro.exe
+  exec mono lorrotro/bin/Debug/net48/lorrotro.exe
 fi
-exec xvfb-run -a mono 002_lorrotro/bin/Debug/net48/lorrotro.exe
+exec xvfb-run -a mono lorrotro/bin/Debug/net48/lorrotro.exe

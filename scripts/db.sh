@@ -18,5 +18,5 @@ if ! mysqladmin --socket="$sock" -uroot ping >/dev/null 2>&1; then
     sleep 1
   done
 fi
-mysql --socket="$sock" -uroot < "$root/002_lorrotro/sql/schema.sql"
+mysql --socket="$sock" -uroot < "$root/lorrotro/sql/schema.sql"
 mysql --socket="$sock" -uroot -e "CREATE USER IF NOT EXISTS 'connector'@'%' IDENTIFIED BY 'connector'; CREATE USER IF NOT EXISTS 'connector'@'localhost' IDENTIFIED BY 'connector'; GRANT ALL ON *.* TO 'connector'@'%'; GRANT ALL ON *.* TO 'connector'@'localhost';"

@@ -46,7 +46,7 @@ namespace Connector.Tests
                 if (ready) return;
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
                 Directory.CreateDirectory(Path.GetDirectoryName(IniPath));
-                File.Copy(Path.Combine(RepoRoot, "002_lorrotro", "sql", "nordebex.ini"), IniPath, true);
+                File.Copy(Path.Combine(RepoRoot, "lorrotro", "sql", "nordebex.ini"), IniPath, true);
                 stubRegisterWindow(Window, receive);
                 vars.setvars();
                 Sql("base.sql");
@@ -89,7 +89,7 @@ namespace Connector.Tests
             get
             {
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(dir, "002_lorrotro"))) dir = Path.GetDirectoryName(dir);
+                while (!Directory.Exists(Path.Combine(dir, "lorrotro"))) dir = Path.GetDirectoryName(dir);
                 return dir;
             }
         }
