@@ -180,13 +180,13 @@ namespace eeszt
             if (inner == "") empty = true;
             if (inner == " ") inner = "";
             string s = tagname;
-            List<string> l = new List<string>();
+            List<string> pathParts = new List<string>();
             while (s.Contains(","))
             {
-                l.Add(s.Substring(0, s.IndexOf(",")).Trim());
+                pathParts.Add(s.Substring(0, s.IndexOf(",")).Trim());
                 s = s.Substring(s.IndexOf(",") + 1, s.Length - s.IndexOf(",") - 1).Trim();
             }
-            l.Add(s);
+            pathParts.Add(s);
 
             XmlElement xel = xe.DocumentElement;
             XmlNodeList xnl;
@@ -197,14 +197,14 @@ namespace eeszt
                 xel = (XmlElement)xnl.Item(nodenumber - 1);
             }
 
-            for (int i = 0; i < l.Count - 1; i++)
+            for (int i = 0; i < pathParts.Count - 1; i++)
             {
-                xnl = xel.GetElementsByTagName(l[i]);
+                xnl = xel.GetElementsByTagName(pathParts[i]);
                 int num = 0;
-                if (l[i] == nodename) num = nodenumber - 1;
+                if (pathParts[i] == nodename) num = nodenumber - 1;
                 xel = (XmlElement)xnl.Item(num);
             }
-            xnl = xel.GetElementsByTagName(l[l.Count - 1]);
+            xnl = xel.GetElementsByTagName(pathParts[pathParts.Count - 1]);
             // Only the first element with this name is checked to decide existence; number then
             // chooses among all of them.
             if (xnl.Count != 0) xel = (XmlElement)xnl.Item(0);
@@ -212,7 +212,7 @@ namespace eeszt
             {
                 // A missing element is not created when the request is to delete it.
                 if (empty) return;
-                string name = l[l.Count - 1];
+                string name = pathParts[pathParts.Count - 1];
                 string nameSpace = "";
                 if (name.Contains(":"))
                 {
@@ -261,21 +261,21 @@ namespace eeszt
             try
             {
                 string s = tagname;
-                List<string> l = new List<string>(); ;
+                List<string> pathParts = new List<string>();
                 while (s.Contains(","))
                 {
-                    l.Add(s.Substring(0, s.IndexOf(",")).Trim());
+                    pathParts.Add(s.Substring(0, s.IndexOf(",")).Trim());
                     s = s.Substring(s.IndexOf(",") + 1, s.Length - s.IndexOf(",") - 1).Trim();
                 }
-                l.Add(s);
+                pathParts.Add(s);
 
                 XmlElement xel = xe.DocumentElement;
-                for (int i = 0; i < l.Count - 1; i++)
+                for (int i = 0; i < pathParts.Count - 1; i++)
                 {
-                    XmlNodeList xnlc = xel.GetElementsByTagName(l[i]);
+                    XmlNodeList xnlc = xel.GetElementsByTagName(pathParts[i]);
                     xel = (XmlElement)xnlc.Item(0);
                 }
-                XmlNodeList xnl = xel.GetElementsByTagName(l[l.Count - 1]);
+                XmlNodeList xnl = xel.GetElementsByTagName(pathParts[pathParts.Count - 1]);
                 if (xnl.Count != 0) xel = (XmlElement)xnl.Item(0);
                 else
                 {

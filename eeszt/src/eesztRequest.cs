@@ -271,39 +271,39 @@ namespace eeszt
             bool delete = false;
             if (inner == "") delete = true;
             if (inner == " ") inner = "";
-            string tagname2 = tagname;
+            string remainingPath = tagname;
             
-            List<string> fulNodes = new List<string>();
-            while (tagname2.Contains(","))
+            List<string> pathParts = new List<string>();
+            while (remainingPath.Contains(","))
             {
-                fulNodes.Add((tagname2.Substring(0, tagname2.IndexOf(","))).Trim());
-                tagname2 = tagname2.Substring(tagname2.IndexOf(",") + 1, tagname2.Length - tagname2.IndexOf(",") - 1).Trim();
+                pathParts.Add((remainingPath.Substring(0, remainingPath.IndexOf(","))).Trim());
+                remainingPath = remainingPath.Substring(remainingPath.IndexOf(",") + 1, remainingPath.Length - remainingPath.IndexOf(",") - 1).Trim();
             }
-            fulNodes.Add(tagname2);
+            pathParts.Add(remainingPath);
 
             XmlNodeList xlist = xe.DocumentElement.SelectNodes(".");
             XmlElement xn = (XmlElement)xlist.Item(0);
-            for (int i = 0; i < fulNodes.Count - 1; i++)
+            for (int i = 0; i < pathParts.Count - 1; i++)
             {
                 
                 // GetElementsByTagName matches all descendants by qualified name, not just
                 // children. Each segment takes the first match, except the segment equal to
                 // nodename, which takes the match at 0-based index nodenumber.
-                xlist = xn.GetElementsByTagName(fulNodes[i]);
+                xlist = xn.GetElementsByTagName(pathParts[i]);
                 int j = 0;
-                if (fulNodes[i] == nodename) j = nodenumber;
+                if (pathParts[i] == nodename) j = nodenumber;
                 xn = (XmlElement)xlist.Item(j);
                 
             }
             
-            xlist = xn.GetElementsByTagName(fulNodes[fulNodes.Count - 1]);
+            xlist = xn.GetElementsByTagName(pathParts[pathParts.Count - 1]);
 
             if (xlist.Count != 0)
                 xn = (XmlElement)xlist.Item(0);
             else
             {
                 if (delete) return;
-                string elementName = fulNodes[fulNodes.Count - 1];
+                string elementName = pathParts[pathParts.Count - 1];
                 string prefix = "";
                 if (elementName.Contains(":"))
                 {
@@ -400,8 +400,8 @@ namespace eeszt
         bool _getError(string errorNode)
         {
 
-            XmlNodeList xlist, xlist2, xlist3, xlist4;
-            XmlElement x;
+            XmlNodeList xlist, messageNodes, severityNodes, codeNodes;
+            XmlElement errorElement;
             string message = "";
             string severity = "";
             string ecode = "";
@@ -409,7 +409,6 @@ namespace eeszt
             // Matches by qualified name first, then by local name in each listed namespace. Only
             // the first matching element is used, along with its first message, severity and code.
             xlist = resp.GetElementsByTagName(errorNode);
-            if (xlist.Count == 0) xlist = resp.GetElementsByTagName(errorNode);
             if (xlist.Count == 0) xlist = resp.GetElementsByTagName(errorNode, "http://eeszt.gov.hu/ns/common/ws/errorTypes/v1");
             if (xlist.Count == 0) xlist = resp.GetElementsByTagName(errorNode, "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1");
             if (xlist.Count == 0) xlist = resp.GetElementsByTagName(errorNode, "http://eeszt.gov.hu/ns/common/ws/errorTypes/v2");
@@ -418,31 +417,31 @@ namespace eeszt
             if (xlist.Count == 0) xlist = resp.GetElementsByTagName(errorNode, "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3");            
             if (xlist.Count != 0)
             {
-                x = (XmlElement)xlist.Item(0);
-                xlist2 = x.GetElementsByTagName("message");
-                if (xlist2.Count == 0) xlist2 = x.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1");
-                if (xlist2.Count == 0) xlist2 = x.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v1");
-                if (xlist2.Count == 0) xlist2 = x.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v2");
-                if (xlist2.Count == 0) xlist2 = x.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v2");
-                if (xlist2.Count == 0) xlist2 = x.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3");
-                if (xlist2.Count == 0) xlist2 = x.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v3");
-                xlist3 = x.GetElementsByTagName("severity");
-                if (xlist3.Count == 0) xlist3 = x.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1");
-                if (xlist3.Count == 0) xlist3 = x.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v1");
-                if (xlist3.Count == 0) xlist3 = x.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v2");
-                if (xlist3.Count == 0) xlist3 = x.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v2");
-                if (xlist3.Count == 0) xlist3 = x.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3");
-                if (xlist3.Count == 0) xlist3 = x.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v3");
-                xlist4 = x.GetElementsByTagName("code");
-                if (xlist4.Count == 0) xlist4 = x.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v1");
-                if (xlist4.Count == 0) xlist4 = x.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1");
-                if (xlist4.Count == 0) xlist4 = x.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v2");
-                if (xlist4.Count == 0) xlist4 = x.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v2");
-                if (xlist4.Count == 0) xlist4 = x.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v3");
-                if (xlist4.Count == 0) xlist4 = x.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3");                
-                if (xlist2.Count != 0) message = xlist2.Item(0).InnerText;
-                if (xlist3.Count != 0) severity = xlist3.Item(0).InnerText;
-                if (xlist4.Count != 0) ecode = xlist4.Item(0).InnerText;
+                errorElement = (XmlElement)xlist.Item(0);
+                messageNodes = errorElement.GetElementsByTagName("message");
+                if (messageNodes.Count == 0) messageNodes = errorElement.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1");
+                if (messageNodes.Count == 0) messageNodes = errorElement.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v1");
+                if (messageNodes.Count == 0) messageNodes = errorElement.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v2");
+                if (messageNodes.Count == 0) messageNodes = errorElement.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v2");
+                if (messageNodes.Count == 0) messageNodes = errorElement.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3");
+                if (messageNodes.Count == 0) messageNodes = errorElement.GetElementsByTagName("message", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v3");
+                severityNodes = errorElement.GetElementsByTagName("severity");
+                if (severityNodes.Count == 0) severityNodes = errorElement.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1");
+                if (severityNodes.Count == 0) severityNodes = errorElement.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v1");
+                if (severityNodes.Count == 0) severityNodes = errorElement.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v2");
+                if (severityNodes.Count == 0) severityNodes = errorElement.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v2");
+                if (severityNodes.Count == 0) severityNodes = errorElement.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3");
+                if (severityNodes.Count == 0) severityNodes = errorElement.GetElementsByTagName("severity", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v3");
+                codeNodes = errorElement.GetElementsByTagName("code");
+                if (codeNodes.Count == 0) codeNodes = errorElement.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v1");
+                if (codeNodes.Count == 0) codeNodes = errorElement.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v1");
+                if (codeNodes.Count == 0) codeNodes = errorElement.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v2");
+                if (codeNodes.Count == 0) codeNodes = errorElement.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v2");
+                if (codeNodes.Count == 0) codeNodes = errorElement.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/errorTypes/v3");
+                if (codeNodes.Count == 0) codeNodes = errorElement.GetElementsByTagName("code", "http://eeszt.gov.hu/ns/common/ws/messageTypes/v3");                
+                if (messageNodes.Count != 0) message = messageNodes.Item(0).InnerText;
+                if (severityNodes.Count != 0) severity = severityNodes.Item(0).InnerText;
+                if (codeNodes.Count != 0) ecode = codeNodes.Item(0).InnerText;
                 // Only ERROR counts as an error. WARN sets warning and returns false at once. Any
                 // other severity falls through to the lowercase lookup.
                 if (severity == "ERROR")
@@ -483,28 +482,28 @@ namespace eeszt
         {
             try
             {
-            string tagname2 = tagname;
+            string remainingPath = tagname;
                         
-            List<string> fulNodes = new List<string>();
-            while (tagname2.Contains(","))
+            List<string> pathParts = new List<string>();
+            while (remainingPath.Contains(","))
             {
-                fulNodes.Add((tagname2.Substring(0, tagname2.IndexOf(","))).Trim());
-                tagname2 = (tagname2.Substring(tagname2.IndexOf(",") + 1, tagname2.Length - tagname2.IndexOf(",") - 1).Trim());
+                pathParts.Add((remainingPath.Substring(0, remainingPath.IndexOf(","))).Trim());
+                remainingPath = (remainingPath.Substring(remainingPath.IndexOf(",") + 1, remainingPath.Length - remainingPath.IndexOf(",") - 1).Trim());
             }
-            fulNodes.Add(tagname2);
+            pathParts.Add(remainingPath);
 
             XmlNodeList xlist = xe.DocumentElement.SelectNodes(".");
             XmlElement xn = (XmlElement)xlist.Item(0);
-            for (int i = 0; i < fulNodes.Count - 1; i++)
+            for (int i = 0; i < pathParts.Count - 1; i++)
             {
                 
-                xlist = xn.GetElementsByTagName(fulNodes[i]);                
+                xlist = xn.GetElementsByTagName(pathParts[i]);                
                 xn = (XmlElement)xlist.Item(0);
                 
             }
 
-            if (url == "") xlist = xn.GetElementsByTagName(fulNodes[fulNodes.Count - 1]);
-            else xlist = xn.GetElementsByTagName(fulNodes[fulNodes.Count - 1], url);
+            if (url == "") xlist = xn.GetElementsByTagName(pathParts[pathParts.Count - 1]);
+            else xlist = xn.GetElementsByTagName(pathParts[pathParts.Count - 1], url);
 
 
             if (xlist.Count != 0)
@@ -531,28 +530,28 @@ namespace eeszt
         /// </summary>
         public void deleteNode(string node)
         {
-        string tagname2 = node;
+        string remainingPath = node;
             
-        List<string> fulNodes = new List<string>();
-        while (tagname2.Contains(","))
+        List<string> pathParts = new List<string>();
+        while (remainingPath.Contains(","))
         {
-            fulNodes.Add((tagname2.Substring(0, tagname2.IndexOf(","))).Trim());
-            tagname2 = (tagname2.Substring(tagname2.IndexOf(",") + 1, tagname2.Length - tagname2.IndexOf(",") - 1).Trim());
+            pathParts.Add((remainingPath.Substring(0, remainingPath.IndexOf(","))).Trim());
+            remainingPath = (remainingPath.Substring(remainingPath.IndexOf(",") + 1, remainingPath.Length - remainingPath.IndexOf(",") - 1).Trim());
         }
-        fulNodes.Add(tagname2);
+        pathParts.Add(remainingPath);
 
         XmlNodeList xlist = req.DocumentElement.SelectNodes(".");
         XmlElement xn = (XmlElement)xlist.Item(0);
-        for (int i = 0; i < fulNodes.Count - 1; i++)
+        for (int i = 0; i < pathParts.Count - 1; i++)
         {
             
-            xlist = xn.GetElementsByTagName(fulNodes[i]);
+            xlist = xn.GetElementsByTagName(pathParts[i]);
                 
             xn = (XmlElement)xlist.Item(0);
             
         }
 
-        xlist = xn.GetElementsByTagName(fulNodes[fulNodes.Count - 1]);
+        xlist = xn.GetElementsByTagName(pathParts[pathParts.Count - 1]);
 
         xn = (XmlElement)xlist.Item(0);
         xn.ParentNode.RemoveChild(xn);

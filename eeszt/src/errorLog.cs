@@ -42,14 +42,14 @@ namespace eeszt
                 globals.errorFileWriting = true;
 
                 DateTime act_date_time = DateTime.Now;
-                string tmpDir = @vars.inifiledir + @"\Nordebex\eesztErrorLog\";
+                string tmpDir = vars.inifiledir + @"\Nordebex\eesztErrorLog\";
                 if (!Directory.Exists(tmpDir))
                     Directory.CreateDirectory(tmpDir);
-                tmpDir = @vars.inifiledir + @"\Nordebex\eesztErrorLog\Debug\";
+                tmpDir = vars.inifiledir + @"\Nordebex\eesztErrorLog\Debug\";
                 if (!Directory.Exists(tmpDir))
                     Directory.CreateDirectory(tmpDir);
 
-                tmpDir = @vars.inifiledir + @"\Nordebex\eesztErrorLog\";
+                tmpDir = vars.inifiledir + @"\Nordebex\eesztErrorLog\";
                 // The yyyyMMdd prefix gives one file per local calendar day; appending creates the
                 // file if it does not exist.
                 lock (appendLock)
@@ -96,13 +96,13 @@ namespace eeszt
                 if (globals.errorFileWriting) return;
                 globals.errorFileWriting = true;
                 DateTime act_date_time = DateTime.Now;
-                string tmpDir = @vars.inifiledir + @"\Nordebex\NAVErrorLog\";
+                string tmpDir = vars.inifiledir + @"\Nordebex\NAVErrorLog\";
                 if (!Directory.Exists(tmpDir))
                     Directory.CreateDirectory(tmpDir);
-                tmpDir = @vars.inifiledir + @"\Nordebex\NAVErrorLog\Debug\";
+                tmpDir = vars.inifiledir + @"\Nordebex\NAVErrorLog\Debug\";
                 if (!Directory.Exists(tmpDir))
                     Directory.CreateDirectory(tmpDir);
-                tmpDir = @vars.inifiledir + @"\Nordebex\NAVErrorLog\";
+                tmpDir = vars.inifiledir + @"\Nordebex\NAVErrorLog\";
                 lock (appendLock)
                 using (var sw = File.AppendText(tmpDir + act_date_time.ToString("yyyyMMdd") + "NAVErrorLog.txt"))
                 {
@@ -130,15 +130,15 @@ namespace eeszt
                 if (globals.errorFileWriting) return;
                 globals.errorFileWriting = true;
                 DateTime act_date_time = DateTime.Now;
-                string tmpDir = @vars.inifiledir + @"\Nordebex\MedioErrorLog\";
+                string tmpDir = vars.inifiledir + @"\Nordebex\MedioErrorLog\";
                 if (!Directory.Exists(tmpDir))
                     Directory.CreateDirectory(tmpDir);
                 
-                tmpDir = @vars.inifiledir + @"\Nordebex\MedioErrorLog\Debug\";
+                tmpDir = vars.inifiledir + @"\Nordebex\MedioErrorLog\Debug\";
                 if (!Directory.Exists(tmpDir))
                     Directory.CreateDirectory(tmpDir);
 
-                tmpDir = @vars.inifiledir + @"\Nordebex\MedioErrorLog\";
+                tmpDir = vars.inifiledir + @"\Nordebex\MedioErrorLog\";
                 lock (appendLock)
                 using (var sw = File.AppendText(tmpDir + act_date_time.ToString("yyyyMMdd") + "MedioErrorLog.txt"))
                 {

@@ -97,129 +97,129 @@ namespace eeszt
             // and its Nordebex subfolder decide which settings are read.
             string inifilepath = inifiledir + @"\Nordebex\nordebex.ini";
 
-            IniFile eniFile = new IniFile(inifilepath);
+            IniFile iniFile = new IniFile(inifilepath);
 
             // int.Parse and bool.Parse throw on a value that is present but not a number or not
             // true/false, so one bad entry stops the whole startup.
-            form2X = int.Parse(eniFile.Read("form2X", "eeszt", "300"));
-            form2Y = int.Parse(eniFile.Read("form2Y", "eeszt", "10"));
-            form2Visible = bool.Parse(eniFile.Read("form2Visible", "eeszt", "true"));
+            form2X = int.Parse(iniFile.Read("form2X", "eeszt", "300"));
+            form2Y = int.Parse(iniFile.Read("form2Y", "eeszt", "10"));
+            form2Visible = bool.Parse(iniFile.Read("form2Visible", "eeszt", "true"));
 
-            if (eniFile.Read("techUser", "eeszt", "") == "")
+            if (iniFile.Read("techUser", "eeszt", "") == "")
             {
-                eniFile.Write("techUser", "false", "eeszt");
+                iniFile.Write("techUser", "false", "eeszt");
                 techUser = false;
             }
             // The value set just above is overwritten here by the freshly written entry, so the
             // parse below is what counts in both branches.
-            techUser = bool.Parse(eniFile.Read("techUser", "eeszt", ""));
+            techUser = bool.Parse(iniFile.Read("techUser", "eeszt", ""));
 
 
-            if (eniFile.Read("detailedLog", "eeszt", "") == "")
+            if (iniFile.Read("detailedLog", "eeszt", "") == "")
             {
-                eniFile.Write("detailedLog", "false", "eeszt");
+                iniFile.Write("detailedLog", "false", "eeszt");
                 detailedLog = false;
             }
             // Unlike the other switches, this one is case- and space-tolerant: anything other than
             // "true" after trimming, such as "TRUE " or "yes", gives false instead of throwing.
-            detailedLog = eniFile.Read("detailedLog", "eeszt", "").Trim().ToLower() == "true";   // részletes naplózás
+            detailedLog = iniFile.Read("detailedLog", "eeszt", "").Trim().ToLower() == "true";   // részletes naplózás
 
-            if (eniFile.Read("detailedLogDays", "eeszt", "") == "")
+            if (iniFile.Read("detailedLogDays", "eeszt", "") == "")
             {
-                eniFile.Write("detailedLogDays", "10", "eeszt");
+                iniFile.Write("detailedLogDays", "10", "eeszt");
                 detailedLogDays = 10;
             }
-            detailedLogDays = int.Parse(eniFile.Read("detailedLogDays", "eeszt", ""));   // naplómegtartás napokban
+            detailedLogDays = int.Parse(iniFile.Read("detailedLogDays", "eeszt", ""));   // naplómegtartás napokban
 
 
 
-            if (eniFile.Read("threadNumber", "eeszt", "") == "")
+            if (iniFile.Read("threadNumber", "eeszt", "") == "")
             {
-                eniFile.Write("threadNumber", "1", "eeszt");
+                iniFile.Write("threadNumber", "1", "eeszt");
             }
             // Kept as a string; it is never checked here to be a positive number.
-            threadNumber = eniFile.Read("threadNumber", "eeszt", "1");   // timer hány szálban fusson
+            threadNumber = iniFile.Read("threadNumber", "eeszt", "1");   // timer hány szálban fusson
 
-            if (eniFile.Read("dpsharedMaxPoolSize", "eeszt", "") == "")
+            if (iniFile.Read("dpsharedMaxPoolSize", "eeszt", "") == "")
             {
-                eniFile.Write("dpsharedMaxPoolSize", "100", "eeszt");
+                iniFile.Write("dpsharedMaxPoolSize", "100", "eeszt");
             }
-            dpsharedMaxPoolSize = eniFile.Read("dpsharedMaxPoolSize", "eeszt", "100");
-            if (eniFile.Read("dpconstdataMaxPoolSize", "eeszt", "") == "")
+            dpsharedMaxPoolSize = iniFile.Read("dpsharedMaxPoolSize", "eeszt", "100");
+            if (iniFile.Read("dpconstdataMaxPoolSize", "eeszt", "") == "")
             {
-                eniFile.Write("dpconstdataMaxPoolSize", "30", "eeszt");
+                iniFile.Write("dpconstdataMaxPoolSize", "30", "eeszt");
             }
             // The value written for a missing key is "30", but the read fallback is "10"; the
             // fallback only applies if the key vanishes again between the write and the read.
-            dpconstdataMaxPoolSize = eniFile.Read("dpconstdataMaxPoolSize", "eeszt", "10");
-            if (eniFile.Read("dprendMaxPoolSize", "eeszt", "") == "")
+            dpconstdataMaxPoolSize = iniFile.Read("dpconstdataMaxPoolSize", "eeszt", "10");
+            if (iniFile.Read("dprendMaxPoolSize", "eeszt", "") == "")
             {
-                eniFile.Write("dprendMaxPoolSize", "10", "eeszt");
+                iniFile.Write("dprendMaxPoolSize", "10", "eeszt");
             }
-            dprendMaxPoolSize = eniFile.Read("dprendMaxPoolSize", "eeszt", "10");
-            if (eniFile.Read("dptempMaxPoolSize", "eeszt", "") == "")
+            dprendMaxPoolSize = iniFile.Read("dprendMaxPoolSize", "eeszt", "10");
+            if (iniFile.Read("dptempMaxPoolSize", "eeszt", "") == "")
             {
-                eniFile.Write("dptempMaxPoolSize", "15", "eeszt");
+                iniFile.Write("dptempMaxPoolSize", "15", "eeszt");
             }
-            dptempMaxPoolSize = eniFile.Read("dptempMaxPoolSize", "eeszt", "15");
+            dptempMaxPoolSize = iniFile.Read("dptempMaxPoolSize", "eeszt", "15");
 
-            if (eniFile.Read("disposeSaml", "eeszt", "") == "")
+            if (iniFile.Read("disposeSaml", "eeszt", "") == "")
             {
-                eniFile.Write("disposeSaml", "true", "eeszt");
+                iniFile.Write("disposeSaml", "true", "eeszt");
                 disposeSaml = true;
             }
-            disposeSaml = bool.Parse(eniFile.Read("disposeSaml", "eeszt", ""));
+            disposeSaml = bool.Parse(iniFile.Read("disposeSaml", "eeszt", ""));
 
             // No default is written for this key; an empty string means no path is set.
-            outerPdfInitialisationPath = eniFile.Read("outerPdfInitialisationPath", "eeszt", "");
+            outerPdfInitialisationPath = iniFile.Read("outerPdfInitialisationPath", "eeszt", "");
 
 
             // Any non-empty text is accepted as is; only an empty value becomes "prod".
-            environment = eniFile.Read("environment", "eeszt", "");
+            environment = iniFile.Read("environment", "eeszt", "");
             if (environment == "")
             {
-                eniFile.Write("environment", "prod", "eeszt");
+                iniFile.Write("environment", "prod", "eeszt");
                 environment = "prod";
             }
 
             // NAV változók
-            if (eniFile.Read("NAVThreadOperator", "NAV", "") == "")
+            if (iniFile.Read("NAVThreadOperator", "NAV", "") == "")
             {
-                eniFile.Write("NAVThreadOperator", "false", "NAV");
+                iniFile.Write("NAVThreadOperator", "false", "NAV");
                 // The file receives "false" while the field gets true, but the parse on the next
                 // line replaces the field, so the result is false.
                 NAVThreadOperator = true;
             }
-            NAVThreadOperator = bool.Parse(eniFile.Read("NAVThreadOperator", "NAV", ""));
+            NAVThreadOperator = bool.Parse(iniFile.Read("NAVThreadOperator", "NAV", ""));
 
-            if (eniFile.Read("NAVTeszt", "NAV", "") == "")
+            if (iniFile.Read("NAVTeszt", "NAV", "") == "")
             {
-                eniFile.Write("NAVTeszt", "false", "NAV");
+                iniFile.Write("NAVTeszt", "false", "NAV");
                 NAVTeszt = false;
             }
-            NAVTeszt = bool.Parse(eniFile.Read("NAVTeszt", "NAV", ""));
+            NAVTeszt = bool.Parse(iniFile.Read("NAVTeszt", "NAV", ""));
 
 
             // Jogviszony - OJOTE változók
             tesztOJOTE = false;
-            if (eniFile.Read("teszt", "OJOTE", "") == "")
+            if (iniFile.Read("teszt", "OJOTE", "") == "")
             {
-                eniFile.Write("teszt", "false", "OJOTE");
+                iniFile.Write("teszt", "false", "OJOTE");
                 tesztOJOTE = false;
             }
             // Only the exact lower-case text "true" turns test mode on; any other value, "True"
             // included, leaves it off without an exception.
-            if (eniFile.Read("teszt", "OJOTE", "false") == "true") tesztOJOTE = true;
+            if (iniFile.Read("teszt", "OJOTE", "false") == "true") tesztOJOTE = true;
             else tesztOJOTE = false;
 
             // NEAK medio 
             medioUploader = false;
-            if (eniFile.Read("uploader", "mymedio", "") == "")
+            if (iniFile.Read("uploader", "mymedio", "") == "")
             {
-                eniFile.Write("uploader", "false", "mymedio");
+                iniFile.Write("uploader", "false", "mymedio");
                 medioUploader = false;
             }
-            if (eniFile.Read("uploader", "mymedio", "false") == "true") medioUploader = true;
+            if (iniFile.Read("uploader", "mymedio", "false") == "true") medioUploader = true;
             else medioUploader = false;
 
 
@@ -243,17 +243,17 @@ namespace eeszt
             }
 
             // NNK (ÁNTSZ) változók
-            if (eniFile.Read("NNKUpload", "NNK", "") == "")
+            if (iniFile.Read("NNKUpload", "NNK", "") == "")
             {
-                eniFile.Write("NNKUpload", "false", "NNK");
+                iniFile.Write("NNKUpload", "false", "NNK");
             }
-            NNKUpload = bool.Parse(eniFile.Read("NNKUpload", "NNK", ""));
+            NNKUpload = bool.Parse(iniFile.Read("NNKUpload", "NNK", ""));
 
-            if (eniFile.Read("NNKTeszt", "NNK", "") == "")
+            if (iniFile.Read("NNKTeszt", "NNK", "") == "")
             {
-                eniFile.Write("NNKTeszt", "false", "NNK");
+                iniFile.Write("NNKTeszt", "false", "NNK");
             }
-            NNKTeszt = bool.Parse(eniFile.Read("NNKTeszt", "NNK", ""));
+            NNKTeszt = bool.Parse(iniFile.Read("NNKTeszt", "NNK", ""));
 
             // Both epidemic-reporting endpoints follow NNKTeszt: the test host for true, the live
             // host for false.
@@ -269,7 +269,7 @@ namespace eeszt
             xs = new samls();
             samlTickets = new List<samls>();
 
-            eniFile = null;
+            iniFile = null;
 
         }
 
