@@ -237,28 +237,28 @@ namespace lorrotro
                 XMLHelper.setInner(doc, "bno, code", er["bno"].ToString());
                 XMLHelper.setInner(doc, "bno, name", er["diagnozisMegnevezese"].ToString());
 
-                string pdt = er["productType"].ToString();
-                string pdtn = "";
-                switch (pdt)
+                string productTypeCode = er["productType"].ToString();
+                string productTypeName = "";
+                switch (productTypeCode)
                 {
                     case "6":
-                        pdtn = "GYSE/egy termék";
+                        productTypeName = "GYSE/egy termék";
                         break;
                     case "7":
-                        pdtn = "GYSE/több termék";
+                        productTypeName = "GYSE/több termék";
                         break;
                     case "10":
-                        pdtn = "GYSE/kölcsönzés";
+                        productTypeName = "GYSE/kölcsönzés";
                         break;
                     case "8":
-                        pdtn = "GYSE/ISO";
+                        productTypeName = "GYSE/ISO";
                         break;
                     case "9":
-                        pdtn = "GYSE/javítás";
+                        productTypeName = "GYSE/javítás";
                         break;
                 }
-                XMLHelper.setInner(doc, "productType, cm:code", pdt);
-                XMLHelper.setInner(doc, "productType, cm:name", pdtn);
+                XMLHelper.setInner(doc, "productType, cm:code", productTypeCode);
+                XMLHelper.setInner(doc, "productType, cm:name", productTypeName);
 
                 if (er["javpecset"].ToString() != "")
                 {
@@ -287,18 +287,18 @@ namespace lorrotro
                 {
                     q = new getMyData("SELECT * FROM elozoTTT WHERE kapcs='" + MySqlHelper.EscapeString(elozo_az) + "'", MyC.mc);
                     int product = 1;
-                    foreach (DataRow _dr in q.dt.Rows)
+                    foreach (DataRow tttRow in q.dt.Rows)
                     {
-                        DataRowHelper.trimDataRowStrings(_dr);
-                        DataRow dpt = null;
+                        DataRowHelper.trimDataRowStrings(tttRow);
+                        DataRow puphaxRow = null;
                         // This reassigns q while the foreach still walks the previous q.dt. The
                         // loop keeps its own reference to that table, so the iteration is not
                         // disturbed.
-                        q = new getMyData("SELECT * FROM puphax_termek, puphax_tamalap, puphax_kategtam WHERE ID_TERMEK='" + MySqlHelper.EscapeString(_dr["id"].ToString()) + "' AND ID_KATEGTAM = '" + MySqlHelper.EscapeString(_dr["id_kategtam"].ToString()) + "' AND puphax_termek.id_termek=puphax_tamalap.termek_id AND puphax_tamalap.id_tamalap=puphax_kategtam.tamalap_id", WSC.mc);
+                        q = new getMyData("SELECT * FROM puphax_termek, puphax_tamalap, puphax_kategtam WHERE ID_TERMEK='" + MySqlHelper.EscapeString(tttRow["id"].ToString()) + "' AND ID_KATEGTAM = '" + MySqlHelper.EscapeString(tttRow["id_kategtam"].ToString()) + "' AND puphax_termek.id_termek=puphax_tamalap.termek_id AND puphax_tamalap.id_tamalap=puphax_kategtam.tamalap_id", WSC.mc);
                         if (q.dt.Rows.Count > 0)
                         {
-                            dpt = q.dt.Rows[0];
-                            DataRowHelper.trimDataRowStrings(dpt);
+                            puphaxRow = q.dt.Rows[0];
+                            DataRowHelper.trimDataRowStrings(puphaxRow);
                         }
 
                         // The product fragment is spliced in as text just before the
@@ -314,28 +314,28 @@ namespace lorrotro
                         string productPath = "products, product!" + product + ", ";
 
                         XMLHelper.setInner(doc, productPath + "prescriptionTitle", "<cm:code>" + titleCode + "</cm:code><cm:name>" + titleName + "</cm:name>");
-                        if (pdt == "8")
+                        if (productTypeCode == "8")
                         {
                             string kod = er["isokod"].ToString();
                             // ISO codes are truncated to 10 characters. A 12-character code keeps
                             // its first 10.
                             if (kod.Length > 10) kod = kod.Substring(0, 10);
-                            XMLHelper.setInner(doc, productPath + "iso", "<tns:code>" + kod + "</tns:code><tns:name>" + _dr["OEP_NEV"].ToString() + "</tns:name>");
+                            XMLHelper.setInner(doc, productPath + "iso", "<tns:code>" + kod + "</tns:code><tns:name>" + tttRow["OEP_NEV"].ToString() + "</tns:name>");
                             XMLHelper.setInner(doc, productPath + "ttt", "");
                         }
                         else
                         {
-                            XMLHelper.setInner(doc, productPath + "ttt", "<cm:code>" + _dr["OEP_TTT"].ToString() + "</cm:code><cm:name>" + _dr["OEP_NEV"].ToString() + "</cm:name>");
+                            XMLHelper.setInner(doc, productPath + "ttt", "<cm:code>" + tttRow["OEP_TTT"].ToString() + "</cm:code><cm:name>" + tttRow["OEP_NEV"].ToString() + "</cm:name>");
                             XMLHelper.setInner(doc, productPath + "iso", "");
                         }
-                        string kiszerelo = _dr["OEP_KSZ"].ToString();
+                        string kiszerelo = tttRow["OEP_KSZ"].ToString();
                         // When the row has no packaging unit (empty or "0"), the unit name from
                         // the puphax catalogue is used instead, if a matching catalogue row was
                         // found.
-                        if ((kiszerelo == "" || kiszerelo == "0") && dpt != null)
-                            kiszerelo = dpt["KISZNEV"].ToString();
-                        XMLHelper.setInner(doc, productPath + "amount", "<cm:amount>" + _dr["MENNY"].ToString() + "</cm:amount><cm:unit>" + kiszerelo + "</cm:unit>");
-                        string lifespan = _dr["lifespan"].ToString();
+                        if ((kiszerelo == "" || kiszerelo == "0") && puphaxRow != null)
+                            kiszerelo = puphaxRow["KISZNEV"].ToString();
+                        XMLHelper.setInner(doc, productPath + "amount", "<cm:amount>" + tttRow["MENNY"].ToString() + "</cm:amount><cm:unit>" + kiszerelo + "</cm:unit>");
+                        string lifespan = tttRow["lifespan"].ToString();
                         // A lifespan of zero is sent as an empty value rather than as "0".
                         if (lifespan == "0") lifespan = "";
                         XMLHelper.setInner(doc, productPath + "lifespan", lifespan);
@@ -378,15 +378,15 @@ namespace lorrotro
                             XMLHelper.setInner(doc, productPath + "applicationArea", "");
                         XMLHelper.setInner(doc, productPath + "doctorOrder, dispenser", er["doctorOrderDispenser"].ToString());
                         XMLHelper.setInner(doc, productPath + "doctorOrder, patient", er["doctorOrderPatient"].ToString());
-                        if (dpt != null)
-                            if (dpt["egyedi"].ToString() == "1") XMLHelper.setInner(doc, productPath + "customMade", "true");
+                        if (puphaxRow != null)
+                            if (puphaxRow["egyedi"].ToString() == "1") XMLHelper.setInner(doc, productPath + "customMade", "true");
                             else XMLHelper.setInner(doc, productPath + "customMade", "false");
                         else XMLHelper.setInner(doc, productPath + "customMade", "false");
                         XMLHelper.setInner(doc, productPath + "serialNumber", er["serialNumber"].ToString());
                         XMLHelper.setInner(doc, productPath + "faultDescription", er["faultDescription"].ToString());
                         // For rental (type 10), MENNY from the prescription row is reused as the
                         // rental duration.
-                        if (pdt == "10")
+                        if (productTypeCode == "10")
                             XMLHelper.setInner(doc, productPath + "rentalDuration", er["MENNY"].ToString());
                         else XMLHelper.setInner(doc, productPath + "rentalDuration", "");
                         product++;
@@ -394,18 +394,18 @@ namespace lorrotro
                 }
                 else
                 {
-                    DataRow dpt = null;
+                    DataRow puphaxRow = null;
                     q = new getMyData("SELECT * FROM puphax_termek, puphax_tamalap, puphax_kategtam WHERE ID_TERMEK='" + MySqlHelper.EscapeString(er["id"].ToString()) + "' AND ID_KATEGTAM = '" + MySqlHelper.EscapeString(er["id_kategtam"].ToString()) + "' AND puphax_termek.id_termek=puphax_tamalap.termek_id AND puphax_tamalap.id_tamalap=puphax_kategtam.tamalap_id", WSC.mc);
                     if (q.dt.Rows.Count > 0)
                     {
-                        dpt = q.dt.Rows[0];
-                        DataRowHelper.trimDataRowStrings(dpt);
+                        puphaxRow = q.dt.Rows[0];
+                        DataRowHelper.trimDataRowStrings(puphaxRow);
                     }
 
                     doc.LoadXml(doc.OuterXml.Insert(doc.OuterXml.IndexOf("<!--product-->"), Properties.Resources.gyseProduct));
 
                     XMLHelper.setInner(doc, "product, prescriptionTitle", "<cm:code>" + titleCode + "</cm:code><cm:name>" + titleName + "</cm:name>");
-                    if (pdt == "8")
+                    if (productTypeCode == "8")
                     {
                         string kod = er["isokod"].ToString();
                         if (kod.Length > 10) kod = kod.Substring(0, 10);
@@ -460,13 +460,13 @@ namespace lorrotro
 
                     XMLHelper.setInner(doc, "product, doctorOrder, patient", er["doctorOrderPatient"].ToString());
                     XMLHelper.setInner(doc, "product, doctorOrder, dispenser", er["doctorOrderDispenser"].ToString());
-                    if (dpt != null)
-                        if (dpt["egyedi"].ToString() == "1") XMLHelper.setInner(doc, "product, customMade", "true");
+                    if (puphaxRow != null)
+                        if (puphaxRow["egyedi"].ToString() == "1") XMLHelper.setInner(doc, "product, customMade", "true");
                         else XMLHelper.setInner(doc, "product, customMade", "false");
                     else XMLHelper.setInner(doc, "product, customMade", "false");
                     XMLHelper.setInner(doc, "product, serialNumber", er["serialNumber"].ToString());
                     XMLHelper.setInner(doc, "product, faultDescription", er["faultDescription"].ToString());
-                    if (pdt == "10")
+                    if (productTypeCode == "10")
                         XMLHelper.setInner(doc, "product, rentalDuration", er["MENNY"].ToString());
                     else XMLHelper.setInner(doc, "product, rentalDuration", "");
                 }

@@ -452,7 +452,7 @@ namespace lorrotro
                     r2.req_param_add("unitPrice", FormatMoney(row1["t_netto"].ToString()), 1);
                     r2.req_param_add("lineNetAmount", FormatMoney(row1["t_ossznetto"].ToString()), 1);
                     r2.req_param_add("lineNetAmountHUF", FormatMoney(row1["t_ossznetto1"].ToString()), 1);
-                    string xmllVatRate = "";
+                    string xmlVatRate = "";
                     // t_afa is a percentage, so 27 becomes 0.27 for vatPercentage. A rate of 0 is
                     // reported as a VAT exemption using afaKey as the case.
                     double afa_rt = double.Parse(row1["t_afa"].ToString()) / 100;
@@ -468,15 +468,15 @@ namespace lorrotro
                         // only because the reason texts are fixed; afaKey is inserted as it is
                         // stored.
                         if (storno20 == "2")
-                            xmllVatRate = "<vatExemption><case>UNKNOWN</case><reason>UNKNOWN</reason></vatExemption>";
+                            xmlVatRate = "<vatExemption><case>UNKNOWN</case><reason>UNKNOWN</reason></vatExemption>";
                         else
-                            xmllVatRate = "<vatExemption><case>" + row1["t_afaKey"].ToString() + "</case><reason>" + reason + "</reason></vatExemption>";
-                        r2.req_param_add("lineVatRate", xmllVatRate, 1);
+                            xmlVatRate = "<vatExemption><case>" + row1["t_afaKey"].ToString() + "</case><reason>" + reason + "</reason></vatExemption>";
+                        r2.req_param_add("lineVatRate", xmlVatRate, 1);
                     }
                     else
                     {
-                        xmllVatRate = "<vatPercentage>" + FormatMoney(afa_rt.ToString()) + "</vatPercentage>";
-                        r2.req_param_add("lineVatRate", xmllVatRate, 1);
+                        xmlVatRate = "<vatPercentage>" + FormatMoney(afa_rt.ToString()) + "</vatPercentage>";
+                        r2.req_param_add("lineVatRate", xmlVatRate, 1);
                         
                     }
                     r2.req_param_add("lineVatAmount", FormatMoney(row1["t_afaertek"].ToString()), 1);
@@ -501,7 +501,7 @@ namespace lorrotro
                     i++;
                     r2.nodenumber = i;
                     r2.nodename = "summaryByVatRate";
-                    string xmllVatRate = "";
+                    string xmlVatRate = "";
                     // This repeats the per-line rate logic, so the line and summary rates stay
                     // identical only while both blocks change together.
                     double afa_rt = double.Parse(row1["afa"].ToString()) / 100;
@@ -514,15 +514,15 @@ namespace lorrotro
                             reason = "Tárgyi adómentes ill. a tevékenység közérdekű vagy speciális jellegére tekintettel adómentes";
 
                         if (storno20 == "2")
-                            xmllVatRate = "<vatExemption><case>UNKNOWN</case><reason>UNKNOWN</reason></vatExemption>";
+                            xmlVatRate = "<vatExemption><case>UNKNOWN</case><reason>UNKNOWN</reason></vatExemption>";
                         else
-                            xmllVatRate = "<vatExemption><case>" + row1["afaKey"].ToString() + "</case><reason>" + reason + "</reason></vatExemption>";
-                        r2.req_param_add("vatRate", xmllVatRate, 1);
+                            xmlVatRate = "<vatExemption><case>" + row1["afaKey"].ToString() + "</case><reason>" + reason + "</reason></vatExemption>";
+                        r2.req_param_add("vatRate", xmlVatRate, 1);
                     }
                     else
                     {
-                        xmllVatRate = "<vatPercentage>" + FormatMoney(afa_rt.ToString()) + "</vatPercentage>";
-                        r2.req_param_add("vatRate", xmllVatRate, 1);
+                        xmlVatRate = "<vatPercentage>" + FormatMoney(afa_rt.ToString()) + "</vatPercentage>";
+                        r2.req_param_add("vatRate", xmlVatRate, 1);
                     }
                     r2.req_param_add("vatRateNetAmount", FormatMoney(row1["ossznetto"].ToString()), 1);
                     r2.req_param_add("vatRateNetAmountHUF", FormatMoney(row1["ossznetto1"].ToString()), 1);

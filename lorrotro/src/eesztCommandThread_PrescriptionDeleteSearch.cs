@@ -28,18 +28,18 @@ namespace lorrotro
             string useSp = getStringParam(msg, "useSp");
             string bcpMode = getStringParam(msg, "bcpMode");
             string version = "";
-            myConn mcek = null;
+            myConn conn = null;
             try
             {
-                mcek = new myConn("mc1");
-                if (!mcek.active)
+                conn = new myConn("mc1");
+                if (!conn.active)
                 {
-                    errorLog.writeError(comm, mcek.errorString);
+                    errorLog.writeError(comm, conn.errorString);
                     return;
                 }
                 // Looks up the local prescription by its service id through karton → eset → elozo.
                 // Only the first matching row is used.
-                getMyData md = new getMyData("SELECT *, elozo.eeid as _eeid FROM karton, eset, elozo WHERE karton.az=eset.kapcs AND eset.az=elozo.kapcs AND elozo.eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'", mcek.mc);
+                getMyData md = new getMyData("SELECT *, elozo.eeid as _eeid FROM karton, eset, elozo WHERE karton.az=eset.kapcs AND eset.az=elozo.kapcs AND elozo.eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'", conn.mc);
 
                 //megkeressük hogy hova tartozik a recept
                 DataRow dr = null;
@@ -52,7 +52,7 @@ namespace lorrotro
                 // pairs. The return skips the request and the local UPDATE below, so that path
                 // must record its own result.
                 if (eeID.Substring(0, 2) == "27") {
-                    mcek.Close();
+                    conn.Close();
                     GYSE_prescriptionDelete(msg + "id=" + eeID + ";eedeletereason=" + indok + ";");
                     return;
                 }
@@ -244,13 +244,13 @@ namespace lorrotro
                 er = null;
 
                 MySql.Data.MySqlClient.MySqlCommand cmd = new MySql.Data.MySqlClient.MySqlCommand();
-                cmd.Connection = mcek.mc;
+                cmd.Connection = conn.mc;
                 // The row is marked deleted with the service's processing time and keeps any
                 // warning text.
                 cmd.CommandText = "UPDATE elozo SET eedeleteMessage='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(warningString) + "', eedeleted=1, eedeleteDate='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(processed_date) + "'  WHERE eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'";
                 cmd.ExecuteNonQuery();
-                mcek.Close();
-                mcek = null;
+                conn.Close();
+                conn = null;
                 // Code 202 tells the calling window that the delete succeeded. A failure sends it
                 // no reply: sendError only writes the error log.
                 cdHandler.sendCdMessage(wTitle, 202, "");
@@ -259,7 +259,7 @@ namespace lorrotro
             {
 
                 errorLog.writeError(comm, e.Message, e);
-                if (mcek != null && mcek.mc != null) mcek.Close();
+                if (conn != null && conn.mc != null) conn.Close();
                 // Outside backup mode (bcpMode other than "1") every failure counts as permanent.
                 // In backup mode only messages that isNonRetryablePrescriptionDeleteError
                 // recognises are permanent.
@@ -273,21 +273,21 @@ namespace lorrotro
                 sendError(comm, e.Message, euszolgaz, euszolgaz, pecset);
 
                 // ha valami hiba volt azt is bejegyezzük a törlésbe, de csak 200 karakterig, hogy ne legyen túl hosszú
-                mcek = new myConn("mc1");
-                if (!mcek.active)
+                conn = new myConn("mc1");
+                if (!conn.active)
                 {
-                    errorLog.writeError(comm, mcek.errorString);
+                    errorLog.writeError(comm, conn.errorString);
                     return;
                 }
                 MySql.Data.MySqlClient.MySqlCommand mcErr = new MySql.Data.MySqlClient.MySqlCommand();
-                mcErr.Connection = mcek.mc;
+                mcErr.Connection = conn.mc;
                 // Stored error text is capped at 200 characters, for example a 350-character
                 // message keeps its first 200.
                 int messageLength = e.Message.Length; if (e.Message.Length > 200) messageLength = 200;
                 mcErr.CommandText = "UPDATE elozo SET deleteErrorMessage='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(e.Message.Substring(0, messageLength)) + "', deleteError =1 WHERE eeid='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(eeID) + "'";
                 mcErr.ExecuteNonQuery();
-                mcek.Close();
-                mcek = null;
+                conn.Close();
+                conn = null;
 
             }
         }
@@ -330,7 +330,7 @@ namespace lorrotro
         public static void REC_searchPrescriptionByPatient(String msg)
         {
             string comm = "REC_searchPrescriptionByPatient";
-            myConn mc1 = null, mcek = null;
+            myConn mc1 = null, mc4 = null;
             try
             {
                 string samlId = getStringParam(msg, "samlId");
@@ -456,13 +456,13 @@ namespace lorrotro
                     throw new ArgumentException(er.errorMessage);
                 }
 
-                mcek = new myConn("mc4");
-                if (!mcek.active)
+                mc4 = new myConn("mc4");
+                if (!mc4.active)
                 {
-                    errorLog.writeError(comm, mcek.errorString);
+                    errorLog.writeError(comm, mc4.errorString);
                     return;
                 }
-                mc.Connection = mcek.mc;
+                mc.Connection = mc4.mc;
                 // eerec is emptied before the result is examined, so the table holds only this
                 // search's prescriptions. After an empty result it stays empty.
                 mc.CommandText = "DELETE FROM eerec";
@@ -563,7 +563,7 @@ namespace lorrotro
             finally
             {
                 if (mc1 != null && mc1.mc != null) mc1.Close();
-                if (mcek != null && mcek.mc != null) mcek.Close();
+                if (mc4 != null && mc4.mc != null) mc4.Close();
             }
         }
 

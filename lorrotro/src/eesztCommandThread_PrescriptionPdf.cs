@@ -116,25 +116,25 @@ namespace lorrotro
             table.SetWidths(new float[] { 50f, 50f });
             table.SpacingBefore = 5f;
 
-            iTextSharp.text.pdf.PdfPCell cell1 = new iTextSharp.text.pdf.PdfPCell();
-            cell1.Border = iTextSharp.text.Rectangle.NO_BORDER;
-            cell1.AddElement(new iTextSharp.text.Paragraph(row["szolg_nev"].ToString(), f10b));
-            cell1.AddElement(new iTextSharp.text.Paragraph(row["r_neve"].ToString(), f8n));
+            iTextSharp.text.pdf.PdfPCell providerCell = new iTextSharp.text.pdf.PdfPCell();
+            providerCell.Border = iTextSharp.text.Rectangle.NO_BORDER;
+            providerCell.AddElement(new iTextSharp.text.Paragraph(row["szolg_nev"].ToString(), f10b));
+            providerCell.AddElement(new iTextSharp.text.Paragraph(row["r_neve"].ToString(), f8n));
 
             // Address is joined as "postcode city, street"; empty fields still leave their
             // separators in the text.
             string cimStr = row["r_irsz"].ToString() + " " + row["r_varos"].ToString() + ", " + row["r_utca_hsz"].ToString();
-            cell1.AddElement(new iTextSharp.text.Paragraph(cimStr, f8n));
-            cell1.AddElement(new iTextSharp.text.Paragraph("Szolgáltató azonosító: " + row["euszolgaz"].ToString(), f6n));
-            cell1.AddElement(new iTextSharp.text.Paragraph("Szervezeti egység azonosító: " + row["r_azon"].ToString(), f6n));
-            table.AddCell(cell1);
+            providerCell.AddElement(new iTextSharp.text.Paragraph(cimStr, f8n));
+            providerCell.AddElement(new iTextSharp.text.Paragraph("Szolgáltató azonosító: " + row["euszolgaz"].ToString(), f6n));
+            providerCell.AddElement(new iTextSharp.text.Paragraph("Szervezeti egység azonosító: " + row["r_azon"].ToString(), f6n));
+            table.AddCell(providerCell);
 
-            iTextSharp.text.pdf.PdfPCell cell2 = new iTextSharp.text.pdf.PdfPCell();
-            cell2.Border = iTextSharp.text.Rectangle.NO_BORDER;
-            cell2.AddElement(new iTextSharp.text.Paragraph("Felíró orvos:", f8n));
-            cell2.AddElement(new iTextSharp.text.Paragraph(row["orvos_neve"].ToString(), f10b));
-            cell2.AddElement(new iTextSharp.text.Paragraph("Pecsétszám: " + row["pecset"].ToString(), f8n));
-            table.AddCell(cell2);
+            iTextSharp.text.pdf.PdfPCell doctorCell = new iTextSharp.text.pdf.PdfPCell();
+            doctorCell.Border = iTextSharp.text.Rectangle.NO_BORDER;
+            doctorCell.AddElement(new iTextSharp.text.Paragraph("Felíró orvos:", f8n));
+            doctorCell.AddElement(new iTextSharp.text.Paragraph(row["orvos_neve"].ToString(), f10b));
+            doctorCell.AddElement(new iTextSharp.text.Paragraph("Pecsétszám: " + row["pecset"].ToString(), f8n));
+            table.AddCell(doctorCell);
 
             table.SpacingAfter = 5f;
             doc.Add(table);
